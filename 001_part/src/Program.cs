@@ -16,7 +16,7 @@ partial class Program {
         }
         DART.Apply.CleanOldFiles(AppContext.BaseDirectory);
 
-        var gameDir = GetManagedDir(args);
+        var gameDir = Find(args);
         Console.WriteLine($"[patcher] Game Managed/ = {gameDir}");
 
         var sc    = Path.Combine(gameDir, "Assembly-CSharp.dll");
@@ -245,24 +245,26 @@ partial class Program {
 
                 var awakeMethod = cheatsManager.Methods.First(m => m.Name == "Awake");
                 var update = cheatsManager.Methods.First(m => m.Name == "Update");
+                // Only asm is read by the call-site lookups below; the rest is filled once it is computed.
+                var ctx = new GameContext { asm = asm };
 
-                asm.MainModule.ImportReference(ResolveMethod("Input.GetKeyDown(KeyCode)", mr => mr.Name == "GetKeyDown" && mr.DeclaringType.FullName == "UnityEngine.Input" && mr.Parameters.Count == 1 && mr.Parameters[0].ParameterType.Name == "KeyCode"));
+                asm.MainModule.ImportReference(Must("Input.GetKeyDown(KeyCode)", mr => mr.Name == "GetKeyDown" && mr.DeclaringType.FullName == "UnityEngine.Input" && mr.Parameters.Count == 1 && mr.Parameters[0].ParameterType.Name == "KeyCode", ref ctx));
                 var bindDownRef = asm.MainModule.ImportReference(
                     runtimeAsm.MainModule.GetTypes().First(t => t.FullName == "Dart.Runtime.DartKeyBinds")
                         .Methods.First(m => m.Name == "IsBindDown" && m.Parameters.Count == 1));
-                var debugLogRef = asm.MainModule.ImportReference(ResolveMethod("Debug.Log(object)", mr => mr.Name == "Log" && mr.DeclaringType.FullName == "UnityEngine.Debug" && mr.Parameters.Count == 1 && mr.Parameters[0].ParameterType.FullName == "System.Object"));
-                var getTimeRef = asm.MainModule.ImportReference(ResolveMethod("Time.time", mr => mr.Name == "get_time" && mr.DeclaringType.FullName == "UnityEngine.Time"));
+                var debugLogRef = asm.MainModule.ImportReference(Must("Debug.Log(object)", mr => mr.Name == "Log" && mr.DeclaringType.FullName == "UnityEngine.Debug" && mr.Parameters.Count == 1 && mr.Parameters[0].ParameterType.FullName == "System.Object", ref ctx));
+                var getTimeRef = asm.MainModule.ImportReference(Must("Time.time", mr => mr.Name == "get_time" && mr.DeclaringType.FullName == "UnityEngine.Time", ref ctx));
 
                 // Reference needed Unity methods
-                asm.MainModule.ImportReference(ResolveMethod("Object.op_Equality", mr => mr.Name == "op_Equality" && mr.DeclaringType.FullName == "UnityEngine.Object" && mr.Parameters.Count == 2));
-                asm.MainModule.ImportReference(ResolveMethod("Object.get_name",   mr => mr.Name == "get_name" && mr.DeclaringType.FullName == "UnityEngine.Object" && mr.Parameters.Count == 0));
-                asm.MainModule.ImportReference(ResolveMethod("Component.get_transform", mr => mr.Name == "get_transform" && (mr.DeclaringType.FullName == "UnityEngine.Component" || mr.DeclaringType.FullName == "UnityEngine.GameObject")));
-                var getPosRef  = asm.MainModule.ImportReference(ResolveMethod("Transform.get_position", mr => mr.Name == "get_position" && mr.DeclaringType.FullName == "UnityEngine.Transform"));
-                asm.MainModule.ImportReference(ResolveMethod("Transform.set_position", mr => mr.Name == "set_position" && mr.DeclaringType.FullName == "UnityEngine.Transform"));
+                asm.MainModule.ImportReference(Must("Object.op_Equality", mr => mr.Name == "op_Equality" && mr.DeclaringType.FullName == "UnityEngine.Object" && mr.Parameters.Count == 2, ref ctx));
+                asm.MainModule.ImportReference(Must("Object.get_name",   mr => mr.Name == "get_name" && mr.DeclaringType.FullName == "UnityEngine.Object" && mr.Parameters.Count == 0, ref ctx));
+                asm.MainModule.ImportReference(Must("Component.get_transform", mr => mr.Name == "get_transform" && (mr.DeclaringType.FullName == "UnityEngine.Component" || mr.DeclaringType.FullName == "UnityEngine.GameObject"), ref ctx));
+                var getPosRef  = asm.MainModule.ImportReference(Must("Transform.get_position", mr => mr.Name == "get_position" && mr.DeclaringType.FullName == "UnityEngine.Transform", ref ctx));
+                asm.MainModule.ImportReference(Must("Transform.set_position", mr => mr.Name == "set_position" && mr.DeclaringType.FullName == "UnityEngine.Transform", ref ctx));
 
                 // Vector3 struct: x,y,z public floats.
                 var vector3Ref = getPosRef.ReturnType;
-                asm.MainModule.ImportReference(ResolveMethod("Vector3..ctor(float,float,float)", mr => mr.Name == ".ctor" && mr.DeclaringType.FullName == "UnityEngine.Vector3" && mr.Parameters.Count == 3 && mr.Parameters[0].ParameterType.FullName == "System.Single"));
+                asm.MainModule.ImportReference(Must("Vector3..ctor(float,float,float)", mr => mr.Name == ".ctor" && mr.DeclaringType.FullName == "UnityEngine.Vector3" && mr.Parameters.Count == 3 && mr.Parameters[0].ParameterType.FullName == "System.Single", ref ctx));
                 var vector3Def = vector3Ref.Resolve();
                 asm.MainModule.ImportReference(vector3Def.Fields.First(f => f.Name == "x"));
                 asm.MainModule.ImportReference(vector3Def.Fields.First(f => f.Name == "y"));
@@ -317,16 +319,20 @@ partial class Program {
                 // ── Quantum types (per-level positions & physics) ──
                 var quantumCodeAsm = asm.MainModule.AssemblyResolver.Resolve(
                     new AssemblyNameReference("quantum.code", null)) ?? throw new Exception("quantum.code.dll not found alongside Assembly-CSharp.dll");
-                var frameT              = ResolveQuantumType("Quantum.Frame");
-                var entityRefT          = ResolveQuantumType("Quantum.EntityRef");
-                var transform2DT        = ResolveQuantumType("Quantum.Transform2D");
-                var physicsBodyT        = ResolveQuantumType("Quantum.PhysicsBody");
-                var characterT          = ResolveQuantumType("Quantum.SpeedRunnersCharacter");
-                var gameEntityT         = ResolveQuantumType("Quantum.GameEntity");
-                var trainingGMMT        = ResolveQuantumType("Quantum.TrainingGameModeManager");
-                var trainingGMT         = ResolveQuantumType("Quantum.TrainingGameMode");
-                var quantumEntityUtilsT = ResolveQuantumType("Quantum.EntityUtils");
-                var componentSetT       = ResolveQuantumType("Quantum.ComponentSet");
+                ctx = new GameContext {
+                    asm = asm, quantumCodeAsm = quantumCodeAsm, cheatsManager = cheatsManager, update = update, debugLogRef = debugLogRef,
+                    stellarManagerInstanceField = stellarManagerInstanceField, stellarManagerCameraSystemField = stellarManagerCameraSystemField,
+                    stellarManagerCameraSystemGetter = stellarManagerCameraSystemGetter };
+                var frameT              = ResolveQuantum("Quantum.Frame", ref ctx);
+                var entityRefT          = ResolveQuantum("Quantum.EntityRef", ref ctx);
+                var transform2DT        = ResolveQuantum("Quantum.Transform2D", ref ctx);
+                var physicsBodyT        = ResolveQuantum("Quantum.PhysicsBody", ref ctx);
+                var characterT          = ResolveQuantum("Quantum.SpeedRunnersCharacter", ref ctx);
+                var gameEntityT         = ResolveQuantum("Quantum.GameEntity", ref ctx);
+                var trainingGMMT        = ResolveQuantum("Quantum.TrainingGameModeManager", ref ctx);
+                var trainingGMT         = ResolveQuantum("Quantum.TrainingGameMode", ref ctx);
+                var quantumEntityUtilsT = ResolveQuantum("Quantum.EntityUtils", ref ctx);
+                var componentSetT       = ResolveQuantum("Quantum.ComponentSet", ref ctx);
 
                 // ── Types from PhotonDeterministic ──
                 var physicsAsm = asm.MainModule.AssemblyResolver.Resolve(
@@ -403,28 +409,28 @@ partial class Program {
                 var cfTypeRef = compFiltNextRef.DeclaringType;
 
                 // ── CommandApplyPosition: respawn to saved pos/vel/facing at the saved EntityRef ──
-                var caPos_T = ResolveCommandType("Quantum.CommandApplyPosition");
+                var caPos_T = QuantumCodeType("Quantum.CommandApplyPosition", ref ctx);
                 var caPosCtor0        = asm.MainModule.ImportReference(caPos_T.Methods.First(m => m.IsConstructor && m.Parameters.Count == 0));
                 var caPosEntityRefFld = asm.MainModule.ImportReference(caPos_T.Fields.First(f => f.Name == "EntityRef"));
                 var caPosPosFld       = asm.MainModule.ImportReference(caPos_T.Fields.First(f => f.Name == "Position"));
                 var caPosVelFld       = asm.MainModule.ImportReference(caPos_T.Fields.First(f => f.Name == "Velocity"));
                 var caPosDirFld       = asm.MainModule.ImportReference(caPos_T.Fields.First(f => f.Name == "Direction"));
 
-                var caBoost_T = ResolveCommandType("Quantum.CommandClearSpeedBoost");
+                var caBoost_T = QuantumCodeType("Quantum.CommandClearSpeedBoost", ref ctx);
                 var caBoostCtor0      = asm.MainModule.ImportReference(caBoost_T.Methods.First(m => m.IsConstructor && m.Parameters.Count == 0));
                 var caBoostEntityRefFld = asm.MainModule.ImportReference(caBoost_T.Fields.First(f => f.Name == "EntityRef"));
 
                 // ── CommandAddSpeedBoost: put the saved boost back ──
-                var caAdd_T = ResolveCommandType("Quantum.CommandAddSpeedBoost");
+                var caAdd_T = QuantumCodeType("Quantum.CommandAddSpeedBoost", ref ctx);
                 var caAddCtor0        = asm.MainModule.ImportReference(caAdd_T.Methods.First(m => m.IsConstructor && m.Parameters.Count == 0));
                 var caAddEntityRefFld = asm.MainModule.ImportReference(caAdd_T.Fields.First(f => f.Name == "EntityRef"));
                 var caAddAmountFld    = asm.MainModule.ImportReference(caAdd_T.Fields.First(f => f.Name == "Amount"));
 
-                var caCam_T = ResolveCommandType("Quantum.CommandUpdateCameraPosition");
+                var caCam_T = QuantumCodeType("Quantum.CommandUpdateCameraPosition", ref ctx);
                 var caCamCtor0        = asm.MainModule.ImportReference(caCam_T.Methods.First(m => m.IsConstructor && m.Parameters.Count == 0));
                 var caCamEntityRefFld = asm.MainModule.ImportReference(caCam_T.Fields.First(f => f.Name == "EntityRef"));
 
-                var caEquip_T = ResolveCommandType("Quantum.CommandEquipItem");
+                var caEquip_T = QuantumCodeType("Quantum.CommandEquipItem", ref ctx);
                 var caEquipCtor0        = asm.MainModule.ImportReference(caEquip_T.Methods.First(m => m.IsConstructor && m.Parameters.Count == 0));
                 var caEquipEntityRefFld = asm.MainModule.ImportReference(caEquip_T.Fields.First(f => f.Name == "EntityRef"));
                 var caEquipItemHashFld  = asm.MainModule.ImportReference(caEquip_T.Fields.First(f => f.Name == "ItemHash"));
@@ -449,7 +455,7 @@ partial class Program {
                 var matchDataLayoutId = asm.MainModule.ImportReference(matchDataType.Fields.First(f => f.Name == "StageLayout"));
 
                 // HashString.Hash is the int field used for comparison.
-                var hashStringHashFld  = asm.MainModule.ImportReference(ResolveQuantumType("Quantum.HashString").Fields.First(f => f.Name == "Hash"));
+                var hashStringHashFld  = asm.MainModule.ImportReference(ResolveQuantum("Quantum.HashString", ref ctx).Fields.First(f => f.Name == "Hash"));
 
                 var bestLevelLapTimeType     = asm.MainModule.Types.First(t => t.Name == "BestLevelLapTime");
                 var blltStageId              = asm.MainModule.ImportReference(bestLevelLapTimeType.Fields.First(f => f.Name == "StageID"));
@@ -514,10 +520,10 @@ partial class Program {
                 var systemTypeDef = corlibMod.MainModule.GetTypes().First(t => t.FullName == "System.Type");
                 var getTypeFromHandleRef = asm.MainModule.ImportReference(systemTypeDef.Methods.First(m => m.Name == "GetTypeFromHandle" && m.Parameters.Count == 1));
 
-                var stringEqRef = asm.MainModule.ImportReference(ResolveMethod("String.op_Equality", mr => mr.Name == "op_Equality" && mr.DeclaringType.FullName == "System.String" && mr.Parameters.Count == 2));
-                asm.MainModule.ImportReference(ResolveMethod("Screen.width", mr => mr.Name == "get_width" && mr.DeclaringType.FullName == "UnityEngine.Screen"));
-                asm.MainModule.ImportReference(ResolveMethod("Screen.height", mr => mr.Name == "get_height" && mr.DeclaringType.FullName == "UnityEngine.Screen"));
-                asm.MainModule.ImportReference(ResolveMethod("Rect..ctor(float,float,float,float)", mr => mr.Name == ".ctor" && mr.DeclaringType.FullName == "UnityEngine.Rect" && mr.Parameters.Count == 4 && mr.Parameters[0].ParameterType.FullName == "System.Single"));
+                var stringEqRef = asm.MainModule.ImportReference(Must("String.op_Equality", mr => mr.Name == "op_Equality" && mr.DeclaringType.FullName == "System.String" && mr.Parameters.Count == 2, ref ctx));
+                asm.MainModule.ImportReference(Must("Screen.width", mr => mr.Name == "get_width" && mr.DeclaringType.FullName == "UnityEngine.Screen", ref ctx));
+                asm.MainModule.ImportReference(Must("Screen.height", mr => mr.Name == "get_height" && mr.DeclaringType.FullName == "UnityEngine.Screen", ref ctx));
+                asm.MainModule.ImportReference(Must("Rect..ctor(float,float,float,float)", mr => mr.Name == ".ctor" && mr.DeclaringType.FullName == "UnityEngine.Rect" && mr.Parameters.Count == 4 && mr.Parameters[0].ParameterType.FullName == "System.Single", ref ctx));
 
                 // ── GUI classes: GUIStyle, GUIStyleState, GUI, Color ──
                 var gameUi    = asm.MainModule.AssemblyResolver.Resolve(new AssemblyNameReference("UnityEngine.IMGUIModule", null));
@@ -580,18 +586,18 @@ partial class Program {
                     throw new Exception("Couldn't resolve RenderPipelineManager.beginCameraRendering / Action<,> from UIRenderCamera.");
 
                 // ── Direct CheatsManager static field additions ──
-                var modEnField        = CheatsField("SR2_ModEnabled", asm.MainModule.TypeSystem.Boolean);
-                var hasSavedField     = CheatsField("SR2_HasSavedState", asm.MainModule.TypeSystem.Boolean);
-                var savedEntityField  = CheatsField("SR2_SavedEntity", entityRefImported);
-                var savedPosField     = CheatsField("SR2_SavedPosition", fpVectorImported);
-                var savedVelFieldDef  = CheatsField("SR2_SavedVelocity", fpVectorImported);
-                var savedBoostField   = CheatsField("SR2_SavedBoost", fpImported);
-                var savedDirField     = CheatsField("SR2_SavedDirection", asm.MainModule.TypeSystem.Int32);
-                var runInvalidatedField = CheatsField("SR2_RunInvalidated", asm.MainModule.TypeSystem.Boolean);
-                var runInvalidatedBySlowMoField = CheatsField("SR2_RunInvalidatedBySlowMo", asm.MainModule.TypeSystem.Boolean);
-                var savedItemHashField = CheatsField("SR2_SavedItemHash", asm.MainModule.TypeSystem.Int32);
-                CheatsField("SR2_DbgCounter", asm.MainModule.TypeSystem.Int32);
-                var camSnapUntilField = CheatsField("SR2_CamSnapUntil", asm.MainModule.TypeSystem.Single);
+                var modEnField        = Field("SR2_ModEnabled", asm.MainModule.TypeSystem.Boolean, ref ctx);
+                var hasSavedField     = Field("SR2_HasSavedState", asm.MainModule.TypeSystem.Boolean, ref ctx);
+                var savedEntityField  = Field("SR2_SavedEntity", entityRefImported, ref ctx);
+                var savedPosField     = Field("SR2_SavedPosition", fpVectorImported, ref ctx);
+                var savedVelFieldDef  = Field("SR2_SavedVelocity", fpVectorImported, ref ctx);
+                var savedBoostField   = Field("SR2_SavedBoost", fpImported, ref ctx);
+                var savedDirField     = Field("SR2_SavedDirection", asm.MainModule.TypeSystem.Int32, ref ctx);
+                var runInvalidatedField = Field("SR2_RunInvalidated", asm.MainModule.TypeSystem.Boolean, ref ctx);
+                var runInvalidatedBySlowMoField = Field("SR2_RunInvalidatedBySlowMo", asm.MainModule.TypeSystem.Boolean, ref ctx);
+                var savedItemHashField = Field("SR2_SavedItemHash", asm.MainModule.TypeSystem.Int32, ref ctx);
+                Field("SR2_DbgCounter", asm.MainModule.TypeSystem.Int32, ref ctx);
+                var camSnapUntilField = Field("SR2_CamSnapUntil", asm.MainModule.TypeSystem.Single, ref ctx);
                 Console.WriteLine("[CheatsManager] Added SR2_* static fields.");
 
                 // ── Awake: SR2_ModEnabled = true; RuntimeBootstrap.Initialize(); ──
@@ -611,15 +617,15 @@ partial class Program {
                 // being stored, so it relies on zero-initialised locals. The pointer locals filled
                 // through ldloca also start as null.
                 update.Body.InitLocals = true;
-                var frameV          = AddUpdateVar(asm.MainModule.ImportReference(frameT));
-                var trainingGMMV    = AddUpdateVar(trainingGMMPtr);
-                var filterV         = AddUpdateVar(cfTypeRef);
-                var entityV         = AddUpdateVar(entityRefImported);
-                var characterV      = AddUpdateVar(characterPtr);
-                var physicsBodyV    = AddUpdateVar(physicsBodyPtr);
-                var transform2DV    = AddUpdateVar(transform2DPtr);
-                var gameEntityV     = AddUpdateVar(gameEntityPtr);
-                var componentSetV   = AddUpdateVar(asm.MainModule.ImportReference(componentSetT));
+                var frameV          = Var(asm.MainModule.ImportReference(frameT), ref ctx);
+                var trainingGMMV    = Var(trainingGMMPtr, ref ctx);
+                var filterV         = Var(cfTypeRef, ref ctx);
+                var entityV         = Var(entityRefImported, ref ctx);
+                var characterV      = Var(characterPtr, ref ctx);
+                var physicsBodyV    = Var(physicsBodyPtr, ref ctx);
+                var transform2DV    = Var(transform2DPtr, ref ctx);
+                var gameEntityV     = Var(gameEntityPtr, ref ctx);
+                var componentSetV   = Var(asm.MainModule.ImportReference(componentSetT), ref ctx);
 
                 // SR2_ResetCurrentPB — clears the PB for the current stage/layout.
                 // Declared early so the '1' hotkey in Update can call it.
@@ -792,14 +798,15 @@ partial class Program {
 
                     var ilP   = resetCurrentPbM.Body.GetILProcessor();
                     var pbRet = Instruction.Create(OpCodes.Ret);
+                    var block = new BlockContext { ilP = ilP, pbRet = pbRet };
                     ilP.Append(Instruction.Create(OpCodes.Ldstr, "[DART] ResetPB: enter"));
                     ilP.Append(Instruction.Create(OpCodes.Call, debugLogRef));
                     // Guard 1: SR2_ModEnabled
                     ilP.Append(Instruction.Create(OpCodes.Ldsfld, modEnField));
-                    Guard("[DART] ResetPB: mod disabled");
+                    DebugLogIfSet("[DART] ResetPB: mod disabled", ref ctx, ref block);
                     // Guard 2: StellarManager.Instance != null
                     ilP.Append(Instruction.Create(OpCodes.Ldsfld, stellarManagerInstanceField));
-                    Guard("[DART] ResetPB: StellarManager.Instance null");
+                    DebugLogIfSet("[DART] ResetPB: StellarManager.Instance null", ref ctx, ref block);
                     // Guard 3: practice mode
                     ilP.Append(Instruction.Create(OpCodes.Ldsfld, stellarManagerInstanceField));
                     ilP.Append(Instruction.Create(OpCodes.Ldfld, smSimSysField));
@@ -808,29 +815,29 @@ partial class Program {
                     ilP.Append(Instruction.Create(OpCodes.Ldloc, pbFrameV));
                     ilP.Append(Instruction.Create(OpCodes.Ldloca, pbTrainingV));
                     ilP.Append(Instruction.Create(OpCodes.Call, tryFindM));
-                    Guard("[DART] ResetPB: not in practice mode (TryFindTrainingModeManager=false)");
+                    DebugLogIfSet("[DART] ResetPB: not in practice mode (TryFindTrainingModeManager=false)", ref ctx, ref block);
                     ilP.Append(Instruction.Create(OpCodes.Ldsfld, instanceField));
-                    Guard("[DART] ResetPB: GameManager.Instance null");
+                    DebugLogIfSet("[DART] ResetPB: GameManager.Instance null", ref ctx, ref block);
                     // saveManager = GameManager.Instance.SaveManager
                     ilP.Append(Instruction.Create(OpCodes.Ldsfld, instanceField));
                     ilP.Append(Instruction.Create(OpCodes.Ldfld, smGetter));
                     ilP.Append(Instruction.Create(OpCodes.Stloc, saveManagerV));
                     ilP.Append(Instruction.Create(OpCodes.Ldloc, saveManagerV));
-                    Guard("[DART] ResetPB: SaveManager null");
+                    DebugLogIfSet("[DART] ResetPB: SaveManager null", ref ctx, ref block);
                     ilP.Append(Instruction.Create(OpCodes.Ldloc, saveManagerV));
                     ilP.Append(Instruction.Create(OpCodes.Ldfld, saveManagerData));
-                    Guard("[DART] ResetPB: SaveManager.Data null");
+                    DebugLogIfSet("[DART] ResetPB: SaveManager.Data null", ref ctx, ref block);
                     // list = saveManager.Data.BestStageLapTimes
                     ilP.Append(Instruction.Create(OpCodes.Ldloc, saveManagerV));
                     ilP.Append(Instruction.Create(OpCodes.Ldfld, saveManagerData));
                     ilP.Append(Instruction.Create(OpCodes.Ldfld, saveDataBestStageLapTimes));
                     ilP.Append(Instruction.Create(OpCodes.Stloc, listV));
                     ilP.Append(Instruction.Create(OpCodes.Ldloc, listV));
-                    Guard("[DART] ResetPB: BestStageLapTimes list null");
+                    DebugLogIfSet("[DART] ResetPB: BestStageLapTimes list null", ref ctx, ref block);
                     // stageId / layoutId = StellarManager.Instance.DataSystem.MatchData.StageID.Hash / .StageLayout
                     ilP.Append(Instruction.Create(OpCodes.Ldsfld, stellarManagerInstanceField));
                     ilP.Append(Instruction.Create(OpCodes.Ldfld, dataSystemField));
-                    Guard("[DART] ResetPB: StellarManager.DataSystem null");
+                    DebugLogIfSet("[DART] ResetPB: StellarManager.DataSystem null", ref ctx, ref block);
                     ilP.Append(Instruction.Create(OpCodes.Ldsfld, stellarManagerInstanceField));
                     ilP.Append(Instruction.Create(OpCodes.Ldfld, dataSystemField));
                     ilP.Append(Instruction.Create(OpCodes.Ldflda, dataSystemMatch));
