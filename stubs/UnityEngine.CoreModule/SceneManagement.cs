@@ -75,6 +75,8 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => new Scene(ActiveHandle);
         public static Scene GetSceneAt(int index) => new Scene(Loaded()[index].Handle);
 
+        public static void LoadScene(string sceneName) => Load(sceneName);
+
         // Single mode: the old scene's objects are destroyed and it is unloaded, then the new one is loaded and made active.
         internal static void Load(string name)
         {

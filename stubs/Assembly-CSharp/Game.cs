@@ -1,0 +1,435 @@
+// Stands in for the game's own managers and systems (Assembly-CSharp.dll, global namespace): the
+// GameManager and StellarManager singletons and what hangs off them. They hold data; nothing is
+// online and no simulation runs, so both singletons stay null until something creates them.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Photon.Deterministic;
+using Photon.Realtime;
+using Quantum;
+using UnityEngine;
+
+public class GameManager : MonoBehaviour
+{
+    public static GameManager Instance;
+
+    public DataManager DataManager = new DataManager();
+    public OnlineManager OnlineManager = new OnlineManager();
+    public SaveManager SaveManager = new SaveManager();
+    public SceneLoader SceneLoader = new SceneLoader();
+    public SimulationManager SimulationManager = new SimulationManager();
+    public StellarManager Stellar;
+    public UIManager UIManager;
+
+    void Awake() { Instance = this; }
+
+    /// <summary>Makes the first player the only local one.</summary>
+    public void SetDefaultLocalPlayer(bool online)
+    {
+        var players = DataManager.StellarSystem.LocalPlayers;
+        if (players.Count > 1) players.RemoveRange(1, players.Count - 1);
+        if (players.Count == 0) players.Add(new StellarPlayer());
+    }
+}
+
+public class StellarPlayer { }
+public class CharacterSpawnData { }
+
+public static class GameModeID
+{
+    public static readonly HashString Training = new HashString("Training");
+}
+
+public static class StageID
+{
+    public static readonly HashString Metro = new HashString("Metro");
+    public static readonly HashString Genetics = new HashString("Genetics");
+    public static readonly HashString Casino = new HashString("Casino");
+    public static readonly HashString Museum = new HashString("Museum");
+    public static readonly HashString SSRoyale = new HashString("SSRoyale");
+    public static readonly HashString SwiftPeaks = new HashString("SwiftPeaks");
+    public static readonly HashString Forest = new HashString("Forest");
+    public static readonly HashString Moon = new HashString("Moon");
+}
+
+/// <summary>Takes level requests; the stage scene itself is loaded by the host (StubHost.LoadScene).</summary>
+public class SceneLoader
+{
+    List<StellarPlayer> _players;
+    List<CharacterSpawnData> _spawnData;
+
+    public HashString CurrentStageID { get; private set; }
+    public string CurrentLayoutID { get; private set; }
+    public HashString CurrentGameMode { get; private set; }
+
+    public void LoadLevel(List<StellarPlayer> players, List<CharacterSpawnData> spawnData, HashString stageID, string layoutID, HashString gameMode)
+    {
+        _players = players; _spawnData = spawnData;
+        CurrentStageID = stageID; CurrentLayoutID = layoutID; CurrentGameMode = gameMode;
+        UnityEngine.SceneManagement.SceneManager.LoadScene(stageID.Value);
+    }
+
+    public void RestartCurrentLevel()
+    {
+        if (CurrentStageID.Value != null) LoadLevel(_players, _spawnData, CurrentStageID, CurrentLayoutID, CurrentGameMode);
+    }
+}
+
+// ── save data ──
+public static class StellarPlatformEvents
+{
+    public delegate void OnSaveDataSaved(bool success);
+    public static event OnSaveDataSaved SaveDataSaved;
+
+    internal static void RaiseSaveDataSaved(bool success) => SaveDataSaved?.Invoke(success);
+}
+
+[Serializable]
+public struct BestLevelLapTime
+{
+    public HashString StageID;
+    public string LayoutID;
+    public float BestTime;
+}
+
+[Serializable]
+public class SaveData
+{
+    public List<BestLevelLapTime> BestStageLapTimes = new List<BestLevelLapTime>();
+    public bool ClosedCorrectly;
+    public bool IsDetailedRopeEffectEnabled = true;
+}
+
+public class SaveManager
+{
+    public SaveData Data = new SaveData();
+
+    /// <summary>Writes <see cref="Data"/> to the SaveData file in the persistent data folder, then raises SaveDataSaved.</summary>
+    public void Save()
+    {
+        bool ok = true;
+        try
+        {
+            string dir = Application.persistentDataPath.Replace("_", "");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "SaveData"), JsonUtility.ToJson(Data));
+        }
+        catch (IOException) { ok = false; }
+        StellarPlatformEvents.RaiseSaveDataSaved(ok);
+    }
+}
+
+// ── data ──
+public enum GameContext { Offline, Online }
+public enum TransitionContext { None, RoomToCharacterSelect, MatchReviewToCharacterSelect }
+
+public class DataManager
+{
+    public GameContext GameContext;
+    public TransitionContext TransitionContext;
+    public StellarDataSystem StellarSystem { get; } = new StellarDataSystem();
+}
+
+public struct MatchData
+{
+    public HashString StageID;
+    public string StageLayout;
+}
+
+public class StellarDataSystem
+{
+    public MatchData MatchData;
+    public List<StellarPlayer> LocalPlayers = new List<StellarPlayer>();
+    public bool PlayerIsSpectator { get; private set; }
+
+    public void SetPlayerSpectatorState(bool spectator) { PlayerIsSpectator = spectator; }
+}
+
+public class StageLayout
+{
+    public string LayoutID;
+}
+
+public class StageData : ScriptableObject
+{
+    public HashString StageID;
+    public List<StageLayout> Layouts = new List<StageLayout>();
+}
+
+public class StagesData
+{
+    public List<StageData> Stages = new List<StageData>();
+
+    public StageData GetStageData(HashString stageID) => Stages.Find(s => s.StageID.Hash == stageID.Hash);
+}
+
+public class StellarData
+{
+    public StagesData StagesData = new StagesData();
+    public int DefaultInputDelay;
+}
+
+// ── simulation ──
+public class SimulationManager
+{
+    public StellarSimulationSystem StellarSystem = new StellarSimulationSystem();
+}
+
+public class StellarCharacterData
+{
+    public PlayerRef PlayerRef;
+    public EntityView EntityView;
+    public StellarCharacterManager StellarCharacterManager;
+}
+
+public class StellarCharacterManager : MonoBehaviour { }
+
+public class PlayerSimulationData
+{
+    public bool LocalPlayer;
+    public List<StellarCharacterData> Characters = new List<StellarCharacterData>();
+}
+
+public class StellarSimulationSystem
+{
+    public EntityViewUpdater EntityViewUpdater;
+    public List<PlayerSimulationData> CurrentPlayers = new List<PlayerSimulationData>();
+
+    /// <summary>The newest predicted and verified frames of the running session; null while none runs.</summary>
+    public Frame PredictedFrame { get; set; }
+    public Frame VerifiedFrame { get; set; }
+
+    /// <summary>Sends a command into the running session; without one it goes nowhere.</summary>
+    public void SendCommand(DeterministicCommand command) { }
+
+    public StellarCharacterData GetCharacter(EntityRef entity)
+    {
+        foreach (var player in CurrentPlayers)
+            foreach (var character in player.Characters)
+                if (character.EntityView != null && character.EntityView.EntityRef.Equals(entity)) return character;
+        return null;
+    }
+
+    public bool IsLocalPlayer(PlayerRef player)
+        => CurrentPlayers.Exists(p => p.LocalPlayer && p.Characters.Exists(c => c.PlayerRef.Equals(player)));
+}
+
+public class StellarCameraSystem
+{
+    public Camera Camera;
+    public Cinemachine.CinemachineBrain CinemachineBrain;
+    public Camera StageCamera;
+}
+
+public class StellarGameModeSystem
+{
+    public HashString CurrentGameMode;
+
+    public void ClearCurrentGameMode() { CurrentGameMode = default(HashString); }
+}
+
+public class StellarSaveSystem { }
+
+public class StellarPlatformSystem
+{
+    public StellarSaveSystem SaveSystem = new StellarSaveSystem();
+}
+
+public class StellarManager : MonoBehaviour
+{
+    public static StellarManager Instance;
+
+    public StellarData Data = new StellarData();
+    public StellarDataSystem DataSystem = new StellarDataSystem();
+    public StellarSimulationSystem SimulationSystem = new StellarSimulationSystem();
+    public StellarCameraSystem CameraSystem = new StellarCameraSystem();
+    public StellarGameModeSystem GameModeSystem = new StellarGameModeSystem();
+    public StellarInputSystem InputSystem;
+    public StellarOnlineSystem OnlineSystem = new StellarOnlineSystem();
+    public StellarPlatformSystem PlatformSystem = new StellarPlatformSystem();
+
+    void Awake() { Instance = this; }
+}
+
+// ── input ──
+public class StellarInputDevice { }
+
+public class StellarInputSystem : MonoBehaviour
+{
+    readonly Dictionary<int, (int device, int profile)> _players = new Dictionary<int, (int, int)>();
+
+    public List<StellarInputDevice> InputDevices = new List<StellarInputDevice>();
+    public int LastActiveInputDevice;
+    public int LastInputDeviceWithInput;
+    public bool InputBlocked { get; private set; }
+
+    public void BlockInput() { InputBlocked = true; }
+    public void UnblockInput() { InputBlocked = false; }
+
+    public void AddPlayerInputData(int player, int deviceIndex, int profile) { _players[player] = (deviceIndex, profile); }
+    public int GetPlayerInputDeviceIndex(int player) => _players.TryGetValue(player, out var p) ? p.device : -1;
+    public int GetPlayerProfile(int player) => _players.TryGetValue(player, out var p) ? p.profile : 0;
+
+    public StellarInputDevice GetPlayerInputDevice(int player)
+    {
+        int i = GetPlayerInputDeviceIndex(player);
+        return i >= 0 && i < InputDevices.Count ? InputDevices[i] : null;
+    }
+}
+
+public class MovementInput
+{
+    public InputDirection Direction;
+    public UnityEngine.InputSystem.Key Key;
+}
+
+public class GameplayInput
+{
+    public InputFlag GameplayKey;
+    public UnityEngine.InputSystem.Key Key;
+}
+
+public class InputMapping
+{
+    public List<MovementInput> MovementInputs = new List<MovementInput>();
+    public List<GameplayInput> GameplayInputs = new List<GameplayInput>();
+}
+
+public class StellarPCKeyboard : StellarInputDevice
+{
+    public InputMapping CurrentInputMapping { get; set; } = new InputMapping();
+
+    public bool GetGameplayInputHold(InputFlag flag)
+    {
+        foreach (var m in CurrentInputMapping.GameplayInputs)
+            if (m.GameplayKey == flag && IsHeld(m.Key)) return true;
+        return false;
+    }
+
+    public bool GetMovementInputHold(InputDirection direction)
+    {
+        foreach (var m in CurrentInputMapping.MovementInputs)
+            if (m.Direction == direction && IsHeld(m.Key)) return true;
+        return false;
+    }
+
+    static bool IsHeld(UnityEngine.InputSystem.Key key)
+    {
+        var keyboard = UnityEngine.InputSystem.Keyboard.current;
+        return keyboard != null && keyboard[key].isPressed;
+    }
+}
+
+// ── online ──
+public enum OnlineLobbyType { Default, Rated }
+public enum GamePlatform { undefined, valve, windows_pc, epic_games_store, microsoft_store, microsoft_xboxgame, microsoft_xbox_crossplay, playstation4_crossplay, playstationplus_crossplay, nintendo_switch, nintendo_switch_crossplay }
+
+public class PlayerChatMessage
+{
+    public string PlayerNickname;
+    public string Message;
+}
+
+public static class StellarEvents
+{
+    public static Action<Player> OtherPlayerJoinPhotonRoom;
+    public static Action<Player> OtherPlayerLeavePhotonRoom;
+}
+
+public class RatingSearchData
+{
+    public bool CheckOtherRegions;
+}
+
+public class OnlineRankedData
+{
+    public List<RatingSearchData> QuickplaySearchData = new List<RatingSearchData>();
+    public List<RatingSearchData> RankedSearchData = new List<RatingSearchData>();
+    public List<RatingSearchData> PlaygroundSearchData = new List<RatingSearchData>();
+}
+
+public class OnlineRatingManager
+{
+    public OnlineRankedData OnlineRankedData = new OnlineRankedData();
+    public int RankedRating;
+    public int HighestRankedRating;
+    public int RankedLeagueIndex;
+}
+
+public class TournamentManager
+{
+    public bool TournamentActive;
+}
+
+/// <summary>What each player in the room has published about themselves, by actor number.</summary>
+public class StellarOnlineProperties
+{
+    protected class PlayerProperties
+    {
+        public bool IsSpectator;
+        public GamePlatform Platform;
+        public string PlatformUserID;
+        public int Rating;
+    }
+
+    protected readonly Dictionary<int, PlayerProperties> Players = new Dictionary<int, PlayerProperties>();
+
+    public bool GetPlayerIsSpectator(Player player) => Of(player)?.IsSpectator ?? false;
+    public GamePlatform GetPlayerPlatform(Player player) => Of(player)?.Platform ?? GamePlatform.undefined;
+    public string GetPlayerPlatformUserID(Player player) => Of(player)?.PlatformUserID;
+
+    protected PlayerProperties Of(Player player)
+        => player != null && Players.TryGetValue(player.ActorNumber, out var p) ? p : null;
+}
+
+public class OnlineProperties : StellarOnlineProperties
+{
+    readonly LoadBalancingClient _client;
+
+    public OnlineProperties(LoadBalancingClient client) { _client = client; }
+
+    public OnlineLobbyType LobbyType;
+
+    public OnlineLobbyType GetLobbyType() => LobbyType;
+    public int GetPlayerRating(Player player) => Of(player)?.Rating ?? 0;
+    public void SetPlayerRating(int rating) { Local().Rating = rating; }
+    public void SetPlayerIsSpectator(bool spectator) { Local().IsSpectator = spectator; }
+
+    PlayerProperties Local()
+    {
+        int actor = _client.LocalPlayer.ActorNumber;
+        if (!Players.TryGetValue(actor, out var p)) Players[actor] = p = new PlayerProperties();
+        return p;
+    }
+}
+
+public class StellarOnlineSystem
+{
+    public LoadBalancingClient Client = new LoadBalancingClient();
+    public string CurrentOnlineRegion;
+    public List<RoomInfo> CurrentPhotonRooms = new List<RoomInfo>();
+    public bool OnlineActive;
+
+    public bool IsConnected => Client.State != ClientState.PeerCreated;
+    public bool IsInPhotonRoom => Client.CurrentRoom != null;
+    public bool IsMasterClient => Client.CurrentRoom != null && Client.CurrentRoom.MasterClientId == Client.LocalPlayer.ActorNumber;
+
+    public List<Player> GetPlayersList(bool includeSpectators)
+        => Client.CurrentRoom != null ? new List<Player>(Client.CurrentRoom.Players.Values) : new List<Player>();
+}
+
+public class OnlineManager
+{
+    public static Action<PlayerChatMessage> MessageSent;
+
+    public StellarOnlineSystem StellarSystem;
+    public OnlineProperties Properties;
+    public OnlineRatingManager OnlineRatingManager = new OnlineRatingManager();
+    public TournamentManager TournamentManager = new TournamentManager();
+
+    public OnlineManager()
+    {
+        StellarSystem = new StellarOnlineSystem();
+        Properties = new OnlineProperties(StellarSystem.Client);
+    }
+}

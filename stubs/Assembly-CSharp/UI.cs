@@ -1,0 +1,174 @@
+// Stands in for the game's UI, HUD and scene components (Assembly-CSharp.dll, global namespace):
+// menus, result screens, match HUDs, the chat box manager, the audio tool and the stage loader.
+// They hold the state the runtime reads and sets; nothing is drawn.
+using System.Collections.Generic;
+using TankAndHealerStudioAssets;
+using TMPro;
+using UnityEngine;
+
+public class UIManager : MonoBehaviour
+{
+    public ChatBoxManager ChatBoxManager;
+    public SpeedRunnersMatchHUD MatchHUD;
+    public MainMenu MainMenu { get; set; }
+
+    /// <summary>Goes back to the main menu's first screen.</summary>
+    public void GoToMainMenu(bool withTransition)
+    {
+        if (MainMenu != null) MainMenu.CurrentScreenID = MainMenu.FirstScreenID;
+    }
+}
+
+public class MainMenu : MonoBehaviour
+{
+    public const string FirstScreenID = "MainMenu";
+
+    public string CurrentScreenID { get; set; } = FirstScreenID;
+}
+
+public class ChatBoxDisplayConfig { }
+
+public class ChatBoxManager : MonoBehaviour
+{
+    public UltimateChatBox ChatBox;
+    public ChatBoxDisplayConfig CharacterSelectConfig = new ChatBoxDisplayConfig();
+    public ChatBoxDisplayConfig CurrentConfig { get; private set; }
+
+    public void EnableChatBox() { if (ChatBox != null) ChatBox.gameObject.SetActive(true); }
+    public void UpdateDisplayConfig(ChatBoxDisplayConfig config) { CurrentConfig = config; }
+}
+
+// ── match HUDs ──
+public class SpeedRunnersMatchHUD : MonoBehaviour { }
+
+public class BlastzoneHUD : MonoBehaviour
+{
+    public Material BlastzoneFireMaterial;
+    public UnityEngine.UI.Image BlastzoneImage;
+}
+
+public class RaceMatchHUD : SpeedRunnersMatchHUD
+{
+    public BlastzoneHUD BlastzoneHUD;
+}
+
+public class TrainingMatchHUD : SpeedRunnersMatchHUD
+{
+    public TrainingMatchHUDChronometer Chronometer;
+}
+
+/// <summary>The practice-mode lap timer: the running lap time and the best lap.</summary>
+public class TrainingMatchHUDChronometer : MonoBehaviour
+{
+    public TMP_Text CurrentTimeText;
+    public TMP_Text BestTimeText;
+    float bestTime;
+    float currentTime;
+
+    void Update() { OnUpdate(); }
+
+    void OnUpdate()
+    {
+        currentTime += Time.deltaTime;
+        if (CurrentTimeText != null) CurrentTimeText.text = Format(currentTime);
+    }
+
+    void OnLapFinished(float lapTime)
+    {
+        if (bestTime <= 0f || lapTime < bestTime)
+        {
+            bestTime = lapTime;
+            UpdateBestTimeText();
+        }
+        currentTime = 0f;
+    }
+
+    void UpdateBestTimeText()
+    {
+        if (BestTimeText != null) BestTimeText.text = Format(bestTime);
+    }
+
+    static string Format(float seconds) => $"{(int)(seconds / 60f)}:{seconds % 60f:00.00}";
+}
+
+// ── screens ──
+public class WinnerScreen : MonoBehaviour
+{
+    public bool Enabled;
+    public float TimerDuration = 10f;
+}
+
+public class LevelUpScreen : MonoBehaviour
+{
+    public float TimerDuration = 10f;
+
+    public void Next() { gameObject.SetActive(false); }
+}
+
+public class ResultScreen : MonoBehaviour
+{
+    public WinnerScreen WinnerScreen;
+    public LevelUpScreen LevelUpScreen;
+}
+
+public class CharacterSelectReadyMenu : MonoBehaviour
+{
+    public GameObject ReadySelection;
+
+    public void SelectReady() { if (ReadySelection != null) ReadySelection.SetActive(false); }
+}
+
+public class LevelSelector
+{
+    public bool Enabled { get; set; } = true;
+    public bool RandomLevel { get; private set; }
+    public bool Ready { get; private set; }
+
+    public void SetRandomLevel(bool random) { RandomLevel = random; }
+    public void SetReady(bool ready) { Ready = ready; }
+}
+
+public class LevelSelectOnline : MonoBehaviour
+{
+    public bool ScreenActive;
+    public List<LevelSelector> Selectors = new List<LevelSelector>();
+}
+
+// ── stage, audio and entities ──
+public class StellarStageLayoutLoader : MonoBehaviour
+{
+    public string LayoutID;
+    public StageData StageData;
+}
+
+public abstract class AudioTool { }
+
+public class FMODSFXEvent
+{
+    public string EventID;
+    public int SourceID;
+    public FMOD.Studio.EventInstance EventInstance;
+}
+
+public class FMODAudioTool : AudioTool
+{
+    readonly List<FMODSFXEvent> _sfxEvents = new List<FMODSFXEvent>();
+
+    public List<FMODSFXEvent> GetSFXEvents() => _sfxEvents;
+}
+
+public class StellarAudioSystem : MonoBehaviour
+{
+    public AudioTool AudioTool = new FMODAudioTool();
+}
+
+public class SimpleLineRendererManager : MonoBehaviour
+{
+    public LineRenderer LineRenderer;
+}
+
+public class GameEntityManager : MonoBehaviour
+{
+    public EntityView Entity;
+    public SimpleLineRendererManager SimpleLineRendererManager;
+}

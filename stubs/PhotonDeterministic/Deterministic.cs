@@ -1,0 +1,49 @@
+// Stands in for Photon Quantum's deterministic core (PhotonDeterministic.dll): fixed-point numbers,
+// the command and frame base classes, and the session, its config and stats. No session runs here.
+namespace Photon.Deterministic
+{
+    /// <summary>Q48.16 fixed-point number.</summary>
+    public struct FP
+    {
+        public long RawValue;
+
+        public static FP _0 => default(FP);
+        public float AsFloat => RawValue / 65536f;
+    }
+
+    public struct FPVector2
+    {
+        public FP X;
+        public FP Y;
+        public static FPVector2 Zero => default(FPVector2);
+    }
+
+    /// <summary>Base of the commands a client sends into the simulation.</summary>
+    public abstract class DeterministicCommand { }
+
+    /// <summary>Base of a simulation frame.</summary>
+    public abstract class DeterministicFrame { }
+
+    public class DeterministicSessionConfig
+    {
+        public int UpdateFPS = 60;
+        public int InputDelayMin;
+        public int InputDelayMax = 10;
+        public int InputDelayPingStart = 100;
+    }
+
+    public class DeterministicStats
+    {
+        public int Ping;
+        public int Offset;
+        public int ResimulatedFrames;
+    }
+
+    public class DeterministicSession
+    {
+        public DeterministicSessionConfig SessionConfig = new DeterministicSessionConfig();
+        public DeterministicStats Stats = new DeterministicStats();
+        public bool IsStalling;
+        public int PredictedFrames;
+    }
+}
