@@ -201,6 +201,34 @@ namespace Dart.Runtime
         }
 
         /// <summary>
+        /// Called every frame. Inside the diagnostic window that an in-sim reset opens, it logs the
+        /// reset entity's velocity, state and movement flags once per Unity frame, to show whether
+        /// the reset held.
+        /// </summary>
+        public static void DiagTick()
+        {
+            if (Time.unscaledTime > s_diagUntil || Time.frameCount == s_diagLastFrame) return;
+            s_diagLastFrame = Time.frameCount;
+            try
+            {
+                var gm = GameManager.Instance;
+                var sim = gm != null && gm.SimulationManager != null ? gm.SimulationManager.StellarSystem : null;
+                Frame f = sim != null ? (sim.PredictedFrame ?? sim.VerifiedFrame) : null;
+                if (f == null || !f.Exists(s_diagEntity)) return;
+                string now = "";
+                if (f.TryGet<PhysicsBody>(s_diagEntity, out var body)) now += $"vel={V(body.Velocity)} grounded={(bool)body.Grounded}";
+                if (f.TryGet<StateMachine>(s_diagEntity, out var sm)) now += $" state={sm.CurrentStateHash}->{sm.NextStateHash}";
+                if (f.TryGet<SpeedRunnersCharacter>(s_diagEntity, out var ch)) now += $" superBoost={(bool)ch.IsInSuperBoost} hook={(bool)ch.PulledByHook} wallSlide={(bool)ch.IsInWallSlide}";
+                s_diagTicks++;
+                Debug.Log($"[DartCharacterReset] diag tick {s_diagTicks} entity {s_diagEntity.Index}/{s_diagEntity.Version}: {now}");
+            }
+            catch (Exception e)
+            {
+                Debug.LogWarning($"[DartCharacterReset] DiagTick: {e.Message}");
+            }
+        }
+
+        /// <summary>
         /// Formats a vector with one decimal place per axis; for example (2.5, -1) becomes
         /// (2.5,-1.0).
         /// </summary>

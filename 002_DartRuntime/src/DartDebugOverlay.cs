@@ -230,7 +230,7 @@ namespace Dart.Runtime {
         }
       } catch {}
       try {
-        if (DartKeyBinds.IsBindDownIgnorePanel(DartKeyBinds.Action.OverlayToggle))
+        if (DartKeyBinds.IsBindDownIgnorePanel(DartKeyBinds.Bind_ToggleDebug))
           ToggleVisible();
         // Ctrl+F10 while the overlay is shown toggles the perf bypass.
         if (IsVisible &&

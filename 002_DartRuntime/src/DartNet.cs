@@ -1177,7 +1177,7 @@ namespace Dart.Runtime
                     // is passed through as is.
                     if (string.IsNullOrEmpty(text)) break;
                     Debug.Log($"[DartNet] SET_CHAT_MSG who=\"{who}\" len={text.Length}");
-                    DartSetChat.AddIncoming(who, text, fromSelf: false);
+                    DartSetChat.AddIncoming(who, text, local: false);
                     break;
                 }
                 case "AUTOPOINT":

@@ -1,9 +1,10 @@
 /*
  * Polls numbered shortcut binds from DartKeyBinds every frame and turns each press into an action:
  * flipping a boolean setting and reapplying optimizations, applying a named or custom preset,
- * toggling an overlay, or restarting a challenge run. All checks run in one Update, so binds
- * pressed in the same frame all fire, in the order listed. Settings toggles go through
- * ToggleSetting, which also logs the new state to DartDebugOverlay.
+ * toggling an overlay, switching, saving or loading a savestate slot, or restarting a challenge
+ * run. All checks run in one Update, so binds pressed in the same frame all fire, in the order
+ * listed. Settings toggles go through ToggleSetting, which also logs the new state to
+ * DartDebugOverlay.
  */
 using System;
 using UnityEngine;
@@ -94,6 +95,14 @@ namespace Dart.Runtime
                         catch { }
                     }
                 }
+                // Savestate slots: 10 cycles, 18-27 switch to, 28-37 save to, 38-47 load slot 1-10.
+                if (B(DartKeyBinds.Bind_SwitchSlot)) DartSavestateSlots.CycleSlot();
+                for (int _si = 0; _si < DartKeyBinds.MaxSlotCount; _si++)
+                {
+                    if (B(DartKeyBinds.Bind_SlotSwitchBase + _si)) DartSavestateSlots.SwitchTo(_si);
+                    if (B(DartKeyBinds.Bind_SlotSaveBase + _si)) DartSavestateSlots.SaveTo(_si);
+                    if (B(DartKeyBinds.Bind_SlotLoadBase + _si)) DartSavestateSlots.LoadFrom(_si);
+                }
                 // These overlay calls have no guard of their own, so an exception from one ends
                 // the frame at the outer catch and skips every check after it.
                 if (B(66))  DartOverlayHud.ToggleFps();
@@ -115,6 +124,9 @@ namespace Dart.Runtime
                 if (B(107)) DartPracticeUi.ToggleTimer();
                 if (B(108)) DartPracticeUi.ToggleBottomHud();
                 if (B(109)) DartPracticeUi.TogglePlayerHud();
+                if (B(173)) DartCameraZoom.ZoomOutStep();
+                if (B(174)) DartCameraZoom.ZoomInStep();
+                if (B(175)) DartCameraZoom.ZoomReset();
                 if (B(114))
                 {
                     var ch = DartChallengeRun.Instance;

@@ -390,21 +390,6 @@ namespace Dart.Runtime
         /// </summary>
         private static void RemoveEmptyDir(string dir) { try { RemoveDirectory(dir); } catch { } }
 
-        // Best-effort removal of the legacy Inbox folder.
-        private static void TryNukeInbox(string inboxPath)
-        {
-            if (string.IsNullOrEmpty(inboxPath) || !Directory.Exists(inboxPath)) return;
-            string errOut;
-            if (TryDeleteFolderHard(inboxPath, out errOut))
-            {
-                UnityEngine.Debug.Log("[DART.UserSkin] removed legacy inbox folder.");
-                return;
-            }
-
-            // errOut can be null even on failure, which is why "(unknown)" is substituted.
-            UnityEngine.Debug.LogWarning("[DART.UserSkin] inbox folder still present: " + (errOut ?? "(unknown)"));
-        }
-
         // Manual recursive delete: avoids cmd.exe/PowerShell entirely.
         // Deletes files, then subdirs, then the dir itself.
         private static void DeleteDirManual(string dir)

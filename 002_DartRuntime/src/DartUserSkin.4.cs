@@ -177,7 +177,7 @@ namespace Dart.Runtime
             {
                 if (File.Exists(meta))
                 {
-                    string[] lines = ReadAllLinesSafe(meta);
+                    string[] lines = ReadAllLinesSafe(meta).ToArray();
                     for (int li = 0; li < lines.Length; li++)
                     {
                         // Lines are trimmed first, so blank lines, indented # comments and spaces

@@ -644,8 +644,9 @@ namespace Dart.Runtime
         private const float AllMatsCacheSec = 0.5f;
 
         /// <summary>
-        /// Deletes the inbox directly; if that fails or the folder is absent, it deletes the first
-        /// sibling whose name matches ignoring case. All errors are swallowed.
+        /// Best-effort removal of the legacy Inbox folder. Deletes the inbox directly; if that fails
+        /// or the folder is absent, it deletes the first sibling whose name matches ignoring case.
+        /// All errors are swallowed.
         /// </summary>
         private static void TryNukeInbox(string inbox)
         {
@@ -654,12 +655,18 @@ namespace Dart.Runtime
             {
                 string parent = System.IO.Path.GetDirectoryName(inbox) ?? "";
                 string name = System.IO.Path.GetFileName(inbox);
-                if (System.IO.Directory.Exists(inbox)) { string e; if (TryDeleteFolderHard(inbox, out e)) return; }
+                if (System.IO.Directory.Exists(inbox))
+                {
+                    string e;
+                    if (TryDeleteFolderHard(inbox, out e)) { UnityEngine.Debug.Log("[DART.UserSkin] removed legacy inbox folder."); return; }
+                    // e can be null even on failure, which is why "(unknown)" is substituted.
+                    UnityEngine.Debug.LogWarning("[DART.UserSkin] inbox folder still present: " + (e ?? "(unknown)"));
+                }
                 foreach (string d in System.IO.Directory.GetDirectories(parent))
                 {
                     string bn = System.IO.Path.GetFileName(d);
                     if (!string.Equals(bn, name, StringComparison.OrdinalIgnoreCase)) continue;
-                    string e2; if (TryDeleteFolderHard(d, out e2)) break;
+                    string e2; if (TryDeleteFolderHard(d, out e2)) { UnityEngine.Debug.Log("[DART.UserSkin] removed legacy inbox folder."); break; }
                 }
             }
             catch { }

@@ -57,7 +57,7 @@ namespace Dart.Runtime
             {
                 // Clicks while already in a room do nothing; a lobby is only created from outside
                 // a room.
-                if (!inRoom) DartRollbackLobby.CreateLobby(openAfter: false);
+                if (!inRoom) DartRollbackLobby.CreateLobby(announce: false);
             }
             ccy += BtnH + 6f;
 
@@ -138,7 +138,7 @@ namespace Dart.Runtime
                 if (DartKeyBinds.GetBindFull(bid).IsUnbound) continue; // skip empty slots (user-deleted)
                 // orow is the index among visible rows, which differs from the slot index once any
                 // slot is empty.
-                ccy = DrawOpenMenuKeyRow(cx, ccy, labelW, keyW, bid, orow, deletable: obound > 1);
+                ccy = DrawOpenMenuKeyRow(cx, ccy, labelW, keyW, bid, orow, removeAllowed: obound > 1);
                 orow++;
             }
 

@@ -351,7 +351,7 @@ namespace Dart.Runtime
                     try { DartOptimizations.Apply(); } catch { }
                     // on is flipped locally so that the status message and the return value
                     // reflect the new state in this same pass.
-                    on = !on; SetUiStatus(label + " → " + (on ? "ON" : "OFF"), on ? UiStatusKind.Success : UiStatusKind.Neutral);
+                    on = !on; SetUiStatus(label + " → " + (on ? "ON" : "OFF"), on ? UiStatusKind.Success : UiStatusKind.Info);
                 }
                 bx += NavRowH;
             }

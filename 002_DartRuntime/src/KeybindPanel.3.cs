@@ -421,7 +421,7 @@ namespace Dart.Runtime {
                     break;
                 case "challenges": y = DrawChallengesCard(x, y, w); break;
                 case "events":     y = DrawEventsCard(x, y, w);     break;
-                case "visuals":    y = DrawVisualPresetBar(x, y, w); y = DrawBackgroundCard(x, y, w); break;
+                case "visuals":    y = DrawVisualPresetBar(x, y, w); y = DrawBackgroundCard(x, y, w); y = DrawUserPatternCard(x, y, w); break;
                 case "optimizations": {
                     y = DrawPresetBar(x, y, w);
                     // Two columns of (w - 8)/2 each; for w 600 each column is 296 and the second

@@ -44,7 +44,7 @@ namespace Dart.Runtime
 
             // Card border spanning the whole block: map image and name across
             // the top, then the challenge cards below it.
-            var blockR = DrawSubCard(x, y, w, blockH);
+            var blockR = DrawSubCard(x, y, w, blockH, null);
 
             // ── Map image in the top-left corner ──
             // Clickable: hovering lightens it and clicking loads the map.
@@ -84,7 +84,7 @@ namespace Dart.Runtime
                 // early so no grid or pager is drawn.
                 string emptyMsg = s_chalTab == ChalTab.Saved
                     ? "No challenges yet on this map. Enter practice and hit Create Challenge above."
-                    : s_chalTab == ChalTab.Official
+                    : s_chalTab == ChalTab.Curated
                         ? "No curated challenges on this map yet."
                         : "No community challenges on this map yet.";
                 GUI.Label(new Rect(contentX, contentY + 2f, blockR.width, ChalItemH), emptyMsg, emptySty);
@@ -155,9 +155,9 @@ namespace Dart.Runtime
                 GUI.enabled = canPrev;
                 // The click only writes the new page to s_chalMapPage; the grid above was already
                 // drawn this pass, so the change shows on the next GUI pass.
-                if (TintedButton(new Rect(groupX - SkinExtraRowH - 4f, pagerY - 2f, SkinExtraRowH, 22f), "◀", forceActive: false, key: "chal_page_prev_" + def.MapKey)) s_chalMapPage[def.MapKey] = Mathf.Max(0, page - 1);
+                if (TintedButton(new Rect(groupX - SkinExtraRowH - 4f, pagerY - 2f, SkinExtraRowH, 22f), "◀", primary: false, id: "chal_page_prev_" + def.MapKey)) s_chalMapPage[def.MapKey] = Mathf.Max(0, page - 1);
                 GUI.enabled = canNext;
-                if (TintedButton(new Rect(groupX + ctlW + 4f, pagerY - 2f, SkinExtraRowH, 22f), "▶", forceActive: false, key: "chal_page_next_" + def.MapKey)) s_chalMapPage[def.MapKey] = Mathf.Min(pageCount - 1, page + 1);
+                if (TintedButton(new Rect(groupX + ctlW + 4f, pagerY - 2f, SkinExtraRowH, 22f), "▶", primary: false, id: "chal_page_next_" + def.MapKey)) s_chalMapPage[def.MapKey] = Mathf.Min(pageCount - 1, page + 1);
                 GUI.enabled = true;
 
                 // Page counter + total challenge count between the pager buttons.
@@ -201,7 +201,7 @@ namespace Dart.Runtime
 
             // Button keys include the challenge id, so cards on different pages or maps never
             // share state.
-            if (TintedButton(new Rect(x, y, nameW, BtnH), ch.Name, forceActive: false, key: "chal_btn_" + ch.Id))
+            if (TintedButton(new Rect(x, y, nameW, BtnH), ch.Name, primary: false, id: "chal_btn_" + ch.Id))
             {
                 DartChallengeRun runner = DartChallengeRun.Instance;
                 // Starting an attempt needs a live DartChallengeRun instance; without one the
@@ -213,7 +213,7 @@ namespace Dart.Runtime
             }
 
             // Trophy popup trigger.
-            if (TintedButton(new Rect(x + nameW + gap, y, BtnH, BtnH), "★", forceActive: false, key: "chal_troph_" + ch.Id))
+            if (TintedButton(new Rect(x + nameW + gap, y, BtnH, BtnH), "★", primary: false, id: "chal_troph_" + ch.Id))
             {
                 // Only the requested popup's challenge id is recorded here; nothing is drawn for
                 // it in this method.

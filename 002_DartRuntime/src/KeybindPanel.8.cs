@@ -55,6 +55,11 @@ namespace Dart.Runtime
             var charHasHead = tgtCh.HasHeadTex;
             var charHasHair = tgtCh.HasHairTex;
             var charProps = DartSkinCatalog.PropCount(tgtCh);
+            // The built-in Darth Frogger costume (DartCustomCharacter) gets its own row on the
+            // Frogman tab.
+            var ccDcc = DartCustomCharacter.Instance;
+            var ccRow = ccDcc != null && tgtCh.TokenName == "Frogman";
+            const float ccRowH = 88f;
 
             // For a character with a head texture, no hair, two props and outline off, the form
             // height is 202 + 4 × SkinExtraRowH: one row for the head, two for the props and one
@@ -97,7 +102,8 @@ namespace Dart.Runtime
             // With no skins, a fixed 64 stands in for the header, scroll row and cards; the form,
             // RowH and padding are always added.
             var skCardH = chrome
-                + (charNums > 0 ? (QueueBtnH + skScrollUiH + skCardsH) : 64f) + formH + 8f + RowH + 6f;
+                + (charNums > 0 ? (QueueBtnH + skScrollUiH + skCardsH) : 64f) + formH + 8f + RowH + 6f
+                + (ccRow ? ccRowH + 8f : 0f);
             // The sub-card is drawn at the precomputed height, and everything after it draws
             // inside the returned rect.
             var skRect = DrawSubCard(x, y, w, skCardH, "SKINS");
@@ -183,7 +189,7 @@ namespace Dart.Runtime
                         // Also rejects "failed"; a failure is shown as a warning, and a null
                         // result shows a fixed message.
                         var rigOk  = rigRes != null && rigRes.IndexOf("error", StringComparison.OrdinalIgnoreCase) < 0 && rigRes.IndexOf("failed",  StringComparison.OrdinalIgnoreCase) < 0;
-                        SetUiStatus(rigRes ?? "Rig build: no result", rigOk ? UiStatusKind.Success : UiStatusKind.Warning);
+                        SetUiStatus(rigRes ?? "Rig build: no result", rigOk ? UiStatusKind.Success : UiStatusKind.Warn);
                     }
                     else SetUiStatus("Skin manager not loaded yet.", UiStatusKind.Error);
                 }
@@ -265,6 +271,13 @@ namespace Dart.Runtime
                 // Restores the global tint so later widgets are not drawn translucent.
                 GUI.color = Color.white;
                 sy += SkinExtraRowH;
+            }
+
+            if (ccRow)
+            {
+                DrawCustomCharRow(sx, sy, sw, ccRowH, 10f, 64f, "Darth Frogger", "Built-in costume for Frogman",
+                    GetDarthFroggerPreview(ccDcc), ccDcc.Active, () => ccDcc.Active = !ccDcc.Active);
+                sy += ccRowH + 8f;
             }
 
             // ===== Per-character skins section (2-at-a-time window when this character has > 2) =====

@@ -50,8 +50,8 @@ namespace Dart.Runtime
 			// Target slot picker
 			GUI.Label(new Rect(x + 10f, rowY, labelW, SkinExtraRowH), "<color=#FFFFFFAA>Target:</color>", _stySmall);
 			float slotW = 130f;
-			if (TintedButton(new Rect(cellX, rowY, slotW, CardTitleH), $"Skin {s_createSlot:00}  ▾", soft: false,
-					hoverKey: "skin_create_slot"))
+			if (TintedButton(new Rect(cellX, rowY, slotW, CardTitleH), $"Skin {s_createSlot:00}  ▾", primary: false,
+					id: "skin_create_slot"))
 			{
 				// Each click steps the slot through 1..SlotCount and wraps round. With SlotCount
 				// 4, slot 4 becomes 1 and slot 2 becomes 3. A stored 0 becomes 1 on the first
@@ -76,7 +76,7 @@ namespace Dart.Runtime
 			float toggleW = 60f;
 			if (TintedButton(new Rect(cellX, rowY, toggleW, CardTitleH),
 					s_createUseOutline ? "● On" : "Off", s_createUseOutline,
-					hoverKey: "skin_create_outline_toggle"))
+					id: "skin_create_outline_toggle"))
 			{
 				s_createUseOutline = !s_createUseOutline;
 			}
@@ -164,8 +164,8 @@ namespace Dart.Runtime
 			float browseBtnW = 140f;
 			string basePath = string.IsNullOrEmpty(s_createBasePng) ? "<color=#FFFFFF66>(none selected)</color>" : $"<color=#FFFFFFCC>{System.IO.Path.GetFileName(s_createBasePng)}</color>";
 			GUI.Label(new Rect(cellX, rowY + 2f, cellW - browseBtnW - 10f, SkinExtraRowH), basePath, _stySmall);
-			if (TintedButton(new Rect(cellX + cellW - browseBtnW, rowY, browseBtnW, CardTitleH), "Browse BaseColor…", soft: false,
-					hoverKey: "skin_create_browse_base"))
+			if (TintedButton(new Rect(cellX + cellW - browseBtnW, rowY, browseBtnW, CardTitleH), "Browse BaseColor…", primary: false,
+					id: "skin_create_browse_base"))
 			{
 				// The file picker opens in SkinsRoot when a user-skin object exists. An empty
 				// result, such as a cancelled dialog, keeps the previous choice.
@@ -190,7 +190,7 @@ namespace Dart.Runtime
 					: $"<color=#FFFFFFCC>{System.IO.Path.GetFileName(s_createHeadPng)}</color>";
 				GUI.Label(new Rect(cellX, rowY + 2f, cellW - browseBtnW - 10f, SkinExtraRowH), hairPath, _stySmall);
 				if (TintedButton(new Rect(cellX + cellW - browseBtnW, rowY, browseBtnW, CardTitleH),
-						$"Browse {hairHeadLabel.ToLowerInvariant()}…", soft: false, hoverKey: "skin_create_browse_head"))
+						$"Browse {hairHeadLabel.ToLowerInvariant()}…", primary: false, id: "skin_create_browse_head"))
 				{
 					string pickedHair = DartFileDialog.PickPng($"Pick {hairHeadLabel} BaseColor PNG", usk != null ? usk.SkinsRoot : null);
 					if (!string.IsNullOrEmpty(pickedHair)) s_createHeadPng = pickedHair;
@@ -208,7 +208,7 @@ namespace Dart.Runtime
 					: $"<color=#FFFFFFCC>{System.IO.Path.GetFileName(s_createHairPng)}</color>";
 				GUI.Label(new Rect(cellX, rowY + 2f, cellW - browseBtnW - 10f, SkinExtraRowH), hairPath, _stySmall);
 				if (TintedButton(new Rect(cellX + cellW - browseBtnW, rowY, browseBtnW, CardTitleH), "Browse hair…",
-						soft: false, hoverKey: "skin_create_browse_hair"))
+						primary: false, id: "skin_create_browse_hair"))
 				{
 					string pickedHairFire = DartFileDialog.PickPng("Pick Hair BaseColor PNG", usk != null ? usk.SkinsRoot : null);
 					if (!string.IsNullOrEmpty(pickedHairFire)) s_createHairPng = pickedHairFire;
@@ -232,8 +232,8 @@ namespace Dart.Runtime
 				GUI.Label(new Rect(cellX, rowY + 2f, cellW - browseBtnW - 10f, SkinExtraRowH), pPath, _stySmall);
 				int idx = i;
 				if (TintedButton(new Rect(cellX + cellW - browseBtnW, rowY, browseBtnW, CardTitleH),
-						$"Browse {propLabel.ToLowerInvariant()}…", soft: false,
-						hoverKey: $"skin_create_browse_prop{i}"))
+						$"Browse {propLabel.ToLowerInvariant()}…", primary: false,
+						id: $"skin_create_browse_prop{i}"))
 				{
 					string picked = DartFileDialog.PickPng($"Pick {propLabel} BaseColor PNG", usk != null ? usk.SkinsRoot : null);
 					if (!string.IsNullOrEmpty(picked)) s_createPropPng[idx] = picked;
@@ -248,8 +248,8 @@ namespace Dart.Runtime
 				? "<color=#FFFFFF66>(.glb / .gltf)</color>"
 				: $"<color=#FFFFFFCC>{System.IO.Path.GetFileName(s_createModelPath)}</color>";
 			GUI.Label(new Rect(cellX, rowY + 2f, cellW - browseBtnW - 10f, SkinExtraRowH), modelName, _stySmall);
-			if (TintedButton(new Rect(cellX + cellW - browseBtnW, rowY, browseBtnW, CardTitleH), "Browse model…", soft: false,
-					hoverKey: "skin_create_browse_model"))
+			if (TintedButton(new Rect(cellX + cellW - browseBtnW, rowY, browseBtnW, CardTitleH), "Browse model…", primary: false,
+					id: "skin_create_browse_model"))
 			{
 				string picked = DartFileDialog.PickModel("Pick re-textured model (.glb / .gltf)", usk != null ? usk.SkinsRoot : null);
 				if (!string.IsNullOrEmpty(picked)) s_createModelPath = picked;
@@ -281,8 +281,8 @@ namespace Dart.Runtime
 			// state is restored afterwards, so later controls are not greyed out.
 			GUI.enabled = prevEnabled && canCreate;
 			string btnLabel = busy ? "Creating…" : "Create skin";
-			if (TintedButton(new Rect(x + 10f, rowY, w - 20f, ChalItemH), btnLabel, soft: false,
-					hoverKey: "skin_create_go"))
+			if (TintedButton(new Rect(x + 10f, rowY, w - 20f, ChalItemH), btnLabel, primary: false,
+					id: "skin_create_go"))
 			{
 				// The head target and hint are sent when a model or a head PNG is present. When
 				// the outline is on, a hex string that is not exactly seven characters starting
