@@ -1,0 +1,174 @@
+// Stands in for the game executable (SpeedRunners 2.exe, the Unity player running the game): the
+// process carries the game's name, loads <install>/SpeedRunners 2_Data/Managed/Assembly-CSharp.dll
+// and everything it references from that Managed folder (the stand-in engine assemblies and the
+// Dart.Runtime.dll the patcher installed there), creates the CheatsManager component (its patched
+// Awake starts the runtime) and runs frames through the engine stand-in's host API (StubHost),
+// driven by typed commands on stdin. The game's flags (-local, -darty) stay on the command line.
+//   SpeedRunners 2 <install folder> [-local] [-darty]
+// Commands: press [ctrl+][shift+][alt+]<KeyCode> | hold <KeyCode> | release <KeyCode> |
+//           click <x> <y> | type <text> | frames <n> | scene <name> | screen | quit
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.Loader;
+
+namespace Game
+{
+    // Loads every assembly that the Managed folder holds from there, so one copy of the engine,
+    // the game and the runtime is used; the rest (the .NET libraries) comes from the default context.
+    public sealed class ManagedLoadContext : AssemblyLoadContext
+    {
+        private readonly string _managed;
+
+        public ManagedLoadContext(string managed) : base("Managed") { _managed = managed; }
+
+        protected override Assembly Load(AssemblyName name)
+        {
+            string path = Path.Combine(_managed, name.Name + ".dll");
+            return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
+        }
+    }
+
+    // The player: the install's assemblies in their own load context, the engine reached by reflection.
+    public sealed class Player
+    {
+        public const string DataFolder = "SpeedRunners 2_Data";
+
+        public readonly AssemblyLoadContext Context;
+        private readonly Type _host;
+        private readonly Type _keyCode;
+        private readonly Type _application;
+
+        public Player(string installDir, string persistentDataPath)
+        {
+            string data = Path.Combine(Path.GetFullPath(installDir), DataFolder);
+            Context = new ManagedLoadContext(Path.Combine(data, "Managed"));
+            Assembly core = Load("UnityEngine.CoreModule");
+            _host = Load("UnityEngine.IMGUIModule").GetType("UnityEngine.StubHost", true);
+            _keyCode = core.GetType("UnityEngine.KeyCode", true);
+            _application = core.GetType("UnityEngine.Application", true);
+            Directory.CreateDirectory(persistentDataPath);
+            _host.GetProperty("DataPath").SetValue(null, data);
+            _host.GetProperty("PersistentDataPath").SetValue(null, persistentDataPath);
+
+            Type cheats = Load("Assembly-CSharp").GetTypes().First(t => t.Name == "CheatsManager");
+            Type gameObject = core.GetType("UnityEngine.GameObject", true);
+            object go = Activator.CreateInstance(gameObject, "CheatsManager");
+            // The game's managers outlive scene loads, so the patched hotkeys keep working.
+            core.GetType("UnityEngine.Object", true).GetMethod("DontDestroyOnLoad").Invoke(null, new[] { go });
+            gameObject.GetMethods().First(m => m.Name == "AddComponent" && m.IsGenericMethodDefinition)
+                .MakeGenericMethod(cheats).Invoke(go, null);
+        }
+
+        public Assembly Load(string name) { return Context.LoadFromAssemblyName(new AssemblyName(name)); }
+
+        public bool QuitRequested { get { return (bool)_host.GetProperty("QuitRequested").GetValue(null); } }
+
+        // Runs n frames, stopping early once the game has asked to quit.
+        public void Frames(int n)
+        {
+            MethodInfo run = _host.GetMethod("RunFrame");
+            for (int i = 0; i < n && !QuitRequested; i++) run.Invoke(null, new object[] { 1f / 60f });
+        }
+
+        public IReadOnlyList<string> Screen() { return (IReadOnlyList<string>)_host.GetMethod("Screen").Invoke(null, null); }
+
+        private void Host(string method, params object[] args) { _host.GetMethod(method).Invoke(null, args); }
+
+        private object Key(string name) { return Enum.Parse(_keyCode, name, true); }
+
+        // Runs one command line; the text it prints goes to output. False ends the game.
+        public bool Command(string line, TextWriter output)
+        {
+            string[] w = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length == 0) return true;
+            string arg = w.Length > 1 ? w[1].Trim() : "";
+            switch (w[0].ToLowerInvariant())
+            {
+                case "press":
+                {
+                    // Modifiers are held around the key. The engine delivers one queued input a
+                    // frame, so each down and up takes a frame.
+                    var keys = arg.Split('+').Select(k => Key(Modifier(k))).ToList();
+                    foreach (object k in keys) Host("KeyDown", k);
+                    for (int i = keys.Count - 1; i >= 0; i--) Host("KeyUp", keys[i]);
+                    Frames(2 * keys.Count);
+                    break;
+                }
+                case "hold": Host("KeyDown", Key(Modifier(arg))); break;
+                case "release": Host("KeyUp", Key(Modifier(arg))); break;
+                case "click":
+                {
+                    string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    Host("Click", float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture),
+                                  float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
+                    Frames(2);
+                    break;
+                }
+                case "type": Host("TypeText", arg); Frames(arg.Length); break;
+                case "frames": Frames(int.Parse(arg)); break;
+                case "scene": Host("LoadScene", arg); break;
+                case "screen":
+                    foreach (string s in Screen()) output.WriteLine(s);
+                    break;
+                case "quit":
+                    // Closing the window: the engine runs the wantsToQuit handlers, which may cancel it.
+                    _application.GetMethod("Quit", Type.EmptyTypes).Invoke(null, null);
+                    if (!QuitRequested) output.WriteLine("quit cancelled");
+                    break;
+                default:
+                    output.WriteLine("unknown command: " + w[0]);
+                    break;
+            }
+            return !QuitRequested;
+        }
+
+        private static string Modifier(string k)
+        {
+            switch (k.Trim().ToLowerInvariant())
+            {
+                case "ctrl": return "LeftControl";
+                case "shift": return "LeftShift";
+                case "alt": return "LeftAlt";
+                default: return k.Trim();
+            }
+        }
+
+        // Reads commands until quit, Application.Quit or the end of input.
+        public void Run(TextReader input, TextWriter output)
+        {
+            string line;
+            while (!QuitRequested && (line = input.ReadLine()) != null)
+            {
+                try
+                {
+                    if (!Command(line, output)) break;
+                }
+                catch (Exception e)
+                {
+                    output.WriteLine("error: " + (e.InnerException ?? e).Message);
+                }
+                output.Flush();
+            }
+            if (!QuitRequested) _application.GetMethod("Quit", Type.EmptyTypes).Invoke(null, null);
+        }
+    }
+
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0 || args[0].StartsWith("-"))
+            {
+                Console.Error.WriteLine("usage: \"SpeedRunners 2\" <install folder holding " + Player.DataFolder + "> [-local] [-darty]");
+                return 1;
+            }
+            string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "SpeedRunners 2");
+            var player = new Player(args[0], persistent);
+            player.Run(Console.In, Console.Out);
+            return 0;
+        }
+    }
+}

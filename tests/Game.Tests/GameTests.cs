@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace Game.Tests
+{
+    [Collection("game")]
+    public sealed class GameTests
+    {
+        private readonly PatchedGame _game;
+
+        public GameTests(PatchedGame game) { _game = game; }
+
+        private static Player Start(string install)
+        {
+            return new Player(install, Path.Combine(Path.GetDirectoryName(install), "persistent"));
+        }
+
+        private static object Call(Assembly asm, string type, string method, params object[] args)
+        {
+            return asm.GetType(type, true).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
+        }
+
+        private static object[] Components(Player player, object gameObject)
+        {
+            Type mb = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.MonoBehaviour", true);
+            MethodInfo get = gameObject.GetType().GetMethods().First(m => m.Name == "GetComponents" && m.IsGenericMethodDefinition && m.GetParameters().Length == 0);
+            return ((Array)get.MakeGenericMethod(mb).Invoke(gameObject, null)).Cast<object>().ToArray();
+        }
+
+        private static object NewObject(Player player, string name, Type component)
+        {
+            Type goType = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.GameObject", true);
+            object go = Activator.CreateInstance(goType, name);
+            goType.GetMethods().First(m => m.Name == "AddComponent" && m.IsGenericMethodDefinition).MakeGenericMethod(component).Invoke(go, null);
+            return go;
+        }
+
+        [Fact]
+        public void PatchedAwakeStartsTheRuntimeOnceAndUpdateReadsAForceFiredBind()
+        {
+            Assert.Contains("[Awake] Replaced body", _game.PatchOutput);
+            using var log = new ConsoleLog();
+            Player player = Start(_game.Copy());
+            Assembly runtime = player.Load("Dart.Runtime");
+            Assembly game = player.Load("Assembly-CSharp");
+
+            object net = runtime.GetType("Dart.Runtime.DartNet", true).GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            object host = net.GetType().GetProperty("gameObject").GetValue(net);
+            object[] comps = Components(player, host);
+            Assert.Equal("DartNet", comps[0].GetType().Name);
+            // The 65 listed, the bind frame end, the panel MenuTabInstaller adds and the save guard's host.
+            Assert.Equal(68, comps.Length);
+
+            // A second call (the patched Awake can run again) creates nothing twice.
+            Call(runtime, "Dart.Runtime.RuntimeBootstrap", "Initialize");
+            Assert.Equal(68, Components(player, host).Length);
+
+            // Practice: a stage is loaded and no Photon room is joined (the runtime caches that
+            // for half a second). Bind 4 (clear PB) is force-fired for one frame; the patched
+            // Update reads it once.
+            player.Command("scene Practice", TextWriter.Null);
+            NewObject(player, "Stage", game.GetTypes().First(t => t.Name == "StellarStageLayoutLoader"));
+            player.Frames(40);
+            Call(runtime, "Dart.Runtime.DartKeyBinds", "RequestForceFire", 4);
+            player.Frames(3);
+            Assert.Single(log.Text.Split('\n'), l => l.Contains("[DART] '1' pressed -> attempting ResetCurrentPB"));
+        }
+
+        [Theory]
+        [InlineData("3.1", true, true)]    // a new version staged while the installer waits
+        [InlineData("3.0", true, false)]   // the running version: already applied
+        [InlineData("3.1", false, false)]  // no installer waiting: stale
+        public void UpdateMarkerShowsTheUpdateAndQuitsOnlyForANewVersionWithTheLock(string staged, bool locked, bool shows)
+        {
+            string install = _game.Copy();
+            string managed = PatchedGame.Managed(install);
+            string installer = Path.Combine(Path.GetDirectoryName(install), "installer");
+            Directory.CreateDirectory(installer);
+            File.WriteAllText(Path.Combine(managed, "installed-version.txt"), "3.0");
+            File.WriteAllText(Path.Combine(managed, "installer-path.txt"), installer + "\n");
+            string marker = Path.Combine(installer, "pending-update.txt");
+            File.WriteAllText(marker, staged);
+            if (locked) File.WriteAllText(Path.Combine(installer, ".post-exit-lock"), "");
+
+            using var log = new ConsoleLog();
+            Player player = Start(install);
+            player.Frames(1);
+            string toast = string.Join("\n", player.Screen());
+            player.Frames(1);
+            string overlay = string.Join("\n", player.Screen());
+            player.Frames(300);
+
+            if (shows)
+            {
+                Assert.Contains("DART update " + staged, toast);
+                Assert.Contains("Installing DART update " + staged, overlay);
+                Assert.True(player.QuitRequested);
+                Assert.True(File.Exists(marker));
+            }
+            else
+            {
+                Assert.DoesNotContain("DART update", toast + overlay);
+                Assert.False(player.QuitRequested);
+                Assert.False(File.Exists(marker));
+            }
+        }
+
+        [Theory]
+        [InlineData("sidecar", "[DartUninstall] no sidecar dir")]
+        [InlineData("installer", "[DartUninstall] installer dir unresolved")]
+        [InlineData("script", "[DartUninstall] uninstaller.ps1 not found at ")]
+        public void UninstallStartsNothingWithoutTheSidecarTheInstallerFolderOrTheScript(string missing, string warning)
+        {
+            string managed = PatchedGame.Managed(_game.Copy());
+            string installer = Path.Combine(Path.GetDirectoryName(managed), "installer");
+            Directory.CreateDirectory(installer);
+            if (missing != "installer") File.WriteAllText(Path.Combine(managed, "installer-path.txt"), installer);
+            var context = missing == "sidecar" ? (System.Runtime.Loader.AssemblyLoadContext)new RuntimeFromBytesContext(managed) : new ManagedLoadContext(managed);
+            Assembly runtime = context.LoadFromAssemblyName(new AssemblyName("Dart.Runtime"));
+            Type host = context.LoadFromAssemblyName(new AssemblyName("UnityEngine.IMGUIModule")).GetType("UnityEngine.StubHost", true);
+
+            using var log = new ConsoleLog();
+            Assert.False((bool)Call(runtime, "Dart.Runtime.DartUninstall", "Run", "full"));
+            Assert.Contains(warning, log.Text);
+            Assert.False((bool)host.GetProperty("QuitRequested").GetValue(null));
+        }
+    }
+}
