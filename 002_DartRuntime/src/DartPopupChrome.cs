@@ -116,6 +116,8 @@ namespace Dart.Runtime
         /// </summary>
         public static bool DrawFlatButton(Rect r, string label, bool primary)
         {
+            // The panel's Discord stub draws these buttons without drawing a popup first.
+            EnsureTheme();
             GUI.DrawTexture(r, primary ? s_accent : s_field, ScaleMode.StretchToFill, true);
             DrawBorder(r);
             s_styBtn.normal.textColor = primary ? Color.black : Color.white;

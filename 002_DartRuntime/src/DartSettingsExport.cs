@@ -84,7 +84,7 @@ namespace Dart.Runtime
             }
 
             Dictionary<string, string> settings = ParseSettingsObject(jsonStr);
-            if (settings == null)
+            if (settings == null || settings.Count == 0)
                 return false;
             try { DartSettings.ReplaceAll(settings); }
             catch (Exception ex) { Debug.LogWarning($"[DartExport] apply failed: {ex.Message}"); return false; }

@@ -137,6 +137,8 @@ namespace BotServer
         static string Enc(string s) => (s ?? "").Replace('\r', ' ').Replace('\n', ' ').Replace(' ', '_');
         // A '|'-separated field.
         static string Field(string s) => Enc(s).Replace('|', '/').Replace(';', ',');
+        // A name in a '|'-separated line that the runtime shows as sent (QSTATUS match, LOBBY_OFFER): spaces kept.
+        static string Plain(string s) => (s ?? "").Replace('\r', ' ').Replace('\n', ' ').Replace('|', '/');
         static string Dec(string s) => (s ?? "").Replace('_', ' ');
         static string Norm(string s) => Dec(s).Trim().ToLowerInvariant();
 
@@ -276,11 +278,11 @@ namespace BotServer
         static IEnumerable<string> MatchLines(SetRec S, Account p)
         {
             var o = S.Opp(p);
-            yield return "QSTATUS match " + (o.Linked ? "1" : "0") + "|" + Field(o.Display) + "|" + o.Steam;
+            yield return "QSTATUS match " + (o.Linked ? "1" : "0") + "|" + Plain(o.Display) + "|" + o.Steam;
             yield return "SET_INFO self=" + Enc(p.Display) + " opp=" + Enc(o.Display) + " target=" + S.Target + " self_s=" + S.Of(p) + " opp_s=" + S.Of(o);
             yield return RegionLine(S);
             if (S.Host != null) yield return S.Host == p ? "HOST_ROLE host" : "HOST_ROLE guest name=" + Enc(S.Host.Display);
-            if (S.Room != null && S.Host != p) yield return "LOBBY_OFFER " + S.Room + "|" + Field(S.Host.Display);
+            if (S.Room != null && S.Host != p) yield return "LOBBY_OFFER " + S.Room + "|" + Plain(S.Host.Display);
             yield return ScoreLine(S);
         }
 
@@ -443,7 +445,7 @@ namespace BotServer
                     if (S == null || S.Host != a || parts[0].Length == 0) break;
                     S.Room = parts[0];
                     S.RoomRegion = parts.Length > 1 ? parts[1] : "";
-                    To(S.Opp(a), "LOBBY_OFFER " + S.Room + "|" + Field(a.Display));
+                    To(S.Opp(a), "LOBBY_OFFER " + S.Room + "|" + Plain(a.Display));
                     Broadcast(SetRoomsLine());
                     break;
                 }

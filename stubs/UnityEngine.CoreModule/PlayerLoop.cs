@@ -261,7 +261,8 @@ namespace UnityEngine
                 try { moved = m_Stack.Peek().MoveNext(); }
                 catch (Exception e) { Debug.LogException(e); Stop(); return; }
                 if (m_Done) return;
-                if (!moved) { m_Stack.Pop(); continue; }
+                // A finished nested routine hands back to its caller in the next frame.
+                if (!moved) { m_Stack.Pop(); if (m_Stack.Count == 0) break; m_YieldFrame = Time.frameCount; return; }
                 var cur = m_Stack.Peek().Current;
                 if (cur is IEnumerator inner) { m_Stack.Push(inner); continue; }
                 m_Wait = cur;
@@ -299,9 +300,12 @@ namespace UnityEngine
             get
             {
                 if (m_Until < 0) m_Until = Time.realtimeSinceStartup + waitTime;
-                return Time.realtimeSinceStartup < m_Until;
+                bool wait = Time.realtimeSinceStartup < m_Until;
+                if (!wait) Reset();   // as Unity's: done, it can be yielded again
+                return wait;
             }
         }
+        public override void Reset() { m_Until = -1; }
     }
 
     public sealed class WaitUntil : CustomYieldInstruction

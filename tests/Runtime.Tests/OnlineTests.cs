@@ -1,0 +1,478 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using Dart.Runtime;
+using UnityEngine;
+using Xunit;
+
+namespace Runtime.Tests
+{
+    // DartNet is a singleton on process-wide statics and environment variables, and a -local
+    // runtime reads HTTP from the fixed port 8080, so these classes run alone in one collection
+    // that holds the bot stand-in.
+    [CollectionDefinition("online", DisableParallelization = true)]
+    public sealed class OnlineCollection : ICollectionFixture<BotStandIn> { }
+
+    /// <summary>The bot stand-in (stubs/BotServer) run from its build output: TCP on a free loopback
+    /// port (given to DartNet as DART_BRIDGE_PORT), HTTP on 8080, the address a -local runtime
+    /// uses. The runtime is switched to -local for the collection, as the game's flag does.</summary>
+    public sealed class BotStandIn : IDisposable
+    {
+        public readonly int TcpPort;
+        readonly Process _p;
+        readonly BlockingCollection<string> _replies = new BlockingCollection<string>();
+        readonly StringBuilder _out = new StringBuilder();
+        readonly string _files = Path.Combine(Path.GetTempPath(), "dart-bot-" + Guid.NewGuid().ToString("N"));
+        static readonly FieldInfo s_isLocal = typeof(DartBuildInfo).GetField("_isLocal", BindingFlags.NonPublic | BindingFlags.Static);
+        readonly bool _wasLocal;
+
+        public BotStandIn()
+        {
+            string dll = Directory.GetFiles(Path.Combine(SkinTestEnv.Repo, "stubs", "BotServer", "bin"), "BotServer.dll", SearchOption.AllDirectories)
+                .OrderByDescending(File.GetLastWriteTimeUtc).First();
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            TcpPort = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
+            };
+            foreach (string a in new[] { dll, "--tcp", TcpPort.ToString(), "--http", "8080", "--files", _files }) psi.ArgumentList.Add(a);
+            var ready = new System.Threading.ManualResetEventSlim();
+            _p = new Process { StartInfo = psi };
+            // Console answers have no time stamp; log lines do.
+            _p.OutputDataReceived += (s, e) =>
+            {
+                if (e.Data == null) return;
+                lock (_out) _out.AppendLine(e.Data);
+                if (e.Data.Contains("bot stand-in: tcp")) ready.Set();
+                else if (!Regex.IsMatch(e.Data, @"^\d\d:\d\d:\d\d ")) _replies.Add(e.Data);
+            };
+            _p.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_out) _out.AppendLine(e.Data); };
+            _p.Start();
+            _p.BeginOutputReadLine();
+            _p.BeginErrorReadLine();
+            if (!ready.Wait(TimeSpan.FromSeconds(30)))
+            {
+                try { _p.Kill(); } catch { }
+                throw new InvalidOperationException("the bot stand-in did not start (is port 8080 taken?)\n" + Output);
+            }
+            _ = DartBuildInfo.Version;
+            _wasLocal = (bool)s_isLocal.GetValue(null);
+            s_isLocal.SetValue(null, true);
+        }
+
+        public string Output { get { lock (_out) return _out.ToString(); } }
+
+        /// <summary>Types a console command (the community side) and returns its answer.</summary>
+        public string Command(string line)
+        {
+            _p.StandardInput.WriteLine(line);
+            Assert.True(_replies.TryTake(out string reply, 10000), "no answer to '" + line + "'\n" + Output);
+            return reply;
+        }
+
+        public void Dispose()
+        {
+            s_isLocal.SetValue(null, _wasLocal);
+            try
+            {
+                _p.StandardInput.WriteLine("quit");
+                if (!_p.WaitForExit(5000)) _p.Kill();
+            }
+            catch { }
+            _p.Dispose();
+            try { Directory.Delete(_files, true); } catch { }
+        }
+    }
+
+    /// <summary>One line-protocol connection, for the other end of the wire.</summary>
+    internal sealed class LineClient : IDisposable
+    {
+        readonly TcpClient _c;
+        readonly StreamReader _r;
+        readonly StreamWriter _w;
+
+        public LineClient(TcpClient c)
+        {
+            _c = c;
+            _c.ReceiveTimeout = 10000;
+            _r = new StreamReader(c.GetStream(), Encoding.UTF8);
+            _w = new StreamWriter(c.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+        }
+
+        public string ReadLine() { return _r.ReadLine(); }
+        public void Send(params string[] lines) { foreach (string l in lines) _w.WriteLine(l); }
+
+        public string WaitFor(string prefix)
+        {
+            for (string l; (l = _r.ReadLine()) != null;)
+                if (l.StartsWith(prefix, StringComparison.Ordinal)) return l;
+            throw new EndOfStreamException("closed before " + prefix);
+        }
+
+        /// <summary>Closes with a reset: the other side's next write fails, as on a dropped link.</summary>
+        public void Drop() { _c.Client.Close(0); }
+        public void Dispose() { _c.Dispose(); }
+    }
+
+    internal static class OnlineEnv
+    {
+        static int s_steam;
+
+        public static string NewSteam() { return (76561190000000100L + ++s_steam).ToString(); }
+
+        /// <summary>The runtime's online part as RuntimeBootstrap builds it: DartNet (reaching the
+        /// bot on the given port) and the HTTP readers on one object, for a Steam account.</summary>
+        public static DartNet Connect(int port, string steam)
+        {
+            Environment.SetEnvironmentVariable("SR2_STEAM_ID", steam);
+            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", port.ToString());
+            var host = new GameObject("DART.Runtime");
+            var net = host.AddComponent<DartNet>();
+            host.AddComponent<DartLeaderboard>();
+            host.AddComponent<DartEventLeaderboard>();
+            host.AddComponent<DartProfile>();
+            host.AddComponent<DartEvents>();
+            host.AddComponent<DartCuratedChallenges>();
+            host.AddComponent<DartUserChallenges>();
+            host.AddComponent<DartChallengeLeaderboard>();
+            return net;
+        }
+
+        public static void Clear()
+        {
+            StubHost.Reset();
+            Environment.SetEnvironmentVariable("SR2_STEAM_ID", null);
+            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", null);
+        }
+    }
+
+    /// <summary>The online jobs against the bot stand-in: link, ladder, events, challenges.</summary>
+    [Collection("online")]
+    public sealed class OnlineJobTests : IDisposable
+    {
+        readonly BotStandIn _bot;
+        readonly string _dir = ChallengeEnv.NewDataDir();
+
+        public OnlineJobTests(BotStandIn bot) { _bot = bot; }
+
+        public void Dispose()
+        {
+            OnlineEnv.Clear();
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        DartNet Linked(string name, out string steam)
+        {
+            steam = OnlineEnv.NewSteam();
+            DartNet net = OnlineEnv.Connect(_bot.TcpPort, steam);
+            SkinTestEnv.RunUntil(() => net.LinkCode.Length > 0);
+            _bot.Command("link " + net.LinkCode + " " + name);
+            SkinTestEnv.RunUntil(() => net.IsLinked && net.HasProfile);
+            return net;
+        }
+
+        static DartChallenges.Challenge Saved(string name, byte seed)
+        {
+            return DartChallenges.Create("MetroStageData/A", name, new Vector2(1, 2), new Vector2(3, 5), ChallengeEnv.Spawn(seed), true, ChallengeEnv.Zones());
+        }
+
+        /// <summary>The Saved tab's "Publish to User Created".</summary>
+        static bool Publish(DartChallenges.Challenge c)
+        {
+            return (bool)typeof(KeybindPanel).GetMethod("TryPublishLocalChallenge", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { c });
+        }
+
+        /// <summary>What a finished attempt sends: the run, then the attempt with its validity.</summary>
+        static void Finish(string id, long ms, bool valid)
+        {
+            typeof(DartChallengeRun).GetMethod("SubmitRunToBot", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { id, ms });
+            typeof(DartChallengeRun).GetMethod("SubmitAttemptToBot", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { id, valid });
+        }
+
+        static List<DartUserChallenges.Entry> By(string steam)
+        {
+            return DartUserChallenges.Instance.Entries.Where(e => e.AuthorUserId == steam).ToList();
+        }
+
+        [Fact]
+        public void A_new_player_gets_a_link_code_and_the_community_link_brings_name_uid_roles_and_profile()
+        {
+            string steam = OnlineEnv.NewSteam();
+            DartNet net = OnlineEnv.Connect(_bot.TcpPort, steam);
+            SkinTestEnv.RunUntil(() => net.LinkCode.Length > 0 && net.QGlobalQueued >= 0);
+            Assert.Matches("^[A-Z0-9]{6}$", net.LinkCode);
+            Assert.Equal((true, true, false, false, "idle"), (net.Connected, net.AutoLinkAnswered, net.AutoLinkConfigured, net.IsLinked, net.QState));
+
+            Assert.StartsWith("linked Test Runner", _bot.Command("link " + net.LinkCode + " Test Runner"));
+            SkinTestEnv.RunUntil(() => net.HasProfile);
+            Assert.Equal((true, true, "Test Runner", steam, "Community"), (net.IsLinked, net.AutoLinkConfigured, net.LinkedUserTag, net.LinkedUserId, net.GuildName));
+            Assert.Empty(net.Roles);
+            Assert.True(net.ProfileRank >= 1);
+
+            _bot.Command("roles " + steam + " eu us");
+            SkinTestEnv.RunUntil(() => net.Roles.Length == 2);
+            Assert.Equal(new[] { "eu", "us" }, net.Roles);
+        }
+
+        [Fact]
+        public void A_linked_player_is_linked_again_on_the_next_hello_and_unlink_clears_the_link()
+        {
+            Linked("Return Runner", out string steam);
+            _bot.Command("roles " + steam + " asia");
+            StubHost.Reset();
+
+            DartNet net = OnlineEnv.Connect(_bot.TcpPort, steam);
+            SkinTestEnv.RunUntil(() => net.HasProfile);
+            Assert.Equal((true, true, "Return Runner", "", "asia"), (net.IsLinked, net.AutoLinkConfigured, net.LinkedUserTag, net.LinkCode, Assert.Single(net.Roles)));
+
+            net.SendUnlink();
+            SkinTestEnv.RunUntil(() => net.LinkCode.Length > 0);
+            Assert.Equal((false, false, true, "", "", false), (net.IsLinked, net.AutoLinkConfigured, net.AutoLinkAnswered, net.LinkedUserTag, net.LinkedUserId, net.HasProfile));
+            Assert.Empty(net.Roles);
+        }
+
+        [Fact]
+        public void The_ladder_and_the_profile_show_the_linked_player()
+        {
+            DartNet net = Linked("Ladder Runner", out _);
+            DartLeaderboard.Instance.Refresh();
+            DartProfile.Instance.ForceRefresh();
+            SkinTestEnv.RunUntil(() => DartLeaderboard.Instance.Entries.Count > 0 && DartProfile.Instance.Loaded);
+
+            var row = Assert.Single(DartLeaderboard.Instance.Entries, e => e.name == "Ladder Runner");
+            Assert.Equal((net.ProfileRank, 0, 0), (row.rank, row.wins, row.matches));
+            var p = DartProfile.Instance.Current;
+            Assert.Equal(("Ladder Runner", net.ProfileRank, 0, 0), (p.name, p.rank, p.losses, p.recent.Length));
+        }
+
+        [Fact]
+        public void An_event_and_its_result_show_in_the_events_the_event_ladder_and_the_profile()
+        {
+            Linked("Cup Winner", out string steam);
+            string name = "Cup " + Guid.NewGuid().ToString("N").Substring(0, 6);
+            string added = _bot.Command("event ttt|" + name + "|now|+2h|Main stage|https://cup.example/e|Finals night");
+            string id = Regex.Match(added, @"^event (\d+) added").Groups[1].Value;
+            _bot.Command("result " + id + " " + steam + " 1 40");
+
+            DartEvents.Instance.ForceRefresh();
+            DartEventLeaderboard.Instance.Refresh();
+            DartProfile.Instance.ForceRefresh();
+            SkinTestEnv.RunUntil(() => DartEvents.Instance.Loaded && DartEventLeaderboard.Instance.Loaded && DartProfile.Instance.Loaded);
+
+            var e = Assert.Single(DartEvents.Instance.Current, x => x.name == name);
+            Assert.Equal((id, 2, "Main stage", "https://cup.example/e", "Finals night", 7200L),
+                         (e.id, e.status, e.location, e.url, e.description, e.endTime - e.startTime));
+            var row = Assert.Single(DartEventLeaderboard.Instance.Entries, x => x.name == "Cup Winner");
+            Assert.Equal((1, 1, 1, 40), (row.event_wins, row.podiums, row.events_entered, row.ep));
+            var pe = Assert.Single(DartProfile.Instance.Current.events);
+            Assert.Equal(("ttt", name, 1), (pe.type, pe.name, pe.place));
+        }
+
+        [Fact]
+        public void A_saved_challenge_is_published_once_and_listed_in_user_created_with_its_payload()
+        {
+            DartNet net = Linked("Chal Author", out string steam);
+            var c = Saved("Roof dash", 9);
+            Assert.True(Publish(c));
+            Assert.False(Publish(c));
+
+            var users = DartUserChallenges.Instance;
+            SkinTestEnv.RunUntil(() => By(steam).Count > 0 && users.QuotaKnown);
+            var e = Assert.Single(By(steam));
+            Assert.NotEqual(c.Id, e.Id);
+            Assert.Equal(("MetroStageData/A", "Roof dash", "Chal Author", 0), (e.MapKey, e.Name, e.AuthorName, e.Attempts));
+            Assert.Equal(c.Savestate, e.Decoded.Savestate);
+            Assert.Equal(2, e.Decoded.KillZones.Count);
+            Assert.Equal((1, 30, "Published to community."), (users.QuotaUsed, users.QuotaMax, net.LastStatusMessage));
+        }
+
+        [Fact]
+        public void A_valid_run_is_acked_onto_the_challenge_leaderboard_and_an_admin_removes_it()
+        {
+            Linked("Speedy", out string steam);
+            Publish(Saved("Speed lane", 4));
+            SkinTestEnv.RunUntil(() => By(steam).Count > 0);
+            string id = By(steam)[0].Id;
+            var lb = DartChallengeLeaderboard.Instance;
+
+            Finish(id, 1000, valid: false);
+            Finish(id, 23456, valid: true);
+            SkinTestEnv.RunUntil(() => lb.GetEntries(id)?.Count == 1 && By(steam)[0].Completions == 1);
+            var r = lb.GetEntries(id)[0];
+            Assert.Equal((1, "Speedy", steam, 23456L, true, false), (r.Rank, r.Name, r.UserId, r.Ms, r.IsYou, r.HasGhost));
+            var e = By(steam)[0];
+            Assert.Equal((2, 23456L, steam, "Speedy"), (e.Attempts, e.WorldRecordMs, e.WorldRecordUserId, e.WorldRecordName));
+
+            _bot.Command("admin " + steam);
+            DartNet.Notify("CHAL_RUN_REMOVE id=" + id + " userId=" + steam);
+            SkinTestEnv.RunUntil(() => lb.GetEntries(id).Count == 0);
+        }
+
+        [Fact]
+        public void The_lists_keep_the_server_order_drop_a_damaged_payload_and_a_promotion_moves_to_curated()
+        {
+            DartNet net = Linked("Curator", out string steam);
+            _bot.Command("admin " + steam);
+            var users = DartUserChallenges.Instance;
+            var curated = DartCuratedChallenges.Instance;
+            Publish(Saved("A", 1));
+            string broken = Guid.NewGuid().ToString("N");
+            string b64 = DartChallenges.EncodeToBase64(Saved("Broken", 2));
+            DartNet.Notify("USER_CHAL_PUBLISH id=" + broken + " map=MetroStageData/A name=Broken createdAtMs=1 b64=" + b64.Substring(0, b64.Length - 8));
+            Publish(Saved("C", 3));
+            SkinTestEnv.RunUntil(() => users.QuotaUsed == 3 && !users.Loading);
+            users.Refresh();
+            SkinTestEnv.RunUntil(() => !users.Loading);
+            Assert.Equal(new[] { "C", "A" }, By(steam).Select(e => e.Name));
+
+            string a = By(steam)[1].Id;
+            DartNet.Notify("CHAL_PROMOTE id=" + a);
+            DartNet.Notify("CHAL_PROMOTE id=" + broken);
+            SkinTestEnv.RunUntil(() => curated.FindById(a) != null && users.FindById(a) == null);
+            Assert.Equal(new[] { "A" }, curated.Entries.Where(e => e.AuthorUserId == steam).Select(e => e.Name));
+            Assert.Equal("Promoted to Curated.", net.LastStatusMessage);
+        }
+
+        [Fact]
+        public void A_vote_ack_overwrites_the_counts_and_the_stats_read_the_others_votes()
+        {
+            string id = Guid.NewGuid().ToString("N");
+            using (var other = new LineClient(new TcpClient("127.0.0.1", _bot.TcpPort)))
+            {
+                other.Send("HELLO 1 - steam=" + OnlineEnv.NewSteam() + " mod=other", "CHALLENGE_VOTE id=" + id + " vote=1");
+                other.WaitFor("CHALLENGE_VOTE_ACK");
+                Linked("Voter", out _);
+                DartChallengeVotes.EnsureFetched(id);
+                SkinTestEnv.RunUntil(() => DartChallengeVotes.GetCounts(id) == (1, 0));
+                Assert.Null(DartChallengeVotes.GetYourVote(id));
+
+                other.Send("CHALLENGE_VOTE id=" + id + " vote=-1");
+                other.WaitFor("CHALLENGE_VOTE_ACK");
+                DartChallengeVotes.SubmitVote(id, 1);
+                Assert.Equal((2, 0), DartChallengeVotes.GetCounts(id));
+                SkinTestEnv.RunUntil(() => DartChallengeVotes.GetCounts(id) == (1, 1));
+                Assert.Equal(1, DartChallengeVotes.GetYourVote(id));
+            }
+        }
+    }
+
+    /// <summary>DartNet's handling of lines the stand-in does not send in these forms, fed from a
+    /// loopback listener standing where the bot is.</summary>
+    [Collection("online")]
+    public sealed class DartNetLineTests : IDisposable
+    {
+        readonly string _dir = ChallengeEnv.NewDataDir();
+        readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
+        readonly LineClient _bot;
+        readonly DartNet _net;
+        readonly string _steam = OnlineEnv.NewSteam();
+        readonly string _hello, _prefs;
+        int _sync = 1000;
+
+        public DartNetLineTests()
+        {
+            _listener.Start();
+            _net = OnlineEnv.Connect(((IPEndPoint)_listener.LocalEndpoint).Port, _steam);
+            var accept = _listener.AcceptTcpClientAsync();
+            Assert.True(accept.Wait(10000), "DartNet did not connect");
+            _bot = new LineClient(accept.Result);
+            _hello = _bot.ReadLine();
+            _prefs = _bot.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            OnlineEnv.Clear();
+            _bot.Dispose();
+            _listener.Stop();
+            try { Directory.Delete(_dir, true); } catch { }
+        }
+
+        /// <summary>Sends lines and runs frames until DartNet has applied them (an ONLINE count
+        /// sent after them has arrived).</summary>
+        void Feed(params string[] lines)
+        {
+            int n = ++_sync;
+            _bot.Send(lines);
+            _bot.Send("ONLINE " + n);
+            SkinTestEnv.RunUntil(() => _net.OnlineCount == n);
+        }
+
+        [Fact]
+        public void Hello_and_prefs_go_first_and_the_greeting_is_read_in_its_short_and_long_forms()
+        {
+            Assert.StartsWith("HELLO 1 - steam=" + _steam + " mod=", _hello);
+            Assert.StartsWith("PREFS region=", _prefs);
+
+            Feed("AUTOLINK_NEEDED", "LINK_CODE  ab12cd ", "LINK_ACK", "ROLES Guild", "PROFILE rank=4 tier=Gold_III elo=1510 bogus =3");
+            Assert.Equal(("AB12CD", true, "", "", "Guild"), (_net.LinkCode, _net.IsLinked, _net.LinkedUserTag, _net.LinkedUserId, _net.GuildName));
+            Assert.Empty(_net.Roles);
+            Assert.Equal((4, "Gold III", 1510, 0, true), (_net.ProfileRank, _net.ProfileTier, _net.ProfileElo, _net.ProfileWins, _net.HasProfile));
+
+            Feed("AUTOLINK_OK", "LINK_ACK Blue Fox Jr uid=u-42", "ROLES Guild|eu||Admin", "PROFILE wins=3");
+            Assert.Equal(("Blue Fox Jr", "u-42", true), (_net.LinkedUserTag, _net.LinkedUserId, _net.AutoLinkConfigured));
+            Assert.Equal(new[] { "eu", "", "Admin" }, _net.Roles);
+            Assert.Equal((0, "", 0, 3), (_net.ProfileRank, _net.ProfileTier, _net.ProfileElo, _net.ProfileWins));
+        }
+
+        [Fact]
+        public void Queue_status_moves_through_queue_match_and_idle_and_idle_clears_the_opponent_and_host_role()
+        {
+            Feed("QSTATUS queue 3 10 cd 120 Blue_Fox");
+            Assert.Equal(("queue", 3, 10, 120, "Blue Fox"), (_net.QState, _net.QPos, _net.QTotal, _net.CooldownSecondsLeft, _net.CooldownOpponentName));
+
+            Feed("QSTATUS match 1|Blue Fox|76561190000000999", "HOST_ROLE guest name=Blue_Fox");
+            Assert.Equal(("match", 0, "Blue Fox", true, "76561190000000999", 0), (_net.QState, _net.QPos, _net.OpponentName, _net.OpponentLinked, _net.OpponentSteam64, _net.CooldownSecondsLeft));
+            Assert.Equal(("guest", "Blue Fox"), (_net.HostRole, _net.HostName));
+
+            Feed("QSTATUS idle cd 90 Blue_Fox");
+            Assert.Equal(("idle", "", false, "", "none", 90), (_net.QState, _net.OpponentName, _net.OpponentLinked, _net.OpponentSteam64, _net.HostRole, _net.CooldownSecondsLeft));
+        }
+
+        [Fact]
+        public void Challenge_acks_set_quota_status_and_votes_and_refresh_a_leaderboard_only_for_an_ok_new_pb_or_removal()
+        {
+            var users = DartUserChallenges.Instance;
+            Feed("USER_CHAL_PUBLISH_ACK id=a status=quota quota=30/30");
+            Assert.Equal((30, 30, true), (users.QuotaUsed, users.QuotaMax, users.QuotaKnown));
+            Assert.StartsWith("Publish blocked: you've hit the 30", _net.LastStatusMessage);
+            Feed("USER_CHAL_UNSHARE_ACK id=a status=too_big quota=/5");
+            Assert.Equal((30, "Publish blocked: payload too large."), (users.QuotaUsed, _net.LastStatusMessage));
+
+            Feed("CHALLENGE_RUN_ACK id=r0 status=ok newPb=0 rank=3", "CHALLENGE_RUN_ACK id=r1 status=invalid newPb=1", "CHAL_RUN_REMOVE_ACK id=r2 status=forbidden",
+                 "CHALLENGE_RUN_ACK id=r3 status=ok newPb=1 rank=1", "CHAL_RUN_REMOVE_ACK id=r4 status=ok");
+            Assert.Equal(new[] { false, false, false, true, true }, new[] { "r0", "r1", "r2", "r3", "r4" }.Select(id => DartChallengeLeaderboard.Instance.GetEntries(id) != null));
+
+            string v = Guid.NewGuid().ToString("N");
+            Feed("CHALLENGE_VOTE_ACK id=" + v + " status=error vote=-1 likes=4 dislikes=2");
+            Assert.Equal(((4, 2), (int?)-1), (DartChallengeVotes.GetCounts(v), DartChallengeVotes.GetYourVote(v)));
+            Feed("CHALLENGE_VOTE_ACK id=" + v + " status=ok vote=0 likes=4 dislikes=1");
+            Assert.Equal(((4, 1), (int?)null), (DartChallengeVotes.GetCounts(v), DartChallengeVotes.GetYourVote(v)));
+        }
+
+        [Fact]
+        public void Losing_the_last_connection_clears_link_queue_lobby_and_profile_but_keeps_roles_and_name()
+        {
+            Feed("AUTOLINK_OK", "LINK_ACK Kept Name uid=k1", "ROLES G|eu", "PROFILE rank=2", "QSTATUS queue 1 2", "LOBBY_OFFER room1|Host", "SET_REGIONS state=locked region=eu");
+            Assert.Equal(("queue", "room1", "locked"), (_net.QState, _net.LastLobbyCode, _net.RegionState));
+
+            _bot.Drop();
+            _net.Send("PONG");
+            SkinTestEnv.RunUntil(() => _net.LastStatusMessage == "Bridge offline (waiting for bot)");
+            Assert.Equal((false, false, false, false, 0), (_net.Connected, _net.IsLinked, _net.HasProfile, _net.AutoLinkAnswered, _net.OnlineCount));
+            Assert.Equal(("idle", "", "none", ""), (_net.QState, _net.LastLobbyCode, _net.RegionState, _net.LockedRegion));
+            Assert.Equal(("Kept Name", "eu"), (_net.LinkedUserTag, Assert.Single(_net.Roles)));
+        }
+    }
+}
