@@ -26,7 +26,6 @@ namespace Dart.Runtime
 {
     internal static class DartChallenges
     {
-        [Serializable]
         public sealed class KillZone
         {
             // Corners in order around the quad (world XY).
@@ -36,7 +35,6 @@ namespace Dart.Runtime
             public bool IsSpeedGated { get { return MinSpeed > 0f; } }
         }
 
-        [Serializable]
         public sealed class Challenge
         {
             public string Id;
@@ -67,10 +65,8 @@ namespace Dart.Runtime
         /// <summary>A saved challenge first, then a registered transient; null when neither.</summary>
         public static Challenge FindById(string id)
         {
-            if (string.IsNullOrEmpty(id)) return null;
-            EnsureLoaded();
-            for (int i = 0; i < s_saved.Count; i++)
-                if (s_saved[i].Id == id) return s_saved[i];
+            Challenge c = FindSaved(id);
+            if (c != null || string.IsNullOrEmpty(id)) return c;
             return s_transient.TryGetValue(id, out var t) ? t : null;
         }
 

@@ -40,11 +40,6 @@ namespace Dart.Runtime
         static float s_recStart;
         static float s_lastSampleMs;
 
-        // The attempt the selected ghost races against.
-        static bool s_attemptLive;
-        static string s_attemptChal;
-        static float s_attemptStart;
-
         // Last valid finished run, uploaded once the bot accepts it as a PB.
         static string s_lastRunChal;
         static long s_lastRunMs;
@@ -71,16 +66,12 @@ namespace Dart.Runtime
             s_recChal = challengeId;
             s_recStart = startUnscaled;
             s_lastSampleMs = float.NegativeInfinity;
-            s_attemptLive = true;
-            s_attemptChal = challengeId;
-            s_attemptStart = startUnscaled;
         }
 
         public static void OnAttemptCancelled()
         {
             s_rec = null;
             s_recChal = null;
-            s_attemptLive = false;
         }
 
         /// <summary>
@@ -92,7 +83,6 @@ namespace Dart.Runtime
             bool mine = s_recChal == challengeId;
             s_rec = null;
             s_recChal = null;
-            s_attemptLive = false;
             if (!valid || !mine || rec == null) return;
             SampleNow(rec, ms);
             if (rec.Count < 2) return;
@@ -346,11 +336,11 @@ namespace Dart.Runtime
                 Event ev = Event.current;
                 if (ev == null || ev.type != EventType.Repaint) return;
                 Sample[] s = s_selSamples;
-                if (!s_attemptLive || s == null || s_selChal != s_attemptChal) return;
+                if (s_rec == null || s == null || s_selChal != s_recChal) return;
                 try { if (KeybindPanel.IsOpen) return; } catch { }
                 Camera cam = Camera.main;
                 if (cam == null) return;
-                Vector2 w = PositionAt(s, (Time.unscaledTime - s_attemptStart) * 1000f);
+                Vector2 w = PositionAt(s, (Time.unscaledTime - s_recStart) * 1000f);
                 Vector3 sp = cam.WorldToScreenPoint(new Vector3(w.x, w.y, 0f));
                 if (sp.z <= 0f) return;
                 Rect r = new Rect(sp.x - 13f, Screen.height - sp.y - 13f, 26f, 26f);

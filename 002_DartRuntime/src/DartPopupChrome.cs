@@ -34,7 +34,6 @@ namespace Dart.Runtime
         public static GUIStyle StyText => s_styText;
         public static GUIStyle StyLabel => s_styLabel;
 
-        private static bool s_themeInit;
         private static Color s_lastCard, s_lastField, s_lastAccent;
 
         /// <summary>
@@ -51,10 +50,9 @@ namespace Dart.Runtime
 
             if (s_dim == null) s_dim = BuildSolid(new Color(0f, 0f, 0f, 0.70f));
             if (s_border == null) s_border = BuildSolid(KeybindPanel.HairlineColor());
-            if (!s_themeInit || s_card == null || card != s_lastCard) { RebuildSolid(ref s_card, card); s_lastCard = card; }
-            if (!s_themeInit || s_field == null || field != s_lastField) { RebuildSolid(ref s_field, field); s_lastField = field; }
-            if (!s_themeInit || s_accent == null || accent != s_lastAccent) { RebuildSolid(ref s_accent, accent); s_lastAccent = accent; }
-            s_themeInit = true;
+            if (s_card == null || card != s_lastCard) { RebuildSolid(ref s_card, card); s_lastCard = card; }
+            if (s_field == null || field != s_lastField) { RebuildSolid(ref s_field, field); s_lastField = field; }
+            if (s_accent == null || accent != s_lastAccent) { RebuildSolid(ref s_accent, accent); s_lastAccent = accent; }
 
             if (s_styTitle == null)
             {

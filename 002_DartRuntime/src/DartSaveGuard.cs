@@ -238,7 +238,7 @@ namespace Dart.Runtime
             return l;
         }
 
-        private static bool SameBytes(byte[] a, byte[] b)
+        internal static bool SameBytes(byte[] a, byte[] b)
         {
             if (a.Length != b.Length) return false;
             // The length check is repeated so the helper stands on its own.

@@ -195,20 +195,8 @@ namespace Dart.Runtime
                 StellarSimulationSystem sim = gm != null && gm.SimulationManager != null ? gm.SimulationManager.StellarSystem : null;
                 if (sim == null) return false;
                 Frame f = sim.PredictedFrame ?? sim.VerifiedFrame;
-                if (f == null) return false;
-                var filter = f.Filter<SpeedRunnersCharacter>();
-                EntityRef er, first = default(EntityRef);
-                SpeedRunnersCharacter ch;
-                bool haveFirst = false;
-                while (filter.Next(out er, out ch))
-                {
-                    if (!haveFirst) { first = er; haveFirst = true; }
-                    bool isLocal = false;
-                    try { isLocal = sim.IsLocalPlayer(sim.GetCharacter(er).PlayerRef); } catch { }
-                    if (isLocal) { index = er.Index; version = er.Version; return true; }
-                }
-                if (!haveFirst) return false;
-                index = first.Index; version = first.Version;
+                if (f == null || !DartSuperBoostOverlay.ResolveLocalEntity(f, sim, out EntityRef er)) return false;
+                index = er.Index; version = er.Version;
                 return true;
             }
             catch { return false; }
@@ -263,7 +251,7 @@ namespace Dart.Runtime
                 if (s_inFile) { s_inFile = false; s_active = 0; }
             }
             byte[] cur = ReadStatics();
-            if (cur == null || SameBytes(cur, s_live))
+            if (cur == null || (s_live != null && DartSaveGuard.SameBytes(cur, s_live)))
             {
                 // No capture since the last look: on a new map the statics follow its active slot.
                 if (mapChanged) PrimeFromActive();
@@ -393,13 +381,6 @@ namespace Dart.Runtime
             FP v = default(FP);
             v.RawValue = raw;
             return v;
-        }
-
-        static bool SameBytes(byte[] a, byte[] b)
-        {
-            if (a == null || b == null || a.Length != b.Length) return false;
-            for (int i = 0; i < a.Length; i++) if (a[i] != b[i]) return false;
-            return true;
         }
 
         static void Toast(string msg)

@@ -346,7 +346,7 @@ namespace Dart.Runtime
         /// it falls back to the first character the filter yields, and it returns false only when
         /// there are no characters at all.
         /// </summary>
-        private static bool ResolveLocalEntity(Frame frame, object simObj, out EntityRef entity)
+        internal static bool ResolveLocalEntity(Frame frame, object simObj, out EntityRef entity)
         {
             entity = default(EntityRef);
             var sim = simObj as StellarSimulationSystem;

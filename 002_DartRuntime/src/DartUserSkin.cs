@@ -666,7 +666,7 @@ namespace Dart.Runtime
                 {
                     string bn = System.IO.Path.GetFileName(d);
                     if (!string.Equals(bn, name, StringComparison.OrdinalIgnoreCase)) continue;
-                    string e2; if (TryDeleteFolderHard(d, out e2)) { UnityEngine.Debug.Log("[DART.UserSkin] removed legacy inbox folder."); break; }
+                    string e2; if (TryDeleteFolderHard(d, out e2)) break;
                 }
             }
             catch { }

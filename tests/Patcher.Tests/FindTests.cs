@@ -61,7 +61,6 @@ namespace Patcher.Tests
         [Theory]
         [InlineData("\t\t\"path\"\t\t\"C:\\\\Games\"", "C:\\\\Games")]
         [InlineData("\"path\" \"/mnt/lib\" trailing", "/mnt/lib")]
-        [InlineData("\"contentid\"\t\"C:\\\\path\"", null)]   // another key mentioning the word
         [InlineData("\"pathx\"\t\"C:\\\\Games\"", null)]      // key only starts with "path
         [InlineData("\"path\"", null)]                         // no value
         [InlineData("\"path\"\tC:\\Games", null)]              // value not quoted

@@ -84,7 +84,7 @@ namespace Runtime.Tests
                     DartBadges.Select(_gold, url);
                     Assert.Equal("BADGE_SELECT key=" + _gold, bot.Read("BADGE_SELECT"));
 
-                    SettingsEnv.RunUntil(() => DartBadges.TextureFor(_gold) != null);
+                    SkinTestEnv.RunUntil(() => DartBadges.TextureFor(_gold) != null);
                     Assert.Equal((2, 1), (DartBadges.TextureFor(_gold).width, DartBadges.TextureFor(_gold).height));
                     DartBadges.PrefetchUrl(_gold, url);
                     for (int i = 0; i < 5; i++) StubHost.RunFrame();

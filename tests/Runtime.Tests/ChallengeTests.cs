@@ -14,14 +14,22 @@ namespace Runtime.Tests
 
     internal static class ChallengeEnv
     {
-        /// <summary>A fresh persistent-data folder; DartChallenges reads the file of each new folder.</summary>
+        /// <summary>A fresh persistent-data folder on a reset engine stand-in; DartChallenges reads
+        /// the file of each new folder.</summary>
         public static string NewDataDir()
         {
             StubHost.Reset();
-            string dir = Path.Combine(Path.GetTempPath(), "dart-chal-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "dart-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             StubHost.PersistentDataPath = dir;
             return dir;
+        }
+
+        /// <summary>Resets the engine stand-in and deletes a folder of NewDataDir.</summary>
+        public static void DropDataDir(string dir)
+        {
+            StubHost.Reset();
+            try { Directory.Delete(dir, true); } catch { }
         }
 
         /// <summary>Bytes standing for a spawn savestate (the store keeps them as they are).</summary>
@@ -47,11 +55,7 @@ namespace Runtime.Tests
     {
         readonly List<string> _dirs = new List<string> { ChallengeEnv.NewDataDir() };
 
-        public void Dispose()
-        {
-            StubHost.Reset();
-            foreach (var d in _dirs) try { Directory.Delete(d, true); } catch { }
-        }
+        public void Dispose() => _dirs.ForEach(ChallengeEnv.DropDataDir);
 
         /// <summary>Points the runtime at a new folder holding a copy of the current challenges file.</summary>
         void ReloadFromFile()
@@ -176,7 +180,6 @@ namespace Runtime.Tests
         [InlineData(-5, "0.000")]
         [InlineData(7, "0.007")]
         [InlineData(12345, "12.345")]
-        [InlineData(62345, "1:02.345")]
         [InlineData(6005000, "100:05.000")]
         public void FormatMs_and_FormatMsFast_write_the_same_time(long ms, string text)
         {

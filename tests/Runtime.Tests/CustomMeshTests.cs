@@ -105,19 +105,19 @@ namespace Runtime.Tests
         }
 
         [Fact]
-        public void Broken_meshbins_are_not_read()
+        public void Broken_meshbins_are_not_applied()
         {
-            string p = Path.Combine(_dir, "x.meshbin");
-            Func<byte[], DartCustomMesh.MeshData> read = b => { File.WriteAllBytes(p, b); return DartCustomMesh.ReadMeshbin(p); };
+            Func<byte[], string> apply = b => { File.WriteAllBytes(Path.Combine(DartPaths.Root, "frogbody.meshbin"), b); return DartCustomMesh.Apply(null, true); };
+            const string broken = "error: frogbody.meshbin is not a readable meshbin";
             byte[] good = Meshbin.Quad().Bytes();
 
-            Assert.NotNull(read(good));
-            Assert.Null(read(good.Take(good.Length - 1).ToArray()));                 // truncated
-            Assert.Null(read(Encoding.ASCII.GetBytes("GLTF").Concat(good.Skip(4)).ToArray()));
+            Assert.Equal("error: no Frogman body renderer with 4 vertices in the scene", apply(good));
+            Assert.Equal(broken, apply(good.Take(good.Length - 1).ToArray()));                 // truncated
+            Assert.Equal("error: frogbody.meshbin not found", apply(Encoding.ASCII.GetBytes("GLTF").Concat(good.Skip(4)).ToArray()));
             var badIndex = Meshbin.Quad(); badIndex.Tris[5] = 4;
-            Assert.Null(read(badIndex.Bytes()));
+            Assert.Equal(broken, apply(badIndex.Bytes()));
             var badPart = Meshbin.Quad(); badPart.Version = 3; badPart.Parts = new[] { new[] { 3, 6 } };
-            Assert.Null(read(badPart.Bytes()));
+            Assert.Equal(broken, apply(badPart.Bytes()));
         }
 
         [Fact]

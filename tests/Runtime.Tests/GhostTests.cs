@@ -25,11 +25,7 @@ namespace Runtime.Tests
             StubHost.RunFrame(1000f);
         }
 
-        public void Dispose()
-        {
-            StubHost.Reset();
-            try { Directory.Delete(_dir, true); } catch { }
-        }
+        public void Dispose() => ChallengeEnv.DropDataDir(_dir);
 
         /// <summary>One attempt: the player moves 1 unit right and 2 up every 0.1 s.</summary>
         void Run(string chal, bool valid, bool newPb)

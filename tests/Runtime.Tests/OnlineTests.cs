@@ -38,10 +38,7 @@ namespace Runtime.Tests
         {
             string dll = Directory.GetFiles(Path.Combine(SkinTestEnv.Repo, "stubs", "BotServer", "bin"), "BotServer.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            TcpPort = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            TcpPort = SettingsEnv.FreePort();
             var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
@@ -149,11 +146,12 @@ namespace Runtime.Tests
             return net;
         }
 
-        public static void Clear()
+        /// <summary>Resets the engine stand-in, clears what Connect set and deletes the data folder.</summary>
+        public static void Clear(string dir)
         {
-            StubHost.Reset();
             Environment.SetEnvironmentVariable("SR2_STEAM_ID", null);
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", null);
+            ChallengeEnv.DropDataDir(dir);
         }
     }
 
@@ -166,11 +164,7 @@ namespace Runtime.Tests
 
         public OnlineJobTests(BotStandIn bot) { _bot = bot; }
 
-        public void Dispose()
-        {
-            OnlineEnv.Clear();
-            try { Directory.Delete(_dir, true); } catch { }
-        }
+        public void Dispose() => OnlineEnv.Clear(_dir);
 
         DartNet Linked(string name, out string steam)
         {
@@ -393,10 +387,9 @@ namespace Runtime.Tests
 
         public void Dispose()
         {
-            OnlineEnv.Clear();
+            OnlineEnv.Clear(_dir);
             _bot.Dispose();
             _listener.Stop();
-            try { Directory.Delete(_dir, true); } catch { }
         }
 
         /// <summary>Sends lines and runs frames until DartNet has applied them (an ONLINE count

@@ -10,13 +10,8 @@ namespace Runtime.Tests
     public sealed class ScoreFilesTests : IDisposable
     {
         readonly string _dir = SettingsEnv.Start();
-        readonly string _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
-            SettingsEnv.Stop(_dir);
-        }
+        public void Dispose() => SettingsEnv.Stop(_dir);
 
         static string Read(string dir, string name) => File.ReadAllText(Path.Combine(dir, name));
 
@@ -24,16 +19,13 @@ namespace Runtime.Tests
         [Fact]
         public void A_set_score_from_the_bot_writes_the_obs_and_score_files()
         {
-            // The second OBS folder lives under LocalApplicationData, which follows XDG_DATA_HOME
-            // here and must exist, or it reads as empty.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_dir, "local")).FullName);
             string obs = Path.Combine(DartPaths.Root, "OBS");
-            string local = Path.Combine(_dir, "local", "DART", "obs");
+            string local = Path.Combine(SettingsEnv.LocalAppData(_dir), "DART", "obs");
             using (var bot = new LoopbackBot())
             {
                 bot.Connect();
                 bot.Send("SET_SCORE n1=Blue_Fox n2=Red_Cat s1=2 s2=1 target=3 map=Metro_A h1=4 h2=2 m1=9 m2=7");
-                SettingsEnv.RunUntil(() => File.Exists(Path.Combine(obs, "h2h_maps.txt")));
+                SkinTestEnv.RunUntil(() => File.Exists(Path.Combine(obs, "h2h_maps.txt")));
 
                 Assert.Equal(("Blue Fox", "2", "Red Cat", "1"),
                     (Read(obs, "p1_name.txt"), Read(obs, "p1_score.txt"), Read(obs, "p2_name.txt"), Read(obs, "p2_score.txt")));
@@ -44,7 +36,7 @@ namespace Runtime.Tests
 
                 // A score without head-to-head totals leaves those files as they were.
                 bot.Send("SET_SCORE n1=Blue_Fox n2=Red_Cat s1=3 s2=1 target=3 map=Metro_A");
-                SettingsEnv.RunUntil(() => Read(obs, "score.txt") == "Blue Fox 3 - 1 Red Cat");
+                SkinTestEnv.RunUntil(() => Read(obs, "score.txt") == "Blue Fox 3 - 1 Red Cat");
                 Assert.Equal(("4 - 2", "3 - 1"), (Read(obs, "h2h_sets.txt"), Read(local, "set_score.txt")));
             }
         }

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
-using System.Threading;
 using Dart.Runtime;
 using UnityEngine;
 using Xunit;
@@ -24,19 +23,29 @@ namespace Runtime.Tests
         /// first launch.</summary>
         public static string Start()
         {
-            StubHost.Reset();
-            string dir = Path.Combine(Path.GetTempPath(), "dart-set-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            StubHost.PersistentDataPath = dir;
+            s_xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            string dir = ChallengeEnv.NewDataDir();
             Directory.CreateDirectory(DartPaths.Root);
             Relaunch();
             return dir;
         }
 
+        static string s_xdg;
+
+        /// <summary>LocalApplicationData (the export file, the second OBS folder) follows
+        /// XDG_DATA_HOME here and must exist, or it reads as empty: a "local" folder in the test's
+        /// folder until Stop.</summary>
+        public static string LocalAppData(string dir)
+        {
+            string local = Directory.CreateDirectory(Path.Combine(dir, "local")).FullName;
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", local);
+            return local;
+        }
+
         public static void Stop(string dir)
         {
-            StubHost.Reset();
-            try { Directory.Delete(dir, true); } catch { }
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", s_xdg);
+            ChallengeEnv.DropDataDir(dir);
             // The next user reads its own folder, not this one's leftovers.
             Relaunch();
         }
@@ -51,18 +60,6 @@ namespace Runtime.Tests
         }
 
         static FieldInfo Field(Type t, string name) => t.GetField(name, BindingFlags.Static | BindingFlags.NonPublic);
-
-        /// <summary>Runs frames until the condition holds, failing after 20 s.</summary>
-        public static void RunUntil(Func<bool> done)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(20);
-            while (!done())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                StubHost.RunFrame();
-                Thread.Sleep(10);
-            }
-        }
 
         public static int FreePort()
         {
@@ -81,9 +78,7 @@ namespace Runtime.Tests
         readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         readonly string _oldHost = Environment.GetEnvironmentVariable("DART_BRIDGE_HOST");
         readonly string _oldPort = Environment.GetEnvironmentVariable("DART_BRIDGE_PORT");
-        TcpClient _client;
-        StreamReader _in;
-        StreamWriter _out;
+        LineClient _client;
 
         public LoopbackBot()
         {
@@ -97,30 +92,21 @@ namespace Runtime.Tests
         {
             var net = new GameObject("net").AddComponent<DartNet>();
             var accept = _listener.AcceptTcpClientAsync();
-            SettingsEnv.RunUntil(() => accept.IsCompleted);
-            _client = accept.Result;
-            _client.ReceiveTimeout = 10000;
-            _in = new StreamReader(_client.GetStream(), Encoding.UTF8);
-            _out = new StreamWriter(_client.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+            SkinTestEnv.RunUntil(() => accept.IsCompleted);
+            _client = new LineClient(accept.Result);
             return net;
         }
 
-        public void Send(string line) => _out.WriteLine(line);
+        public void Send(string line) => _client.Send(line);
 
         /// <summary>The first line from the runtime that starts with the prefix.</summary>
-        public string Read(string prefix)
-        {
-            string line;
-            while ((line = _in.ReadLine()) != null)
-                if (line.StartsWith(prefix)) return line;
-            throw new IOException("connection closed before " + prefix);
-        }
+        public string Read(string prefix) => _client.WaitFor(prefix);
 
         public void Dispose()
         {
             Environment.SetEnvironmentVariable("DART_BRIDGE_HOST", _oldHost);
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", _oldPort);
-            _client?.Close();
+            _client?.Dispose();
             _listener.Stop();
         }
     }
@@ -129,28 +115,21 @@ namespace Runtime.Tests
     public sealed class SettingsTests : IDisposable
     {
         readonly string _dir = SettingsEnv.Start();
-        readonly string _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-        public void Dispose()
-        {
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
-            SettingsEnv.Stop(_dir);
-        }
+        public void Dispose() => SettingsEnv.Stop(_dir);
 
         static string B64(string json) => Convert.ToBase64String(Encoding.UTF8.GetBytes(json));
 
         [Fact]
         public void Settings_exported_to_clipboard_and_disk_import_back_after_a_change()
         {
-            // LocalApplicationData, where the export file goes, follows XDG_DATA_HOME here.
-            // LocalApplicationData must exist, or it reads as empty.
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_dir, "local")).FullName);
+            string local = SettingsEnv.LocalAppData(_dir);
             DartSettings.SetBool("vis_sd_solid", true);
             DartSettings.SetString("panel_accent", "FF8800");
             DartSettings.SetString("note", "say \"hi\" \\ {ok}");
 
             string path = DartSettingsExport.ExportToClipboardAndDisk();
-            Assert.Equal(Path.Combine(_dir, "local", "DART", "dart-settings-export.txt"), path);
+            Assert.Equal(Path.Combine(local, "DART", "dart-settings-export.txt"), path);
             string blob = GUIUtility.systemCopyBuffer;
             Assert.Equal(blob, File.ReadAllText(path));
 
@@ -226,20 +205,9 @@ namespace Runtime.Tests
         [Fact]
         public void The_launch_seeds_the_defaults_and_the_DART_presets_into_a_new_settings_file()
         {
-            string host = Environment.GetEnvironmentVariable("DART_BRIDGE_HOST");
-            string port = Environment.GetEnvironmentVariable("DART_BRIDGE_PORT");
-            // DartNet (created by the launch) connects to a closed loopback port.
-            Environment.SetEnvironmentVariable("DART_BRIDGE_HOST", "127.0.0.1");
-            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", SettingsEnv.FreePort().ToString());
-            try
-            {
+            // DartNet (created by the launch) connects to a loopback listener, never the bot.
+            using (new LoopbackBot())
                 RuntimeBootstrap.Initialize();
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("DART_BRIDGE_HOST", host);
-                Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", port);
-            }
 
             SettingsEnv.Relaunch();
             Assert.Equal("9", DartSettings.GetString("dart_defaults_version", ""));

@@ -34,13 +34,10 @@ namespace Runtime.Tests
             string path = Environment.GetEnvironmentVariable("PATH") ?? "";
             if (!path.StartsWith(bin + Path.PathSeparator))
                 Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path + Path.PathSeparator + tools);
-            StubHost.Reset();
+            string dir = ChallengeEnv.NewDataDir();
             // Reset starts the frame count again, while the runtime's scene scans are cached per
             // frame number (DartSceneScan): frames already used by an earlier test are skipped.
             while (Time.frameCount <= s_lastFrame) StubHost.RunFrame();
-            string dir = Path.Combine(Path.GetTempPath(), "dart-skin-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            StubHost.PersistentDataPath = dir;
             Directory.CreateDirectory(DartPaths.Root);
             return dir;
         }
@@ -53,8 +50,7 @@ namespace Runtime.Tests
         public static void Stop(string dir)
         {
             s_lastFrame = Math.Max(s_lastFrame, Time.frameCount + 1);
-            StubHost.Reset();
-            try { Directory.Delete(dir, true); } catch { }
+            ChallengeEnv.DropDataDir(dir);
         }
 
         /// <summary>Runs frames until the condition holds (background PowerShell jobs finish in
