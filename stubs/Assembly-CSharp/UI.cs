@@ -1,6 +1,7 @@
 // Stands in for the game's UI, HUD and scene components (Assembly-CSharp.dll, global namespace):
 // menus, result screens, match HUDs, the chat box manager, the audio tool and the stage loader.
 // They hold the state the runtime reads and sets; nothing is drawn.
+using System;
 using System.Collections.Generic;
 using TankAndHealerStudioAssets;
 using TMPro;
@@ -23,7 +24,39 @@ public class MainMenu : MonoBehaviour
 {
     public const string FirstScreenID = "MainMenu";
 
+    public MainMenuHeader Header;
     public string CurrentScreenID { get; set; } = FirstScreenID;
+}
+
+/// <summary>The menu's header: its tabs sit under the navigator; selecting one raises OnHeaderOptionSelected.</summary>
+public class MainMenuHeader : MonoBehaviour
+{
+    public UINavigator TabsUINavigator;
+    public event Action<int> OnHeaderOptionSelected;
+
+    public void OnTabOptionSelected(int index)
+    {
+        TabsUINavigator.CurrentIndex = index;
+        OnHeaderOptionSelected?.Invoke(index);
+    }
+}
+
+/// <summary>Keyboard and pad navigation over the child elements, which it lines up in a row along the top of the screen.</summary>
+public class UINavigator : MonoBehaviour
+{
+    public int CurrentIndex;
+
+    public int GetCurrentIndex() => CurrentIndex;
+
+    public void Initialize()
+    {
+        for (int i = 0; i < transform.childCount; i++)
+        {
+            var element = (RectTransform)transform.GetChild(i);
+            element.sizeDelta = new Vector2(200f, 60f);
+            element.localPosition = new Vector3(360f + 240f * i, Screen.height - 40f, 0f);
+        }
+    }
 }
 
 public class ChatBoxDisplayConfig { }

@@ -53,6 +53,8 @@ namespace Game
             _host.GetProperty("DataPath").SetValue(null, data);
             _host.GetProperty("PersistentDataPath").SetValue(null, persistentDataPath);
 
+            // The first scene: the game's managers and the main menu.
+            Load("Assembly-CSharp").GetType("GameScenes", true).GetMethod("Start").Invoke(null, null);
             Type cheats = Load("Assembly-CSharp").GetTypes().First(t => t.Name == "CheatsManager");
             Type gameObject = core.GetType("UnityEngine.GameObject", true);
             object go = Activator.CreateInstance(gameObject, "CheatsManager");

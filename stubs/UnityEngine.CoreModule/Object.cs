@@ -26,7 +26,7 @@ namespace UnityEngine
         static readonly List<WeakReference<Object>> s_All = new List<WeakReference<Object>>();
         internal bool m_Destroyed;
         readonly int m_Id;
-        string m_Name = "";
+        internal string m_Name = "";
 
         public Object()
         {
@@ -118,7 +118,6 @@ namespace UnityEngine
     {
         internal static readonly List<GameObject> s_Scene = new List<GameObject>();
         internal readonly List<Component> m_Components = new List<Component>();
-        internal string m_Name;
         internal int m_SceneHandle;
         Transform m_Transform;
         bool m_ActiveSelf = true;
@@ -214,9 +213,9 @@ namespace UnityEngine
                 if (c.m_Destroyed) continue;
                 var n = (Component)PlayerLoop.Construct(c.GetType(), copy);
                 foreach (var f in AllFields(c.GetType()))
-                    if (f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(Object) && f.DeclaringType != typeof(Transform)) f.SetValue(n, f.GetValue(c));
+                    if (f.DeclaringType != typeof(Component) && f.DeclaringType != typeof(Object) && f.DeclaringType != typeof(Transform) && f.DeclaringType != typeof(MonoBehaviour)) f.SetValue(n, f.GetValue(c));
                 copy.m_Components.Add(n);
-                if (n is Transform t) { copy.m_Transform = t; t.CopyFrom((Transform)c); t.m_Parent = null; t.m_Children.Clear(); }
+                if (n is Transform t) { var s = (Transform)c; copy.m_Transform = t; t.localPosition = s.localPosition; t.localRotation = s.localRotation; t.localScale = s.localScale; }
             }
             foreach (var ch in transform.m_Children) ch.gameObject.Clone(copy.transform);
             if (parent != null) copy.transform.SetParent(parent, false);
