@@ -1,6 +1,7 @@
 // Stands in for the game's own managers and systems (Assembly-CSharp.dll, global namespace): the
 // GameManager and StellarManager singletons and what hangs off them. They hold data; nothing is
-// online and no simulation runs, so both singletons stay null until something creates them.
+// online and no simulation runs (commands sent into a session only set the frame's data). The
+// first scene creates both singletons (GameScenes in Scenes.cs).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -58,9 +59,9 @@ public class SceneLoader
     List<StellarPlayer> _players;
     List<CharacterSpawnData> _spawnData;
 
-    public HashString CurrentStageID { get; private set; }
-    public string CurrentLayoutID { get; private set; }
-    public HashString CurrentGameMode { get; private set; }
+    public HashString CurrentStageID { get; internal set; }
+    public string CurrentLayoutID { get; internal set; }
+    public HashString CurrentGameMode { get; internal set; }
 
     public void LoadLevel(List<StellarPlayer> players, List<CharacterSpawnData> spawnData, HashString stageID, string layoutID, HashString gameMode)
     {
@@ -103,6 +104,16 @@ public class SaveData
 public class SaveManager
 {
     public SaveData Data = new SaveData();
+
+    /// <summary>Keeps <paramref name="time"/> as the stage layout's best lap unless a faster one is kept, then saves.</summary>
+    public void SetBestLapTime(HashString stageID, string layoutID, float time)
+    {
+        int i = Data.BestStageLapTimes.FindIndex(b => b.StageID.Hash == stageID.Hash && b.LayoutID == layoutID);
+        if (i >= 0 && Data.BestStageLapTimes[i].BestTime > 0f && Data.BestStageLapTimes[i].BestTime <= time) return;
+        var best = new BestLevelLapTime { StageID = stageID, LayoutID = layoutID, BestTime = time };
+        if (i >= 0) Data.BestStageLapTimes[i] = best; else Data.BestStageLapTimes.Add(best);
+        Save();
+    }
 
     /// <summary>Writes <see cref="Data"/> to the SaveData file in the persistent data folder, then raises SaveDataSaved.</summary>
     public void Save()
@@ -199,8 +210,21 @@ public class StellarSimulationSystem
     public Frame PredictedFrame { get; set; }
     public Frame VerifiedFrame { get; set; }
 
-    /// <summary>Sends a command into the running session; without one it goes nowhere.</summary>
-    public void SendCommand(DeterministicCommand command) { }
+    /// <summary>Sends a command into the running session: it is logged, and the commands that set
+    /// data run on the predicted frame. Without a session it goes nowhere.</summary>
+    public void SendCommand(DeterministicCommand command)
+    {
+        Debug.Log("[StellarSimulationSystem] SendCommand " + command.GetType().Name);
+        if (PredictedFrame == null) return;
+        switch (command)
+        {
+            case CommandApplyPosition c: c.Execute(PredictedFrame); break;
+            case CommandClearSpeedBoost c: c.Execute(PredictedFrame); break;
+            case CommandAddSpeedBoost c: c.Execute(PredictedFrame); break;
+            case CommandEquipItem c: c.Execute(PredictedFrame); break;
+            case CommandForceReloadStateMachine c: c.Execute(PredictedFrame); break;
+        }
+    }
 
     public StellarCharacterData GetCharacter(EntityRef entity)
     {

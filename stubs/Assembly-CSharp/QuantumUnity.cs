@@ -1,6 +1,7 @@
 // Stands in for the Photon Quantum SDK's Unity side, compiled into the game (Assembly-CSharp.dll):
 // runners, entity views, the session config asset and the event dispatcher. No runner is started
-// here, so there is no session, no view is bound and no event is raised.
+// here, so there is no session; views follow their entities on the predicted frame, and events reach
+// their listeners when raised (Publish).
 using System;
 using System.Collections.Generic;
 using Photon.Deterministic;
@@ -44,6 +45,16 @@ public class EntityView : MonoBehaviour
 
 public class EntityViewUpdater : MonoBehaviour
 {
+    /// <summary>Puts each live view where its entity is on the predicted frame.</summary>
+    void Update()
+    {
+        Frame frame = StellarManager.Instance.SimulationSystem.PredictedFrame;
+        if (frame == null) return;
+        foreach (var view in FindObjectsOfType<EntityView>())
+            if (frame.TryGet(view.EntityRef, out Transform2D t))
+                view.transform.position = new Vector3(t.Position.X.AsFloat, t.Position.Y.AsFloat, view.transform.position.z);
+    }
+
     /// <summary>The live view bound to <paramref name="entityRef"/>, or null.</summary>
     public EntityView GetView(EntityRef entityRef)
     {
@@ -67,5 +78,12 @@ public static class QuantumUnityStaticDispatcherAdapter<TDispatcher, TDispatchab
         bool once = false, bool onlyIfActiveAndEnabled = false, bool onlyIfEntityViewBound = false) where TEvent : TDispatchableBase
     {
         s_handlers.Add((typeof(TEvent), listener, handler));
+    }
+
+    /// <summary>Raises <paramref name="e"/> to the live listeners subscribed to its type.</summary>
+    public static void Publish(TDispatchableBase e)
+    {
+        foreach (var (type, listener, handler) in s_handlers.ToArray())
+            if (type == e.GetType() && listener != null) handler.DynamicInvoke(e);
     }
 }

@@ -1,7 +1,10 @@
 // Stands in for the game's scenes (the game ships them as scene files, not code): what the first
 // scene brings up and keeps across loads (the managers, the stage list, the UI manager and the
-// event system) and what the main menu scene holds (its camera and the menu with its header
-// tabs). The scenes are filled as they load. Data only: nothing here moves or simulates.
+// event system), what the main menu scene holds (its camera and the menu with its header tabs) and
+// what a stage scene holds (its layout loader, camera, training HUD, the local runner's view, and
+// the session's frame with the runner and the training game mode). The scenes are filled as they
+// load. Data only: nothing here moves or simulates.
+using Photon.Deterministic;
 using Quantum;
 using TMPro;
 using UnityEngine;
@@ -43,10 +46,123 @@ public static class GameScenes
         Fill(SceneManager.GetActiveScene().name);
     }
 
+    // A newly loaded scene replaces the last one's simulation: only a stage runs one.
     static void Fill(string scene)
     {
+        var sim = StellarManager.Instance.SimulationSystem;
+        sim.PredictedFrame = sim.VerifiedFrame = null;
+        sim.CurrentPlayers.Clear();
+        StageData stage = StellarManager.Instance.Data.StagesData.Stages.Find(s => s.StageID.Value == scene);
         if (scene == MainMenuScene) MainMenu();
+        else if (stage != null) Stage(stage);
     }
+
+    // A training stage: the layout loader, the match data, the stage camera, the training HUD, and
+    // the session's frame holding the local runner and the training game mode, with the runner's view.
+    static void Stage(StageData stage)
+    {
+        var gm = GameManager.Instance;
+        var stellar = StellarManager.Instance;
+        // A stage loaded by name, not through the scene loader, is its first layout in training.
+        var level = gm.SceneLoader;
+        if (level.CurrentStageID.Hash != stage.StageID.Hash)
+        {
+            level.CurrentStageID = stage.StageID;
+            level.CurrentLayoutID = stage.Layouts[0].LayoutID;
+            level.CurrentGameMode = GameModeID.Training;
+        }
+        var loader = new GameObject("StageLayoutLoader").AddComponent<StellarStageLayoutLoader>();
+        loader.StageData = stage;
+        loader.LayoutID = level.CurrentLayoutID;
+        stellar.DataSystem.MatchData = new MatchData { StageID = stage.StageID, StageLayout = level.CurrentLayoutID };
+        stellar.GameModeSystem.CurrentGameMode = GameModeID.Training;
+
+        Camera camera = MainCamera(true);
+        stellar.CameraSystem.Camera = stellar.CameraSystem.StageCamera = camera;
+        stellar.CameraSystem.CinemachineBrain = camera.gameObject.AddComponent<Cinemachine.CinemachineBrain>();
+
+        var hud = new GameObject("TrainingMatchHUD").AddComponent<TrainingMatchHUD>();
+        hud.gameObject.AddComponent<Canvas>();
+        hud.Chronometer = UI("Chronometer", hud.transform).AddComponent<TrainingMatchHUDChronometer>();
+        hud.Chronometer.transform.localPosition = new Vector3(960f, Screen.height - 100f, 0f);
+        hud.Chronometer.CurrentTimeText = UI("CurrentTime", hud.Chronometer.transform).AddComponent<TextMeshProUGUI>();
+        hud.Chronometer.BestTimeText = UI("BestTime", hud.Chronometer.transform).AddComponent<TextMeshProUGUI>();
+        gm.UIManager.MatchHUD = hud;
+
+        var frame = new Frame();
+        var runner = new EntityRef { Index = 1, Version = 1 };
+        var entityData = new AssetRefGameEntityData { Id = 1 };
+        var stateMachine = new AssetRefStateMachineData { Id = 2 };
+        frame.AddAsset(entityData, new GameEntityData { StateMachineData = stateMachine });
+        frame.AddAsset(stateMachine, new StateMachineData { InitialState = new HashString("Idle") });
+        frame.Set(runner, new Transform2D());
+        frame.Set(runner, new PhysicsBody());
+        frame.Set(runner, new SpeedRunnersCharacter { Rank = 1 });
+        frame.Set(runner, new GameEntity { FacingDirection = 1, GameEntityData = entityData });
+        frame.Set(runner, new StellarCharacter());
+        frame.Set(new EntityRef { Index = 2, Version = 1 }, new TrainingGameModeManager());
+        var sim = stellar.SimulationSystem;
+        sim.PredictedFrame = sim.VerifiedFrame = frame;
+        sim.EntityViewUpdater = new GameObject("EntityViewUpdater").AddComponent<EntityViewUpdater>();
+
+        var view = new GameObject("Runner").AddComponent<EntityView>();
+        view.EntityRef = runner;
+        var character = view.gameObject.AddComponent<StellarCharacterManager>();
+        Costume(view.transform);
+        sim.CurrentPlayers.Add(new PlayerSimulationData
+        {
+            LocalPlayer = true,
+            Characters = { new StellarCharacterData { EntityView = view, StellarCharacterManager = character } },
+        });
+    }
+
+    // The runner's costume: a skinned body on an eight-bone rig, in the costume's material.
+    static void Costume(Transform runner)
+    {
+        const string costume = "SR_CH_Frogman_Costume_01_Skin_01";
+        var bones = new Transform[8];
+        var bindposes = new Matrix4x4[8];
+        string[] names = { "Root_Skl", "Hips_Skl", "Spine_Skl", "Chest_Skl", "Neck_Skl", "Head_Skl", "Arm_L_Skl", "Arm_R_Skl" };
+        for (int i = 0; i < bones.Length; i++)
+        {
+            bones[i] = new GameObject(names[i]).transform;
+            bones[i].SetParent(i == 0 ? runner : bones[i < 6 ? i - 1 : 3], false);
+            bindposes[i] = Matrix4x4.identity;
+        }
+        var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
+        body.transform.SetParent(runner, false);
+        body.sharedMesh = new Mesh { name = "Frogman_Body", vertices = new Vector3[8], bindposes = bindposes };
+        body.bones = bones;
+        var texture = new Texture2D(4, 4) { name = costume + "_BaseColor" };
+        var material = new Material(Shader.Find("Standard")) { name = costume };
+        material.SetTexture("_MainTexture", texture);
+        body.sharedMaterials = new[] { material };
+    }
+
+    // The host's hand on the runner, as the simulation would move it: where it is, and a lap's end.
+
+    /// <summary>Puts the local runner at (x, y) on the frame (its view follows) and returns where it was.</summary>
+    public static Vector2 MoveRunner(float x, float y)
+    {
+        EntityRef runner = StellarManager.Instance.SimulationSystem.CurrentPlayers[0].Characters[0].EntityView.EntityRef;
+        StageFrame().TryGet(runner, out Transform2D was);
+        StageFrame().Set(runner, new Transform2D { Position = new FPVector2 { X = Fp(x), Y = Fp(y) } });
+        return new Vector2(was.Position.X.AsFloat, was.Position.Y.AsFloat);
+    }
+
+    /// <summary>Ends the running lap after <paramref name="seconds"/>: the training game mode holds
+    /// the lap time and the race-end event is raised.</summary>
+    public static unsafe void FinishLap(float seconds)
+    {
+        TrainingGameMode.TryFindTrainingModeManager(StageFrame(), out TrainingGameModeManager* mode);
+        mode->LapTime = Fp(seconds);
+        QuantumUnityStaticDispatcherAdapter<QuantumUnityEventDispatcher, EventBase>.Publish(new EventNotifyRaceEnd());
+    }
+
+    static Frame StageFrame()
+        => StellarManager.Instance.SimulationSystem.PredictedFrame ?? throw new System.InvalidOperationException("no stage is loaded");
+
+    static FP Fp(float value) => new FP { RawValue = (long)(value * 65536f) };
 
     static void MainMenu()
     {

@@ -3,6 +3,7 @@
 // They hold the state the runtime reads and sets; nothing is drawn.
 using System;
 using System.Collections.Generic;
+using Quantum;
 using TankAndHealerStudioAssets;
 using TMPro;
 using UnityEngine;
@@ -90,20 +91,32 @@ public class TrainingMatchHUD : SpeedRunnersMatchHUD
     public TrainingMatchHUDChronometer Chronometer;
 }
 
-/// <summary>The practice-mode lap timer: the running lap time and the best lap.</summary>
+/// <summary>The practice-mode lap timer: the running lap time and the best lap. A lap ends with the
+/// race-end event, at the lap time the training game mode holds; a new best goes into the save data.</summary>
 public class TrainingMatchHUDChronometer : MonoBehaviour
 {
     public TMP_Text CurrentTimeText;
     public TMP_Text BestTimeText;
     float bestTime;
-    float currentTime;
+    float lastKnownLapTime;
+
+    void Start()
+    {
+        QuantumUnityStaticDispatcherAdapter<QuantumUnityEventDispatcher, EventBase>.Subscribe<EventNotifyRaceEnd>(this, OnRaceEnd);
+    }
+
+    unsafe void OnRaceEnd(EventNotifyRaceEnd e)
+    {
+        if (TrainingGameMode.TryFindTrainingModeManager(StellarManager.Instance.SimulationSystem.PredictedFrame, out TrainingGameModeManager* mode))
+            OnLapFinished(mode->LapTime.AsFloat);
+    }
 
     void Update() { OnUpdate(); }
 
     void OnUpdate()
     {
-        currentTime += Time.deltaTime;
-        if (CurrentTimeText != null) CurrentTimeText.text = Format(currentTime);
+        lastKnownLapTime += Time.deltaTime;
+        if (CurrentTimeText != null) CurrentTimeText.text = Format(lastKnownLapTime);
     }
 
     void OnLapFinished(float lapTime)
@@ -112,8 +125,10 @@ public class TrainingMatchHUDChronometer : MonoBehaviour
         {
             bestTime = lapTime;
             UpdateBestTimeText();
+            MatchData match = StellarManager.Instance.DataSystem.MatchData;
+            GameManager.Instance.SaveManager.SetBestLapTime(match.StageID, match.StageLayout, lapTime);
         }
-        currentTime = 0f;
+        lastKnownLapTime = 0f;
     }
 
     void UpdateBestTimeText()

@@ -6,7 +6,8 @@
 // driven by typed commands on stdin. The game's flags (-local, -darty) stay on the command line.
 //   SpeedRunners 2 <install folder> [-local] [-darty]
 // Commands: press [ctrl+][shift+][alt+]<KeyCode> | hold <KeyCode> | release <KeyCode> |
-//           click <x> <y> | type <text> | frames <n> | scene <name> | screen | quit
+//           click <x> <y> | type <text> | frames <n> | scene <name> | screen | quit |
+//           move <x> <y> (the local runner) | lap <seconds> (ends the running lap)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -40,6 +41,7 @@ namespace Game
         private readonly Type _host;
         private readonly Type _keyCode;
         private readonly Type _application;
+        private readonly Type _scenes;
 
         public Player(string installDir, string persistentDataPath)
         {
@@ -54,7 +56,8 @@ namespace Game
             _host.GetProperty("PersistentDataPath").SetValue(null, persistentDataPath);
 
             // The first scene: the game's managers and the main menu.
-            Load("Assembly-CSharp").GetType("GameScenes", true).GetMethod("Start").Invoke(null, null);
+            _scenes = Load("Assembly-CSharp").GetType("GameScenes", true);
+            _scenes.GetMethod("Start").Invoke(null, null);
             Type cheats = Load("Assembly-CSharp").GetTypes().First(t => t.Name == "CheatsManager");
             Type gameObject = core.GetType("UnityEngine.GameObject", true);
             object go = Activator.CreateInstance(gameObject, "CheatsManager");
@@ -104,11 +107,20 @@ namespace Game
                 case "click":
                 {
                     string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    Host("Click", float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture),
-                                  float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
+                    Host("Click", Number(xy[0]), Number(xy[1]));
                     Frames(2);
                     break;
                 }
+                case "move":
+                {
+                    // The local runner on the loaded stage; its view follows on the next frame.
+                    string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    object was = _scenes.GetMethod("MoveRunner").Invoke(null, new object[] { Number(xy[0]), Number(xy[1]) });
+                    output.WriteLine("runner " + was + " -> (" + xy[0] + ", " + xy[1] + ")");
+                    Frames(1);
+                    break;
+                }
+                case "lap": _scenes.GetMethod("FinishLap").Invoke(null, new object[] { Number(arg) }); Frames(1); break;
                 case "type": Host("TypeText", arg); Frames(arg.Length); break;
                 case "frames": Frames(int.Parse(arg)); break;
                 case "scene": Host("LoadScene", arg); break;
@@ -126,6 +138,8 @@ namespace Game
             }
             return !QuitRequested;
         }
+
+        private static float Number(string s) { return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
 
         private static string Modifier(string k)
         {

@@ -1,5 +1,6 @@
 // Stands in for the Unity player that runs a game executable: the host program (stubs/Game) and tests drive the engine through it.
 // Not a Unity API. Input is queued and delivered one item per frame (Input state in Update, then the IMGUI event in OnGUI).
+// The screen it reports is what the last OnGUI pass drew, then the texts the UI components show.
 using System.Collections.Generic;
 using UnityEngine.SceneManagement;
 
@@ -59,10 +60,24 @@ namespace UnityEngine
             GUI.s_Drawn = drawn;
             GuiPass(NewEvent(EventType.Repaint));
             GUI.s_Drawn = null;
+            drawn.AddRange(UIText());
             s_Screen = drawn;
             if (input != null && input.rawType == EventType.MouseUp) GUIUtility.hotControl = 0;
             PlayerLoop.EndFrame();
             Input.EndFrame();
+        }
+
+        // The texts the UI components show (uGUI and TextMeshPro), at their rects.
+        static IEnumerable<string> UIText()
+        {
+            foreach (var g in Object.FindObjectsOfType<UI.Graphic>())
+            {
+                string text = g.GetType().GetProperty("text")?.GetValue(g) as string;
+                if (!(g.transform is RectTransform rt) || string.IsNullOrEmpty(text)) continue;
+                Vector2 size = rt.sizeDelta;
+                yield return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0:0},{1:0},{2:0},{3:0} UI {4}",
+                    rt.position.x - size.x * rt.pivot.x, UnityEngine.Screen.height - rt.position.y - size.y * (1 - rt.pivot.y), size.x, size.y, text);
+            }
         }
 
         static Event NewEvent(EventType type) => new Event(type)

@@ -1,6 +1,6 @@
 // Stands in for Photon Quantum's frame API (quantum.core/quantum.code): entity refs and a frame that
 // stores components per entity, with the filters and lookups the game code and the runtime call.
-// No simulation runs here: a frame only holds what was Set on it, and has no asset database or list heap.
+// No simulation runs here: a frame only holds what was Set on it and the assets added to it, and has no list heap.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -36,6 +36,8 @@ namespace Quantum
     {
         // One unmanaged block per component, so filters can hand out stable pointers as Quantum does.
         readonly Dictionary<Type, Dictionary<EntityRef, IntPtr>> _components = new Dictionary<Type, Dictionary<EntityRef, IntPtr>>();
+        // Assets by their reference (an asset-ref struct, compared by value).
+        readonly Dictionary<object, object> _assets = new Dictionary<object, object>();
 
         public bool Exists(EntityRef entity) => _components.Values.Any(c => c.ContainsKey(entity));
 
@@ -65,10 +67,13 @@ namespace Quantum
         public ComponentFilter<T0, T1> Filter<T0, T1>(ComponentSet without = default(ComponentSet), ComponentSet any = default(ComponentSet)) where T0 : unmanaged where T1 : unmanaged
             => new ComponentFilter<T0, T1>(this);
 
+        /// <summary>Adds an asset to the frame's asset database under its reference.</summary>
+        public void AddAsset(object assetRef, object asset) { _assets[assetRef] = asset; }
+
         public bool TryFindAsset<TRef, TAsset>(TRef assetRef, out TAsset asset) where TAsset : class
         {
-            asset = null;
-            return false;
+            asset = _assets.TryGetValue(assetRef, out object found) ? found as TAsset : null;
+            return asset != null;
         }
 
         public bool TryResolveList<T>(QListPtr<T> ptr, out QList<T> list) where T : unmanaged

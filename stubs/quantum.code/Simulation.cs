@@ -1,5 +1,6 @@
 // Stands in for the game's Quantum simulation code (quantum.code.dll): the components, assets, inputs,
-// commands and events that the game's Unity side and the runtime name. Data only; nothing simulates.
+// commands and events that the game's Unity side and the runtime name. Data only; nothing simulates:
+// the commands that set data write it into the frame they run on.
 using Photon.Deterministic;
 using Quantum.Collections;
 
@@ -176,28 +177,60 @@ namespace Quantum
     public enum InputDirection { Left = 1, Right }
 
     // ── commands ──
-    public class CommandApplyPosition : DeterministicCommand
+    // The commands that set data write it into the entity's components on the frame they run on.
+    public unsafe class CommandApplyPosition : DeterministicCommand
     {
         public EntityRef EntityRef;
         public FPVector2 Position;
         public FPVector2 Velocity;
         public int Direction;
+
+        public void Execute(Frame frame)
+        {
+            Transform2D* transform = frame.Pointer<Transform2D>(EntityRef);
+            PhysicsBody* body = frame.Pointer<PhysicsBody>(EntityRef);
+            GameEntity* entity = frame.Pointer<GameEntity>(EntityRef);
+            if (transform != null) transform->Position = Position;
+            if (body != null) body->Velocity = Velocity;
+            if (entity != null) entity->FacingDirection = Direction;
+        }
     }
 
-    public class CommandClearSpeedBoost : DeterministicCommand { public EntityRef EntityRef; }
+    public unsafe class CommandClearSpeedBoost : DeterministicCommand
+    {
+        public EntityRef EntityRef;
 
-    public class CommandAddSpeedBoost : DeterministicCommand
+        public void Execute(Frame frame)
+        {
+            SpeedRunnersCharacter* character = frame.Pointer<SpeedRunnersCharacter>(EntityRef);
+            if (character != null) character->Boost = FP._0;
+        }
+    }
+
+    public unsafe class CommandAddSpeedBoost : DeterministicCommand
     {
         public EntityRef EntityRef;
         public FP Amount;
+
+        public void Execute(Frame frame)
+        {
+            SpeedRunnersCharacter* character = frame.Pointer<SpeedRunnersCharacter>(EntityRef);
+            if (character != null) character->Boost.RawValue += Amount.RawValue;
+        }
     }
 
     public class CommandUpdateCameraPosition : DeterministicCommand { public EntityRef EntityRef; }
 
-    public class CommandEquipItem : DeterministicCommand
+    public unsafe class CommandEquipItem : DeterministicCommand
     {
         public EntityRef EntityRef;
         public int ItemHash;
+
+        public void Execute(Frame frame)
+        {
+            SpeedRunnersCharacter* character = frame.Pointer<SpeedRunnersCharacter>(EntityRef);
+            if (character != null) character->EquipedItemID = ItemHash;
+        }
     }
 
     public class CommandChangeCharacterState : DeterministicCommand
