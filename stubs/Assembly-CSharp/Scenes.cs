@@ -1,9 +1,10 @@
 // Stands in for the game's scenes (the game ships them as scene files, not code): what the first
-// scene brings up and keeps across loads (the managers, the stage list, the UI manager and the
-// event system), what the main menu scene holds (its camera and the menu with its header tabs) and
-// what a stage scene holds (its layout loader, camera, training HUD, the local runner's view, and
-// the session's frame with the runner and the training game mode). The scenes are filled as they
-// load. Data only: nothing here moves or simulates.
+// scene brings up and keeps across loads (the managers, the stage list, the rating data, the UI
+// manager and the event system), what the main menu scene holds (its camera and the menu with its
+// header tabs) and what a stage scene holds (its layout loader, camera, training HUD, the local
+// runner's view, and the session's frame with the runner and the training game mode). The scenes
+// are filled as they load. Data only: nothing simulates; the host moves the runner and ends a lap
+// (MoveRunner, FinishLap) where the simulation would.
 using Photon.Deterministic;
 using Quantum;
 using TMPro;
@@ -116,7 +117,7 @@ public static class GameScenes
         });
     }
 
-    // The runner's costume: a skinned body on an eight-bone rig, in the costume's material.
+    // The runner's costume: a skinned body on an eight-bone chain, in the costume's material.
     static void Costume(Transform runner)
     {
         const string costume = "SR_CH_Frogman_Costume_01_Skin_01";
@@ -126,7 +127,7 @@ public static class GameScenes
         for (int i = 0; i < bones.Length; i++)
         {
             bones[i] = new GameObject(names[i]).transform;
-            bones[i].SetParent(i == 0 ? runner : bones[i < 6 ? i - 1 : 3], false);
+            bones[i].SetParent(i == 0 ? runner : bones[i - 1], false);
             bindposes[i] = Matrix4x4.identity;
         }
         var body = new GameObject("Body").AddComponent<SkinnedMeshRenderer>();
@@ -138,8 +139,6 @@ public static class GameScenes
         material.SetTexture("_MainTexture", texture);
         body.sharedMaterials = new[] { material };
     }
-
-    // The host's hand on the runner, as the simulation would move it: where it is, and a lap's end.
 
     /// <summary>Puts the local runner at (x, y) on the frame (its view follows) and returns where it was.</summary>
     public static Vector2 MoveRunner(float x, float y)

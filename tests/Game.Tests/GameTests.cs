@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Xunit;
 
 namespace Game.Tests
@@ -18,6 +19,14 @@ namespace Game.Tests
             return new Player(install, Path.Combine(Path.GetDirectoryName(install), "persistent"));
         }
 
+        // Types the lines on the game's stdin and returns what they printed.
+        private static string Commands(Player player, params string[] lines)
+        {
+            var output = new StringWriter();
+            foreach (string line in lines) player.Command(line, output);
+            return output.ToString();
+        }
+
         private static object Call(Assembly asm, string type, string method, params object[] args)
         {
             return asm.GetType(type, true).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
@@ -30,14 +39,6 @@ namespace Game.Tests
             return ((Array)get.MakeGenericMethod(mb).Invoke(gameObject, null)).Cast<object>().ToArray();
         }
 
-        private static object NewObject(Player player, string name, Type component)
-        {
-            Type goType = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.GameObject", true);
-            object go = Activator.CreateInstance(goType, name);
-            goType.GetMethods().First(m => m.Name == "AddComponent" && m.IsGenericMethodDefinition).MakeGenericMethod(component).Invoke(go, null);
-            return go;
-        }
-
         [Fact]
         public void PatchedAwakeStartsTheRuntimeOnceAndUpdateReadsAForceFiredBind()
         {
@@ -45,7 +46,6 @@ namespace Game.Tests
             using var log = new ConsoleLog();
             Player player = Start(_game.Copy());
             Assembly runtime = player.Load("Dart.Runtime");
-            Assembly game = player.Load("Assembly-CSharp");
 
             object net = runtime.GetType("Dart.Runtime.DartNet", true).GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             object host = net.GetType().GetProperty("gameObject").GetValue(net);
@@ -59,14 +59,55 @@ namespace Game.Tests
             Assert.Equal(68, Components(player, host).Length);
 
             // Practice: a stage is loaded and no Photon room is joined (the runtime caches that
-            // for half a second). Bind 4 (clear PB) is force-fired for one frame; the patched
-            // Update reads it once.
-            player.Command("scene Practice", TextWriter.Null);
-            NewObject(player, "Stage", game.GetTypes().First(t => t.Name == "StellarStageLayoutLoader"));
-            player.Frames(40);
+            // for half a second), and a lap has set the stage's best in the save data. Bind 4
+            // (clear PB) is force-fired for one frame; the patched Update reads it once.
+            Commands(player, "scene Metro", "frames 40", "lap 41");
             Call(runtime, "Dart.Runtime.DartKeyBinds", "RequestForceFire", 4);
             player.Frames(3);
             Assert.Single(log.Text.Split('\n'), l => l.Contains("[DART] '1' pressed -> attempting ResetCurrentPB"));
+            Assert.Contains("[DART] ResetPB: cleared PB for current stage/layout and saved", log.Text);
+        }
+
+        [Fact]
+        public void PracticeBindsCaptureIntoEachSlotAndRestoreTheRunnerThere()
+        {
+            using var log = new ConsoleLog();
+            Player player = Start(_game.Copy());
+            // F2 → Practice: save state on Q, load state on R, cycle slot on N.
+            Commands(player, "scene Metro", "frames 30", "press F2", "click 600 675", "click 1360 237", "press Q",
+                "click 1360 277", "press R", "click 1360 317", "press N", "press F2", "frames 40");
+
+            // Slot 1 holds the spawn, slot 2 the runner moved away from it.
+            Commands(player, "press Q", "press N", "move 2 2", "press Q", "press N", "press R");
+            Assert.Contains("runner (0.00, 0.00) -> (9, 9)", Commands(player, "move 9 9"));
+            Commands(player, "press N", "press R");
+            Assert.Contains("runner (2.00, 2.00) -> (9, 9)", Commands(player, "move 9 9"));
+            Assert.Contains("[DART] R -> savestate restored", log.Text);
+        }
+
+        [Fact]
+        public void AChallengeMadeInTheEditorIsPlayedToAFinishWithAPbARunForTheBotAndAGhost()
+        {
+            using var bot = new Bot();
+            bot.Command("link 76561198000000001 Tester");
+            using var log = new ConsoleLog();
+            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", bot.TcpPort.ToString());
+            Player player = Start(_game.Copy());
+            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", "9");
+            for (int i = 0; i < 1000 && !log.Text.Contains("<< LINK_ACK"); i++) { player.Frames(1); Thread.Sleep(10); }
+
+            // F2 → Challenges: Restart Run on T, Create Challenge; then the editor with the panel closed:
+            // spawn here, the finish box at (30, 10), a kill zone at (15, 0), a name, save.
+            Commands(player, "scene Metro", "frames 30", "press F2", "click 600 372", "click 1141 142", "press T", "click 1095 181", "frames 10", "press F2",
+                "click 724 121", "frames 10", "move 30 10", "click 959 121", "move 15 0", "click 1195 121", "click 892 86", "type Roof", "click 959 193");
+            // Saved → the challenge: its map loads and waits for T; the run leaves the spawn and ends in the box.
+            Commands(player, "click 1056 229", "click 829 385", "frames 60", "press F2", "press T", "frames 30", "move 5 5", "frames 30", "move 30 10", "frames 200");
+
+            string screen = string.Join("\n", player.Screen());
+            Assert.Contains("Label PB!", screen);
+            Assert.Contains("My PB ghost", screen);
+            for (int i = 0; i < 100 && !bot.Log.Contains(">> CHALLENGE_RUN id="); i++) Thread.Sleep(100);
+            Assert.Contains(">> CHALLENGE_RUN id=", bot.Log);
         }
 
         [Theory]

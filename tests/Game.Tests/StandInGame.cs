@@ -1,8 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.Loader;
+using System.Text;
+using System.Threading;
 using Xunit;
 
 namespace Game.Tests
@@ -15,12 +20,19 @@ namespace Game.Tests
         public readonly string Install;
         public readonly string PatchOutput;
 
-        public PatchedGame()
+        public static readonly string Repo = FindRepo();
+
+        private static string FindRepo()
         {
             var repo = new DirectoryInfo(AppContext.BaseDirectory);
             while (!File.Exists(Path.Combine(repo.FullName, "DART.sln"))) repo = repo.Parent;
+            return repo.FullName;
+        }
+
+        public PatchedGame()
+        {
             Install = Path.Combine(Root, "game");
-            Temp.CopyDir(Path.Combine(repo.FullName, "out", "steamapps", "common", "Speedrunners 2 King of Speed"), Install);
+            Temp.CopyDir(Path.Combine(Repo, "out", "steamapps", "common", "Speedrunners 2 King of Speed"), Install);
 
             // Run outside the test folder: the patcher's resolver also looks in the working directory,
             // and the tests' folder holds the unpatched stand-in assemblies.
@@ -50,6 +62,42 @@ namespace Game.Tests
         }
 
         public void Dispose() { try { Directory.Delete(Root, true); } catch { } }
+    }
+
+    // The bot stand-in (stubs/BotServer) on free loopback ports: its console is typed to and its log read.
+    public sealed class Bot : IDisposable
+    {
+        public readonly int TcpPort = FreePort();
+        private readonly Process _p;
+        private readonly StringBuilder _log = new StringBuilder();
+
+        public Bot()
+        {
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
+            string dll = Directory.GetFiles(Path.Combine(PatchedGame.Repo, "stubs", "BotServer", "bin"), "BotServer.dll", SearchOption.AllDirectories)
+                .OrderByDescending(File.GetLastWriteTimeUtc).First();
+            foreach (string a in new[] { dll, "--tcp", TcpPort.ToString(), "--http", FreePort().ToString(), "--files", Temp.NewDir() })
+                psi.ArgumentList.Add(a);
+            _p = Process.Start(psi);
+            _p.OutputDataReceived += (s, e) => { lock (_log) _log.AppendLine(e.Data); };
+            _p.BeginOutputReadLine();
+            for (int i = 0; i < 300 && !Log.Contains("bot stand-in: tcp"); i++) Thread.Sleep(100);
+        }
+
+        public string Log { get { lock (_log) return _log.ToString(); } }
+
+        public void Command(string line) { _p.StandardInput.WriteLine(line); }
+
+        private static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public void Dispose() { _p.Kill(); _p.Dispose(); }
     }
 
     public static class Temp
