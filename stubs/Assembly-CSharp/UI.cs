@@ -42,7 +42,7 @@ public class MainMenuHeader : MonoBehaviour
     }
 }
 
-/// <summary>Keyboard and pad navigation over the child elements, which it lines up in a row along the top of the screen.</summary>
+/// <summary>Navigation over the child elements (the current one); Initialize takes them in, in a row along the top of the screen.</summary>
 public class UINavigator : MonoBehaviour
 {
     public int CurrentIndex;
