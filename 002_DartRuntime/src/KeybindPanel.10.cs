@@ -443,13 +443,14 @@ internal sealed partial class KeybindPanel : MonoBehaviour {
 
         // Refresh button on its own row, full width
         string btnLabel = (board != null && board.Loading) ? "Loading…" : "Refresh";
-        // The button is greyed out while a fetch runs. GUI.enabled is reset right after, or every
-        // later control this frame would also be disabled.
-        GUI.enabled = (board != null && !board.Loading);
+        // The button is greyed out while a fetch runs. GUI.enabled is set back to the caller's
+        // value right after, or every later control this frame would also be disabled.
+        bool prevEnabled = GUI.enabled;
+        GUI.enabled = prevEnabled && (board != null && !board.Loading);
         if (TintedButton(new Rect(ix, iy, iw, BtnH), btnLabel, false, "btn_lb_refresh")) {
             try { if (board != null) board.Refresh(); } catch { }
         }
-        GUI.enabled = true;
+        GUI.enabled = prevEnabled;
         // Advances by RowH plus 8 even though the button is BtnH tall.
         iy += RowH + 8f;
 

@@ -376,14 +376,15 @@ internal sealed partial class KeybindPanel : MonoBehaviour
         }
 
         // Confirm selects the focused group in the sidebar zone. In the item zone it only sets
-        // _activatePending for the focused item and starts the capture grace period.
+        // _activatePending for the focused item and starts the capture grace period; not while
+        // a modal popup is open, whose own controls take the key.
         if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.JoystickButton0))
         {
             if (_focusZone == 1)
             {
                 SetActiveNav(_sidebarFocus);
             }
-            else if (_focusIndex >= 0)
+            else if (_focusIndex >= 0 && !AnyModalPopupOpen())
             {
                 _activatePending = true;
                 _captureGraceUntilFrame = Time.frameCount + 1;

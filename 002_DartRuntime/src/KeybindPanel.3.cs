@@ -245,8 +245,9 @@ namespace Dart.Runtime {
             else              { label = "Join queue";  }
 
             // The button is usable only when linked, connected and not in a match. GUI.enabled is
-            // set back to true afterwards so the controls that follow stay enabled.
-            GUI.enabled = linked && net && !inMatch;
+            // set back to the caller's value afterwards, so a popup's block on the panel stays.
+            bool prevEnabled = GUI.enabled;
+            GUI.enabled = prevEnabled && linked && net && !inMatch;
             Rect qbRect = new Rect(r.x, r.y, r.width, QueueBtnH);
             // inQueue is passed as the highlight flag, so the button is tinted while queued. A
             // true return means it was clicked this event.
@@ -257,7 +258,7 @@ namespace Dart.Runtime {
                     if (inQueue) DartNet.Notify("DEQUEUE"); else DartNet.Notify("ENQUEUE");
                 } catch (Exception ex) { Debug.LogWarning("[KeybindPanel] queue cycle: " + ex.Message); }
             }
-            GUI.enabled = true;
+            GUI.enabled = prevEnabled;
 
             // A value of -1 marks "no timer" and fails the > 0 check.
             if (inQueue && s_queueEnteredAt > 0f) {

@@ -15,6 +15,8 @@ namespace Dart.Runtime
     {
         float DrawChallengesCard(float x, float y, float w)
         {
+            // The caller's GUI.enabled (off under a popup) is ANDed into each gate and restored after.
+            bool prevEnabled = GUI.enabled;
             if (DartNet.Instance == null || !DartNet.Instance.IsLinked)
             {
                 Rect r = DrawSubCard(x, y, w, 220f, "CHALLENGES");
@@ -38,13 +40,13 @@ namespace Dart.Runtime
                 bool _copiedFlash = _stubCopiedAtUnscaled > 0f && (Time.unscaledTime - _stubCopiedAtUnscaled) < 1.5f;
                 string _copyLbl = !_hasAnyToken ? "Copy link code (connecting...)"
                                                 : (_copiedFlash ? "Copied!" : (HasLinkCode ? "Copy link code: " + _link : "Copy Steam ID"));
-                GUI.enabled = _hasAnyToken;
+                GUI.enabled = prevEnabled && _hasAnyToken;
                 if (DartPopupChrome.DrawFlatButton(new Rect(r.x + 30f, _by, _bw, PageHeaderH), _copyLbl, true))
                 {
                     try { GUIUtility.systemCopyBuffer = _link; _stubCopiedAtUnscaled = Time.unscaledTime; }
                     catch (Exception ex) { Debug.LogWarning("[KeybindPanel] stub copy: " + ex.Message); }
                 }
-                GUI.enabled = true;
+                GUI.enabled = prevEnabled;
                 if (DartPopupChrome.DrawFlatButton(new Rect(r.x + 30f + _bw + 12f, _by, _bw, PageHeaderH), "Join Discord", false))
                 {
                     try { Application.OpenURL(K_DiscordInviteUrl); }
@@ -70,7 +72,7 @@ namespace Dart.Runtime
             bool inRun = run != null && (run.Mode == DartChallengeRun.ModeKind.Attempting || run.Mode == DartChallengeRun.ModeKind.Editing);
             Rect leaveRect = new Rect(r2.x + r2.width - 100f, bindRowTop, 100f, ChalItemH);
             Color prevBg = GUI.backgroundColor;
-            GUI.enabled = inRun;
+            GUI.enabled = prevEnabled && inRun;
             GUI.backgroundColor = inRun ? new Color(0.7f, 0.22f, 0.22f, 1f) : new Color(0.35f, 0.15f, 0.15f, 1f);
             if (TintedButton(leaveRect, "Leave", true, "chal_leave"))
             {
@@ -78,7 +80,7 @@ namespace Dart.Runtime
                 catch (Exception ex) { Debug.LogWarning("[KeybindPanel] chal_leave: " + ex.Message); }
             }
             GUI.backgroundColor = prevBg;
-            GUI.enabled = true;
+            GUI.enabled = prevEnabled;
 
             // ── Create Challenge button (only available in practice, outside a run) ───
             DartChallengeRun cr = DartChallengeRun.Instance;
@@ -91,10 +93,10 @@ namespace Dart.Runtime
                 else if (!canCreate) createLbl = "Create Challenge (enter practice first)";
             }
             float createY = bindRowTop + ChalItemH + 8f;
-            GUI.enabled = canCreate;
+            GUI.enabled = prevEnabled && canCreate;
             if (TintedButton(new Rect(r2.x, createY, r2.width, BtnH), createLbl, false, "chal_create") && cr != null)
                 cr.BeginCreate();
-            GUI.enabled = true;
+            GUI.enabled = prevEnabled;
             y += GetSubCardHeight(chBindRowH) + 6f;
 
             // ── Tab selector (3 tabs — completion counters are drawn to their right) ───
@@ -249,6 +251,8 @@ namespace Dart.Runtime
             s_chalMapsScrollY = Mathf.Clamp(s_chalMapsScrollY, 0f, mapsMaxScroll);
 
             float innerW = mapsMaxScroll > 0.5f ? w - 6f - 4f : w;
+            // Under the trophy popup the list takes no clicks.
+            if (!string.IsNullOrEmpty(s_chalPopupId)) GUI.enabled = false;
             GUI.BeginGroup(listRect, GUIContent.none, GUIStyle.none);
             float mapY = -s_chalMapsScrollY;
             for (int mi = 0; mi < s_chalMaps.Length; mi++)
@@ -262,6 +266,7 @@ namespace Dart.Runtime
                 mapY += blockH + 2f;
             }
             GUI.EndGroup();
+            GUI.enabled = prevEnabled;
 
             // Scroll wheel handling for the virtualized list — BeginGroup doesn't intercept Event.current,
             // so we keep the manual handler.

@@ -150,15 +150,15 @@ namespace Dart.Runtime
                 bool canPrev = page > 0;
                 bool canNext = page < pageCount - 1;
                 // Disabling the button greys it out and blocks its click at the first or last
-                // page. GUI.enabled is set back to true afterwards so controls drawn later are not
-                // left disabled.
-                GUI.enabled = canPrev;
+                // page. GUI.enabled is set back to the caller's value afterwards.
+                bool prevEnabled = GUI.enabled;
+                GUI.enabled = prevEnabled && canPrev;
                 // The click only writes the new page to s_chalMapPage; the grid above was already
                 // drawn this pass, so the change shows on the next GUI pass.
                 if (TintedButton(new Rect(groupX - SkinExtraRowH - 4f, pagerY - 2f, SkinExtraRowH, 22f), "◀", primary: false, id: "chal_page_prev_" + def.MapKey)) s_chalMapPage[def.MapKey] = Mathf.Max(0, page - 1);
-                GUI.enabled = canNext;
+                GUI.enabled = prevEnabled && canNext;
                 if (TintedButton(new Rect(groupX + ctlW + 4f, pagerY - 2f, SkinExtraRowH, 22f), "▶", primary: false, id: "chal_page_next_" + def.MapKey)) s_chalMapPage[def.MapKey] = Mathf.Min(pageCount - 1, page + 1);
-                GUI.enabled = true;
+                GUI.enabled = prevEnabled;
 
                 // Page counter + total challenge count between the pager buttons.
                 var pageInfoR = new Rect(groupX, pagerY, ctlW, 22f);
@@ -345,8 +345,8 @@ namespace Dart.Runtime
             }
 
             // Click-to-load: the left mouse-down over the tile is consumed so
-            // nothing underneath reacts to it.
-            if (ev != null && ev.type == EventType.MouseDown && ev.button == 0 && r.Contains(ev.mousePosition))
+            // nothing underneath reacts to it. A disabled GUI (a popup is open) takes no click.
+            if (GUI.enabled && ev != null && ev.type == EventType.MouseDown && ev.button == 0 && r.Contains(ev.mousePosition))
             {
                 // The left mouse-down over the tile is consumed, so this returns true only once
                 // per press.

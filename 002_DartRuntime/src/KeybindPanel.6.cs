@@ -263,9 +263,10 @@ namespace Dart.Runtime
                                         : "Publish to User Created";
 
                 float row1Y = actY - SkinExtraRowH - 8f;
-                // GUI.enabled greys out and blocks the Publish button; it is set back to true on
-                // both paths so the buttons after it stay clickable.
-                GUI.enabled = pbCovered && linked && !quotaFull && !alreadyPublished;
+                // GUI.enabled greys out and blocks the Publish button; it is set back to the
+                // caller's value on both paths so the buttons after it stay as they were.
+                bool prevEnabled = GUI.enabled;
+                GUI.enabled = prevEnabled && pbCovered && linked && !quotaFull && !alreadyPublished;
                 // The && means TryPublishLocalChallenge runs only on a click, and a successful
                 // publish closes the popup, switches to the User Created tab and asks for a fresh
                 // list.
@@ -276,10 +277,10 @@ namespace Dart.Runtime
                     SetChalTab(ChalTab.UserCreated);
                     var userChal = DartUserChallenges.Instance;
                     if (userChal != null) userChal.RequestRefresh();
-                    GUI.enabled = true;
+                    GUI.enabled = prevEnabled;
                     return;
                 }
-                GUI.enabled = true;
+                GUI.enabled = prevEnabled;
 
                 if (TintedButton(new Rect(actX, actY, 90f, SkinExtraRowH), "Edit", false, "chal_edit"))
                 {

@@ -278,6 +278,8 @@ namespace Dart.Runtime
             else contentH = 116f;
 
             Rect sCard = DrawSubCard(x, y, w, contentH, "SET", CardId.Activity);
+            // The caller's GUI.enabled (off under a popup) is ANDed into each gate and restored after.
+            bool enabled = GUI.enabled;
             float sx = sCard.x, sy = sCard.y, sw = sCard.width;
 
             // Opponent row
@@ -379,9 +381,8 @@ namespace Dart.Runtime
                         bool isNone = bi == total - 1;
                         string region = isNone ? "" : shared[bi];
                         string label = isNone ? "No preference" : DartBridge.PrettyRegion(region);
-                        // Picking is disabled until the account is linked. GUI.enabled is reset to
-                        // true after each button, not to the value it had before the grid.
-                        GUI.enabled = linked;
+                        // Picking is disabled until the account is linked.
+                        GUI.enabled = enabled && linked;
                         bool clicked = isNone
                             ? TintedButton(new Rect(bx, by, bw, BtnH), label, false, "btn_region_pick_none")
                             : GreenButton(new Rect(bx, by, bw, BtnH), label, "btn_region_pick_" + region);
@@ -392,7 +393,7 @@ namespace Dart.Runtime
                             string choice = isNone ? "__none__" : region.Replace(' ', '_');
                             DartNet.Notify("REGION_PICK choice=" + choice);
                         }
-                        GUI.enabled = true;
+                        GUI.enabled = enabled;
                     }
                     sy += 38f * pickRows;
                     GUI.Label(new Rect(sx, sy, sw, RowH), "Pick the region you want to play this set on.", _stySmall);
@@ -402,12 +403,12 @@ namespace Dart.Runtime
                 float halfW = (sw - 8f) * 0.5f;
                 // Call Admin and Call Time stay available while picking, gated only by the link
                 // status.
-                GUI.enabled = linked;
+                GUI.enabled = enabled && linked;
                 if (TintedButton(new Rect(sx, actY, halfW, BtnH), "Call Admin", false, "btn_set_admin_pick"))
                     DartNet.Notify("SET_ACTION action=call_admin");
                 if (TintedButton(new Rect(sx + halfW + 8f, actY, halfW, BtnH), "Call Time", false, "btn_set_time_pick"))
                     DartNet.Notify("SET_ACTION action=call_time");
-                GUI.enabled = true;
+                GUI.enabled = enabled;
             }
             else if (regionState == "locked")
             {
@@ -419,20 +420,20 @@ namespace Dart.Runtime
                 float halfW = (sw - 8f) * 0.5f;
 
                 // Lobby row
-                GUI.enabled = linked && !busy && !isGuest;
+                GUI.enabled = enabled && linked && !busy && !isGuest;
                 string createLabel = isGuest ? (string.IsNullOrEmpty(hostName) ? "Host has the lobby" : hostName + " hosts") : "Create Lobby";
                 if (GreenButton(new Rect(sx, sy, halfW, BtnH), createLabel, "btn_lobby_create"))
                     DartNet.Notify("MAKE_LOBBY");
                 // Join needs a lobby code offered by the bot, a linked account and no current
                 // game.
-                GUI.enabled = linked && haveOffer && !busy;
+                GUI.enabled = enabled && linked && haveOffer && !busy;
                 if (GreenButton(new Rect(sx + halfW + 8f, sy, halfW, BtnH), "Join Lobby", "btn_lobby_join"))
                     DartNet.Notify("JOIN_OPPONENT_LOBBY");
-                GUI.enabled = true;
+                GUI.enabled = enabled;
                 sy += 38f;
 
                 // Result and admin rows
-                GUI.enabled = linked;
+                GUI.enabled = enabled && linked;
                 // Submit Result is drawn tinted to mark it as the primary action; all four set
                 // actions are sent as SET_ACTION commands with no extra text.
                 if (TintedButton(new Rect(sx, sy, halfW, BtnH), "Submit Result", true, "btn_set_submit"))
@@ -444,7 +445,7 @@ namespace Dart.Runtime
                     DartNet.Notify("SET_ACTION action=call_admin");
                 if (TintedButton(new Rect(sx + halfW + 8f, sy, halfW, BtnH), "Call Time", false, "btn_set_time"))
                     DartNet.Notify("SET_ACTION action=call_time");
-                GUI.enabled = true;
+                GUI.enabled = enabled;
                 sy += 38f;
 
                 // Only one hint line is shown: a pending offer first, then the busy warning,

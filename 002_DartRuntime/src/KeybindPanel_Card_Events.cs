@@ -244,13 +244,14 @@ namespace Dart.Runtime {
             GUI.Label(new Rect(x0, y0b, cw, CardTitleH), "<b>EVENT LEADERBOARD</b>", _stySection);
             y0b += ChalItemH;
             string evlbLabel = (evlb != null && evlb.Loading) ? "Loading…" : "Refresh";
-            // The button is disabled while loading. GUI.enabled is reset straight after so later
-            // controls are not greyed out.
-            GUI.enabled = evlb != null && !evlb.Loading;
+            // The button is disabled while loading. GUI.enabled is set back to the caller's value
+            // straight after so later controls are not greyed out.
+            bool prevEnabled = GUI.enabled;
+            GUI.enabled = prevEnabled && evlb != null && !evlb.Loading;
             if (TintedButton(new Rect(x0, y0b, cw, BtnH), evlbLabel, false, "btn_evlb_refresh")) {
                 try { if (evlb != null) evlb.Refresh(); } catch { }
             }
-            GUI.enabled = true;
+            GUI.enabled = prevEnabled;
             y0b += 40f;
             const float EWP  = 46f;
             const float EPEW = 80f;

@@ -13,7 +13,7 @@ namespace Game.Tests
 
         public GameTests(PatchedGame game) { _game = game; }
 
-        private static Player Start(string install)
+        internal static Player Start(string install)
         {
             return new Player(install, Path.Combine(Path.GetDirectoryName(install), "persistent"));
         }

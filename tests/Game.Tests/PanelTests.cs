@@ -1,0 +1,110 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Reflection;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The settings panel and its popups in the patched game, driven as a player drives it.
+    [Collection("game")]
+    public sealed class PanelTests
+    {
+        private readonly PatchedGame _game;
+
+        public PanelTests(PatchedGame game) { _game = game; }
+
+        // A screen line's rect, "x,y,w,h".
+        private static float[] Parse(string line)
+        {
+            return line.Split(' ')[0].Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+        }
+
+        // The rect of the first thing drawn last pass whose line ends with the text.
+        private static float[] Rect(Player player, string text)
+        {
+            return Parse(player.Screen().First(l => l.EndsWith(text)));
+        }
+
+        private static void Click(Player player, float x, float y)
+        {
+            player.Command(FormattableString.Invariant($"click {x} {y}"), TextWriter.Null);
+        }
+
+        private static void ClickOn(Player player, string text)
+        {
+            float[] r = Rect(player, text);
+            Click(player, r[0] + r[2] / 2, r[1] + r[3] / 2);
+        }
+
+        private static void Do(Player player, params string[] commands)
+        {
+            foreach (string c in commands) player.Command(c, TextWriter.Null);
+        }
+
+        [Fact]
+        public void A_click_and_Enter_in_the_preset_name_popup_reach_the_popup_and_not_the_panel_beneath()
+        {
+            using var log = new ConsoleLog();
+            Player player = GameTests.Start(_game.Copy());
+            Do(player, "frames 30", "press F2");
+            ClickOn(player, "Label <color=#FFFFFFA8>Optimizations</color>");
+            // Keyboard focus goes to the page's first button, the DART preset.
+            Do(player, "press RightArrow");
+            ClickOn(player, "Button + Save as own preset");
+
+            // The popup's Name field lies over the "Disable shadows" bind button of the page.
+            float rowY = Rect(player, "Label Disable shadows")[1];
+            float[] bind = player.Screen().Where(l => l.EndsWith("Button None")).Select(Parse).First(r => r[1] == rowY);
+            Click(player, bind[0] + bind[2] / 2, bind[1] + bind[3] / 2);
+            Do(player, "type abc", "press Return");
+
+            Assert.Contains("[DartPresets] saved custom 'abc'", log.Text);
+            Assert.DoesNotContain(player.Screen(), l => l.EndsWith("Button Return"));
+            // Only the start-up preset: Enter did not also press the focused DART button.
+            Assert.Single(log.Text.Split('\n'), l => l.Contains("[DartPresets] applied 'DART'"));
+        }
+
+        [Fact]
+        public void Under_the_challenge_popup_a_click_reaches_its_button_and_not_the_map_thumbnail_beneath()
+        {
+            // The bot end of the bridge links the player, which the Challenges page needs.
+            var bot = new TcpListener(IPAddress.Loopback, 0);
+            bot.Start();
+            string oldPort = Environment.GetEnvironmentVariable("DART_BRIDGE_PORT");
+            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", ((IPEndPoint)bot.LocalEndpoint).Port.ToString());
+            try
+            {
+                using var log = new ConsoleLog();
+                Player player = GameTests.Start(_game.Copy());
+                using TcpClient conn = bot.AcceptTcpClient();
+                new StreamWriter(conn.GetStream()) { AutoFlush = true }.WriteLine("LINK_ACK Tester uid=1");
+                Assembly runtime = player.Load("Dart.Runtime");
+                MethodInfo create = runtime.GetType("Dart.Runtime.DartChallenges", true).GetMethod("Create", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                ParameterInfo[] p = create.GetParameters();
+                object corner = Activator.CreateInstance(p[2].ParameterType);
+                create.Invoke(null, new[] { "MetroStageData/A", "Roof run", corner, corner, new byte[60], false, Activator.CreateInstance(p[6].ParameterType) });
+                Do(player, "press F2");
+                ClickOn(player, "Label <color=#FFFFFFA8>Challenges</color>");
+                for (int i = 0; i < 100 && !player.Screen().Any(l => l.EndsWith("Button Saved")); i++) { Thread.Sleep(20); player.Frames(1); }
+                ClickOn(player, "Button Saved");
+                ClickOn(player, "Button ★");
+                // The foot of Rename lies over the Genetics Lab A thumbnail, left of the map's name.
+                float[] rename = Rect(player, "Button Rename");
+                Click(player, rename[0] + rename[2] / 2, rename[1] + rename[3] - 2);
+
+                Assert.Contains(player.Screen(), l => l.EndsWith("TextField Roof run"));
+                Assert.DoesNotContain("[DartMapLoader] GameManager/SceneLoader not ready", log.Text);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", oldPort);
+                bot.Stop();
+            }
+        }
+    }
+}
