@@ -97,10 +97,10 @@ namespace Dart.Runtime
         public const int Bind_LoadSSRoyaleB       = 185;
         public const int Bind_LoadSwiftPeaks      = 186;
         public const int Bind_LoadSwiftPeaksB     = 187;
-        public const int Bind_LoadForestA         = 210;
-        public const int Bind_LoadForestB         = 211;
-        public const int Bind_LoadMoonA           = 212;
-        public const int Bind_LoadMoonB           = 213;
+        public const int Bind_LoadForestA         = 168;
+        public const int Bind_LoadForestB         = 169;
+        public const int Bind_LoadMoonA           = 170;
+        public const int Bind_LoadMoonB           = 171;
         public const int Bind_ReturnMenu          = 188;  // Return to main menu
         public const int Bind_Opt_LowShadows      = 190;
         public const int Bind_Opt_MildLod         = 191;

@@ -37,10 +37,10 @@ namespace Dart.Runtime
             (185, StageID.SSRoyale,     1),
             (186, StageID.SwiftPeaks,   0),
             (187, StageID.SwiftPeaks,   1),
-            (210, StageID.Forest,       0),
-            (211, StageID.Forest,       1),
-            (212, StageID.Moon,         0),
-            (213, StageID.Moon,         1),
+            (168, StageID.Forest,       0),
+            (169, StageID.Forest,       1),
+            (170, StageID.Moon,         0),
+            (171, StageID.Moon,         1),
         };
 
         /// <summary>

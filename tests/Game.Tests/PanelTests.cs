@@ -70,6 +70,28 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void A_key_bound_to_the_second_custom_preset_applies_it_and_loads_no_map()
+        {
+            using var log = new ConsoleLog();
+            Player player = GameTests.Start(_game.Copy());
+            Type presets = player.Load("Dart.Runtime").GetType("Dart.Runtime.DartPresets", true);
+            foreach (string name in new[] { "one", "two" }) presets.GetMethod("SaveCurrentAs").Invoke(null, new object[] { name });
+
+            Do(player, "frames 30", "press F2");
+            ClickOn(player, "Label <color=#FFFFFFA8>Optimizations</color>");
+            // The hotkey cell of custom preset 2: its bind button sits right of its name.
+            float[] label = Rect(player, "Label two");
+            float[] bind = player.Screen().Where(l => l.EndsWith("Button None")).Select(Parse).First(r => r[1] == label[1] && r[0] > label[0]);
+            Click(player, bind[0] + bind[2] / 2, bind[1] + bind[3] / 2);
+            Do(player, "press H", "frames 30");
+            Assert.Contains(player.Screen(), l => l.Contains("Preset: Custom 2 → H"));
+            Do(player, "press Escape", "frames 30", "press H", "frames 5");
+
+            Assert.Contains("[DartPresets] applied custom 'two'", log.Text);
+            Assert.DoesNotContain("[DartMapLoader] GameManager/SceneLoader not ready", log.Text);
+        }
+
+        [Fact]
         public void Under_the_challenge_popup_a_click_reaches_its_button_and_not_the_map_thumbnail_beneath()
         {
             // The bot end of the bridge links the player, which the Challenges page needs.
