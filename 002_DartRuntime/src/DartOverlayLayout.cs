@@ -196,11 +196,12 @@ namespace Dart.Runtime
             // Runs for every event type so the mouse events reach it.
             if (EditMode)
             {
-                // HandleEdit updates p, s and crop in place. The results are kept in memory on
-                // every event, but settings are written only on MouseUp inside HandleEdit.
+                // HandleEdit updates p, s and crop in place. The results of the overlay being
+                // dragged are kept in memory on every event, but settings are written only on
+                // MouseUp inside HandleEdit.
                 HandleEdit(id, ref p, ref s, ref crop, W, H);
                 ClampCrop(ref crop, W, H);
-                _pos[id] = p; _scale[id] = s; _crop[id] = crop;
+                if (_activeId == id) { _pos[id] = p; _scale[id] = s; _crop[id] = crop; }
             }
 
             // The visible unscaled size after cropping, never below Handle.

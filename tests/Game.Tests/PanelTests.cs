@@ -92,6 +92,24 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void Overlay_edit_mode_on_and_off_with_nothing_dragged_keeps_the_hud_stack()
+        {
+            Player player = GameTests.Start(_game.Copy());
+            Do(player, "frames 30", "press F2");
+            ClickOn(player, "Label <color=#FFFFFFA8>Overlays</color>");
+            float rowY = Rect(player, "Label DART version")[1];
+            float[] on = player.Screen().Where(l => l.EndsWith("Button OFF")).Select(Parse).First(r => r[1] == rowY);
+            Click(player, on[0] + on[2] / 2, on[1] + on[3] / 2);
+            ClickOn(player, "Button EDIT LAYOUT (drag/resize)");
+            Do(player, "frames 10");
+            ClickOn(player, "click here to finish");
+            Do(player, "frames 10");
+
+            // The version panel stays below the FPS panel, not on it.
+            Assert.True(Rect(player, "Label v2.7")[1] > Rect(player, "Label FPS: 60")[1]);
+        }
+
+        [Fact]
         public void Under_the_challenge_popup_a_click_reaches_its_button_and_not_the_map_thumbnail_beneath()
         {
             // The bot end of the bridge links the player, which the Challenges page needs.
