@@ -280,6 +280,8 @@ namespace Dart.Runtime
                     {
                         if (ingameNow == 1)
                         {
+                            // A stage load starts a run for the stats.
+                            DartStats.OnRunStarted();
                             // Append the current map name to INGAME 1 when known.
                             string mapEnc = DartScoreTracker.TryGetCurrentMapNameEncoded();
                             // The map value comes back already encoded from DartScoreTracker and

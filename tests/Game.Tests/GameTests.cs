@@ -30,7 +30,7 @@ namespace Game.Tests
             return ((Array)get.MakeGenericMethod(mb).Invoke(gameObject, null)).Cast<object>().ToArray();
         }
 
-        private static object NewObject(Player player, string name, Type component)
+        internal static object NewObject(Player player, string name, Type component)
         {
             Type goType = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.GameObject", true);
             object go = Activator.CreateInstance(goType, name);

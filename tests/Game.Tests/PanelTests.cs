@@ -110,6 +110,22 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void A_stage_load_starts_a_run_in_the_stats_overlay()
+        {
+            Player player = GameTests.Start(_game.Copy());
+            Do(player, "frames 30", "press F2");
+            ClickOn(player, "Label <color=#FFFFFFA8>Overlays</color>");
+            float rowY = Rect(player, "Label Run stats")[1];
+            float[] on = player.Screen().Where(l => l.EndsWith("Button OFF")).Select(Parse).First(r => r[1] == rowY);
+            Click(player, on[0] + on[2] / 2, on[1] + on[3] / 2);
+            Do(player, "press Escape", "scene Practice");
+            GameTests.NewObject(player, "Stage", player.Load("Assembly-CSharp").GetTypes().First(t => t.Name == "StellarStageLayoutLoader"));
+            Do(player, "frames 120");
+
+            Assert.Contains(player.Screen(), l => l.EndsWith("Label Runs 0/1  W 0  L 0"));
+        }
+
+        [Fact]
         public void Under_the_challenge_popup_a_click_reaches_its_button_and_not_the_map_thumbnail_beneath()
         {
             // The bot end of the bridge links the player, which the Challenges page needs.
