@@ -41,26 +41,39 @@ namespace Game.Tests
             Click(player, r[0] + r[2] / 2, r[1] + r[3] / 2);
         }
 
+        // Clicks the button drawn right of a row's label on the same row.
+        private static void ClickInRow(Player player, string label, string button)
+        {
+            float[] l = Rect(player, "Label " + label);
+            float[] r = player.Screen().Where(s => s.EndsWith(" Button " + button)).Select(Parse).First(b => b[1] == l[1] && b[0] > l[0]);
+            Click(player, r[0] + r[2] / 2, r[1] + r[3] / 2);
+        }
+
         private static void Do(Player player, params string[] commands)
         {
             foreach (string c in commands) player.Command(c, TextWriter.Null);
+        }
+
+        // Starts a copy of the patched game and opens the panel on a sidebar page.
+        private Player OpenPage(string page)
+        {
+            Player player = GameTests.Start(_game.Copy());
+            Do(player, "frames 30", "press F2");
+            ClickOn(player, "Label <color=#FFFFFFA8>" + page + "</color>");
+            return player;
         }
 
         [Fact]
         public void A_click_and_Enter_in_the_preset_name_popup_reach_the_popup_and_not_the_panel_beneath()
         {
             using var log = new ConsoleLog();
-            Player player = GameTests.Start(_game.Copy());
-            Do(player, "frames 30", "press F2");
-            ClickOn(player, "Label <color=#FFFFFFA8>Optimizations</color>");
+            Player player = OpenPage("Optimizations");
             // Keyboard focus goes to the page's first button, the DART preset.
             Do(player, "press RightArrow");
             ClickOn(player, "Button + Save as own preset");
 
             // The popup's Name field lies over the "Disable shadows" bind button of the page.
-            float rowY = Rect(player, "Label Disable shadows")[1];
-            float[] bind = player.Screen().Where(l => l.EndsWith("Button None")).Select(Parse).First(r => r[1] == rowY);
-            Click(player, bind[0] + bind[2] / 2, bind[1] + bind[3] / 2);
+            ClickInRow(player, "Disable shadows", "None");
             Do(player, "type abc", "press Return");
 
             Assert.Contains("[DartPresets] saved custom 'abc'", log.Text);
@@ -73,16 +86,12 @@ namespace Game.Tests
         public void A_key_bound_to_the_second_custom_preset_applies_it_and_loads_no_map()
         {
             using var log = new ConsoleLog();
-            Player player = GameTests.Start(_game.Copy());
+            Player player = OpenPage("Optimizations");
             Type presets = player.Load("Dart.Runtime").GetType("Dart.Runtime.DartPresets", true);
             foreach (string name in new[] { "one", "two" }) presets.GetMethod("SaveCurrentAs").Invoke(null, new object[] { name });
-
-            Do(player, "frames 30", "press F2");
-            ClickOn(player, "Label <color=#FFFFFFA8>Optimizations</color>");
-            // The hotkey cell of custom preset 2: its bind button sits right of its name.
-            float[] label = Rect(player, "Label two");
-            float[] bind = player.Screen().Where(l => l.EndsWith("Button None")).Select(Parse).First(r => r[1] == label[1] && r[0] > label[0]);
-            Click(player, bind[0] + bind[2] / 2, bind[1] + bind[3] / 2);
+            Do(player, "frames 2");
+            // The hotkey cell of custom preset 2.
+            ClickInRow(player, "two", "None");
             Do(player, "press H", "frames 30");
             Assert.Contains(player.Screen(), l => l.Contains("Preset: Custom 2 → H"));
             Do(player, "press Escape", "frames 30", "press H", "frames 5");
@@ -94,12 +103,8 @@ namespace Game.Tests
         [Fact]
         public void Overlay_edit_mode_on_and_off_with_nothing_dragged_keeps_the_hud_stack()
         {
-            Player player = GameTests.Start(_game.Copy());
-            Do(player, "frames 30", "press F2");
-            ClickOn(player, "Label <color=#FFFFFFA8>Overlays</color>");
-            float rowY = Rect(player, "Label DART version")[1];
-            float[] on = player.Screen().Where(l => l.EndsWith("Button OFF")).Select(Parse).First(r => r[1] == rowY);
-            Click(player, on[0] + on[2] / 2, on[1] + on[3] / 2);
+            Player player = OpenPage("Overlays");
+            ClickInRow(player, "DART version", "OFF");
             ClickOn(player, "Button EDIT LAYOUT (drag/resize)");
             Do(player, "frames 10");
             ClickOn(player, "click here to finish");
@@ -112,12 +117,8 @@ namespace Game.Tests
         [Fact]
         public void A_stage_load_starts_a_run_in_the_stats_overlay()
         {
-            Player player = GameTests.Start(_game.Copy());
-            Do(player, "frames 30", "press F2");
-            ClickOn(player, "Label <color=#FFFFFFA8>Overlays</color>");
-            float rowY = Rect(player, "Label Run stats")[1];
-            float[] on = player.Screen().Where(l => l.EndsWith("Button OFF")).Select(Parse).First(r => r[1] == rowY);
-            Click(player, on[0] + on[2] / 2, on[1] + on[3] / 2);
+            Player player = OpenPage("Overlays");
+            ClickInRow(player, "Run stats", "OFF");
             Do(player, "press Escape", "scene Practice");
             GameTests.NewObject(player, "Stage", player.Load("Assembly-CSharp").GetTypes().First(t => t.Name == "StellarStageLayoutLoader"));
             Do(player, "frames 120");
@@ -136,7 +137,7 @@ namespace Game.Tests
             try
             {
                 using var log = new ConsoleLog();
-                Player player = GameTests.Start(_game.Copy());
+                Player player = OpenPage("Challenges");
                 using TcpClient conn = bot.AcceptTcpClient();
                 new StreamWriter(conn.GetStream()) { AutoFlush = true }.WriteLine("LINK_ACK Tester uid=1");
                 Assembly runtime = player.Load("Dart.Runtime");
@@ -144,8 +145,6 @@ namespace Game.Tests
                 ParameterInfo[] p = create.GetParameters();
                 object corner = Activator.CreateInstance(p[2].ParameterType);
                 create.Invoke(null, new[] { "MetroStageData/A", "Roof run", corner, corner, new byte[60], false, Activator.CreateInstance(p[6].ParameterType) });
-                Do(player, "press F2");
-                ClickOn(player, "Label <color=#FFFFFFA8>Challenges</color>");
                 for (int i = 0; i < 100 && !player.Screen().Any(l => l.EndsWith("Button Saved")); i++) { Thread.Sleep(20); player.Frames(1); }
                 ClickOn(player, "Button Saved");
                 ClickOn(player, "Button ★");
