@@ -252,6 +252,10 @@ partial class Program {
                 var bindDownRef = asm.MainModule.ImportReference(
                     runtimeAsm.MainModule.GetTypes().First(t => t.FullName == "Dart.Runtime.DartKeyBinds")
                         .Methods.First(m => m.Name == "IsBindDown" && m.Parameters.Count == 1));
+                // The stats count a savestate where it is actually captured or restored.
+                var statsT = runtimeAsm.MainModule.GetTypes().First(t => t.FullName == "Dart.Runtime.DartStats");
+                var onSaveStateRef = asm.MainModule.ImportReference(statsT.Methods.First(m => m.Name == "OnSaveState"));
+                var onLoadStateRef = asm.MainModule.ImportReference(statsT.Methods.First(m => m.Name == "OnLoadState"));
                 var debugLogRef = asm.MainModule.ImportReference(Must("Debug.Log(object)", mr => mr.Name == "Log" && mr.DeclaringType.FullName == "UnityEngine.Debug" && mr.Parameters.Count == 1 && mr.Parameters[0].ParameterType.FullName == "System.Object", ref ctx));
                 var getTimeRef = asm.MainModule.ImportReference(Must("Time.time", mr => mr.Name == "get_time" && mr.DeclaringType.FullName == "UnityEngine.Time", ref ctx));
 
@@ -710,6 +714,7 @@ partial class Program {
                     Instruction.Create(OpCodes.Ldloc, characterV), Instruction.Create(OpCodes.Ldfld, inventoryItemIdField), Instruction.Create(OpCodes.Stsfld, savedItemHashField),
                     Instruction.Create(OpCodes.Ldloc, entityV), Instruction.Create(OpCodes.Stsfld, savedEntityField),
                     Instruction.Create(OpCodes.Ldc_I4_1), Instruction.Create(OpCodes.Stsfld, hasSavedField),
+                    Instruction.Create(OpCodes.Call, onSaveStateRef),
                     Instruction.Create(OpCodes.Ldstr, "[DART] Q -> savestate captured"), Instruction.Create(OpCodes.Call, debugLogRef),
                     afterCapture,
                     // R: restore savestate through the game's own command channel
@@ -750,6 +755,7 @@ partial class Program {
                     // SR2_CamSnapUntil = Time.time + 0.1f; SR2_FastCam = true;
                     Instruction.Create(OpCodes.Call, getTimeRef), Instruction.Create(OpCodes.Ldc_R4, 0.1f), Instruction.Create(OpCodes.Add), Instruction.Create(OpCodes.Stsfld, camSnapUntilField),
                     Instruction.Create(OpCodes.Ldc_I4_1), Instruction.Create(OpCodes.Stsfld, fastCamFieldRef),
+                    Instruction.Create(OpCodes.Call, onLoadStateRef),
                     Instruction.Create(OpCodes.Ldstr, "[DART] R -> savestate restored (timer = 2:00, item restored, fastcam 0.1s)"), Instruction.Create(OpCodes.Call, debugLogRef),
                     afterRestore,
                     // 1: clear PB for current stage/layout, then restart (practice only)

@@ -142,7 +142,6 @@ namespace Dart.Runtime
             if (slot < 0 || slot >= DartKeyBinds.MaxSlotCount) return;
             SwitchTo(slot);
             DartKeyBinds.RequestForceFireOnce(DartKeyBinds.Bind_SaveState, 3);
-            DartStats.OnSaveState();
         }
 
         /// <summary>Binds 38-47: switch to the slot and apply it (the patched bind 3).</summary>
@@ -152,7 +151,6 @@ namespace Dart.Runtime
             SwitchTo(slot);
             if (SlotsFor(s_syncedMap)[slot] == null) { Toast("Savestate slot " + (slot + 1) + " is empty"); return; }
             DartKeyBinds.RequestForceFireOnce(DartKeyBinds.Bind_LoadState, 6);
-            DartStats.OnLoadState();
         }
 
         // ───────────── statics <-> blob ─────────────

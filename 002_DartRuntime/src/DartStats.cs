@@ -3,7 +3,8 @@ using UnityEngine;
 
 namespace Dart.Runtime
 {
-    internal class DartStats : MonoBehaviour
+    // Public: the patched CheatsManager.Update calls OnSaveState and OnLoadState.
+    public class DartStats : MonoBehaviour
     {
         public static DartStats Instance { get; private set; }
         private void Awake()

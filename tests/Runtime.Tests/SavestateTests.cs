@@ -194,10 +194,6 @@ namespace Runtime.Tests
             Assert.Equal((0, (true, 1f, 1f, 11)), ((int)_g.Slot("ActiveSlot"), _g.Statics()));
             _g.Slots("CycleSlot");
             Assert.Equal((1, (true, 2f, 2f, 22)), ((int)_g.Slot("ActiveSlot"), _g.Statics()));
-
-            var stats = _g.Type("Dart.Runtime", "Dart.Runtime.DartStats");
-            _g.Slots("SaveTo", 2);
-            Assert.Equal((1, 1), ((int)_g.Get(stats, "S_SaveStates"), (int)_g.Get(stats, "S_LoadStates")));
         }
 
         [Fact]
