@@ -1,7 +1,9 @@
 // Stands in for the game's UI, HUD and scene components (Assembly-CSharp.dll, global namespace):
 // menus, result screens, match HUDs, the chat box manager, the audio tool and the stage loader.
 // They hold the state the runtime reads and sets; nothing is drawn.
+using System;
 using System.Collections.Generic;
+using Quantum;
 using TankAndHealerStudioAssets;
 using TMPro;
 using UnityEngine;
@@ -23,7 +25,39 @@ public class MainMenu : MonoBehaviour
 {
     public const string FirstScreenID = "MainMenu";
 
+    public MainMenuHeader Header;
     public string CurrentScreenID { get; set; } = FirstScreenID;
+}
+
+/// <summary>The menu's header: its tabs sit under the navigator; selecting one raises OnHeaderOptionSelected.</summary>
+public class MainMenuHeader : MonoBehaviour
+{
+    public UINavigator TabsUINavigator;
+    public event Action<int> OnHeaderOptionSelected;
+
+    public void OnTabOptionSelected(int index)
+    {
+        TabsUINavigator.CurrentIndex = index;
+        OnHeaderOptionSelected?.Invoke(index);
+    }
+}
+
+/// <summary>Keyboard and pad navigation over the child elements, which it lines up in a row along the top of the screen.</summary>
+public class UINavigator : MonoBehaviour
+{
+    public int CurrentIndex;
+
+    public int GetCurrentIndex() => CurrentIndex;
+
+    public void Initialize()
+    {
+        for (int i = 0; i < transform.childCount; i++)
+        {
+            var element = (RectTransform)transform.GetChild(i);
+            element.sizeDelta = new Vector2(200f, 60f);
+            element.localPosition = new Vector3(360f + 240f * i, Screen.height - 40f, 0f);
+        }
+    }
 }
 
 public class ChatBoxDisplayConfig { }
@@ -57,20 +91,32 @@ public class TrainingMatchHUD : SpeedRunnersMatchHUD
     public TrainingMatchHUDChronometer Chronometer;
 }
 
-/// <summary>The practice-mode lap timer: the running lap time and the best lap.</summary>
+/// <summary>The practice-mode lap timer: the running lap time and the best lap. A lap ends with the
+/// race-end event, at the lap time the training game mode holds; a new best goes into the save data.</summary>
 public class TrainingMatchHUDChronometer : MonoBehaviour
 {
     public TMP_Text CurrentTimeText;
     public TMP_Text BestTimeText;
     float bestTime;
-    float currentTime;
+    float lastKnownLapTime;
+
+    void Start()
+    {
+        QuantumUnityStaticDispatcherAdapter<QuantumUnityEventDispatcher, EventBase>.Subscribe<EventNotifyRaceEnd>(this, OnRaceEnd);
+    }
+
+    unsafe void OnRaceEnd(EventNotifyRaceEnd e)
+    {
+        if (TrainingGameMode.TryFindTrainingModeManager(StellarManager.Instance.SimulationSystem.PredictedFrame, out TrainingGameModeManager* mode))
+            OnLapFinished(mode->LapTime.AsFloat);
+    }
 
     void Update() { OnUpdate(); }
 
     void OnUpdate()
     {
-        currentTime += Time.deltaTime;
-        if (CurrentTimeText != null) CurrentTimeText.text = Format(currentTime);
+        lastKnownLapTime += Time.deltaTime;
+        if (CurrentTimeText != null) CurrentTimeText.text = Format(lastKnownLapTime);
     }
 
     void OnLapFinished(float lapTime)
@@ -79,8 +125,10 @@ public class TrainingMatchHUDChronometer : MonoBehaviour
         {
             bestTime = lapTime;
             UpdateBestTimeText();
+            MatchData match = StellarManager.Instance.DataSystem.MatchData;
+            GameManager.Instance.SaveManager.SetBestLapTime(match.StageID, match.StageLayout, lapTime);
         }
-        currentTime = 0f;
+        lastKnownLapTime = 0f;
     }
 
     void UpdateBestTimeText()
