@@ -119,11 +119,72 @@ namespace Game.Tests
         {
             Player player = OpenPage("Overlays");
             ClickInRow(player, "Run stats", "OFF");
-            Do(player, "press Escape", "scene Practice");
-            GameTests.NewObject(player, "Stage", player.Load("Assembly-CSharp").GetTypes().First(t => t.Name == "StellarStageLayoutLoader"));
-            Do(player, "frames 120");
+            Do(player, "press Escape", "scene Metro", "frames 120");
 
             Assert.Contains(player.Screen(), l => l.EndsWith("Label Runs 0/1  W 0  L 0"));
+        }
+
+        [Fact]
+        public void Saves_and_loads_count_savestates_captured_and_restored_not_slot_key_presses()
+        {
+            Player player = OpenPage("Overlays");
+            ClickInRow(player, "Run stats", "OFF");
+            ClickOn(player, "Label <color=#FFFFFFA8>Savestates</color>");
+            // Each slot's bind buttons sit under their captions.
+            foreach (var (caption, key) in new[] { ("Save to slot 1", "K"), ("Load slot 1", "L") })
+            {
+                float[] c = Rect(player, "Label " + caption);
+                Click(player, c[0] + c[2] / 2, c[1] + c[3] + 17);
+                Do(player, "press " + key, "frames 30");
+            }
+            // On the main menu there is no runner to capture.
+            Do(player, "press Escape", "press K", "frames 10", "press K", "frames 10");
+            Do(player, "scene Metro", "frames 120", "press K", "frames 10", "move 3 4", "press L", "frames 30");
+
+            Assert.Contains(player.Screen(), l => l.EndsWith("Label Saves 1  Loads 1  Avg —"));
+        }
+
+        [Theory]
+        [InlineData(false, true)]
+        [InlineData(true, false)]
+        public void An_item_use_restarts_an_attempt_only_when_the_challenge_does_not_allow_items(bool allowItems, bool restarts)
+        {
+            Player player = GameTests.Start(_game.Copy());
+            Assembly game = player.Load("Assembly-CSharp"), runtime = player.Load("Dart.Runtime");
+            // A challenge on Metro A whose spawn is a blank savestate and whose finish is far off.
+            MethodInfo create = runtime.GetType("Dart.Runtime.DartChallenges", true).GetMethod("Create", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+            ParameterInfo[] p = create.GetParameters();
+            object far = Activator.CreateInstance(p[2].ParameterType, 100f, 100f);
+            byte[] spawn = new byte[60];
+            "DSS1"u8.CopyTo(spawn);
+            object chal = create.Invoke(null, new[] { "MetroStageData/A", "Items", far, far, spawn, allowItems, Activator.CreateInstance(p[6].ParameterType) });
+            Type runType = runtime.GetType("Dart.Runtime.DartChallengeRun", true);
+            object run = runType.GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            runType.GetMethod("BeginAttempt").Invoke(run, new[] { chal.GetType().GetField("Id").GetValue(chal) });
+            Do(player, "frames 240");
+
+            // The game's input system on the loaded stage, with Use item on Space: the stand-in
+            // game has none.
+            object sis = GameTests.NewObject(player, "Input", game.GetType("StellarInputSystem", true));
+            sis = sis.GetType().GetMethods().First(m => m.Name == "GetComponent" && m.IsGenericMethodDefinition).MakeGenericMethod(game.GetType("StellarInputSystem")).Invoke(sis, null);
+            object keyboard = Activator.CreateInstance(game.GetType("StellarPCKeyboard", true));
+            object use = Activator.CreateInstance(game.GetType("GameplayInput", true));
+            use.GetType().GetField("GameplayKey").SetValue(use, Enum.Parse(use.GetType().GetField("GameplayKey").FieldType, "UsePickup"));
+            use.GetType().GetField("Key").SetValue(use, Enum.Parse(use.GetType().GetField("Key").FieldType, "Space"));
+            object mapping = keyboard.GetType().GetProperty("CurrentInputMapping").GetValue(keyboard);
+            ((System.Collections.IList)mapping.GetType().GetField("GameplayInputs").GetValue(mapping)).Add(use);
+            ((System.Collections.IList)sis.GetType().GetField("InputDevices").GetValue(sis)).Add(keyboard);
+
+            Do(player, "frames 70");
+            // Restart Run ends the pre-start and starts the clock.
+            runType.GetMethod("RestartRun").Invoke(run, null);
+            Do(player, "frames 10");
+            Assert.Equal("Attempting", runType.GetProperty("Mode").GetValue(run).ToString());
+            float started = (float)runType.GetField("AttemptStartUnscaled").GetValue(run);
+
+            Do(player, "hold Space", "frames 5", "release Space", "frames 5");
+
+            Assert.Equal(restarts, (float)runType.GetField("AttemptStartUnscaled").GetValue(run) > started);
         }
 
         [Fact]
