@@ -14,7 +14,7 @@ namespace Game.Tests
 
         public GameTests(PatchedGame game) { _game = game; }
 
-        private static Player Start(string install)
+        internal static Player Start(string install)
         {
             return new Player(install, Path.Combine(Path.GetDirectoryName(install), "persistent"));
         }
@@ -37,6 +37,14 @@ namespace Game.Tests
             Type mb = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.MonoBehaviour", true);
             MethodInfo get = gameObject.GetType().GetMethods().First(m => m.Name == "GetComponents" && m.IsGenericMethodDefinition && m.GetParameters().Length == 0);
             return ((Array)get.MakeGenericMethod(mb).Invoke(gameObject, null)).Cast<object>().ToArray();
+        }
+
+        internal static object NewObject(Player player, string name, Type component)
+        {
+            Type goType = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.GameObject", true);
+            object go = Activator.CreateInstance(goType, name);
+            goType.GetMethods().First(m => m.Name == "AddComponent" && m.IsGenericMethodDefinition).MakeGenericMethod(component).Invoke(go, null);
+            return go;
         }
 
         [Fact]
