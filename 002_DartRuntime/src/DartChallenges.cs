@@ -5,13 +5,13 @@
  * DartPaths.ChallengesFile, read on first use and again when that path changes, and rewritten
  * whole on every change. Curated and user challenges are played without being saved: the
  * challenge tab registers them as transients so FindById resolves them. A challenge travels as a
- * base64 payload (USER_CHAL_PUBLISH, the curated and user lists); a payload whose checksum or
+ * base64 payload (USER_CHAL_PUBLISH, the curated and user lists); a payload whose magic or
  * layout does not match is refused.
  *
  * Payload layout (BinaryWriter, little-endian): "DCH" + version byte 1; Id, MapKey, Name
  * (length-prefixed UTF-8); CreatedAtMs (int64); EndMin, EndMax (4 floats); AllowItems (bool);
  * savestate length (int32, -1 = none) and bytes; zone count (int32) and per zone A-D (8 floats) and
- * MinSpeed (float); then an FNV-1a hash (uint32) of everything before it.
+ * MinSpeed (float).
  *
  * File lines: "chal=<payload>", "pb=<id> <ms>", "pub=<signature>"; '#' starts a comment.
  */
@@ -213,28 +213,24 @@ namespace Dart.Runtime
                 w.Write(c.Name ?? "");
                 w.Write(c.CreatedAtMs);
                 WriteBody(w, c);
-                w.Flush();
-                w.Write(Fnv1a(ms.GetBuffer(), (int)ms.Length));
             }
             return Convert.ToBase64String(ms.ToArray());
         }
 
         /// <summary>
-        /// Null for an empty payload; throws when it is not base64 or its checksum or layout does
+        /// Null for an empty payload; throws when it is not base64 or its magic or layout does
         /// not match.
         /// </summary>
         public static Challenge DecodeFromBase64(string b64)
         {
             if (string.IsNullOrEmpty(b64)) return null;
             byte[] data = Convert.FromBase64String(b64.Trim());
-            if (data.Length < Magic.Length + 4) throw new InvalidDataException("payload too short");
+            if (data.Length < Magic.Length) throw new InvalidDataException("payload too short");
             for (int i = 0; i < Magic.Length; i++)
                 if (data[i] != Magic[i]) throw new InvalidDataException("not a challenge payload");
-            int bodyLen = data.Length - 4;
-            if (BitConverter.ToUInt32(data, bodyLen) != Fnv1a(data, bodyLen)) throw new InvalidDataException("payload checksum mismatch");
             try
             {
-                using (var r = new BinaryReader(new MemoryStream(data, Magic.Length, bodyLen - Magic.Length), Encoding.UTF8))
+                using (var r = new BinaryReader(new MemoryStream(data, Magic.Length, data.Length - Magic.Length), Encoding.UTF8))
                 {
                     var c = new Challenge
                     {
@@ -366,13 +362,6 @@ namespace Dart.Runtime
                 w.Write(z.C.x); w.Write(z.C.y); w.Write(z.D.x); w.Write(z.D.y);
                 w.Write(z.MinSpeed);
             }
-        }
-
-        static uint Fnv1a(byte[] data, int len)
-        {
-            uint h = 2166136261;
-            for (int i = 0; i < len; i++) { h ^= data[i]; h *= 16777619; }
-            return h;
         }
 
         static void EnsureLoaded()

@@ -128,9 +128,6 @@ namespace Runtime.Tests
             Assert.Equal(c.Savestate, d.Savestate);
             Assert.Equal(c.KillZones.ConvertAll(z => (z.A, z.B, z.C, z.D, z.MinSpeed)), d.KillZones.ConvertAll(z => (z.A, z.B, z.C, z.D, z.MinSpeed)));
 
-            byte[] raw = Convert.FromBase64String(b64);
-            raw[raw.Length / 2] ^= 0x20;
-            Assert.ThrowsAny<Exception>(() => DartChallenges.DecodeFromBase64(Convert.ToBase64String(raw)));
             Assert.ThrowsAny<Exception>(() => DartChallenges.DecodeFromBase64(b64.Substring(0, b64.Length - 8)));
             Assert.ThrowsAny<Exception>(() => DartChallenges.DecodeFromBase64("not base64!"));
         }
