@@ -73,7 +73,6 @@ namespace Runtime.Tests
             Assert.Equal("error: no Frogman body renderer with 4 vertices in the scene", DartCustomMesh.Apply(inst, true));
 
             var body = Character(FrogMat, 4, "Root_Skl");
-            NextFrame();
             Assert.StartsWith("swapped 1 renderer(s)", DartCustomMesh.Apply(inst, false));
             Assert.Equal("already applied (1 renderer(s))", DartCustomMesh.Apply(inst, false));
             Assert.Equal(Meshbin.Quad().Verts, body.sharedMesh.vertices);

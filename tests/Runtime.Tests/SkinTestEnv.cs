@@ -35,21 +35,12 @@ namespace Runtime.Tests
             if (!path.StartsWith(bin + Path.PathSeparator))
                 Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path + Path.PathSeparator + tools);
             string dir = ChallengeEnv.NewDataDir();
-            // Reset starts the frame count again, while the runtime's scene scans are cached per
-            // frame number (DartSceneScan): frames already used by an earlier test are skipped.
-            while (Time.frameCount <= s_lastFrame) StubHost.RunFrame();
             Directory.CreateDirectory(DartPaths.Root);
             return dir;
         }
 
-        static int s_lastFrame;
-
-        /// <summary>Runs one frame, so scans see the objects made since the last one.</summary>
-        public static void NextFrame() { StubHost.RunFrame(); }
-
         public static void Stop(string dir)
         {
-            s_lastFrame = Math.Max(s_lastFrame, Time.frameCount + 1);
             ChallengeEnv.DropDataDir(dir);
         }
 
