@@ -5,13 +5,12 @@
  * seen changes nothing and a local pick stands until the next fetch. Select changes the selection
  * locally at once and tells the bot. Images are fetched once per session over HTTP on DartNet's
  * coroutine host and cached by badge key, a failed fetch included (cached as null). An image is
- * read in the layout of the project's other images: int32 width, int32 height, then
+ * decoded as the map images are (DartMapImages.Decode): int32 width, int32 height, then
  * width*height*4 RGBA bytes.
  */
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using UnityEngine.Networking;
 
@@ -107,38 +106,8 @@ namespace Dart.Runtime
                 else Debug.LogWarning("[DartBadges] fetch " + key + " failed: " + req.error);
             }
             if (body == null) yield break;
-            Texture2D tex = Decode(body, key);
+            Texture2D tex = DartMapImages.Decode(body, "DART.badge." + key);
             if (tex != null) s_tex[key] = tex;
-        }
-
-        /// <summary>
-        /// A body that is shorter than its header says, or sized outside 1..4096, gives null.
-        /// </summary>
-        private static Texture2D Decode(byte[] body, string key)
-        {
-            try
-            {
-                using (var br = new BinaryReader(new MemoryStream(body)))
-                {
-                    int w = br.ReadInt32();
-                    int h = br.ReadInt32();
-                    if (w <= 0 || h <= 0 || w > 4096 || h > 4096) { Debug.LogWarning("[DartBadges] bad image size for " + key); return null; }
-                    byte[] raw = br.ReadBytes(w * h * 4);
-                    if (raw.Length != w * h * 4) { Debug.LogWarning("[DartBadges] short image for " + key); return null; }
-                    var tex = new Texture2D(w, h, TextureFormat.RGBA32, false);
-                    tex.name = "DART.badge." + key;
-                    tex.wrapMode = TextureWrapMode.Clamp;
-                    tex.filterMode = FilterMode.Bilinear;
-                    tex.LoadRawTextureData(raw);
-                    tex.Apply(false, true);
-                    return tex;
-                }
-            }
-            catch (Exception e)
-            {
-                Debug.LogWarning("[DartBadges] decode " + key + " failed: " + e.Message);
-                return null;
-            }
         }
     }
 }

@@ -73,9 +73,14 @@ namespace Dart.Runtime
 
         private static Texture2D LoadFromAssetFile(string logicalName)
         {
+            return Decode(DartAssets.ReadAll(logicalName), logicalName);
+        }
+
+        /// <summary>Decodes an image in the file format above (badge images use it too).</summary>
+        internal static Texture2D Decode(byte[] raw, string logicalName)
+        {
             try
             {
-                byte[] raw = DartAssets.ReadAll(logicalName);
                 if (raw == null) return null;
                 using (var ms = new MemoryStream(raw))
                 using (var br = new BinaryReader(ms))

@@ -258,7 +258,7 @@ namespace Dart.Runtime
         }
 
         // ---- theme-aware solid textures ----
-        private static void EnsureTheme()
+        internal static void EnsureTheme()
         {
             // The colours come from KeybindPanel on every draw, which lets the card follow a theme
             // change while it is open.
@@ -419,12 +419,12 @@ namespace Dart.Runtime
             if (focusCancel) DrawFocusOutline(rCancel);
             else if (focusSubmit) DrawFocusOutline(rSubmit);
 
-            DrawFlatButton(rCancel, "Cancel", false, p, submit: false);
-            DrawFlatButton(rSubmit, p.Mode == "forfeit" ? "Submit Forfeit" : "Submit", true, p, submit: true);
+            if (DrawFlatButton(rCancel, "Cancel", false)) DoCancel(p);
+            if (DrawFlatButton(rSubmit, p.Mode == "forfeit" ? "Submit Forfeit" : "Submit", true)) DoSubmit(p);
             _navLatched = false;
         }
 
-        private void DrawFlatButton(Rect r, string label, bool primary, Prompt p, bool submit)
+        internal static bool DrawFlatButton(Rect r, string label, bool primary)
         {
             // The primary Submit button uses the accent colour with black text. Cancel uses the
             // field colour with white text.
@@ -441,16 +441,11 @@ namespace Dart.Runtime
             // GUI.Button returns true on the GUI pass in which the click is released.
             bool pressed = GUI.Button(r, label, s_styBtn);
             GUI.backgroundColor = prevBgColor;
-
-            if (pressed)
-            {
-                if (submit) DoSubmit(p);
-                else DoCancel(p);
-            }
+            return pressed;
         }
 
         // ---- tiny reflection helpers (Unity version mix) ----
-        private static void TrySetRichText(GUIStyle s, bool v)
+        internal static void TrySetRichText(GUIStyle s, bool v)
         {
             try
             {
@@ -465,7 +460,7 @@ namespace Dart.Runtime
             catch { }
         }
 
-        private static void TrySetWordWrap(GUIStyle s, bool v)
+        internal static void TrySetWordWrap(GUIStyle s, bool v)
         {
             try
             {
@@ -478,7 +473,7 @@ namespace Dart.Runtime
             catch { }
         }
 
-        private static Texture2D BuildSolid(int w, int h, Color c)
+        internal static Texture2D BuildSolid(int w, int h, Color c)
         {
             Texture2D t = new Texture2D(w, h, TextureFormat.RGBA32, false);
             // HideAndDontSave keeps the texture out of the scene and out of unused-asset cleanup,
@@ -506,7 +501,7 @@ namespace Dart.Runtime
             return t;
         }
 
-        private static void RebuildSolid(ref Texture2D tex, Color c)
+        internal static void RebuildSolid(ref Texture2D tex, Color c)
         {
             if (tex == null)
             {
