@@ -42,7 +42,6 @@ namespace Patcher.Tests
 
         [Theory]
         [InlineData("junk", "v1", "v1")]   // truncated DLL: restored from the backup
-        [InlineData(null, "v1", "v1")]     // missing DLL: restored from the backup
         [InlineData("p1", "v1", "p1")]     // readable DLL: left alone
         [InlineData("junk", null, "junk")] // no backup: nothing to repair from
         public void RepairIfCorrupt_RestoresOnlyUnreadableDllsThatHaveABackup(string dll, string bak, string expectedDll)

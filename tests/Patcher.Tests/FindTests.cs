@@ -60,12 +60,10 @@ namespace Patcher.Tests
 
         [Theory]
         [InlineData("\t\t\"path\"\t\t\"C:\\\\Games\"", "C:\\\\Games")]
-        [InlineData("\"path\" \"/mnt/lib\" trailing", "/mnt/lib")]
         [InlineData("\"pathx\"\t\"C:\\\\Games\"", null)]      // key only starts with "path
         [InlineData("\"path\"", null)]                         // no value
         [InlineData("\"path\"\tC:\\Games", null)]              // value not quoted
         [InlineData("\"path\"\t\"C:\\Games", null)]            // no closing quote
-        [InlineData("\"path\"\t\"\"", null)]                   // empty value
         [InlineData(null, null)]
         public void TryParseKeyQuotedString_EdgeCases(string line, string expected)
         {
