@@ -4,9 +4,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using ExitGames.Client.Photon;
 using Photon.Deterministic;
 using Photon.Realtime;
 using Quantum;
+using Steamworks;
 using UnityEngine;
 
 public class GameManager : MonoBehaviour
@@ -98,6 +101,7 @@ public class SaveData
     public List<BestLevelLapTime> BestStageLapTimes = new List<BestLevelLapTime>();
     public bool ClosedCorrectly;
     public bool IsDetailedRopeEffectEnabled = true;
+    public string OnlineRegion;
 }
 
 public class SaveManager
@@ -334,6 +338,9 @@ public static class StellarEvents
 {
     public static Action<Player> OtherPlayerJoinPhotonRoom;
     public static Action<Player> OtherPlayerLeavePhotonRoom;
+    public static Action<bool, string> JoinedPhotonRoom;
+    public static Action<bool> LobbyCreationResult;
+    public static Action<bool, string> LobbyJoinResult;
 }
 
 public class RatingSearchData
@@ -361,61 +368,84 @@ public class TournamentManager
     public bool TournamentActive;
 }
 
-/// <summary>What each player in the room has published about themselves, by actor number.</summary>
+/// <summary>What each player in the room has published about themselves: their Photon player properties.</summary>
 public class StellarOnlineProperties
 {
-    protected class PlayerProperties
-    {
-        public bool IsSpectator;
-        public GamePlatform Platform;
-        public string PlatformUserID;
-        public int Rating;
-    }
+    internal const string Spectator = "spectator", Platform = "platform", PlatformUserID = "platformUserID", Rating = "rating";
 
-    protected readonly Dictionary<int, PlayerProperties> Players = new Dictionary<int, PlayerProperties>();
-
-    public bool GetPlayerIsSpectator(Player player) => Of(player)?.IsSpectator ?? false;
-    public GamePlatform GetPlayerPlatform(Player player) => Of(player)?.Platform ?? GamePlatform.undefined;
-    public string GetPlayerPlatformUserID(Player player) => Of(player)?.PlatformUserID;
-
-    protected PlayerProperties Of(Player player)
-        => player != null && Players.TryGetValue(player.ActorNumber, out var p) ? p : null;
+    public bool GetPlayerIsSpectator(Player player) => player?.CustomProperties[Spectator] is bool b && b;
+    public GamePlatform GetPlayerPlatform(Player player)
+        => Enum.TryParse(Convert.ToString(player?.CustomProperties[Platform]), true, out GamePlatform p) ? p : GamePlatform.undefined;
+    public string GetPlayerPlatformUserID(Player player) => player?.CustomProperties[PlatformUserID]?.ToString();
 }
 
 public class OnlineProperties : StellarOnlineProperties
 {
-    readonly LoadBalancingClient _client;
+    readonly OnlineManager _online;
 
-    public OnlineProperties(LoadBalancingClient client) { _client = client; }
+    public OnlineProperties(OnlineManager online) { _online = online; }
 
     public OnlineLobbyType LobbyType;
 
     public OnlineLobbyType GetLobbyType() => LobbyType;
-    public int GetPlayerRating(Player player) => Of(player)?.Rating ?? 0;
-    public void SetPlayerRating(int rating) { Local().Rating = rating; }
-    public void SetPlayerIsSpectator(bool spectator) { Local().IsSpectator = spectator; }
+    public int GetPlayerRating(Player player) => player?.CustomProperties[Rating] is int r ? r : 0;
+    public void SetPlayerRating(int rating) { Local(Rating, rating); }
+    public void SetPlayerIsSpectator(bool spectator) { Local(Spectator, spectator); }
 
-    PlayerProperties Local()
-    {
-        int actor = _client.LocalPlayer.ActorNumber;
-        if (!Players.TryGetValue(actor, out var p)) Players[actor] = p = new PlayerProperties();
-        return p;
-    }
+    void Local(string key, object value) => _online.StellarSystem.Client.LocalPlayer.SetCustomProperties(new Hashtable { { key, value } });
 }
 
-public class StellarOnlineSystem
+/// <summary>The game's online system: its Photon client, the region it connects to, the matchmaking that
+/// creates and joins lobbies, and the room's news: other players entering and leaving (StellarEvents)
+/// and their chat (OnlineManager.MessageSent).</summary>
+public class StellarOnlineSystem : IInRoomCallbacks
 {
+    /// <summary>The Photon event code of a chat message; its content is the message text.</summary>
+    public const byte ChatEvent = 1;
+
     public LoadBalancingClient Client = new LoadBalancingClient();
-    public string CurrentOnlineRegion;
+    public MatchmakingSystem MatchmakingSystem;
+    public string CurrentOnlineRegion { get; set; }
     public List<RoomInfo> CurrentPhotonRooms = new List<RoomInfo>();
     public bool OnlineActive;
 
-    public bool IsConnected => Client.State != ClientState.PeerCreated;
+    public StellarOnlineSystem()
+    {
+        MatchmakingSystem = new MatchmakingSystem(this);
+        Client.AddCallbackTarget(this);
+        Client.EventReceived += OnEvent;
+    }
+
+    public bool IsConnected => Client.State >= ClientState.ConnectedToMasterServer;
     public bool IsInPhotonRoom => Client.CurrentRoom != null;
-    public bool IsMasterClient => Client.CurrentRoom != null && Client.CurrentRoom.MasterClientId == Client.LocalPlayer.ActorNumber;
+    public bool IsMasterClient => Client.LocalPlayer.IsMasterClient;
+    Room RoomData => Client.CurrentRoom;
+
+    public string GetCurrentRoomID() => Client.CurrentRoom?.Name;
 
     public List<Player> GetPlayersList(bool includeSpectators)
-        => Client.CurrentRoom != null ? new List<Player>(Client.CurrentRoom.Players.Values) : new List<Player>();
+        => Client.CurrentRoom == null ? new List<Player>()
+            : Client.CurrentRoom.Players.Values.Where(p => includeSpectators || !(p.CustomProperties[StellarOnlineProperties.Spectator] is true)).ToList();
+
+    /// <summary>What opening the online menu does: connects to the live region's master server and lobby,
+    /// else the saved region's. With neither, Photon would ping every region for the nearest; none is
+    /// nearer here, so it takes Europe.</summary>
+    public void ConnectOnline()
+    {
+        if (string.IsNullOrEmpty(CurrentOnlineRegion)) CurrentOnlineRegion = GameManager.Instance?.SaveManager.Data.OnlineRegion;
+        if (string.IsNullOrEmpty(CurrentOnlineRegion)) CurrentOnlineRegion = "eu";
+        Client.LocalPlayer.NickName = SteamFriends.GetPersonaName();
+        Client.ConnectToRegionMaster(CurrentOnlineRegion);
+    }
+
+    public void OnPlayerEnteredRoom(Player newPlayer) => StellarEvents.OtherPlayerJoinPhotonRoom?.Invoke(newPlayer);
+    public void OnPlayerLeftRoom(Player otherPlayer) => StellarEvents.OtherPlayerLeavePhotonRoom?.Invoke(otherPlayer);
+
+    void OnEvent(EventData e)
+    {
+        if (e.Code == ChatEvent && Client.CurrentRoom != null && Client.CurrentRoom.Players.TryGetValue(e.Sender, out Player p))
+            OnlineManager.MessageSent?.Invoke(new PlayerChatMessage { PlayerNickname = p.NickName, Message = e.CustomData as string });
+    }
 }
 
 public class OnlineManager
@@ -430,6 +460,6 @@ public class OnlineManager
     public OnlineManager()
     {
         StellarSystem = new StellarOnlineSystem();
-        Properties = new OnlineProperties(StellarSystem.Client);
+        Properties = new OnlineProperties(this);
     }
 }

@@ -1,6 +1,6 @@
 // Stands in for the Photon Quantum SDK's Unity side, compiled into the game (Assembly-CSharp.dll):
-// runners, entity views, the session config asset and the event dispatcher. No runner is started
-// here, so there is no session, no view is bound and no event is raised.
+// runners, entity views, the session config asset and the event dispatcher. The online system runs
+// a runner with a session while it is in a room; no view is bound and no event is raised.
 using System;
 using System.Collections.Generic;
 using Photon.Deterministic;
@@ -22,7 +22,10 @@ public class QuantumRunner : MonoBehaviour
 
 public class DeterministicSessionConfigAsset : ScriptableObject
 {
-    public static DeterministicSessionConfigAsset Instance;
+    static DeterministicSessionConfigAsset s_instance;
+
+    /// <summary>The project's session config, loaded on first use.</summary>
+    public static DeterministicSessionConfigAsset Instance => s_instance ? s_instance : (s_instance = CreateInstance<DeterministicSessionConfigAsset>());
 
     public DeterministicSessionConfig Config = new DeterministicSessionConfig();
 }

@@ -28,11 +28,25 @@ public class MainMenu : MonoBehaviour
 
 public class ChatBoxDisplayConfig { }
 
+/// <summary>The game's chat box: shows the room's chat (OnlineManager.MessageSent) in its chat box.</summary>
 public class ChatBoxManager : MonoBehaviour
 {
     public UltimateChatBox ChatBox;
+    public CanvasGroup CanvasGroup;
+    public ChatStyle ReceivedMessageStyle = new ChatStyle();
+    public ChatStyle LocalMessageStyle = new ChatStyle();
     public ChatBoxDisplayConfig CharacterSelectConfig = new ChatBoxDisplayConfig();
     public ChatBoxDisplayConfig CurrentConfig { get; private set; }
+
+    void Awake()
+    {
+        if (ChatBox == null) ChatBox = gameObject.AddComponent<UltimateChatBox>();
+        CanvasGroup = gameObject.AddComponent<CanvasGroup>();
+    }
+
+    void OnEnable() { OnlineManager.MessageSent += Show; }
+    void OnDisable() { OnlineManager.MessageSent -= Show; }
+    void Show(PlayerChatMessage m) { ChatBox.RegisterChat(m.PlayerNickname, m.Message, ReceivedMessageStyle); }
 
     public void EnableChatBox() { if (ChatBox != null) ChatBox.gameObject.SetActive(true); }
     public void UpdateDisplayConfig(ChatBoxDisplayConfig config) { CurrentConfig = config; }
@@ -115,7 +129,11 @@ public class CharacterSelectReadyMenu : MonoBehaviour
 {
     public GameObject ReadySelection;
 
-    public void SelectReady() { if (ReadySelection != null) ReadySelection.SetActive(false); }
+    public void SelectReady()
+    {
+        if (ReadySelection != null) ReadySelection.SetActive(false);
+        Debug.Log("[CharacterSelectReadyMenu] READY");
+    }
 }
 
 public class LevelSelector

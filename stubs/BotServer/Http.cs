@@ -1,7 +1,7 @@
 // Stand-in for the community bot server, HTTP side: the endpoints the runtime reads, answered from
 // the in-memory state in Program.cs as compact JSON (flags as 0/1 integers, top-level scalars
-// before arrays, as the runtime's key-searching reader needs), plus /mesh/ and /skin-template/
-// files from the files folder.
+// before arrays, as the runtime's key-searching reader needs), plus /mesh/, /skin-template/ and
+// /badges/ files from the files folder.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -36,9 +36,10 @@ namespace BotServer
             try
             {
                 string path = Uri.UnescapeDataString(req.Url.AbsolutePath);
-                if (path.StartsWith("/mesh/") || path.StartsWith("/skin-template/"))
+                string dir = path.Split('/')[1];
+                if (dir == "mesh" || dir == "skin-template" || dir == "badges")
                 {
-                    string file = Path.Combine(FilesDir, path.StartsWith("/mesh/") ? "mesh" : "skin-template", Path.GetFileName(path));
+                    string file = Path.Combine(FilesDir, dir, Path.GetFileName(path));
                     if (File.Exists(file)) { body = File.ReadAllBytes(file); type = "application/octet-stream"; }
                 }
                 else
@@ -111,7 +112,8 @@ namespace BotServer
                             .Select(x => "{\"opponent\":" + Q(x.Opp.Display) + ",\"wins\":" + x.R.Wins + ",\"losses\":" + x.R.Losses + ",\"games\":" + (x.R.Wins + x.R.Losses)
                             + ",\"mapW\":" + x.R.MapW + ",\"mapL\":" + x.R.MapL + "}")) + ","
                         + Arr("events", Events.SelectMany(e => e.Results.Where(r => r.Who == a).Select(r => "{\"type\":" + Q(e.Type) + ",\"name\":" + Q(e.Name) + ",\"place\":" + r.Place + "}"))) + ","
-                        + Arr("badges", new string[0]) + "}";
+                        + Arr("badges", a.Badges.Select(b => "{\"key\":" + Q(b.Key) + ",\"name\":" + Q(b.Name) + ",\"url\":" + Q(b.Url)
+                            + ",\"owned\":1,\"selected\":" + (b.Key == a.Badge ? 1 : 0) + "}")) + "}";
                 }
                 case "/events":
                     return "{" + Arr("events", Events.Where(e => e.End == 0 || e.End > now).OrderBy(e => e.Start).Select(e => "{\"id\":" + Q(e.Id.ToString()) + ",\"name\":" + Q(e.Name)

@@ -2,10 +2,10 @@
 // line protocol on TCP 127.0.0.1:27846 and the HTTP endpoints on http://127.0.0.1:8080 that the
 // runtime uses with -local, keeps its state in memory and answers only from what clients sent and
 // what is typed on its console (the community side: linking, region roles, admins, events and
-// their results; "help" lists the commands). Profile and leaderboard figures are counted from the
+// their results, badges, lines sent to a player; "help" lists the commands). Profile and leaderboard figures are counted from the
 // sets played on it; elo/peak are the game's ranked rating as the client reports it (RANKED self).
 // Options: --tcp <port> / BOT_TCP_PORT, --http <port> / BOT_HTTP_PORT, --files <dir> / BOT_FILES
-// (folder holding mesh/ and skin-template/, default ./botfiles), --guild <name> / BOT_GUILD.
+// (folder holding mesh/, skin-template/ and badges/, default ./botfiles), --guild <name> / BOT_GUILD.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -26,6 +26,8 @@ namespace BotServer
         public int Elo, Peak, League, Wins, Losses, Streak, MapW, MapL, MapStreak;
         public List<Recent> Recent = new List<Recent>();
         public Dictionary<string, Rival> Rivals = new Dictionary<string, Rival>();
+        public List<(string Key, string Name, string Url)> Badges = new List<(string, string, string)>();
+        public string Badge = "";   // the selected one's key
         public string Display => Name.Length > 0 ? Name : RankedName.Length > 0 ? RankedName : Uid;
     }
     internal sealed class Recent { public Account Opp; public bool Won; public string Score; public long At; }
@@ -505,6 +507,12 @@ namespace BotServer
                     s.Send("CHAL_GHOST_ACK id=" + id + " status=" + st);
                     break;
                 }
+                case "BADGE_SELECT":
+                {
+                    string key = G(kv, "key") == "__none__" ? "" : G(kv, "key");
+                    if (key.Length == 0 || a.Badges.Any(b => b.Key == key)) a.Badge = key;
+                    break;
+                }
                 case "BUG_REPORT": Log("BUG REPORT from " + a.Display + ": " + Dec(rest)); break;
                 case "ERROR": Log("client error from " + a.Display + ": " + rest); break;
                 // Everything else the runtime sends (PONG, JOINED, LOBBY_*, INGAME, GAME_CHAT, REGION_*,
@@ -695,6 +703,8 @@ namespace BotServer
                         "event <type>|<name>|<start>|<end>|<location>|<url>|<description>\n" +
                         "                                     add an event; times: now, +30m, +2h, +1d, unix seconds or 2025-01-31T18:00 (UTC)\n" +
                         "result <eventId> <who> <place> [ep]  record a placement (and event points)\n" +
+                        "badge <who> <key> <name> [url]       grant a badge (its image at url; /badges/<file> is served from the files folder)\n" +
+                        "send <who> <line>                    send a line to the player's game (e.g. OPEN_STEAM_PROFILE id=<steam64>, REQUEUE_OFFER id=<n> expires=<sec>)\n" +
                         "status                               show sessions, accounts, queue, sets, challenges, events\n" +
                         "quit\n" +
                         "<who> = steam64, uid, link code or display name ('_' for spaces)");
@@ -735,6 +745,17 @@ namespace BotServer
                     Console.WriteLine("event " + e.Id + ": " + a.Display + " placed " + place);
                     break;
                 }
+                case "badge":
+                    if (a == null || p.Length < 4) { Console.WriteLine("usage: badge <who> <key> <name> [url]"); break; }
+                    a.Badges.RemoveAll(b => b.Key == p[2]);
+                    a.Badges.Add((p[2], Dec(p[3]), p.Length > 4 ? p[4] : ""));
+                    Console.WriteLine(a.Display + " has badge " + p[2]);
+                    break;
+                case "send":
+                    if (a == null || p.Length < 3) { Console.WriteLine("usage: send <who> <line>"); break; }
+                    To(a, rest.Substring(p[1].Length).Trim());
+                    Console.WriteLine("sent to " + a.Display);
+                    break;
                 case "status":
                     foreach (var s in Sessions) Console.WriteLine("session " + s.Tag);
                     foreach (var x in Accounts.Values)

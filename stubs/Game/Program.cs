@@ -7,6 +7,9 @@
 //   SpeedRunners 2 <install folder> [-local] [-darty]
 // Commands: press [ctrl+][shift+][alt+]<KeyCode> | hold <KeyCode> | release <KeyCode> |
 //           click <x> <y> | type <text> | frames <n> | scene <name> | screen | quit
+// Online (the Photon servers' side, typed): online [region] | room <name> <region> <players>/<max> [key=value ...] |
+//           player join <nick> [key=value ...] | player leave <nick> | player chat <nick> <text> |
+//           net <round-trip ms> <variance ms> <resent commands> | stall on|off
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -113,6 +116,47 @@ namespace Game
                 case "screen":
                     foreach (string s in Screen()) output.WriteLine(s);
                     break;
+                case "online":
+                {
+                    // Opening the online menu: the game connects to the region's master server and lobby.
+                    object os = Managers("StellarManager", "OnlineSystem");
+                    if (arg.Length > 0) os.GetType().GetProperty("CurrentOnlineRegion").SetValue(os, arg);
+                    os.GetType().GetMethod("ConnectOnline").Invoke(os, null);
+                    break;
+                }
+                case "room":
+                {
+                    // Another player's room in a region's lobby; <players> is a count or nicknames joined by commas.
+                    string[] a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    string[] size = a[2].Split('/');
+                    Cloud("AddRoom", a[0], a[1], size[0], int.Parse(size[1]), a.Skip(3).ToArray());
+                    break;
+                }
+                case "player":
+                {
+                    // Another player in the room the game is in.
+                    string[] a = arg.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+                    string rest = a.Length > 2 ? a[2] : "";
+                    if (a[0] == "join") Cloud("Join", a[1], rest.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                    else if (a[0] == "leave") Cloud("Leave", a[1]);
+                    else if (a[0] == "chat") Cloud("RaiseEvent", a[1], Load("Assembly-CSharp").GetType("StellarOnlineSystem", true).GetField("ChatEvent").GetValue(null), rest);
+                    else output.WriteLine("unknown player command: " + a[0]);
+                    break;
+                }
+                case "net":
+                {
+                    int[] n = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+                    Cloud("Peer", n[0], n[1], n[2]);
+                    break;
+                }
+                case "stall":
+                {
+                    // The room's session stalls (on) or runs on (off).
+                    object runner = Load("Assembly-CSharp").GetType("QuantumRunner", true).GetProperty("Default").GetValue(null);
+                    object session = runner.GetType().GetField("Session").GetValue(runner);
+                    session.GetType().GetField("IsStalling").SetValue(session, arg == "on");
+                    break;
+                }
                 case "quit":
                     // Closing the window: the engine runs the wantsToQuit handlers, which may cancel it.
                     _application.GetMethod("Quit", Type.EmptyTypes).Invoke(null, null);
@@ -123,6 +167,19 @@ namespace Game
                     break;
             }
             return !QuitRequested;
+        }
+
+        // Photon's servers (the Photon stand-in's Cloud), where the other players and their rooms are.
+        private void Cloud(string method, params object[] args)
+        {
+            Load("PhotonRealtime").GetType("Photon.Realtime.Cloud", true).GetMethod(method).Invoke(null, args);
+        }
+
+        // A field of one of the game's manager singletons, e.g. StellarManager.Instance.OnlineSystem.
+        private object Managers(string manager, string field)
+        {
+            Type t = Load("Assembly-CSharp").GetType(manager, true);
+            return t.GetField(field).GetValue(t.GetField("Instance").GetValue(null));
         }
 
         private static string Modifier(string k)

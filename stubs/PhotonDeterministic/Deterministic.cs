@@ -1,5 +1,6 @@
 // Stands in for Photon Quantum's deterministic core (PhotonDeterministic.dll): fixed-point numbers,
-// the command and frame base classes, and the session, its config and stats. No session runs here.
+// the command and frame base classes, and the session, its config and stats. A session holds its
+// values (stalling, input offset, stats); no simulation runs in it.
 namespace Photon.Deterministic
 {
     /// <summary>Q48.16 fixed-point number.</summary>
@@ -41,7 +42,16 @@ namespace Photon.Deterministic
 
     public class DeterministicSession
     {
-        public DeterministicSessionConfig SessionConfig = new DeterministicSessionConfig();
+        int _simulatorInputOffset;
+
+        /// <summary>Starts with a copy of <paramref name="config"/>; the input offset starts at its minimum delay.</summary>
+        public DeterministicSession(DeterministicSessionConfig config)
+        {
+            SessionConfig = new DeterministicSessionConfig { UpdateFPS = config.UpdateFPS, InputDelayMin = config.InputDelayMin, InputDelayMax = config.InputDelayMax, InputDelayPingStart = config.InputDelayPingStart };
+            _simulatorInputOffset = config.InputDelayMin;
+        }
+
+        public DeterministicSessionConfig SessionConfig;
         public DeterministicStats Stats = new DeterministicStats();
         public bool IsStalling;
         public int PredictedFrames;

@@ -1,5 +1,6 @@
 // Stands in for Unity's immediate-mode GUI (UnityEngine.IMGUIModule): GUI, GUIStyle, GUIContent, GUISkin, Event, GUIUtility.
 // Controls answer Event.current by their rects; what a Repaint pass draws with text is recorded for the host (StubHost.Screen).
+// A control named by SetNextControlName is found and focused by that name.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -115,6 +116,8 @@ namespace UnityEngine
         static GUISkin s_DefaultSkin, s_Skin;
         static readonly Stack<Vector2> s_Groups = new Stack<Vector2>();
         static int s_IdBase, s_IdNext;
+        static string s_NextName;
+        static readonly Dictionary<string, int> s_Names = new Dictionary<string, int>(); // control name -> its id when last drawn
         internal static List<string> s_Drawn; // set during a Repaint pass
 
         public static Color color { get; set; } = Color.white;
@@ -136,7 +139,7 @@ namespace UnityEngine
             color = backgroundColor = contentColor = Color.white;
             enabled = true; changed = false; depth = 0;
             matrix = Matrix4x4.identity; s_Skin = null; s_Groups.Clear();
-            s_IdBase = mb.GetInstanceID() << 12; s_IdNext = 0;
+            s_IdBase = mb.GetInstanceID() << 12; s_IdNext = 0; s_NextName = null;
         }
 
         static Vector2 GroupOffset => s_Groups.Count == 0 ? Vector2.zero : s_Groups.Peek();
@@ -159,7 +162,22 @@ namespace UnityEngine
                 a.x, a.y, b.x - a.x, b.y - a.y, kind, text.Replace("\r", "").Replace("\n", "\\n")));
         }
 
-        static int NextId() => s_IdBase + ++s_IdNext;
+        static int NextId()
+        {
+            int id = s_IdBase + ++s_IdNext;
+            if (s_NextName == null) return id;
+            foreach (var kv in s_Names.Where(kv => kv.Value == id).ToList()) s_Names.Remove(kv.Key);
+            s_Names[s_NextName] = id;
+            s_NextName = null;
+            return id;
+        }
+
+        // Control names: the next control drawn takes the name; keyboard focus is found and moved by it.
+        public static void SetNextControlName(string name) => s_NextName = name;
+        public static string GetNameOfFocusedControl() =>
+            GUIUtility.keyboardControl == 0 ? "" : s_Names.FirstOrDefault(kv => kv.Value == GUIUtility.keyboardControl).Key ?? "";
+        public static void FocusControl(string name) =>
+            GUIUtility.keyboardControl = name != null && s_Names.TryGetValue(name, out int id) ? id : 0;
         static Event E => Event.current ?? new Event(EventType.Ignore);
         static bool Hit(Rect r) => r.Contains(E.mousePosition);
 
