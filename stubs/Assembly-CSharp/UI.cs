@@ -13,6 +13,12 @@ public class UIManager : MonoBehaviour
     public SpeedRunnersMatchHUD MatchHUD;
     public MainMenu MainMenu { get; set; }
 
+    void Awake()
+    {
+        ChatBoxManager = new GameObject("ChatBox").AddComponent<ChatBoxManager>();
+        ChatBoxManager.transform.SetParent(transform);
+    }
+
     /// <summary>Goes back to the main menu's first screen.</summary>
     public void GoToMainMenu(bool withTransition)
     {

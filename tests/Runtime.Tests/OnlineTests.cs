@@ -274,6 +274,39 @@ namespace Runtime.Tests
         }
 
         [Fact]
+        public void A_line_sent_from_the_bot_console_reaches_the_game_and_opens_the_steam_profile()
+        {
+            DartNet net = Linked("Profile Opener", out string steam);
+            Assert.Equal("sent to Profile Opener", _bot.Command("send " + steam + " OPEN_STEAM_PROFILE id=76561190000000999"));
+            SkinTestEnv.RunUntil(() => net.LastOpenedSteamProfile.Length > 0);
+            Assert.Equal("https://steamcommunity.com/profiles/76561190000000999", net.LastOpenedSteamProfile);
+        }
+
+        [Fact]
+        public void A_badge_granted_on_the_bot_console_shows_on_the_profile_and_the_players_selection_is_kept()
+        {
+            Linked("Badge Holder", out string steam);
+            _bot.Command("badge " + steam + " gold Gold_Cup");
+            _bot.Command("badge " + steam + " cup Spring_Cup /badges/cup.bin");
+            var profile = DartProfile.Instance;
+            profile.ForceRefresh();
+            SkinTestEnv.RunUntil(() => profile.Loaded);
+            Assert.Equal(new[] { ("gold", "Gold Cup", true, false), ("cup", "Spring Cup", true, false) },
+                         profile.Current.badges.Select(b => (b.key, b.name, b.owned, b.selected)));
+            Assert.Equal(DartNet.Instance.BotHttpBase + "/badges/cup.bin", profile.Current.badges[1].url);
+
+            DartBadges.Select("cup", profile.Current.badges[1].url);
+            SkinTestEnv.RunUntil(() =>
+            {
+                if (profile.Current.badges[1].selected) return true;
+                profile.ForceRefresh();
+                return false;
+            });
+            Assert.False(profile.Current.badges[0].selected);
+            DartBadges.Select("", "");
+        }
+
+        [Fact]
         public void A_saved_challenge_is_published_once_and_listed_in_user_created_with_its_payload()
         {
             DartNet net = Linked("Chal Author", out string steam);

@@ -1,0 +1,232 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>The stand-in game as a user starts it, in its own process (the runtime finds the game's
+    /// types among the process's assemblies, so one game a process): a patched copy, commands on stdin,
+    /// the log and the screen on stdout, the bot's connection at a loopback listener.</summary>
+    public sealed class GameProcess : IDisposable
+    {
+        private readonly Process _p;
+        private readonly BlockingCollection<string> _out = new BlockingCollection<string>();
+        private readonly StringBuilder _log = new StringBuilder();
+        private readonly TcpListener _bot = new TcpListener(IPAddress.Loopback, 0);
+        private readonly BlockingCollection<string> _fromGame = new BlockingCollection<string>();
+        private StreamWriter _toGame;
+        private int _marks;
+
+        public GameProcess(string install)
+        {
+            _bot.Start();
+            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
+            };
+            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SpeedRunners 2.dll"));
+            psi.ArgumentList.Add(install);
+            psi.Environment["XDG_DATA_HOME"] = Path.Combine(Path.GetDirectoryName(install), "data");
+            psi.Environment["SR2_STEAM_NAME"] = "Tester";
+            psi.Environment["DART_BRIDGE_PORT"] = ((IPEndPoint)_bot.LocalEndpoint).Port.ToString();
+            _p = Process.Start(psi);
+            _p.OutputDataReceived += (s, e) => { if (e.Data == null) return; lock (_log) _log.AppendLine(e.Data); _out.Add(e.Data); };
+            _p.BeginOutputReadLine();
+            _bot.AcceptTcpClientAsync().ContinueWith(t =>
+            {
+                _toGame = new StreamWriter(t.Result.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                var r = new StreamReader(t.Result.GetStream());
+                for (string l; (l = r.ReadLine()) != null;) _fromGame.Add(l);
+            });
+        }
+
+        public string Log { get { lock (_log) return _log.ToString(); } }
+
+        /// <summary>Runs the commands; returns once the game has run them (it answers an unknown command).</summary>
+        public void Run(params string[] commands)
+        {
+            string mark = "mark" + ++_marks;
+            foreach (string c in commands) _p.StandardInput.WriteLine(c);
+            _p.StandardInput.WriteLine(mark);
+            for (string l = null; l != "unknown command: " + mark;)
+                Assert.True(_out.TryTake(out l, 60000), "the game did not run: " + string.Join(" | ", commands) + "\n" + Log);
+        }
+
+        /// <summary>What the last GUI pass drew: "x,y,w,h Kind text" lines.</summary>
+        public List<string> Screen()
+        {
+            int from = Log.Length;
+            Run("screen");
+            return Log.Substring(from).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0 && char.IsDigit(l[0]) && l.Contains(',')).ToList();
+        }
+
+        /// <summary>A line as the bot sends it.</summary>
+        public void BotSends(string line)
+        {
+            for (int i = 0; _toGame == null; i++) { Assert.True(i < 600, "the runtime did not connect"); System.Threading.Thread.Sleep(50); }
+            _toGame.WriteLine(line);
+        }
+
+        /// <summary>The first line from the runtime starting with the prefix, running frames while waiting.</summary>
+        public string BotReads(string prefix)
+        {
+            for (int i = 0; i < 300; i++)
+            {
+                while (_fromGame.TryTake(out string l)) if (l.StartsWith(prefix, StringComparison.Ordinal)) return l;
+                Run("frames 10");
+            }
+            throw new Xunit.Sdk.XunitException("the runtime never sent " + prefix + "\n" + Log);
+        }
+
+        public void Dispose()
+        {
+            try { _p.StandardInput.WriteLine("quit"); if (!_p.WaitForExit(10000)) _p.Kill(); } catch { }
+            _p.Dispose();
+            _bot.Stop();
+        }
+    }
+
+    /// <summary>The online jobs, driven as a user does: typed commands (the Photon servers' side among
+    /// them), clicks on what the screen shows, and the bot's lines.</summary>
+    [Collection("game")]
+    public sealed class OnlineGameTests
+    {
+        private readonly PatchedGame _game;
+
+        public OnlineGameTests(PatchedGame game) { _game = game; }
+
+        private GameProcess Start()
+        {
+            var game = new GameProcess(_game.Copy());
+            // After the boot grace the link card opens for an unlinked player; a click beside it closes it.
+            game.Run("frames 200", "click 5 5", "press F2");
+            return game;
+        }
+
+        private static string Text(string screenLine) { return screenLine.Substring(screenLine.IndexOf(' ') + 1); }
+
+        // Clicks the middle of the last control drawn as "<kind> <text>" (on the row of the control
+        // drawn as rowOf, if given), or dx to the right of its middle.
+        private static void Click(GameProcess game, string control, float dx = 0, string rowOf = null)
+        {
+            List<string> screen = game.Screen();
+            string y = rowOf == null ? null : screen.Last(l => Text(l) == rowOf).Split(',')[1];
+            string line = screen.Last(l => Text(l) == control && (y == null || l.Split(',')[1] == y));
+            float[] r = line.Substring(0, line.IndexOf(' ')).Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+            game.Run(FormattableString.Invariant($"click {r[0] + r[2] / 2 + dx} {r[1] + r[3] / 2}"));
+        }
+
+        private static string Screen(GameProcess game) { return string.Join("\n", game.Screen()); }
+
+        // Online in Europe and host of a rollback lobby made with the Lobby Browser's Create Lobby.
+        private GameProcess Host()
+        {
+            GameProcess game = Start();
+            game.Run("online eu", "frames 60");
+            Click(game, "Button Create Lobby");
+            game.Run("frames 90");
+            Assert.Contains("Label • Tester (you) (host)", Screen(game));
+            return game;
+        }
+
+        [Fact]
+        public void The_lobby_browser_lists_typed_rooms_by_tab_and_search_and_joins_one()
+        {
+            using GameProcess game = Start();
+            game.Run("online eu", "frames 60", "room r1 eu Carl,Dana/4 lt=1 on=Carl lvi=true", "room r2 eu Zed/4 lt=1 on=Zed lvi=true",
+                "room q1 eu 2/2 lt=2 on=Quick", "room u1 us Una/4 lt=1 on=Una lvi=true", "frames 2");
+            Click(game, "Button Custom Pub");
+            string pub = Screen(game);
+            Assert.Contains("Label [EU] [PUB] Carl  2/4", pub);
+            Assert.Contains("Label [EU] [PUB] Zed  1/4", pub);
+            Assert.DoesNotContain("[EU] Quick", pub);
+            Assert.DoesNotContain("Una", pub);
+
+            Click(game, "Label Search:", 100);
+            game.Run("type car");
+            Assert.DoesNotContain("Zed", Screen(game));
+            Click(game, "Button Join");
+            game.Run("frames 40");
+            string lobby = Screen(game);
+            Assert.Contains("Label Your lobby  (3)", lobby);
+            Assert.Contains("Label • Carl (host)", lobby);
+            Assert.Contains("Label • Tester (you)", lobby);
+        }
+
+        [Fact]
+        public void Create_makes_a_rollback_lobby_a_joining_player_shows_in_roster_and_chat_and_auto_ready_readies()
+        {
+            using GameProcess game = Host();
+            Click(game, "Label <color=#FFFFFFA8>Quality of Life</color>");
+            Click(game, "Button OFF", rowOf: "Label Auto Ready");
+            game.Run("player join Bob", "frames 90");
+
+            string screen = Screen(game);
+            Assert.Contains("Label • Bob", screen);
+            Assert.Contains("Opponent joined — 0ms · rollback 0f", screen);
+            Assert.Contains("[DartRollbackLobby] published dart_rb=frames=0 region=eu", game.Log);
+            Assert.Contains("[CharacterSelectReadyMenu] READY", game.Log);
+        }
+
+        [Fact]
+        public void In_a_room_the_net_stats_and_rollback_overlays_draw_the_connections_figures()
+        {
+            using GameProcess game = Host();
+            game.Run("net 85 12 3");
+            Click(game, "Label <color=#FFFFFFA8>Overlays</color>");
+            Click(game, "Button OFF", rowOf: "Label Net stats (ping/loss)");
+            Click(game, "Button OFF", rowOf: "Label Rollback info");
+            game.Run("press F2", "frames 30");
+
+            string screen = Screen(game);
+            Assert.Contains("Label <color=#ffd566>PING  85 ms</color>", screen);
+            Assert.Contains("±12ms  [eu]", screen);
+            Assert.Contains("Label Rollback 0f · 85ms · eu · live=0f", screen);
+        }
+
+        [Fact]
+        public void The_watchdog_shows_its_banner_while_the_rooms_session_stalls()
+        {
+            using GameProcess game = Host();
+            game.Run("stall on", "frames 60");
+            Assert.DoesNotContain("DESYNC", Screen(game));
+            game.Run("frames 90");
+            Assert.Contains("Label ⚠  DESYNC / NETCODE STALL DETECTED", Screen(game));
+        }
+
+        [Fact]
+        public void The_bots_create_room_is_answered_with_room_created_and_its_join_room_with_joined()
+        {
+            using GameProcess game = Start();
+            game.BotSends("CREATE_ROOM set1-ab12");
+            Assert.Equal("ROOM_CREATED set1-ab12 eu", game.BotReads("ROOM_CREATED"));
+
+            game.Run("room set2-cd34 eu Opp/8 lt=1 on=Opp");
+            game.BotSends("JOIN_ROOM set2-cd34 eu");
+            Assert.Equal("JOINED set2-cd34 eu", game.BotReads("JOINED set2"));
+            game.Run("frames 40");
+            Assert.Contains("Label • Opp (host)", Screen(game));
+        }
+
+        [Fact]
+        public void Enter_in_the_set_chat_sends_the_line_to_the_bot()
+        {
+            using GameProcess game = Start();
+            game.BotSends("AUTOLINK_OK");
+            game.BotSends("LINK_ACK Tester uid=1");
+            game.BotSends("QSTATUS match 1|Opp|76561190000000222");
+            game.Run("frames 30");
+            Click(game, "Button Send", -300);
+            game.Run("type gl hf", "press Return");
+            Assert.Equal("SET_CHAT_SEND msg=gl_hf", game.BotReads("SET_CHAT_SEND"));
+        }
+    }
+}
