@@ -277,6 +277,9 @@ public class StellarManager : MonoBehaviour
     public StellarPlatformSystem PlatformSystem = new StellarPlatformSystem();
 
     void Awake() { Instance = this; }
+
+    // The online system's Photon client dispatches what arrived this frame.
+    void LateUpdate() { OnlineSystem.Client.Service(); }
 }
 
 // ── input ──

@@ -2,8 +2,9 @@
 // the game's online rooms and lobbies, and for Photon's servers (Cloud): each region's rooms, held
 // in this process with their players and properties. A client connects to a region's master server
 // and lobby (it is sent that region's room list), creates, joins and leaves rooms there and is told
-// when others enter, leave or raise an event. Nothing goes over a network: the other players and
-// their rooms come from the host program's typed input, and the peer's figures are values it sets.
+// when others enter, leave or raise an event; as with Photon, what it is told reaches its callback
+// targets when the game calls Service. Nothing goes over a network: the other players and their
+// rooms come from the host program's typed input, and the peer's figures are values it sets.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -147,6 +148,7 @@ namespace Photon.Realtime
     public class LoadBalancingClient
     {
         readonly List<object> _callbackTargets = new List<object>();
+        readonly List<Action> _incoming = new List<Action>();
 
         public ClientState State { get; private set; } = ClientState.PeerCreated;
         public string CloudRegion { get; private set; }
@@ -157,8 +159,16 @@ namespace Photon.Realtime
 
         public void AddCallbackTarget(object target) { if (!_callbackTargets.Contains(target)) _callbackTargets.Add(target); }
         public void RemoveCallbackTarget(object target) => _callbackTargets.Remove(target);
-        internal void Call<T>(Action<T> callback) { foreach (var t in _callbackTargets.OfType<T>().ToList()) callback(t); }
-        internal void Receive(EventData e) => EventReceived?.Invoke(e);
+        internal void Call<T>(Action<T> callback) => _incoming.Add(() => { foreach (var t in _callbackTargets.OfType<T>().ToList()) callback(t); });
+        internal void Receive(EventData e) => _incoming.Add(() => EventReceived?.Invoke(e));
+
+        /// <summary>Dispatches what arrived since the last call to the callback targets and EventReceived.</summary>
+        public void Service()
+        {
+            var arrived = _incoming.ToArray();
+            _incoming.Clear();
+            foreach (var a in arrived) a();
+        }
 
         /// <summary>Connects to the region's master server (leaving the current one) and joins its lobby.</summary>
         public bool ConnectToRegionMaster(string region)
