@@ -5,47 +5,34 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace Game.Tests
 {
     /// <summary>The stand-in game as a user starts it, in its own process (the runtime finds the game's
     /// types among the process's assemblies, so one game a process): a patched copy, commands on stdin,
-    /// the log and the screen on stdout, the bot's connection at a loopback listener.</summary>
+    /// the log and the screen on stdout.</summary>
     public sealed class GameProcess : IDisposable
     {
         private readonly Process _p;
         private readonly BlockingCollection<string> _out = new BlockingCollection<string>();
         private readonly StringBuilder _log = new StringBuilder();
-        private readonly TcpListener _bot = new TcpListener(IPAddress.Loopback, 0);
-        private readonly BlockingCollection<string> _fromGame = new BlockingCollection<string>();
-        private StreamWriter _toGame;
         private int _marks;
 
-        public GameProcess(string install)
+        public GameProcess(string install, int botPort = 9, string steam = "76561198000000001", string name = "Tester")
         {
-            _bot.Start();
-            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false,
-            };
+            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SpeedRunners 2.dll"));
             psi.ArgumentList.Add(install);
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(Path.GetDirectoryName(install), "data");
-            psi.Environment["SR2_STEAM_NAME"] = "Tester";
-            psi.Environment["DART_BRIDGE_PORT"] = ((IPEndPoint)_bot.LocalEndpoint).Port.ToString();
+            psi.Environment["SR2_STEAM_ID"] = steam;
+            psi.Environment["SR2_STEAM_NAME"] = name;
+            psi.Environment["DART_BRIDGE_PORT"] = botPort.ToString();
             _p = Process.Start(psi);
             _p.OutputDataReceived += (s, e) => { if (e.Data == null) return; lock (_log) _log.AppendLine(e.Data); _out.Add(e.Data); };
             _p.BeginOutputReadLine();
-            _bot.AcceptTcpClientAsync().ContinueWith(t =>
-            {
-                _toGame = new StreamWriter(t.Result.GetStream(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
-                var r = new StreamReader(t.Result.GetStream());
-                for (string l; (l = r.ReadLine()) != null;) _fromGame.Add(l);
-            });
         }
 
         public string Log { get { lock (_log) return _log.ToString(); } }
@@ -68,29 +55,20 @@ namespace Game.Tests
             return Log.Substring(from).Split('\n').Select(l => l.TrimEnd('\r')).Where(l => l.Length > 0 && char.IsDigit(l[0]) && l.Contains(',')).ToList();
         }
 
-        /// <summary>A line as the bot sends it.</summary>
-        public void BotSends(string line)
+        /// <summary>Runs frames until done (checked between every ten).</summary>
+        public void FramesUntil(Func<bool> done)
         {
-            for (int i = 0; _toGame == null; i++) { Assert.True(i < 600, "the runtime did not connect"); System.Threading.Thread.Sleep(50); }
-            _toGame.WriteLine(line);
-        }
-
-        /// <summary>The first line from the runtime starting with the prefix, running frames while waiting.</summary>
-        public string BotReads(string prefix)
-        {
-            for (int i = 0; i < 300; i++)
+            for (int i = 0; !done(); i++)
             {
-                while (_fromGame.TryTake(out string l)) if (l.StartsWith(prefix, StringComparison.Ordinal)) return l;
+                Assert.True(i < 300, "timed out\n" + Log);
                 Run("frames 10");
             }
-            throw new Xunit.Sdk.XunitException("the runtime never sent " + prefix + "\n" + Log);
         }
 
         public void Dispose()
         {
             try { _p.StandardInput.WriteLine("quit"); if (!_p.WaitForExit(10000)) _p.Kill(); } catch { }
             _p.Dispose();
-            _bot.Stop();
         }
     }
 
@@ -202,31 +180,64 @@ namespace Game.Tests
             Assert.Contains("Label ⚠  DESYNC / NETCODE STALL DETECTED", Screen(game));
         }
 
-        [Fact]
-        public void The_bots_create_room_is_answered_with_room_created_and_its_join_room_with_joined()
+        // Alice and Bob in a set on the bot stand-in, its region locked to Europe.
+        private static (GameProcess alice, GameProcess bob) Set(PatchedGame patched, Bot bot)
         {
-            using GameProcess game = Start();
-            game.BotSends("CREATE_ROOM set1-ab12");
-            Assert.Equal("ROOM_CREATED set1-ab12 eu", game.BotReads("ROOM_CREATED"));
-
-            game.Run("room set2-cd34 eu Opp/8 lt=1 on=Opp");
-            game.BotSends("JOIN_ROOM set2-cd34 eu");
-            Assert.Equal("JOINED set2-cd34 eu", game.BotReads("JOINED set2"));
-            game.Run("frames 40");
-            Assert.Contains("Label • Opp (host)", Screen(game));
+            var alice = new GameProcess(patched.Copy(), bot.TcpPort, "76561198000000001", "Alice");
+            var bob = new GameProcess(patched.Copy(), bot.TcpPort, "76561198000000002", "Bob");
+            foreach (string c in new[] { "link 76561198000000001 Alice", "link 76561198000000002 Bob", "roles Alice eu", "roles Bob eu" }) bot.Command(c);
+            foreach (GameProcess g in new[] { alice, bob })
+            {
+                g.FramesUntil(() => bot.Log.Contains("linked " + (g == alice ? "Alice" : "Bob")));
+                g.Run("frames 60", "press F2", "frames 30");
+                Click(g, "Button Join queue");
+            }
+            foreach (GameProcess g in new[] { alice, bob })
+            {
+                g.FramesUntil(() => bot.Log.Contains("set 1: "));
+                g.Run("frames 10");
+                Click(g, "Button Europe");
+            }
+            alice.FramesUntil(() => bot.Log.Contains("region=eu method=Both_picked"));
+            return (alice, bob);
         }
 
         [Fact]
-        public void Enter_in_the_set_chat_sends_the_line_to_the_bot()
+        public void A_sets_create_lobby_makes_a_room_the_bot_hears_of_and_the_opponents_join_lobby_joins_it()
         {
-            using GameProcess game = Start();
-            game.BotSends("AUTOLINK_OK");
-            game.BotSends("LINK_ACK Tester uid=1");
-            game.BotSends("QSTATUS match 1|Opp|76561190000000222");
-            game.Run("frames 30");
-            Click(game, "Button Send", -300);
-            game.Run("type gl hf", "press Return");
-            Assert.Equal("SET_CHAT_SEND msg=gl_hf", game.BotReads("SET_CHAT_SEND"));
+            using var bot = new Bot();
+            var (alice, bob) = Set(_game, bot);
+            using (alice)
+            using (bob)
+            {
+                alice.Run("frames 30");
+                Click(alice, "Button Create Lobby", rowOf: "Button Join Lobby");
+                alice.FramesUntil(() => bot.Log.Contains("LOBBY_OFFER "));
+                string room = Regex.Match(bot.Log, @">> ROOM_CREATED (set1-\w+) eu").Groups[1].Value;
+                Assert.NotEqual("", room);
+
+                // Bob's game holds its own Photon servers: Alice's room is typed there.
+                bob.Run("room " + room + " eu Alice/8 lt=1 on=Alice", "frames 30");
+                Click(bob, "Button Join Lobby");
+                bob.FramesUntil(() => bot.Log.Contains(">> JOINED " + room + " eu"));
+                bob.Run("frames 40");
+                Assert.Contains("Label • Alice (host)", Screen(bob));
+            }
+        }
+
+        [Fact]
+        public void Enter_in_the_set_chat_sends_the_line_to_the_opponent()
+        {
+            using var bot = new Bot();
+            var (alice, bob) = Set(_game, bot);
+            using (alice)
+            using (bob)
+            {
+                Click(alice, "Button Send", -300);
+                alice.Run("type gl hf", "press Return");
+                bob.FramesUntil(() => bob.Screen().Any(l => l.Contains("gl hf")));
+                Assert.Contains(">> SET_CHAT_SEND msg=gl_hf", bot.Log);
+            }
         }
     }
 }
