@@ -206,9 +206,9 @@ namespace Photon.Realtime
                 Call<IMatchmakingCallbacks>(c => c.OnCreateRoomFailed(ErrorCode.GameIdAlreadyExists, "A game with the specified id already exists."));
                 return true;
             }
-            Cloud.Create(CloudRegion, roomName, maxPlayers, customRoomProperties);
+            Room room = Cloud.Create(CloudRegion, roomName, maxPlayers, customRoomProperties);
             Call<IMatchmakingCallbacks>(c => c.OnCreatedRoom());
-            Enter(Cloud.Find(CloudRegion, roomName));
+            Enter(room);
             return true;
         }
 
