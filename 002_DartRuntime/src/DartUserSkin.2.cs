@@ -343,10 +343,10 @@ namespace Dart.Runtime
             // 5b) Companion .zip that sits in the same Skins dir.
             try
             {
-                // The zip is found by id in SkinsRoot, matching the folderId + ".zip" name that
-                // CreateSkin writes.
-                string zip = System.IO.Path.Combine(SkinsRoot, id + ".zip");
-                if (System.IO.File.Exists(zip)) System.IO.File.Delete(zip);
+                // Every zip in SkinsRoot whose name sanitizes to the id goes, the <id>.zip that
+                // CreateSkin writes as well as a dropped one that ImportDroppedZips would unpack again.
+                foreach (string zip in System.IO.Directory.GetFiles(SkinsRoot, "*.zip"))
+                    if (string.Equals(SanitizeZipId(System.IO.Path.GetFileNameWithoutExtension(zip)), id, StringComparison.OrdinalIgnoreCase)) System.IO.File.Delete(zip);
             }
             catch (Exception e) { UnityEngine.Debug.LogWarning("[DART.UserSkin] Delete zip '" + id + "': " + e.Message); }
 

@@ -233,8 +233,9 @@ namespace Dart.Runtime
 
         /// <summary>
         /// Maps a file name to a folder id by replacing every character other than ASCII letters,
-        /// digits, _ and - with _, so My Skin! becomes My_Skin_. Null or empty input yields skin.
-        /// The length never changes, so non-empty input never yields an empty id.
+        /// digits, _ and - with _, so My Skin! becomes My_Skin_. Leading _ are trimmed, since
+        /// Refresh skips folders starting with _, so [vE] Blue Frog becomes vE__Blue_Frog. Null or
+        /// empty input, or input that trims to nothing, yields skin.
         /// </summary>
         private static string SanitizeZipId(string name)
         {
@@ -247,7 +248,7 @@ namespace Dart.Runtime
                           (c >= '0' && c <= '9') || c == '_' || c == '-';
                 sb.Append(ok ? c : '_');
             }
-            string s = sb.ToString();
+            string s = sb.ToString().TrimStart('_');
             return s.Length > 0 ? s : "skin";
         }
 
