@@ -1,8 +1,9 @@
 # Stand-in for the installer's install step (installer.bat in a DART folder). It lays out an
-# installer folder the way the runtime expects it: the patcher (DART) with Dart.Runtime.dll beside
-# it, this folder's scripts (update.ps1, uninstaller.ps1, png2bin.ps1) and installer-path.txt naming
-# the folder. The patcher copies installer-path.txt from beside its exe into Managed/, where
-# DartInstallLocator, DartUpdatePopup and DartLogGrab read it. Then it runs the patcher on the game.
+# installer folder the way the runtime expects it: the patcher (DART) with Dart.Runtime.dll and
+# dart-assets/ beside it, this folder's scripts (update.ps1, uninstaller.ps1, png2bin.ps1,
+# model2bin.ps1) and installer-path.txt naming the folder. The patcher copies installer-path.txt
+# from beside its exe into Managed/, where DartInstallLocator, DartUpdatePopup and DartLogGrab read
+# it. Then it runs the patcher on the game.
 #   install.ps1 -GameManaged <game>/SpeedRunners 2_Data/Managed [-InstallerDir <dir>] [-Version <v>]
 # The patcher and runtime come from the newest build in the repository that holds this script.
 param(
