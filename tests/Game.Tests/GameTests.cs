@@ -53,6 +53,8 @@ namespace Game.Tests
             Assert.Equal("DartNet", comps[0].GetType().Name);
             // The 65 listed, the bind frame end, the panel MenuTabInstaller adds and the save guard's host.
             Assert.Equal(68, comps.Length);
+            // The costume texture the patcher installed from dart-assets/ beside it is loaded.
+            Assert.Contains("OverrideReady=True", log.Text);
 
             // A second call (the patched Awake can run again) creates nothing twice.
             Call(runtime, "Dart.Runtime.RuntimeBootstrap", "Initialize");
