@@ -32,7 +32,9 @@ namespace DART
             Console.WriteLine($"[apply] Update copied from {args[1]} -> {exeDir}");
 
             // The new exe now sits at this process's path; it patches the game in normal mode.
+            // Under the dotnet host (dotnet DART.dll) that path is dotnet, so the DLL goes first.
             var psi = new ProcessStartInfo(Environment.ProcessPath) { UseShellExecute = false };
+            if (Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet") psi.ArgumentList.Add(typeof(Apply).Assembly.Location);
             foreach (string a in args.Skip(2)) psi.ArgumentList.Add(a);
             using var patch = Process.Start(psi);
             patch.WaitForExit();

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Mono.Cecil;
 using Xunit;
 
 namespace Patcher.Tests
@@ -16,7 +17,7 @@ namespace Patcher.Tests
         private string Dir(string name) => Directory.CreateDirectory(Path.Combine(_tmp, name)).FullName;
 
         [Fact]
-        public async Task Apply_CopiesStagedUpdateOverInstall_ThenPatchesTheGame()
+        public async Task Apply_UnderTheDotnetHost_CopiesStagedUpdateOverInstall_ThenPatchesTheGame()
         {
             // An install: the patcher build (copied from beside the tests) and an old version file.
             string install = Dir("install");
@@ -26,32 +27,36 @@ namespace Patcher.Tests
             File.WriteAllText(Path.Combine(install, "installed-version.txt"), "2.7");
             string staged = Dir("staged");
             File.WriteAllText(Path.Combine(staged, "installed-version.txt"), "2.8");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Dart.Runtime.dll"), Path.Combine(staged, "Dart.Runtime.dll"));
             Directory.CreateDirectory(Path.Combine(staged, "dart-assets"));
             File.WriteAllText(Path.Combine(staged, "dart-assets", "thumb.bin"), "x");
+            // The game: a copy of the stand-in game's Managed folder.
+            var repo = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(repo.FullName, "DART.sln"))) repo = repo.Parent;
             string managed = Dir("Managed");
-            File.WriteAllBytes(Path.Combine(managed, "Assembly-CSharp.dll"), TestAssemblies.Make("CheatsManager", "Build1"));
-            File.WriteAllBytes(Path.Combine(managed, "quantum.code.dll"), TestAssemblies.Make("Quantum.SpeedRunnersCameraManagerData", "Build1"));
+            foreach (string f in Directory.GetFiles(Path.Combine(repo.FullName, "out", "steamapps", "common", "Speedrunners 2 King of Speed", "SpeedRunners 2_Data", "Managed")))
+                File.Copy(f, Path.Combine(managed, Path.GetFileName(f)));
 
-            var psi = new ProcessStartInfo(Path.Combine(install, OperatingSystem.IsWindows() ? "DART.exe" : "DART"))
-            { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
-            foreach (string a in new[] { "--apply", staged, managed }) psi.ArgumentList.Add(a);
+            // As the installer starts it under the dotnet host, outside the tests' folder (the
+            // patcher's resolver also looks in the working directory).
+            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = _tmp, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            foreach (string a in new[] { Path.Combine(install, "DART.dll"), "--apply", staged, managed }) psi.ArgumentList.Add(a);
             psi.Environment["SR2_NO_PAUSE"] = "1";
+            psi.Environment["SR2_ALLOW_RUNNING"] = "1";
             psi.Environment.Remove("SR2_GAMEDIR");
             using var p = Process.Start(psi);
             var errTask = p.StandardError.ReadToEndAsync();
-            await p.StandardOutput.ReadToEndAsync();
-            string err = await errTask;
+            string output = await p.StandardOutput.ReadToEndAsync() + await errTask;
             await p.WaitForExitAsync();
 
+            Assert.True(p.ExitCode == 0, output);
             Assert.Equal("2.8", File.ReadAllText(Path.Combine(install, "installed-version.txt")));
             Assert.True(File.Exists(Path.Combine(install, "dart-assets", "thumb.bin")));
-            // The patch run cleaned the moved-aside files, backed up both game DLLs, and then stopped
-            // because no Dart.Runtime.dll can be found outside the repository; --apply returns its code.
+            // The patch run cleaned the moved-aside files and patched the game with the staged runtime.
             Assert.Empty(Directory.GetFiles(install, "*.old", SearchOption.AllDirectories));
-            Assert.True(File.Exists(Path.Combine(managed, "Assembly-CSharp.dll.bak")));
-            Assert.True(File.Exists(Path.Combine(managed, "quantum.code.dll.bak")));
-            Assert.Contains("Dart.Runtime.dll not found", err);
-            Assert.NotEqual(0, p.ExitCode);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(staged, "Dart.Runtime.dll")), File.ReadAllBytes(Path.Combine(managed, "Dart.Runtime.dll")));
+            using var game = AssemblyDefinition.ReadAssembly(Path.Combine(managed, "Assembly-CSharp.dll"));
+            Assert.Contains(game.MainModule.GetType("CheatsManager").Fields, f => f.Name == "SR2_ModEnabled");
         }
 
         [Fact]
@@ -59,20 +64,6 @@ namespace Patcher.Tests
         {
             Assert.Equal(1, DART.Apply.Run(new[] { "--apply" }));
             Assert.Equal(1, DART.Apply.Run(new[] { "--apply", Path.Combine(_tmp, "missing") }));
-        }
-
-        [Fact]
-        public void CleanOldFiles_DeletesOldFiles_InSubfoldersToo()
-        {
-            string dir = Dir("exe");
-            Directory.CreateDirectory(Path.Combine(dir, "dart-assets"));
-            foreach (string f in new[] { "DART.dll.old", "dart-assets/a.bin.old", "DART.dll" })
-                File.WriteAllText(Path.Combine(dir, f), "");
-
-            DART.Apply.CleanOldFiles(dir);
-
-            Assert.Equal(new[] { "DART.dll" },
-                Directory.GetFiles(dir, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
         }
     }
 }
