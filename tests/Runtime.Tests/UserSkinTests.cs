@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -83,6 +84,24 @@ namespace Runtime.Tests
         }
 
         [Fact]
+        public void A_dropped_zip_named_with_a_leading_bracket_is_listed_and_deleting_its_skin_deletes_that_zip()
+        {
+            Directory.CreateDirectory(DartPaths.SkinsRoot);
+            string dropped = Path.Combine(DartPaths.SkinsRoot, "[vE] Blue Frog.zip");
+            using (var z = ZipFile.Open(dropped, ZipArchiveMode.Create))
+            {
+                using (var w = new StreamWriter(z.CreateEntry("meta.txt").Open())) w.Write("name=Blue Frog\n");
+                using (var t = z.CreateEntry("tex.bin").Open()) t.Write(TexBin(1, 1, 5));
+            }
+            var usk = StartSkins();   // Awake imports dropped zips
+            RunUntil(() => !usk.IsConverting);
+
+            Assert.Equal("Blue Frog", usk.Skins.Single(k => k.Id == "vE__Blue_Frog").Name);
+            usk.Delete("vE__Blue_Frog");
+            Assert.False(File.Exists(dropped));
+        }
+
+        [Fact]
         public void A_zip_without_a_skin_texture_is_not_imported()
         {
             Directory.CreateDirectory(DartPaths.SkinsRoot);
@@ -143,6 +162,31 @@ namespace Runtime.Tests
             Assert.False(File.Exists(Path.Combine(DartPaths.SkinsRoot, "Broken.zip")));
         }
 
+        [Fact]
+        public void CreateSkin_turns_a_glb_model_into_a_skin_and_its_head_image_by_the_head_hint()
+        {
+            var usk = StartSkins();
+            string body = Path.Combine(_dir, "body.png"), head = Path.Combine(_dir, "head.png");
+            WritePng(body, 2, 1, new byte[] { 255, 0, 0, 255, 0, 255, 0, 255 });
+            WritePng(head, 1, 1, new byte[] { 0, 0, 255, 255 });
+            string glb = Path.Combine(_dir, "frog.glb");
+            WriteGlb(glb, ("Frog_Head_BaseColor", File.ReadAllBytes(head)), ("Frog_Body", File.ReadAllBytes(body)));
+            var spec = new DartUserSkin.CreateSpec
+            {
+                Name = "Glb Frog", Character = "Frogman", TargetToken = "SR_CH_Frogman_Costume_01_Skin_03",
+                HeadTargetToken = "SR_CH_Frogman_Costume_01_Skin_03", HeadTexHint = "Head_BaseColor", ModelPath = glb,
+            };
+
+            usk.CreateSkin(Installer, spec);
+            RunUntil(() => !usk.IsConverting);
+
+            Assert.Equal("Created 'Glb_Frog'.", usk.LastConvertMessage);
+            var s = usk.Skins.Single(k => k.Id == "Glb_Frog");
+            Assert.Equal(new byte[] { 255, 0, 0, 255, 0, 255, 0, 255 }, s.RawRGBA);
+            Assert.True(s.HasHead);
+            Assert.Equal((1, 1), (s.HeadTex.width, s.HeadTex.height));
+        }
+
         static string Installer => Path.Combine(Repo, "stubs", "Installer");
 
         /// <summary>An 8-bit RGBA PNG from top-down pixels.</summary>
@@ -159,6 +203,33 @@ namespace Runtime.Tests
             Chunk(png, "IDAT", idat.ToArray());
             Chunk(png, "IEND", new byte[0]);
             File.WriteAllBytes(path, png.ToArray());
+        }
+
+        /// <summary>A glTF 2.0 binary: one material per (name, PNG) pair, its BaseColor that image.</summary>
+        static void WriteGlb(string path, params (string name, byte[] png)[] images)
+        {
+            var bin = new MemoryStream();
+            var views = new List<string>();
+            var imgs = new List<string>();
+            var texs = new List<string>();
+            var mats = new List<string>();
+            for (int i = 0; i < images.Length; i++)
+            {
+                views.Add("{\"buffer\":0,\"byteOffset\":" + bin.Length + ",\"byteLength\":" + images[i].png.Length + "}");
+                bin.Write(images[i].png);
+                imgs.Add("{\"name\":\"" + images[i].name + "\",\"bufferView\":" + i + ",\"mimeType\":\"image/png\"}");
+                texs.Add("{\"source\":" + i + "}");
+                mats.Add("{\"pbrMetallicRoughness\":{\"baseColorTexture\":{\"index\":" + i + "}}}");
+            }
+            while (bin.Length % 4 != 0) bin.WriteByte(0);
+            string json = "{\"asset\":{\"version\":\"2.0\"},\"buffers\":[{\"byteLength\":" + bin.Length + "}],\"bufferViews\":[" + string.Join(",", views)
+                + "],\"images\":[" + string.Join(",", imgs) + "],\"textures\":[" + string.Join(",", texs) + "],\"materials\":[" + string.Join(",", mats) + "]}";
+            while (json.Length % 4 != 0) json += " ";
+            var w = new BinaryWriter(File.Create(path));
+            w.Write(0x46546C67); w.Write(2); w.Write(28 + json.Length + (int)bin.Length);
+            w.Write(json.Length); w.Write(0x4E4F534A); w.Write(System.Text.Encoding.ASCII.GetBytes(json));
+            w.Write((int)bin.Length); w.Write(0x004E4942); w.Write(bin.ToArray());
+            w.Dispose();
         }
 
         static void Chunk(Stream s, string type, byte[] data)
