@@ -97,9 +97,9 @@ namespace Dart.Runtime {
             bool showNotice = !string.IsNullOrEmpty(s_settingsNotice) && (Time.unscaledTime - s_settingsNoticeAt) < 4f;
 
             const float gap = 6f;
-            const int rows = 2;
-            // Two button rows, each with a trailing gap, plus one RowH line for the notice only
-            // while it is visible; if BtnH were 30, that is 72 with no notice.
+            const int rows = 4;
+            // Four button rows, each with a trailing gap, plus one RowH line for the notice only
+            // while it is visible; if BtnH were 30, that is 144 with no notice.
             float contentH = rows * (BtnH + gap) + (showNotice ? RowH : 0f);
             Rect sub = DrawSubCard(x, y, w, contentH, "SETTINGS", CardId.Settings);
             float rx = sub.x;
@@ -145,6 +145,23 @@ namespace Dart.Runtime {
                     s_settingsNotice = "Import failed: " + e.Message;
                     s_settingsNoticeAt = Time.unscaledTime;
                 }
+            }
+
+            // The bot keeps one copy per account: Send stores this one there, Fetch has the bot
+            // send its copy back (SETTINGS_EXPORT_RESULT puts it on the clipboard for Paste).
+            bool connected = DartNet.Instance != null && DartNet.Instance.Connected;
+            Rect r3 = SettingRow(rx, ref ry, rw, "Back up to bot", BtnH, gap);
+            if (TintedButton(r3, connected ? "Send settings" : "Connect to bot first", false, "btn_bot_settings_send") && connected) {
+                DartNet.Instance.SendSettingsImport(DartSettingsExport.ExportToBase64());
+                s_settingsNotice = "Settings sent to the bot.";
+                s_settingsNoticeAt = Time.unscaledTime;
+            }
+
+            Rect r4 = SettingRow(rx, ref ry, rw, "Restore from bot", BtnH, gap);
+            if (TintedButton(r4, connected ? "Fetch to clipboard" : "Connect to bot first", false, "btn_bot_settings_fetch") && connected) {
+                DartNet.Instance.SendSettingsExportRequest();
+                s_settingsNotice = "Asked the bot — then Paste from clipboard.";
+                s_settingsNoticeAt = Time.unscaledTime;
             }
 
             if (showNotice) {

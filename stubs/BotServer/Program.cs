@@ -350,6 +350,7 @@ namespace BotServer
                     a.Elo = elo; a.Peak = peak;
                     if (a.Linked) To(a, ProfileLine(a));
                     break;
+                case "REQUEUE_REQUEST":   // a requeue offer accepted: back into the queue
                 case "ENQUEUE":
                     if (!a.Linked) { s.Send("TOAST Link your account before queueing."); break; }
                     if (S != null || Queue.Contains(a)) break;
@@ -508,7 +509,7 @@ namespace BotServer
                 case "BUG_REPORT": Log("BUG REPORT from " + a.Display + ": " + Dec(rest)); break;
                 case "ERROR": Log("client error from " + a.Display + ": " + rest); break;
                 // Everything else the runtime sends (PONG, JOINED, LOBBY_*, INGAME, GAME_CHAT, REGION_*,
-                // PENDING_LOBBY_SKIP, REQUEUE_REQUEST) is only logged above.
+                // PENDING_LOBBY_SKIP) is only logged above.
             }
         }
 
