@@ -274,6 +274,13 @@ namespace Dart.Runtime {
                 // caller's divider and nav rows move down.
                 return QueueBtnH + 14f + 2f;
             }
+            // While the bot's requeue offer is live, an accept button sits under the queue button.
+            if (DartNet.Instance != null && !string.IsNullOrEmpty(DartNet.Instance.RequeueOfferId)
+                && Time.realtimeSinceStartup < DartNet.Instance.RequeueOfferExpiresAt) {
+                if (TintedButton(new Rect(r.x, r.y + QueueBtnH + 4f, r.width, QueueBtnH), "Accept requeue", true, "sidebar_requeue_accept", true))
+                    DartNet.Instance.SendRequeueAccept();
+                return QueueBtnH * 2f + 4f;
+            }
             return QueueBtnH;
         }
 
