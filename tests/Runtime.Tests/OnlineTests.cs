@@ -146,6 +146,26 @@ namespace Runtime.Tests
             return net;
         }
 
+        /// <summary>The settings panel as the menu adds it, opened with F2, on the given sidebar page.</summary>
+        public static void OpenPanel(string page)
+        {
+            new GameObject("menu").AddComponent<MenuTabInstaller>();
+            StubHost.KeyDown(KeyCode.F2);
+            StubHost.KeyUp(KeyCode.F2);
+            for (int i = 0; i < 4; i++) StubHost.RunFrame();
+            if (page != null) ClickOn(">" + page + "</color>");
+        }
+
+        /// <summary>Clicks the middle of the last drawn control whose screen line ends with the text.</summary>
+        public static void ClickOn(string text)
+        {
+            string line = StubHost.Screen().Last(l => l.EndsWith(text));
+            float[] r = line.Split(' ')[0].Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            StubHost.Click(r[0] + r[2] / 2, r[1] + r[3] / 2);
+            StubHost.RunFrame();
+            StubHost.RunFrame();
+        }
+
         /// <summary>Resets the engine stand-in, clears what Connect set and deletes the data folder.</summary>
         public static void Clear(string dir)
         {
@@ -339,6 +359,23 @@ namespace Runtime.Tests
         }
 
         [Fact]
+        public void The_settings_page_backs_the_settings_up_to_the_bot_and_fetches_them_back_for_paste()
+        {
+            DartNet net = OnlineEnv.Connect(_bot.TcpPort, OnlineEnv.NewSteam());
+            SkinTestEnv.RunUntil(() => net.Connected);
+            DartSettings.SetBool("vis_sd_solid", true);
+            OnlineEnv.OpenPanel("Settings");
+            OnlineEnv.ClickOn("Button Send settings");
+            DartSettings.SetBool("vis_sd_solid", false);
+
+            OnlineEnv.ClickOn("Button Fetch to clipboard");
+            SkinTestEnv.RunUntil(() => GUIUtility.systemCopyBuffer.Length > 0);
+            OnlineEnv.ClickOn("Button Paste from clipboard");
+
+            Assert.True(DartSettings.GetBool("vis_sd_solid", false));
+        }
+
+        [Fact]
         public void A_vote_ack_overwrites_the_counts_and_the_stats_read_the_others_votes()
         {
             string id = Guid.NewGuid().ToString("N");
@@ -417,6 +454,21 @@ namespace Runtime.Tests
             Assert.Equal(("Blue Fox Jr", "u-42", true), (_net.LinkedUserTag, _net.LinkedUserId, _net.AutoLinkConfigured));
             Assert.Equal(new[] { "eu", "", "Admin" }, _net.Roles);
             Assert.Equal((0, "", 0, 3), (_net.ProfileRank, _net.ProfileTier, _net.ProfileElo, _net.ProfileWins));
+        }
+
+        [Fact]
+        public void A_live_requeue_offer_shows_an_accept_button_under_the_queue_button_that_accepts_it()
+        {
+            OnlineEnv.OpenPanel(null);
+            Feed("REQUEUE_OFFER id=6 expires=0");
+            StubHost.RunFrame();
+            Assert.DoesNotContain(StubHost.Screen(), l => l.EndsWith("Button Accept requeue"));
+
+            Feed("REQUEUE_OFFER id=7 expires=60");
+            OnlineEnv.ClickOn("Button Accept requeue");
+
+            Assert.Equal("REQUEUE_REQUEST id=7", _bot.WaitFor("REQUEUE_REQUEST"));
+            Assert.DoesNotContain(StubHost.Screen(), l => l.EndsWith("Button Accept requeue"));
         }
 
         [Fact]
