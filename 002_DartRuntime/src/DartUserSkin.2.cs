@@ -343,8 +343,8 @@ namespace Dart.Runtime
             // 5b) Companion .zip that sits in the same Skins dir.
             try
             {
-                // Every zip in SkinsRoot whose name sanitizes to the id goes, the <id>.zip that
-                // CreateSkin writes as well as a dropped one that ImportDroppedZips would unpack again.
+                // Every zip in SkinsRoot whose name sanitizes to the id goes: the <id>.zip that
+                // CreateSkin writes, and a dropped one that ImportDroppedZips would unpack again.
                 foreach (string zip in System.IO.Directory.GetFiles(SkinsRoot, "*.zip"))
                     if (string.Equals(SanitizeZipId(System.IO.Path.GetFileNameWithoutExtension(zip)), id, StringComparison.OrdinalIgnoreCase)) System.IO.File.Delete(zip);
             }
