@@ -199,6 +199,12 @@ namespace Game.Tests
                 Click(g, "Button Europe");
             }
             alice.FramesUntil(() => bot.Log.Contains("region=eu method=Both_picked"));
+            // The set is locked to a region that is no one's preference yet: each game asks to switch.
+            foreach (GameProcess g in new[] { alice, bob })
+            {
+                g.FramesUntil(() => g.Screen().Any(l => Text(l) == "Button Switch to Europe"));
+                Click(g, "Button Switch to Europe");
+            }
             return (alice, bob);
         }
 
