@@ -104,18 +104,11 @@ public class SaveManager
 {
     public SaveData Data = new SaveData();
 
-    /// <summary>Writes <see cref="Data"/> to the SaveData file in the persistent data folder, then raises SaveDataSaved.</summary>
+    /// <summary>Hands <see cref="Data"/> to the platform's save system for the SaveData file in the persistent data folder.</summary>
     public void Save()
     {
-        bool ok = true;
-        try
-        {
-            string dir = Application.persistentDataPath.Replace("_", "");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "SaveData"), JsonUtility.ToJson(Data));
-        }
-        catch (IOException) { ok = false; }
-        StellarPlatformEvents.RaiseSaveDataSaved(ok);
+        string dir = Application.persistentDataPath.Replace("_", "");
+        StellarManager.Instance.PlatformSystem.SaveSystem.Write(Path.Combine(dir, "SaveData"), JsonUtility.ToJson(Data));
     }
 }
 
@@ -228,7 +221,28 @@ public class StellarGameModeSystem
     public void ClearCurrentGameMode() { CurrentGameMode = default(HashString); }
 }
 
-public class StellarSaveSystem { }
+public class StellarSaveSystem
+{
+    volatile bool saving;
+
+    /// <summary>Writes the file on a worker thread; saving is set until the write ends, then SaveDataSaved is raised.</summary>
+    internal void Write(string path, string text)
+    {
+        saving = true;
+        System.Threading.Tasks.Task.Run(() =>
+        {
+            bool ok = true;
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(path, text);
+            }
+            catch (IOException) { ok = false; }
+            saving = false;
+            StellarPlatformEvents.RaiseSaveDataSaved(ok);
+        });
+    }
+}
 
 public class StellarPlatformSystem
 {

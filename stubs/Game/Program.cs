@@ -6,7 +6,8 @@
 // driven by typed commands on stdin. The game's flags (-local, -darty) stay on the command line.
 //   SpeedRunners 2 <install folder> [-local] [-darty]
 // Commands: press [ctrl+][shift+][alt+]<KeyCode> | hold <KeyCode> | release <KeyCode> |
-//           click <x> <y> | type <text> | frames <n> | scene <name> | screen | quit
+//           click <x> <y> | move <x> <y> | drag <x1> <y1> <x2> <y2> | wheel <delta> |
+//           type <text> | frames <n> | scene <name> | screen | quit
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,6 +36,8 @@ namespace Game
     public sealed class Player
     {
         public const string DataFolder = "SpeedRunners 2_Data";
+        // Application.productName; the data folder, <local app data>/<product>, has no company level.
+        public const string ProductName = "SpeedRunners 2";
 
         public readonly AssemblyLoadContext Context;
         private readonly Type _host;
@@ -50,6 +53,7 @@ namespace Game
             _keyCode = core.GetType("UnityEngine.KeyCode", true);
             _application = core.GetType("UnityEngine.Application", true);
             Directory.CreateDirectory(persistentDataPath);
+            _host.GetProperty("ProductName").SetValue(null, ProductName);
             _host.GetProperty("DataPath").SetValue(null, data);
             _host.GetProperty("PersistentDataPath").SetValue(null, persistentDataPath);
 
@@ -99,14 +103,10 @@ namespace Game
                 }
                 case "hold": Host("KeyDown", Key(Modifier(arg))); break;
                 case "release": Host("KeyUp", Key(Modifier(arg))); break;
-                case "click":
-                {
-                    string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    Host("Click", float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture),
-                                  float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
-                    Frames(2);
-                    break;
-                }
+                case "click": Host("Click", Numbers(arg, 2)); Frames(2); break;
+                case "move": Host("MoveMouse", Numbers(arg, 2)); Frames(1); break;
+                case "drag": Host("Drag", Numbers(arg, 4)); Frames(3); break;
+                case "wheel": Host("ScrollWheel", Numbers(arg, 1)); Frames(1); break;
                 case "type": Host("TypeText", arg); Frames(arg.Length); break;
                 case "frames": Frames(int.Parse(arg)); break;
                 case "scene": Host("LoadScene", arg); break;
@@ -123,6 +123,13 @@ namespace Game
                     break;
             }
             return !QuitRequested;
+        }
+
+        // The first n numbers of the argument, as the host's float parameters.
+        private static object[] Numbers(string arg, int n)
+        {
+            string[] w = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            return Enumerable.Range(0, n).Select(i => (object)float.Parse(w[i], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         }
 
         private static string Modifier(string k)
@@ -165,7 +172,7 @@ namespace Game
                 Console.Error.WriteLine("usage: \"SpeedRunners 2\" <install folder holding " + Player.DataFolder + "> [-local] [-darty]");
                 return 1;
             }
-            string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "SpeedRunners 2");
+            string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Player.ProductName);
             var player = new Player(args[0], persistent);
             player.Run(Console.In, Console.Out);
             return 0;

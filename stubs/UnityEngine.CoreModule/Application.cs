@@ -1,4 +1,4 @@
-// Stands in for Unity's Application, Debug (to stdout), PlayerPrefs (a file in persistentDataPath), JsonUtility and QualitySettings.
+// Stands in for Unity's Application, Debug (to stdout and the player's log), PlayerPrefs (a file in persistentDataPath), JsonUtility and QualitySettings.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -17,6 +17,8 @@ namespace UnityEngine
         internal static string s_DataPath = Path.Combine(Directory.GetCurrentDirectory(), "Game_Data");
         internal static string s_PersistentDataPath = Path.Combine(Directory.GetCurrentDirectory(), "persistent");
         internal static bool s_QuitRequested, s_QuitPending;
+        internal static string s_ProductName = "";
+        internal static TextWriter s_Log;
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
@@ -27,6 +29,10 @@ namespace UnityEngine
         public static string dataPath => s_DataPath;
         public static string persistentDataPath { get { Directory.CreateDirectory(s_PersistentDataPath); return s_PersistentDataPath; } }
         public static bool isFocused => true;
+        public static string companyName => ""; // the host gives none: the persistent data folder is <local app data>/<product>
+        public static string productName => s_ProductName;
+        public static int targetFrameRate { get; set; } = -1;
+        public static bool runInBackground { get; set; }
 
         public static void OpenURL(string url) => Console.WriteLine("[Application] OpenURL " + url);
 
@@ -43,6 +49,15 @@ namespace UnityEngine
             if (PlayerLoop.s_InFrame) s_QuitPending = true; else PlayerLoop.QuitNow();
         }
 
+        // The player's log, Player.log in the persistent data folder; the one before it is kept as Player-prev.log.
+        internal static void OpenLog()
+        {
+            s_Log?.Dispose();
+            string log = Path.Combine(persistentDataPath, "Player.log");
+            if (File.Exists(log)) File.Copy(log, Path.Combine(persistentDataPath, "Player-prev.log"), true);
+            s_Log = TextWriter.Synchronized(new StreamWriter(new FileStream(log, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true });
+        }
+
         internal static void Log(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
         internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
         internal static void Reset() { s_QuitRequested = s_QuitPending = false; }
@@ -54,6 +69,7 @@ namespace UnityEngine
         {
             string text = message?.ToString() ?? "Null";
             Console.WriteLine(prefix + text);
+            Application.s_Log?.WriteLine(prefix + text);
             Application.Log(text, "", type);
         }
         public static void Log(object message) => Write(LogType.Log, "", message);
@@ -172,5 +188,25 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class SerializeField : Attribute { }
 
-    public static class QualitySettings { }
+    public enum ShadowQuality { Disable, HardOnly, All }
+    public enum ShadowResolution { Low, Medium, High, VeryHigh }
+    public enum AnisotropicFiltering { Disable, Enable, ForceEnable }
+
+    // The active quality level's values, held; nothing renders.
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+        public static int antiAliasing { get; set; } = 2;
+        public static int pixelLightCount { get; set; } = 4;
+        public static int globalTextureMipmapLimit { get; set; }
+        public static AnisotropicFiltering anisotropicFiltering { get; set; } = AnisotropicFiltering.ForceEnable;
+        public static ShadowQuality shadows { get; set; } = ShadowQuality.All;
+        public static ShadowResolution shadowResolution { get; set; } = ShadowResolution.VeryHigh;
+        public static float shadowDistance { get; set; } = 150f;
+        public static int shadowCascades { get; set; } = 4;
+        public static bool softParticles { get; set; } = true;
+        public static bool realtimeReflectionProbes { get; set; } = true;
+        public static float lodBias { get; set; } = 2f;
+        public static int maximumLODLevel { get; set; }
+    }
 }

@@ -48,7 +48,7 @@ namespace UnityEngine
 
         internal static void Press(KeyCode k) { s_Held.Add(k); s_Down.Add(k); }
         internal static void Release(KeyCode k) { s_Held.Remove(k); s_Up.Add(k); }
-        internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); s_MouseDown.Clear(); }
+        internal static void EndFrame() { s_Down.Clear(); s_Up.Clear(); s_MouseDown.Clear(); InputSystem.Mouse.current.scroll.m_Value = Vector2.zero; }
         internal static void Reset() { s_Held.Clear(); EndFrame(); s_Mouse = Vector2.zero; }
 
         public static bool GetKey(KeyCode key) => s_Held.Contains(key);
@@ -109,7 +109,8 @@ namespace UnityEngine.InputSystem
 
     public class Vector2Control
     {
-        public Vector2 ReadValue() => Vector2.zero; // the host has no scroll wheel
+        internal Vector2 m_Value; // the wheel turn of this frame, as the host set it
+        public Vector2 ReadValue() => m_Value;
     }
 
     public class Mouse : Pointer

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static class StubHost
     {
-        sealed class Pending { public EventType Type; public KeyCode Key; public char Character; public Vector2 Mouse; }
+        sealed class Pending { public EventType Type; public KeyCode Key; public char Character; public Vector2 Mouse, Wheel; }
 
         static readonly Queue<Pending> s_Queue = new Queue<Pending>();
         static List<string> s_Screen = new List<string>();
@@ -16,8 +16,9 @@ namespace UnityEngine
         public static string PersistentDataPath
         {
             get => Application.s_PersistentDataPath;
-            set { Application.s_PersistentDataPath = value; PlayerPrefs.Reset(); }
+            set { Application.s_PersistentDataPath = value; PlayerPrefs.Reset(); Application.OpenLog(); }
         }
+        public static string ProductName { get => Application.s_ProductName; set => Application.s_ProductName = value; }
         public static bool QuitRequested => Application.s_QuitRequested;
 
         public static void KeyDown(KeyCode key) => s_Queue.Enqueue(new Pending { Type = EventType.KeyDown, Key = key });
@@ -27,6 +28,16 @@ namespace UnityEngine
             s_Queue.Enqueue(new Pending { Type = EventType.MouseDown, Mouse = new Vector2(x, y) });
             s_Queue.Enqueue(new Pending { Type = EventType.MouseUp, Mouse = new Vector2(x, y) });
         }
+        public static void MoveMouse(float x, float y) => s_Queue.Enqueue(new Pending { Type = EventType.MouseMove, Mouse = new Vector2(x, y) });
+        // Press at the first point, one drag event to the second, release there.
+        public static void Drag(float x1, float y1, float x2, float y2)
+        {
+            s_Queue.Enqueue(new Pending { Type = EventType.MouseDown, Mouse = new Vector2(x1, y1) });
+            s_Queue.Enqueue(new Pending { Type = EventType.MouseDrag, Mouse = new Vector2(x2, y2) });
+            s_Queue.Enqueue(new Pending { Type = EventType.MouseUp, Mouse = new Vector2(x2, y2) });
+        }
+        // A wheel turn at the pointer: IMGUI's delta.y (positive scrolls down); the Input System's scroll has up positive.
+        public static void ScrollWheel(float delta) => s_Queue.Enqueue(new Pending { Type = EventType.ScrollWheel, Wheel = new Vector2(0f, delta) });
         public static void TypeText(string text)
         {
             foreach (char c in text) s_Queue.Enqueue(new Pending { Type = EventType.KeyDown, Character = c });
@@ -40,14 +51,18 @@ namespace UnityEngine
             if (s_Queue.Count > 0)
             {
                 var p = s_Queue.Dequeue();
+                Vector2 delta = p.Wheel;
                 switch (p.Type)
                 {
                     case EventType.KeyDown: if (p.Key != KeyCode.None) Input.Press(p.Key); break;
                     case EventType.KeyUp: Input.Release(p.Key); break;
                     case EventType.MouseDown: Input.s_Mouse = p.Mouse; Input.s_MouseDown.Add(0); break;
                     case EventType.MouseUp: Input.s_Mouse = p.Mouse; break;
+                    case EventType.MouseMove: case EventType.MouseDrag: delta = p.Mouse - Input.s_Mouse; Input.s_Mouse = p.Mouse; break;
+                    case EventType.ScrollWheel: InputSystem.Mouse.current.scroll.m_Value = -p.Wheel; break;
                 }
                 input = NewEvent(p.Type);
+                input.delta = delta;
                 input.keyCode = p.Key;
                 input.character = p.Character;
             }
