@@ -69,6 +69,36 @@ namespace Game.Tests
             Assert.Single(log.Text.Split('\n'), l => l.Contains("[DART] '1' pressed -> attempting ResetCurrentPB"));
         }
 
+        [Fact]
+        public void QuitWaitsForASaveInFlightAndKicksNoSecondOne()
+        {
+            string install = _game.Copy();
+            using var log = new ConsoleLog();
+            Player player = Start(install);
+            Assembly game = player.Load("Assembly-CSharp");
+            NewObject(player, "GameManager", game.GetType("GameManager", true));
+            NewObject(player, "StellarManager", game.GetType("StellarManager", true));
+            object stellar = game.GetType("StellarManager", true).GetField("Instance").GetValue(null);
+            player.Frames(5);
+
+            // The game's own save is still being written: its save system's flag is set, the file holds the last save.
+            object platform = stellar.GetType().GetField("PlatformSystem").GetValue(stellar);
+            object saveSystem = platform.GetType().GetField("SaveSystem").GetValue(platform);
+            FieldInfo saving = saveSystem.GetType().GetField("saving", BindingFlags.NonPublic | BindingFlags.Instance);
+            string file = Path.Combine(Path.GetDirectoryName(install), "persistent", "SaveData");
+            File.WriteAllText(file, "last save");
+            saving.SetValue(saveSystem, true);
+            var done = new System.Threading.Thread(() => { System.Threading.Thread.Sleep(400); saving.SetValue(saveSystem, false); });
+            done.Start();
+
+            player.Command("quit", TextWriter.Null);
+            done.Join();
+            Assert.True(player.QuitRequested);
+            string line = log.Text.Split('\n').Single(l => l.Contains("[DartSaveGuard] wantsToQuit: save written after "));
+            Assert.True(int.Parse(line.Split(" after ")[1].Split(' ')[0]) >= 400, line);
+            Assert.Equal("last save", File.ReadAllText(file));
+        }
+
         [Theory]
         [InlineData("3.1", true, true)]    // a new version staged while the installer waits
         [InlineData("3.0", true, false)]   // the running version: already applied

@@ -164,6 +164,8 @@ namespace Runtime.Tests
             Assert.Equal(DartPresets.Basic, DartPresets.Current());
             Assert.True(DartSettings.GetBool("opt_no_msaa", false));
             Assert.False(DartSettings.GetBool("opt_no_shadows", true));
+            Assert.Equal(0, QualitySettings.antiAliasing);
+            Assert.NotEqual(ShadowQuality.Disable, QualitySettings.shadows);
 
             DartSettings.SetBool("opt_no_shadows", true);
             Assert.Equal(DartPresets.Custom, DartPresets.Current());
@@ -179,6 +181,7 @@ namespace Runtime.Tests
             Assert.True(DartSettings.GetBool("opt_no_shadows", false));
             Assert.True(DartSettings.GetBool("opt_no_msaa", false));
             Assert.False(DartSettings.GetBool("opt_x_half_res", true));
+            Assert.Equal(ShadowQuality.Disable, QualitySettings.shadows);
             Assert.Equal(new List<string> { "Mine" }, DartPresets.GetCustomNames());
         }
 
