@@ -76,8 +76,6 @@ namespace Game.Tests
             using var log = new ConsoleLog();
             Player player = Start(install);
             Assembly game = player.Load("Assembly-CSharp");
-            NewObject(player, "GameManager", game.GetType("GameManager", true));
-            NewObject(player, "StellarManager", game.GetType("StellarManager", true));
             object stellar = game.GetType("StellarManager", true).GetField("Instance").GetValue(null);
             player.Frames(5);
 
@@ -97,6 +95,33 @@ namespace Game.Tests
             string line = log.Text.Split('\n').Single(l => l.Contains("[DartSaveGuard] wantsToQuit: save written after "));
             Assert.True(int.Parse(line.Split(" after ")[1].Split(' ')[0]) >= 400, line);
             Assert.Equal("last save", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void CameraZoomScalesTheLensEachFrameOnlyWhileAChallengeIsEdited()
+        {
+            Player player = Start(_game.Copy());
+            Assembly runtime = player.Load("Dart.Runtime");
+            Assembly cinemachine = player.Load("Cinemachine");
+            Type cameraType = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.Camera", true);
+            // A stage camera driven by the brain from a virtual camera whose lens is 10 high.
+            object go = NewObject(player, "Stage Camera", cinemachine.GetType("Cinemachine.CinemachineBrain", true));
+            object camera = go.GetType().GetMethod("AddComponent", new[] { typeof(Type) }).Invoke(go, new object[] { cameraType });
+            cameraType.GetProperty("orthographic").SetValue(camera, true);
+            NewObject(player, "Virtual Camera", cinemachine.GetType("Cinemachine.CinemachineVirtualCamera", true));
+            Func<float> size = () => (float)cameraType.GetProperty("orthographicSize").GetValue(camera);
+            Type zoom = runtime.GetType("Dart.Runtime.DartCameraZoom", true);
+            object challenge = runtime.GetType("Dart.Runtime.DartChallengeRun", true).GetProperty("Instance").GetValue(null);
+
+            challenge.GetType().GetMethod("BeginCreate").Invoke(challenge, null);
+            Call(runtime, "Dart.Runtime.DartCameraZoom", "SetZoom", 2f);
+            player.Frames(10);
+            Assert.Equal(20f, size(), 3);
+
+            challenge.GetType().GetMethod("CancelEdit").Invoke(challenge, null);
+            player.Frames(2);
+            Assert.Equal(10f, size(), 3);
+            Assert.Equal(1f, (float)zoom.GetProperty("ZoomMul").GetValue(null));
         }
 
         [Theory]
