@@ -6,8 +6,9 @@
 // driven by typed commands on stdin. The game's flags (-local, -darty) stay on the command line.
 //   SpeedRunners 2 <install folder> [-local] [-darty]
 // Commands: press [ctrl+][shift+][alt+]<KeyCode> | hold <KeyCode> | release <KeyCode> |
-//           click <x> <y> | move <x> <y> | drag <x1> <y1> <x2> <y2> | wheel <delta> |
-//           type <text> | frames <n> | scene <name> | screen | quit
+//           click <x> <y> | type <text> | frames <n> | scene <name> | screen | quit |
+//           move <x> <y> (the local runner) | lap <seconds> (ends the running lap) |
+//           drag <x1> <y1> <x2> <y2> (the mouse) | wheel <delta> (at the pointer)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -43,6 +44,7 @@ namespace Game
         private readonly Type _host;
         private readonly Type _keyCode;
         private readonly Type _application;
+        private readonly Type _scenes;
 
         public Player(string installDir, string persistentDataPath)
         {
@@ -58,7 +60,8 @@ namespace Game
             _host.GetProperty("PersistentDataPath").SetValue(null, persistentDataPath);
 
             // The first scene: the game's managers and the main menu.
-            Load("Assembly-CSharp").GetType("GameScenes", true).GetMethod("Start").Invoke(null, null);
+            _scenes = Load("Assembly-CSharp").GetType("GameScenes", true);
+            _scenes.GetMethod("Start").Invoke(null, null);
             Type cheats = Load("Assembly-CSharp").GetTypes().First(t => t.Name == "CheatsManager");
             Type gameObject = core.GetType("UnityEngine.GameObject", true);
             object go = Activator.CreateInstance(gameObject, "CheatsManager");
@@ -105,10 +108,31 @@ namespace Game
                 }
                 case "hold": Host("KeyDown", Key(Modifier(arg))); break;
                 case "release": Host("KeyUp", Key(Modifier(arg))); break;
-                case "click": Host("Click", Numbers(arg, 2)); Frames(2); break;
-                case "move": Host("MoveMouse", Numbers(arg, 2)); Frames(1); break;
-                case "drag": Host("Drag", Numbers(arg, 4)); Frames(3); break;
-                case "wheel": Host("ScrollWheel", Numbers(arg, 1)); Frames(1); break;
+                case "click":
+                {
+                    string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    Host("Click", Number(xy[0]), Number(xy[1]));
+                    Frames(2);
+                    break;
+                }
+                case "move":
+                {
+                    // The local runner on the loaded stage; its view follows on the next frame.
+                    string[] xy = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    object was = _scenes.GetMethod("MoveRunner").Invoke(null, new object[] { Number(xy[0]), Number(xy[1]) });
+                    output.WriteLine("runner " + was + " -> (" + xy[0] + ", " + xy[1] + ")");
+                    Frames(1);
+                    break;
+                }
+                case "lap": _scenes.GetMethod("FinishLap").Invoke(null, new object[] { Number(arg) }); Frames(1); break;
+                case "drag":
+                {
+                    string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    Host("Drag", Number(p[0]), Number(p[1]), Number(p[2]), Number(p[3]));
+                    Frames(3);
+                    break;
+                }
+                case "wheel": Host("ScrollWheel", Number(arg)); Frames(1); break;
                 case "type": Host("TypeText", arg); Frames(arg.Length); break;
                 case "frames": Frames(int.Parse(arg)); break;
                 case "scene": Host("LoadScene", arg); break;
@@ -127,12 +151,7 @@ namespace Game
             return !QuitRequested;
         }
 
-        // The first n numbers of the argument, as the host's float parameters.
-        private static object[] Numbers(string arg, int n)
-        {
-            string[] w = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            return Enumerable.Range(0, n).Select(i => (object)float.Parse(w[i], System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-        }
+        private static float Number(string s) { return float.Parse(s, System.Globalization.CultureInfo.InvariantCulture); }
 
         private static string Modifier(string k)
         {
