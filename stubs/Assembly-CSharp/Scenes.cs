@@ -80,6 +80,7 @@ public static class GameScenes
         Camera camera = MainCamera(true);
         stellar.CameraSystem.Camera = stellar.CameraSystem.StageCamera = camera;
         stellar.CameraSystem.CinemachineBrain = camera.gameObject.AddComponent<Cinemachine.CinemachineBrain>();
+        new GameObject("Virtual Camera").AddComponent<Cinemachine.CinemachineVirtualCamera>();
 
         var hud = new GameObject("TrainingMatchHUD").AddComponent<TrainingMatchHUD>();
         hud.gameObject.AddComponent<Canvas>();

@@ -102,14 +102,12 @@ namespace Game.Tests
         {
             Player player = Start(_game.Copy());
             Assembly runtime = player.Load("Dart.Runtime");
-            Assembly cinemachine = player.Load("Cinemachine");
-            Type cameraType = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.Camera", true);
-            // A stage camera driven by the brain from a virtual camera whose lens is 10 high.
-            object go = NewObject(player, "Stage Camera", cinemachine.GetType("Cinemachine.CinemachineBrain", true));
-            object camera = go.GetType().GetMethod("AddComponent", new[] { typeof(Type) }).Invoke(go, new object[] { cameraType });
-            cameraType.GetProperty("orthographic").SetValue(camera, true);
-            NewObject(player, "Virtual Camera", cinemachine.GetType("Cinemachine.CinemachineVirtualCamera", true));
-            Func<float> size = () => (float)cameraType.GetProperty("orthographicSize").GetValue(camera);
+            // The stage camera, driven by the brain from the stage's virtual camera, whose lens is 10 high.
+            player.Command("scene Metro", TextWriter.Null);
+            object stellar = player.Load("Assembly-CSharp").GetType("StellarManager", true).GetField("Instance").GetValue(null);
+            object cameras = stellar.GetType().GetField("CameraSystem").GetValue(stellar);
+            object camera = cameras.GetType().GetField("Camera").GetValue(cameras);
+            Func<float> size = () => (float)camera.GetType().GetProperty("orthographicSize").GetValue(camera);
             Type zoom = runtime.GetType("Dart.Runtime.DartCameraZoom", true);
             object challenge = runtime.GetType("Dart.Runtime.DartChallengeRun", true).GetProperty("Instance").GetValue(null);
 
