@@ -7,7 +7,8 @@
 //   SpeedRunners 2 <install folder> [-local] [-darty]
 // Commands: press [ctrl+][shift+][alt+]<KeyCode> | hold <KeyCode> | release <KeyCode> |
 //           click <x> <y> | type <text> | frames <n> | scene <name> | screen | quit |
-//           move <x> <y> (the local runner) | lap <seconds> (ends the running lap)
+//           move <x> <y> (the local runner) | lap <seconds> (ends the running lap) |
+//           drag <x1> <y1> <x2> <y2> (the mouse) | wheel <delta> (at the pointer)
 // Online (the Photon servers' side, typed): online [region] | room <name> <region> <players>/<max> [key=value ...] |
 //           player join <nick> [key=value ...] | player leave <nick> | player chat <nick> <text> |
 //           net <round-trip ms> <variance ms> <resent commands> | stall on|off
@@ -39,6 +40,8 @@ namespace Game
     public sealed class Player
     {
         public const string DataFolder = "SpeedRunners 2_Data";
+        // Application.productName; the data folder, <local app data>/<product>, has no company level.
+        public const string ProductName = "SpeedRunners 2";
 
         public readonly AssemblyLoadContext Context;
         private readonly Type _host;
@@ -55,6 +58,7 @@ namespace Game
             _keyCode = core.GetType("UnityEngine.KeyCode", true);
             _application = core.GetType("UnityEngine.Application", true);
             Directory.CreateDirectory(persistentDataPath);
+            _host.GetProperty("ProductName").SetValue(null, ProductName);
             _host.GetProperty("DataPath").SetValue(null, data);
             _host.GetProperty("PersistentDataPath").SetValue(null, persistentDataPath);
 
@@ -124,6 +128,14 @@ namespace Game
                     break;
                 }
                 case "lap": _scenes.GetMethod("FinishLap").Invoke(null, new object[] { Number(arg) }); Frames(1); break;
+                case "drag":
+                {
+                    string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    Host("Drag", Number(p[0]), Number(p[1]), Number(p[2]), Number(p[3]));
+                    Frames(3);
+                    break;
+                }
+                case "wheel": Host("ScrollWheel", Number(arg)); Frames(1); break;
                 case "type": Host("TypeText", arg); Frames(arg.Length); break;
                 case "frames": Frames(int.Parse(arg)); break;
                 case "scene": Host("LoadScene", arg); break;
@@ -238,7 +250,7 @@ namespace Game
                 Console.Error.WriteLine("usage: \"SpeedRunners 2\" <install folder holding " + Player.DataFolder + "> [-local] [-darty]");
                 return 1;
             }
-            string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "SpeedRunners 2");
+            string persistent = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), Player.ProductName);
             var player = new Player(args[0], persistent);
             player.Run(Console.In, Console.Out);
             return 0;

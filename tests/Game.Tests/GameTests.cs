@@ -120,6 +120,59 @@ namespace Game.Tests
             Assert.Contains(">> CHALLENGE_RUN id=", bot.Log);
         }
 
+        [Fact]
+        public void QuitWaitsForASaveInFlightAndKicksNoSecondOne()
+        {
+            string install = _game.Copy();
+            using var log = new ConsoleLog();
+            Player player = Start(install);
+            Assembly game = player.Load("Assembly-CSharp");
+            object stellar = game.GetType("StellarManager", true).GetField("Instance").GetValue(null);
+            player.Frames(5);
+
+            // The game's own save is still being written: its save system's flag is set, the file holds the last save.
+            object platform = stellar.GetType().GetField("PlatformSystem").GetValue(stellar);
+            object saveSystem = platform.GetType().GetField("SaveSystem").GetValue(platform);
+            FieldInfo saving = saveSystem.GetType().GetField("saving", BindingFlags.NonPublic | BindingFlags.Instance);
+            string file = Path.Combine(Path.GetDirectoryName(install), "persistent", "SaveData");
+            File.WriteAllText(file, "last save");
+            saving.SetValue(saveSystem, true);
+            var done = new System.Threading.Thread(() => { System.Threading.Thread.Sleep(400); saving.SetValue(saveSystem, false); });
+            done.Start();
+
+            player.Command("quit", TextWriter.Null);
+            done.Join();
+            Assert.True(player.QuitRequested);
+            string line = log.Text.Split('\n').Single(l => l.Contains("[DartSaveGuard] wantsToQuit: save written after "));
+            Assert.True(int.Parse(line.Split(" after ")[1].Split(' ')[0]) >= 400, line);
+            Assert.Equal("last save", File.ReadAllText(file));
+        }
+
+        [Fact]
+        public void CameraZoomScalesTheLensEachFrameOnlyWhileAChallengeIsEdited()
+        {
+            Player player = Start(_game.Copy());
+            Assembly runtime = player.Load("Dart.Runtime");
+            // The stage camera, driven by the brain from the stage's virtual camera, whose lens is 10 high.
+            player.Command("scene Metro", TextWriter.Null);
+            object stellar = player.Load("Assembly-CSharp").GetType("StellarManager", true).GetField("Instance").GetValue(null);
+            object cameras = stellar.GetType().GetField("CameraSystem").GetValue(stellar);
+            object camera = cameras.GetType().GetField("Camera").GetValue(cameras);
+            Func<float> size = () => (float)camera.GetType().GetProperty("orthographicSize").GetValue(camera);
+            Type zoom = runtime.GetType("Dart.Runtime.DartCameraZoom", true);
+            object challenge = runtime.GetType("Dart.Runtime.DartChallengeRun", true).GetProperty("Instance").GetValue(null);
+
+            challenge.GetType().GetMethod("BeginCreate").Invoke(challenge, null);
+            Call(runtime, "Dart.Runtime.DartCameraZoom", "SetZoom", 2f);
+            player.Frames(10);
+            Assert.Equal(20f, size(), 3);
+
+            challenge.GetType().GetMethod("CancelEdit").Invoke(challenge, null);
+            player.Frames(2);
+            Assert.Equal(10f, size(), 3);
+            Assert.Equal(1f, (float)zoom.GetProperty("ZoomMul").GetValue(null));
+        }
+
         [Theory]
         [InlineData("3.1", true, true)]    // a new version staged while the installer waits
         [InlineData("3.0", true, false)]   // the running version: already applied
