@@ -2,9 +2,9 @@
  * The challenge model and the local challenge store. A challenge is a spawn savestate (the blob of
  * DartSavestateSlots), a finish box, optional kill and minimum-speed zones and an item rule, keyed
  * to a map. Saved challenges, personal bests and the signatures of published content live in
- * DartPaths.ChallengesFile, read on first use and again when that path changes, and rewritten
- * whole on every change. Curated and user challenges are played without being saved: the
- * challenge tab registers them as transients so FindById resolves them. A challenge travels as a
+ * DartPaths.ChallengesFile, read once on first use and rewritten whole on every change. Curated
+ * and user challenges are played without being saved: the challenge tab registers them as
+ * transients so FindById resolves them. A challenge travels as a
  * base64 payload (USER_CHAL_PUBLISH, the curated and user lists); a payload whose magic or
  * layout does not match is refused.
  *
@@ -56,7 +56,7 @@ namespace Dart.Runtime
         static readonly Dictionary<string, Challenge> s_transient = new Dictionary<string, Challenge>(StringComparer.Ordinal);
         static readonly Dictionary<string, long> s_pb = new Dictionary<string, long>(StringComparer.Ordinal);
         static readonly HashSet<string> s_published = new HashSet<string>(StringComparer.Ordinal);
-        static string s_loadedPath;
+        static bool s_loaded;
 
         // ───────────── store ─────────────
 
@@ -366,12 +366,9 @@ namespace Dart.Runtime
 
         static void EnsureLoaded()
         {
+            if (s_loaded) return;
+            s_loaded = true;
             string path = DartPaths.ChallengesFile;
-            if (path == s_loadedPath) return;
-            s_loadedPath = path;
-            s_saved.Clear();
-            s_pb.Clear();
-            s_published.Clear();
             try
             {
                 if (!File.Exists(path)) return;
@@ -410,7 +407,7 @@ namespace Dart.Runtime
                     if (!kv.Key.StartsWith(TestIdPrefix, StringComparison.Ordinal))
                         sb.Append("pb=").Append(kv.Key).Append(' ').Append(kv.Value).Append('\n');
                 foreach (var sig in s_published) sb.Append("pub=").Append(sig).Append('\n');
-                string path = s_loadedPath ?? DartPaths.ChallengesFile;
+                string path = DartPaths.ChallengesFile;
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
                 return true;

@@ -2,9 +2,9 @@
  * Named savestates per map, kept in DartPaths.SavestatesFile. Each line holds one entry as four
  * tab-separated fields: map key, name, "ro" (read-only) or "rw", and the savestate blob of
  * DartSavestateSlots in base64; empty lines and lines starting with '#' are skipped, and so is a
- * line that does not have four fields or whose blob is not base64. The file is read on first use
- * and again when its path changes. A read-only entry is never overwritten; a writable one takes
- * the capture made while it is the active savestate, and the whole file is then rewritten.
+ * line that does not have four fields or whose blob is not base64. The file is read once, on first
+ * use. A read-only entry is never overwritten; a writable one takes the capture made while it is
+ * the active savestate, and the whole file is then rewritten.
  */
 using System;
 using System.Collections.Generic;
@@ -25,7 +25,7 @@ namespace Dart.Runtime
         }
 
         static readonly List<Entry> s_entries = new List<Entry>();
-        static string s_loadedPath;
+        static bool s_loaded;
 
         /// <summary>The entries of one map, in file order.</summary>
         public static IList<Entry> GetForMap(string mapKey)
@@ -55,10 +55,9 @@ namespace Dart.Runtime
 
         static void EnsureLoaded()
         {
+            if (s_loaded) return;
+            s_loaded = true;
             string path = DartPaths.SavestatesFile;
-            if (path == s_loadedPath) return;
-            s_loadedPath = path;
-            s_entries.Clear();
             try
             {
                 if (!File.Exists(path)) return;
@@ -85,7 +84,7 @@ namespace Dart.Runtime
                 foreach (var e in s_entries)
                     sb.Append(e.MapKey).Append('\t').Append(e.Name).Append('\t').Append(e.ReadOnly ? "ro" : "rw")
                       .Append('\t').Append(Convert.ToBase64String(e.Blob ?? new byte[0])).Append('\n');
-                string path = s_loadedPath;
+                string path = DartPaths.SavestatesFile;
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));
             }

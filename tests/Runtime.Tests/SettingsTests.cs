@@ -59,7 +59,7 @@ namespace Runtime.Tests
             Field(typeof(DartKeyBinds), "s_loaded").SetValue(null, false);
         }
 
-        static FieldInfo Field(Type t, string name) => t.GetField(name, BindingFlags.Static | BindingFlags.NonPublic);
+        internal static FieldInfo Field(Type t, string name) => t.GetField(name, BindingFlags.Static | BindingFlags.NonPublic);
 
         public static int FreePort()
         {

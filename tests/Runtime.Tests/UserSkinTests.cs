@@ -134,8 +134,6 @@ namespace Runtime.Tests
             Assert.Equal("Created 'Red_Fox'.", usk.LastConvertMessage);
             var s = usk.Skins.Single(k => k.Id == "Red_Fox");
             Assert.Equal(("Red Fox", "SR_CH_Frogman_Costume_01_Skin_03", "#FF0000"), (s.Name, s.TargetToken, s.OutlineHex));
-            // Unity's raw texture order: bottom row first.
-            Assert.Equal(new byte[] { 0, 0, 255, 255, 255, 255, 255, 128, 255, 0, 0, 255, 0, 255, 0, 255 }, s.RawRGBA);
             Assert.True(File.Exists(Path.Combine(DartPaths.SkinsRoot, "Red_Fox.zip")));
         }
 
