@@ -128,28 +128,19 @@ namespace Runtime.Tests
 
         public static string NewSteam() { return (76561190000000100L + ++s_steam).ToString(); }
 
-        /// <summary>The runtime's online part as RuntimeBootstrap builds it: DartNet (reaching the
-        /// bot on the given port) and the HTTP readers on one object, for a Steam account.</summary>
+        /// <summary>The runtime started as the patched game starts it, for a Steam account, its
+        /// DartNet reaching the bot on the given port.</summary>
         public static DartNet Connect(int port, string steam)
         {
             Environment.SetEnvironmentVariable("SR2_STEAM_ID", steam);
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", port.ToString());
-            var host = new GameObject("DART.Runtime");
-            var net = host.AddComponent<DartNet>();
-            host.AddComponent<DartLeaderboard>();
-            host.AddComponent<DartEventLeaderboard>();
-            host.AddComponent<DartProfile>();
-            host.AddComponent<DartEvents>();
-            host.AddComponent<DartCuratedChallenges>();
-            host.AddComponent<DartUserChallenges>();
-            host.AddComponent<DartChallengeLeaderboard>();
-            return net;
+            RuntimeBootstrap.Initialize();
+            return DartNet.Instance;
         }
 
-        /// <summary>The settings panel as the menu adds it, opened with F2, on the given sidebar page.</summary>
+        /// <summary>The settings panel, opened with F2, on the given sidebar page.</summary>
         public static void OpenPanel(string page)
         {
-            new GameObject("menu").AddComponent<MenuTabInstaller>();
             StubHost.KeyDown(KeyCode.F2);
             StubHost.KeyUp(KeyCode.F2);
             for (int i = 0; i < 4; i++) StubHost.RunFrame();
