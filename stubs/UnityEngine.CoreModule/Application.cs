@@ -28,7 +28,6 @@ namespace UnityEngine
 
         public static string dataPath => s_DataPath;
         public static string persistentDataPath { get { Directory.CreateDirectory(s_PersistentDataPath); return s_PersistentDataPath; } }
-        public static bool isFocused => true;
         public static string companyName => ""; // the host gives none: the persistent data folder is <local app data>/<product>
         public static string productName => s_ProductName;
         public static int targetFrameRate { get; set; } = -1;
@@ -79,7 +78,6 @@ namespace UnityEngine
         public static void LogError(object message) => Write(LogType.Error, "Error: ", message);
         public static void LogError(object message, Object context) => Write(LogType.Error, "Error: ", message);
         public static void LogException(Exception exception) => Write(LogType.Exception, "Exception: ", exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, "", string.Format(format, args));
     }
 
     public static class PlayerPrefs

@@ -7,9 +7,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4, DXT1 = 10 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
 
     public class Texture : Object
     {
@@ -42,7 +42,6 @@ namespace UnityEngine
         public static Texture2D normalTexture => s_Normal ?? (s_Normal = Solid(new Color(0.5f, 0.5f, 1, 1)));
 
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => m_Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != width * height) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
@@ -65,9 +64,6 @@ namespace UnityEngine
             for (int i = 0; i < width * height; i++)
                 m_Pixels[i] = new Color(data[i * 4] / 255f, data[i * 4 + 1] / 255f, data[i * 4 + 2] / 255f, data[i * 4 + 3] / 255f);
         }
-        public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
-        public byte[] GetRawTextureData() => m_Raw ?? m_Pixels.SelectMany(c => new[] { B(c.r), B(c.g), B(c.b), B(c.a) }).ToArray();
-        static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
 
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
@@ -152,7 +148,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string n) => m_Set.m_Props.ContainsKey(n) || (shader != null && shader.Declares(n));
         public bool HasProperty(int id) => HasProperty(PropertySet.N(id));
@@ -178,9 +173,7 @@ namespace UnityEngine
         public string[] GetTexturePropertyNames() => (shader?.Textures ?? new string[0]).Union(m_Set.m_Props.Where(kv => kv.Value is Texture || kv.Value == null).Select(kv => kv.Key)).ToArray();
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public sealed class MaterialPropertyBlock
@@ -218,7 +211,6 @@ namespace UnityEngine
             set { while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]); if (value < m_SubMeshes.Count) m_SubMeshes.RemoveRange(value, m_SubMeshes.Count - value); }
         }
         public void SetTriangles(int[] triangles, int submesh) => m_SubMeshes[submesh] = (int[])triangles.Clone();
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
@@ -237,7 +229,6 @@ namespace UnityEngine
             }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-        public void RecalculateNormals() { }
     }
 
     public sealed class MeshFilter : Component
@@ -279,7 +270,7 @@ namespace UnityEngine
     public class SpriteRenderer : Renderer { public Color color { get; set; } = Color.white; }
     public class ParticleSystemRenderer : Renderer { }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Auto = 0, Bone1 = 1 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -288,7 +279,6 @@ namespace UnityEngine
         public SkinQuality quality { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
         public bool updateWhenOffscreen { get; set; }
-        public Transform rootBone { get; set; }
     }
 
     public class LineRenderer : Renderer
@@ -296,7 +286,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float widthMultiplier { get; set; } = 1f;
-        public int positionCount { get; set; }
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -325,7 +314,7 @@ namespace UnityEngine
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    [Flags] public enum DepthTextureMode { None = 0 }
 
     public sealed class Camera : Behaviour
     {
@@ -371,7 +360,7 @@ namespace UnityEngine
         public void ResetTrigger(string name) => m_Triggers.Remove(name);
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
@@ -400,11 +389,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CompareFunction { LessEqual = 4 }
+    public enum RenderQueue { Background = 1000, Transparent = 3000, Overlay = 4000 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public struct ScriptableRenderContext { }
 

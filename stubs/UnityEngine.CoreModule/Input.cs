@@ -30,7 +30,7 @@ namespace UnityEngine
         public static int height { get; internal set; } = 1080;
     }
 
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum CursorLockMode { None, Locked }
 
     public static class Cursor
     {
@@ -124,8 +124,6 @@ namespace UnityEngine.InputSystem
         readonly KeyCode m_Code;
         internal KeyControl(KeyCode code) { m_Code = code; }
         public bool isPressed => Input.GetKey(m_Code);
-        public bool wasPressedThisFrame => Input.GetKeyDown(m_Code);
-        public bool wasReleasedThisFrame => Input.GetKeyUp(m_Code);
     }
 
     public class Keyboard : InputDevice

@@ -34,13 +34,12 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal UnityWebRequest m_Request;
-        public UnityWebRequest webRequest => m_Request;
         public override bool isDone => m_Request.isDone;
     }
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         static readonly HttpClient s_Client = new HttpClient { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
         readonly System.Collections.Generic.List<(string, string)> m_Headers = new System.Collections.Generic.List<(string, string)>();
@@ -102,10 +101,9 @@ namespace UnityEngine.Networking
         }
 
         bool m_Disposed;
-        public void Abort() { m_Disposed = true; m_Cancel?.Cancel(); }
         public void Dispose()
         {
-            if (m_Task != null && !m_Task.IsCompleted) Abort();
+            if (m_Task != null && !m_Task.IsCompleted) { m_Disposed = true; m_Cancel?.Cancel(); }
             downloadHandler?.Dispose();
             uploadHandler?.Dispose();
         }

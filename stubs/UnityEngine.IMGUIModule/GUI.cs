@@ -11,9 +11,9 @@ namespace UnityEngine
     public enum EventType
     {
         MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8,
-        DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ValidateCommand = 13, ExecuteCommand = 14, DragExited = 15, ContextClick = 16,
+        Ignore = 11, Used = 12,
     }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
@@ -38,7 +38,6 @@ namespace UnityEngine
         public bool command { get; set; }
         public int clickCount { get; set; }
         public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseMove || type == EventType.MouseDrag;
         public void Use() { type = EventType.Used; }
     }
 
@@ -47,9 +46,7 @@ namespace UnityEngine
         public static GUIContent none => new GUIContent("");
         public GUIContent() : this("") { }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, string tooltip) { this.text = text; this.tooltip = tooltip; }
         public string text { get; set; }
-        public string tooltip { get; set; } = "";
     }
 
     public sealed class GUIStyleState

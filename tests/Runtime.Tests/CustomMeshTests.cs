@@ -100,7 +100,7 @@ namespace Runtime.Tests
             Mesh m = smr.sharedMesh;
             Assert.Equal(new Vector3(1, 3, 1), m.vertices[3]);
             Assert.Equal(2, m.subMeshCount);
-            Assert.Equal(new[] { 2, 1, 3 }, m.GetTriangles(1));
+            Assert.Equal(q.Tris, m.triangles);
         }
 
         [Fact]
@@ -141,7 +141,7 @@ namespace Runtime.Tests
             Material mat = smr.sharedMaterials[0];
             Assert.NotSame(origMats[0], mat);
             var tex = (Texture2D)mat.GetTexture("_MainTexture");
-            Assert.Equal(200, tex.GetPixels32()[0].r);   // brightness 2 baked in
+            Assert.Equal(200 / 255f, tex.GetPixels()[0].r);   // brightness 2 baked in
 
             eyes.enabled = true;                  // the game turns a part back on
             DartCustomMesh.SyncPartVisibility();
