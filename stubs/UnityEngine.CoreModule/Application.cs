@@ -58,7 +58,6 @@ namespace UnityEngine
         }
 
         internal static void Log(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-        internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
         internal static void Reset() { s_QuitRequested = s_QuitPending = false; }
     }
 
@@ -72,11 +71,8 @@ namespace UnityEngine
             Application.Log(text, "", type);
         }
         public static void Log(object message) => Write(LogType.Log, "", message);
-        public static void Log(object message, Object context) => Write(LogType.Log, "", message);
         public static void LogWarning(object message) => Write(LogType.Warning, "Warning: ", message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, "Warning: ", message);
         public static void LogError(object message) => Write(LogType.Error, "Error: ", message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, "Error: ", message);
         public static void LogException(Exception exception) => Write(LogType.Exception, "Exception: ", exception);
     }
 

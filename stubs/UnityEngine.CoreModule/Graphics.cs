@@ -66,7 +66,6 @@ namespace UnityEngine
         }
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }
 
@@ -152,24 +151,16 @@ namespace UnityEngine
         public bool HasProperty(string n) => m_Set.m_Props.ContainsKey(n) || (shader != null && shader.Declares(n));
         public bool HasProperty(int id) => HasProperty(PropertySet.N(id));
         public void SetColor(string n, Color v) => m_Set.m_Props[n] = v;
-        public void SetColor(int id, Color v) => SetColor(PropertySet.N(id), v);
         public Color GetColor(string n) => m_Set.m_Props.TryGetValue(n, out var v) ? (v is Vector4 w ? (Color)w : v is Color c ? c : default) : default;
         public Color GetColor(int id) => GetColor(PropertySet.N(id));
         public void SetFloat(string n, float v) => m_Set.m_Props[n] = v;
-        public void SetFloat(int id, float v) => SetFloat(PropertySet.N(id), v);
         public float GetFloat(string n) => m_Set.m_Props.TryGetValue(n, out var v) && v is int i ? i : m_Set.Get(n, 0f);
         public float GetFloat(int id) => GetFloat(PropertySet.N(id));
-        public void SetInt(string n, int v) => m_Set.m_Props[n] = (float)v;
         public int GetInt(string n) => (int)GetFloat(n);
-        public int GetInt(int id) => GetInt(PropertySet.N(id));
         public void SetVector(string n, Vector4 v) => m_Set.m_Props[n] = v;
-        public void SetVector(int id, Vector4 v) => SetVector(PropertySet.N(id), v);
         public Vector4 GetVector(string n) => m_Set.m_Props.TryGetValue(n, out var v) && v is Color c ? (Vector4)c : m_Set.Get(n, Vector4.zero);
-        public Vector4 GetVector(int id) => GetVector(PropertySet.N(id));
         public void SetTexture(string n, Texture v) => m_Set.m_Props[n] = v;
-        public void SetTexture(int id, Texture v) => SetTexture(PropertySet.N(id), v);
         public Texture GetTexture(string n) => m_Set.Get<Texture>(n, null);
-        public Texture GetTexture(int id) => GetTexture(PropertySet.N(id));
         public string[] GetTexturePropertyNames() => (shader?.Textures ?? new string[0]).Union(m_Set.m_Props.Where(kv => kv.Value is Texture || kv.Value == null).Select(kv => kv.Key)).ToArray();
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
@@ -182,13 +173,11 @@ namespace UnityEngine
         public bool isEmpty => m_Set.m_Props.Count == 0;
         public void Clear() => m_Set.m_Props.Clear();
         public void SetColor(string n, Color v) => m_Set.m_Props[n] = v;
-        public void SetColor(int id, Color v) => SetColor(PropertySet.N(id), v);
         public Color GetColor(string n) => m_Set.Get(n, default(Color));
         public Color GetColor(int id) => GetColor(PropertySet.N(id));
         public void SetFloat(string n, float v) => m_Set.m_Props[n] = v;
         public void SetFloat(int id, float v) => SetFloat(PropertySet.N(id), v);
         public void SetTexture(string n, Texture v) => m_Set.m_Props[n] = v;
-        public void SetTexture(int id, Texture v) => SetTexture(PropertySet.N(id), v);
         internal void CopyFrom(MaterialPropertyBlock o) { m_Set.m_Props.Clear(); foreach (var kv in o.m_Set.m_Props) m_Set.m_Props[kv.Key] = kv.Value; }
     }
 
@@ -234,7 +223,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -252,8 +240,6 @@ namespace UnityEngine
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => m_Materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public bool HasPropertyBlock() => m_Block != null || m_Blocks.Count > 0;
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (m_Block != null) dest.CopyFrom(m_Block); else dest.Clear(); }
@@ -296,12 +282,8 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public bool isPaused { get; private set; }
         public EmissionModule emission => new EmissionModule(this);
-        public void Play() => Play(true);
         public void Play(bool withChildren) { isPlaying = true; isPaused = false; if (withChildren) Children(p => p.Play(false)); }
-        public void Pause() => Pause(true);
         public void Pause(bool withChildren) { if (isPlaying) { isPlaying = false; isPaused = true; } if (withChildren) Children(p => p.Pause(false)); }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; isPaused = false; if (withChildren) Children(p => p.Stop(false, stopBehavior)); }
         void Children(Action<ParticleSystem> a) { foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (p != this) a(p); }
 

@@ -226,9 +226,8 @@ namespace UnityEngine
         int m_YieldFrame = -1;
         bool m_Started;
         internal bool m_Done;
-        internal IEnumerator Root { get; }
 
-        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; Root = routine; m_Stack.Push(routine); }
+        internal Coroutine(MonoBehaviour owner, IEnumerator routine) { m_Owner = owner; m_Stack.Push(routine); }
 
         internal void Stop() { m_Done = true; m_Owner.m_Coroutines.Remove(this); }
 

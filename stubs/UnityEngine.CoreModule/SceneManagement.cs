@@ -22,7 +22,6 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => D != null && D.Loaded;
         public int rootCount => Roots().Count;
         public GameObject[] GetRootGameObjects() => Roots().ToArray();
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(Roots()); }
         internal int RootIndex(GameObject go) => Roots().IndexOf(go);
         List<GameObject> Roots()
         {
