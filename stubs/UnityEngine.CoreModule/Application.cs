@@ -28,7 +28,6 @@ namespace UnityEngine
 
         public static string dataPath => s_DataPath;
         public static string persistentDataPath { get { Directory.CreateDirectory(s_PersistentDataPath); return s_PersistentDataPath; } }
-        public static bool isFocused => true;
         public static string companyName => ""; // the host gives none: the persistent data folder is <local app data>/<product>
         public static string productName => s_ProductName;
         public static int targetFrameRate { get; set; } = -1;
@@ -59,7 +58,6 @@ namespace UnityEngine
         }
 
         internal static void Log(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-        internal static void RaiseFocus(bool focus) => focusChanged?.Invoke(focus);
         internal static void Reset() { s_QuitRequested = s_QuitPending = false; }
     }
 
@@ -73,13 +71,9 @@ namespace UnityEngine
             Application.Log(text, "", type);
         }
         public static void Log(object message) => Write(LogType.Log, "", message);
-        public static void Log(object message, Object context) => Write(LogType.Log, "", message);
         public static void LogWarning(object message) => Write(LogType.Warning, "Warning: ", message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, "Warning: ", message);
         public static void LogError(object message) => Write(LogType.Error, "Error: ", message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, "Error: ", message);
         public static void LogException(Exception exception) => Write(LogType.Exception, "Exception: ", exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, "", string.Format(format, args));
     }
 
     public static class PlayerPrefs

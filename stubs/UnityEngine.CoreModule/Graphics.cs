@@ -7,9 +7,9 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, DXT1 = 10, DXT5 = 12 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4, DXT1 = 10 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Repeat, Clamp, Mirror }
 
     public class Texture : Object
     {
@@ -42,7 +42,6 @@ namespace UnityEngine
         public static Texture2D normalTexture => s_Normal ?? (s_Normal = Solid(new Color(0.5f, 0.5f, 1, 1)));
 
         public void SetPixel(int x, int y, Color color) { if (x >= 0 && y >= 0 && x < width && y < height) m_Pixels[y * width + x] = color; }
-        public Color GetPixel(int x, int y) => m_Pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] colors)
         {
             if (colors.Length != width * height) throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available in the source array.");
@@ -65,12 +64,8 @@ namespace UnityEngine
             for (int i = 0; i < width * height; i++)
                 m_Pixels[i] = new Color(data[i * 4] / 255f, data[i * 4 + 1] / 255f, data[i * 4 + 2] / 255f, data[i * 4 + 3] / 255f);
         }
-        public Color32[] GetPixels32() => m_Pixels.Select(c => (Color32)c).ToArray();
-        public byte[] GetRawTextureData() => m_Raw ?? m_Pixels.SelectMany(c => new[] { B(c.r), B(c.g), B(c.b), B(c.a) }).ToArray();
-        static byte B(float f) => (byte)Math.Round(Mathf.Clamp01(f) * 255f);
 
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { if (makeNoLongerReadable) isReadable = false; }
     }
 
@@ -152,35 +147,24 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = -1;
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string n) => m_Set.m_Props.ContainsKey(n) || (shader != null && shader.Declares(n));
         public bool HasProperty(int id) => HasProperty(PropertySet.N(id));
         public void SetColor(string n, Color v) => m_Set.m_Props[n] = v;
-        public void SetColor(int id, Color v) => SetColor(PropertySet.N(id), v);
         public Color GetColor(string n) => m_Set.m_Props.TryGetValue(n, out var v) ? (v is Vector4 w ? (Color)w : v is Color c ? c : default) : default;
         public Color GetColor(int id) => GetColor(PropertySet.N(id));
         public void SetFloat(string n, float v) => m_Set.m_Props[n] = v;
-        public void SetFloat(int id, float v) => SetFloat(PropertySet.N(id), v);
         public float GetFloat(string n) => m_Set.m_Props.TryGetValue(n, out var v) && v is int i ? i : m_Set.Get(n, 0f);
         public float GetFloat(int id) => GetFloat(PropertySet.N(id));
-        public void SetInt(string n, int v) => m_Set.m_Props[n] = (float)v;
         public int GetInt(string n) => (int)GetFloat(n);
-        public int GetInt(int id) => GetInt(PropertySet.N(id));
         public void SetVector(string n, Vector4 v) => m_Set.m_Props[n] = v;
-        public void SetVector(int id, Vector4 v) => SetVector(PropertySet.N(id), v);
         public Vector4 GetVector(string n) => m_Set.m_Props.TryGetValue(n, out var v) && v is Color c ? (Vector4)c : m_Set.Get(n, Vector4.zero);
-        public Vector4 GetVector(int id) => GetVector(PropertySet.N(id));
         public void SetTexture(string n, Texture v) => m_Set.m_Props[n] = v;
-        public void SetTexture(int id, Texture v) => SetTexture(PropertySet.N(id), v);
         public Texture GetTexture(string n) => m_Set.Get<Texture>(n, null);
-        public Texture GetTexture(int id) => GetTexture(PropertySet.N(id));
         public string[] GetTexturePropertyNames() => (shader?.Textures ?? new string[0]).Union(m_Set.m_Props.Where(kv => kv.Value is Texture || kv.Value == null).Select(kv => kv.Key)).ToArray();
         public void EnableKeyword(string keyword) => m_Keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_Keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_Keywords.Contains(keyword);
         public void SetOverrideTag(string tag, string val) => m_Tags[tag] = val;
-        public string GetTag(string tag, bool searchFallbacks) => m_Tags.TryGetValue(tag, out var v) ? v : "";
     }
 
     public sealed class MaterialPropertyBlock
@@ -189,13 +173,11 @@ namespace UnityEngine
         public bool isEmpty => m_Set.m_Props.Count == 0;
         public void Clear() => m_Set.m_Props.Clear();
         public void SetColor(string n, Color v) => m_Set.m_Props[n] = v;
-        public void SetColor(int id, Color v) => SetColor(PropertySet.N(id), v);
         public Color GetColor(string n) => m_Set.Get(n, default(Color));
         public Color GetColor(int id) => GetColor(PropertySet.N(id));
         public void SetFloat(string n, float v) => m_Set.m_Props[n] = v;
         public void SetFloat(int id, float v) => SetFloat(PropertySet.N(id), v);
         public void SetTexture(string n, Texture v) => m_Set.m_Props[n] = v;
-        public void SetTexture(int id, Texture v) => SetTexture(PropertySet.N(id), v);
         internal void CopyFrom(MaterialPropertyBlock o) { m_Set.m_Props.Clear(); foreach (var kv in o.m_Set.m_Props) m_Set.m_Props[kv.Key] = kv.Value; }
     }
 
@@ -218,7 +200,6 @@ namespace UnityEngine
             set { while (m_SubMeshes.Count < value) m_SubMeshes.Add(new int[0]); if (value < m_SubMeshes.Count) m_SubMeshes.RemoveRange(value, m_SubMeshes.Count - value); }
         }
         public void SetTriangles(int[] triangles, int submesh) => m_SubMeshes[submesh] = (int[])triangles.Clone();
-        public int[] GetTriangles(int submesh) => (int[])m_SubMeshes[submesh].Clone();
         public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
         public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
@@ -237,13 +218,11 @@ namespace UnityEngine
             }
             bounds = new Bounds((min + max) * 0.5f, max - min);
         }
-        public void RecalculateNormals() { }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -261,8 +240,6 @@ namespace UnityEngine
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
         public Material sharedMaterial { get => m_Materials.Length > 0 ? m_Materials[0] : null; set => m_Materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])m_Materials.Clone(); set => m_Materials = (Material[])value.Clone(); }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_Materials); }
         public bool HasPropertyBlock() => m_Block != null || m_Blocks.Count > 0;
         public void GetPropertyBlock(MaterialPropertyBlock dest) { if (m_Block != null) dest.CopyFrom(m_Block); else dest.Clear(); }
@@ -279,7 +256,7 @@ namespace UnityEngine
     public class SpriteRenderer : Renderer { public Color color { get; set; } = Color.white; }
     public class ParticleSystemRenderer : Renderer { }
 
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
+    public enum SkinQuality { Auto = 0, Bone1 = 1 }
 
     public class SkinnedMeshRenderer : Renderer
     {
@@ -288,7 +265,6 @@ namespace UnityEngine
         public SkinQuality quality { get; set; }
         public bool skinnedMotionVectors { get; set; } = true;
         public bool updateWhenOffscreen { get; set; }
-        public Transform rootBone { get; set; }
     }
 
     public class LineRenderer : Renderer
@@ -296,7 +272,6 @@ namespace UnityEngine
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
         public float widthMultiplier { get; set; } = 1f;
-        public int positionCount { get; set; }
     }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
@@ -307,12 +282,8 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public bool isPaused { get; private set; }
         public EmissionModule emission => new EmissionModule(this);
-        public void Play() => Play(true);
         public void Play(bool withChildren) { isPlaying = true; isPaused = false; if (withChildren) Children(p => p.Play(false)); }
-        public void Pause() => Pause(true);
         public void Pause(bool withChildren) { if (isPlaying) { isPlaying = false; isPaused = true; } if (withChildren) Children(p => p.Pause(false)); }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior) { isPlaying = false; isPaused = false; if (withChildren) Children(p => p.Stop(false, stopBehavior)); }
         void Children(Action<ParticleSystem> a) { foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (p != this) a(p); }
 
@@ -325,7 +296,7 @@ namespace UnityEngine
     }
 
     public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
-    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
+    [Flags] public enum DepthTextureMode { None = 0 }
 
     public sealed class Camera : Behaviour
     {
@@ -371,7 +342,7 @@ namespace UnityEngine
         public void ResetTrigger(string name) => m_Triggers.Remove(name);
     }
 
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
     public sealed class Canvas : Behaviour
     {
@@ -400,11 +371,11 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero = 0, One = 1, DstColor = 2, SrcColor = 3, OneMinusDstColor = 4, SrcAlpha = 5, OneMinusSrcColor = 6, DstAlpha = 7, OneMinusDstAlpha = 8, SrcAlphaSaturate = 9, OneMinusSrcAlpha = 10 }
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
-    public enum RenderQueue { Background = 1000, Geometry = 2000, AlphaTest = 2450, GeometryLast = 2500, Transparent = 3000, Overlay = 4000 }
+    public enum BlendMode { Zero = 0, One = 1, SrcAlpha = 5, OneMinusSrcAlpha = 10 }
+    public enum CompareFunction { LessEqual = 4 }
+    public enum RenderQueue { Background = 1000, Transparent = 3000, Overlay = 4000 }
     public enum ShaderPropertyType { Color, Vector, Float, Range, Texture, Int }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public struct ScriptableRenderContext { }
 

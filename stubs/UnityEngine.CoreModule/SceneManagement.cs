@@ -6,7 +6,7 @@ using UnityEngine.Events;
 
 namespace UnityEngine.SceneManagement
 {
-    public enum LoadSceneMode { Single, Additive }
+    public enum LoadSceneMode { Single }
 
     public struct Scene : IEquatable<Scene>
     {
@@ -22,7 +22,6 @@ namespace UnityEngine.SceneManagement
         public bool isLoaded => D != null && D.Loaded;
         public int rootCount => Roots().Count;
         public GameObject[] GetRootGameObjects() => Roots().ToArray();
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(Roots()); }
         internal int RootIndex(GameObject go) => Roots().IndexOf(go);
         List<GameObject> Roots()
         {
