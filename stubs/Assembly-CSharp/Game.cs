@@ -315,6 +315,10 @@ public class StellarInputSystem : MonoBehaviour
     public int GetPlayerInputDeviceIndex(int player) => _players.TryGetValue(player, out var p) ? p.device : -1;
     public int GetPlayerProfile(int player) => _players.TryGetValue(player, out var p) ? p.profile : 0;
 
+    /// <summary>Whether the player's device (for -1, the device last active) is the keyboard.</summary>
+    public bool IsPlayerUsingKeyboard(int player)
+        => (player < 0 ? InputDevices.ElementAtOrDefault(LastActiveInputDevice) : GetPlayerInputDevice(player)) is StellarPCKeyboard;
+
     public StellarInputDevice GetPlayerInputDevice(int player)
     {
         int i = GetPlayerInputDeviceIndex(player);

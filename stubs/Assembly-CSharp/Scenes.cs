@@ -1,14 +1,16 @@
 // Stands in for the game's scenes (the game ships them as scene files, not code): what the first
 // scene brings up and keeps across loads (the managers, the stage list, the rating data, the UI
-// manager and the event system), what the main menu scene holds (its camera and the menu with its
-// header tabs) and what a stage scene holds (its layout loader, camera, training HUD, the local
-// runner's view, and the session's frame with the runner and the training game mode). The scenes
-// are filled as they load. Data only: nothing simulates; the host moves the runner and ends a lap
-// (MoveRunner, FinishLap) where the simulation would.
+// manager, the event system and the input system with the keyboard and its default mapping), what
+// the main menu scene holds (its camera and the menu with its header tabs) and what a stage scene
+// holds (its layout loader, camera, training HUD, the local runner's view, and the session's frame
+// with the runner and the training game mode). The scenes are filled as they load. Data only:
+// nothing simulates; the host moves the runner and ends a lap (MoveRunner, FinishLap) where the
+// simulation would.
 using Photon.Deterministic;
 using Quantum;
 using TMPro;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.SceneManagement;
 
 public static class GameScenes
@@ -29,6 +31,30 @@ public static class GameScenes
         stellar.DataSystem = gm.DataManager.StellarSystem;
         gm.UIManager = gm.gameObject.AddComponent<UIManager>();
         gm.gameObject.AddComponent<UnityEngine.EventSystems.EventSystem>();
+        // The input system with the keyboard and its default mapping; player 0 plays on it.
+        stellar.InputSystem = stellar.gameObject.AddComponent<StellarInputSystem>();
+        stellar.InputSystem.InputDevices.Add(new StellarPCKeyboard
+        {
+            CurrentInputMapping =
+            {
+                MovementInputs =
+                {
+                    new MovementInput { Direction = InputDirection.Left, Key = Key.LeftArrow },
+                    new MovementInput { Direction = InputDirection.Right, Key = Key.RightArrow },
+                },
+                GameplayInputs =
+                {
+                    new GameplayInput { GameplayKey = InputFlag.Jump, Key = Key.Space },
+                    new GameplayInput { GameplayKey = InputFlag.Grapple, Key = Key.Quote },
+                    new GameplayInput { GameplayKey = InputFlag.Item, Key = Key.Slash },
+                    new GameplayInput { GameplayKey = InputFlag.Boost, Key = Key.RightShift },
+                    new GameplayInput { GameplayKey = InputFlag.Slide, Key = Key.DownArrow },
+                    new GameplayInput { GameplayKey = InputFlag.Taunt, Key = Key.Backquote },
+                    new GameplayInput { GameplayKey = InputFlag.UsePickup, Key = Key.Period },
+                },
+            },
+        });
+        stellar.InputSystem.AddPlayerInputData(0, 0, 0);
 
         foreach (HashString id in new[] { StageID.Metro, StageID.Genetics, StageID.Casino, StageID.Museum, StageID.SSRoyale, StageID.SwiftPeaks, StageID.Forest, StageID.Moon })
         {

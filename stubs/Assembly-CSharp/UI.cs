@@ -33,6 +33,8 @@ public class MainMenu : MonoBehaviour
 
     public MainMenuHeader Header;
     public string CurrentScreenID { get; set; } = FirstScreenID;
+    // The screen object shown; the main menu's first screen has none here.
+    MonoBehaviour currentScreen;
 }
 
 /// <summary>The menu's header: its tabs sit under the navigator; selecting one raises OnHeaderOptionSelected.</summary>
@@ -204,6 +206,8 @@ public class LevelSelectOnline : MonoBehaviour
 {
     public bool ScreenActive;
     public List<LevelSelector> Selectors = new List<LevelSelector>();
+    // Set once a stage starts from this screen.
+    bool levelStarted;
 }
 
 // ── stage, audio and entities ──
