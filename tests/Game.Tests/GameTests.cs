@@ -39,14 +39,6 @@ namespace Game.Tests
             return ((Array)get.MakeGenericMethod(mb).Invoke(gameObject, null)).Cast<object>().ToArray();
         }
 
-        internal static object NewObject(Player player, string name, Type component)
-        {
-            Type goType = player.Load("UnityEngine.CoreModule").GetType("UnityEngine.GameObject", true);
-            object go = Activator.CreateInstance(goType, name);
-            goType.GetMethods().First(m => m.Name == "AddComponent" && m.IsGenericMethodDefinition).MakeGenericMethod(component).Invoke(go, null);
-            return go;
-        }
-
         [Fact]
         public void PatchedAwakeStartsTheRuntimeOnceAndUpdateReadsAForceFiredBind()
         {

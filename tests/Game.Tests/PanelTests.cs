@@ -150,7 +150,7 @@ namespace Game.Tests
         public void An_item_use_restarts_an_attempt_only_when_the_challenge_does_not_allow_items(bool allowItems, bool restarts)
         {
             Player player = GameTests.Start(_game.Copy());
-            Assembly game = player.Load("Assembly-CSharp"), runtime = player.Load("Dart.Runtime");
+            Assembly runtime = player.Load("Dart.Runtime");
             // A challenge on Metro A whose spawn is a blank savestate and whose finish is far off.
             MethodInfo create = runtime.GetType("Dart.Runtime.DartChallenges", true).GetMethod("Create", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
             ParameterInfo[] p = create.GetParameters();
@@ -162,27 +162,14 @@ namespace Game.Tests
             object run = runType.GetProperty("Instance", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             runType.GetMethod("BeginAttempt").Invoke(run, new[] { chal.GetType().GetField("Id").GetValue(chal) });
             Do(player, "frames 240");
-
-            // The game's input system on the loaded stage, with Use item on Space: the stand-in
-            // game has none.
-            object sis = GameTests.NewObject(player, "Input", game.GetType("StellarInputSystem", true));
-            sis = sis.GetType().GetMethods().First(m => m.Name == "GetComponent" && m.IsGenericMethodDefinition).MakeGenericMethod(game.GetType("StellarInputSystem")).Invoke(sis, null);
-            object keyboard = Activator.CreateInstance(game.GetType("StellarPCKeyboard", true));
-            object use = Activator.CreateInstance(game.GetType("GameplayInput", true));
-            use.GetType().GetField("GameplayKey").SetValue(use, Enum.Parse(use.GetType().GetField("GameplayKey").FieldType, "UsePickup"));
-            use.GetType().GetField("Key").SetValue(use, Enum.Parse(use.GetType().GetField("Key").FieldType, "Space"));
-            object mapping = keyboard.GetType().GetProperty("CurrentInputMapping").GetValue(keyboard);
-            ((System.Collections.IList)mapping.GetType().GetField("GameplayInputs").GetValue(mapping)).Add(use);
-            ((System.Collections.IList)sis.GetType().GetField("InputDevices").GetValue(sis)).Add(keyboard);
-
-            Do(player, "frames 70");
             // Restart Run ends the pre-start and starts the clock.
             runType.GetMethod("RestartRun").Invoke(run, null);
             Do(player, "frames 10");
             Assert.Equal("Attempting", runType.GetProperty("Mode").GetValue(run).ToString());
             float started = (float)runType.GetField("AttemptStartUnscaled").GetValue(run);
 
-            Do(player, "hold Space", "frames 5", "release Space", "frames 5");
+            // Use item is on Period in the keyboard's default mapping.
+            Do(player, "hold Period", "frames 5", "release Period", "frames 5");
 
             Assert.Equal(restarts, (float)runType.GetField("AttemptStartUnscaled").GetValue(run) > started);
         }
