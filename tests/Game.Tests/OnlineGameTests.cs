@@ -13,7 +13,7 @@ namespace Game.Tests
 {
     /// <summary>The stand-in game as a user starts it, in its own process (the runtime finds the game's
     /// types among the process's assemblies, so one game a process): a patched copy, commands on stdin,
-    /// the log and the screen on stdout.</summary>
+    /// the log and the screen on stdout; -local if asked.</summary>
     public sealed class GameProcess : IDisposable
     {
         private readonly Process _p;
@@ -21,11 +21,12 @@ namespace Game.Tests
         private readonly StringBuilder _log = new StringBuilder();
         private int _marks;
 
-        public GameProcess(string install, int botPort = 9, string steam = "76561198000000001", string name = "Tester")
+        public GameProcess(string install, int botPort = 9, string steam = "76561198000000001", string name = "Tester", bool local = false)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SpeedRunners 2.dll"));
             psi.ArgumentList.Add(install);
+            if (local) psi.ArgumentList.Add("-local");
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(Path.GetDirectoryName(install), "data");
             psi.Environment["SR2_STEAM_ID"] = steam;
             psi.Environment["SR2_STEAM_NAME"] = name;
@@ -92,14 +93,14 @@ namespace Game.Tests
         private static string Text(string screenLine) { return screenLine.Substring(screenLine.IndexOf(' ') + 1); }
 
         // Clicks the middle of the last control drawn as "<kind> <text>" (on the row of the control
-        // drawn as rowOf, if given), or dx to the right of its middle.
-        private static void Click(GameProcess game, string control, float dx = 0, string rowOf = null)
+        // drawn as rowOf, if given), or dx to the right of and dy below its middle.
+        private static void Click(GameProcess game, string control, float dx = 0, string rowOf = null, float dy = 0)
         {
             List<string> screen = game.Screen();
             string y = rowOf == null ? null : screen.Last(l => Text(l) == rowOf).Split(',')[1];
             string line = screen.Last(l => Text(l) == control && (y == null || l.Split(',')[1] == y));
             float[] r = line.Substring(0, line.IndexOf(' ')).Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            game.Run(FormattableString.Invariant($"click {r[0] + r[2] / 2 + dx} {r[1] + r[3] / 2}"));
+            game.Run(FormattableString.Invariant($"click {r[0] + r[2] / 2 + dx} {r[1] + r[3] / 2 + dy}"));
         }
 
         private static string Screen(GameProcess game) { return string.Join("\n", game.Screen()); }
@@ -244,6 +245,63 @@ namespace Game.Tests
                 bob.FramesUntil(() => bob.Screen().Any(l => l.Contains("gl hf")));
                 Assert.Contains(">> SET_CHAT_SEND msg=gl_hf", bot.Log);
             }
+        }
+
+        // Alice linked on the bot stand-in (after the console lines given), her game started with -local,
+        // which reads the bot's HTTP at 127.0.0.1:8080, and the panel open on the Dart Circuit page.
+        private GameProcess Local(Bot bot, params string[] console)
+        {
+            foreach (string c in console.Prepend("link 76561198000000001 Alice")) bot.Command(c);
+            var game = new GameProcess(_game.Copy(), bot.TcpPort, name: "Alice", local: true);
+            game.FramesUntil(() => bot.Log.Contains("<< LINK_ACK Alice"));
+            game.Run("frames 60", "press F2");
+            game.FramesUntil(() => bot.Log.Contains("GET /profile?steam=76561198000000001 -> 200"));
+            game.Run("frames 30");
+            return game;
+        }
+
+        [Fact]
+        public void The_dart_circuit_page_shows_the_linked_players_profile_and_the_ladder_refresh_lists_them()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Local(bot);
+            Assert.Contains("Label <b>Unranked — #1</b>", Screen(game));
+            Assert.Contains("Label Record 0W/0L  0.0% (0)", Screen(game));
+            Click(game, "Button Refresh");
+            game.FramesUntil(() => game.Screen().Any(l => Text(l) == "Label Alice"));
+        }
+
+        [Fact]
+        public void An_event_and_its_result_show_in_the_events_the_event_ladder_and_the_profile()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Local(bot, "event ttt|Cup X|now|+2h|Main stage|https://cup.example/e|Finals night", "result 1 Alice 1 40");
+            Assert.Contains(game.Screen(), l => Text(l) == "Label Cup X");
+            Assert.Contains("Label 1st", Screen(game));
+
+            Click(game, "Label <color=#FFFFFFA8>Events</color>");
+            game.Run("frames 30");
+            string screen = Screen(game);
+            Assert.Contains("Label <b>Cup X</b>", screen);
+            Assert.Contains("  ·  Main stage", screen);
+            Assert.Contains("Label Finals night", screen);
+            Assert.Contains("Label 40 EP", screen);
+            Click(game, "Button Open in Discord");
+            Assert.Contains("OpenURL https://cup.example/e", game.Log);
+        }
+
+        [Fact]
+        public void A_badge_granted_on_the_bot_console_shows_on_the_profile_and_a_click_selects_it_for_the_bot()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Local(bot, "badge Alice gold Gold_Cup", "badge Alice cup Spring_Cup /badges/cup.bin");
+            Assert.DoesNotContain("None granted", Screen(game));
+            Assert.Contains("HTTP GET /badges/cup.bin", bot.Log);
+
+            // The second of the five cells in the row under the heading.
+            Click(game, "Label <b>Badge Collection</b>", 147 + 137 / 2f - 725 / 2f, dy: 60);
+            game.FramesUntil(() => bot.Log.Contains(">> BADGE_SELECT key=cup"));
+            Assert.Contains("Label SELECTED", Screen(game));
         }
     }
 }

@@ -64,19 +64,20 @@ namespace Game.Tests
         public void Dispose() { try { Directory.Delete(Root, true); } catch { } }
     }
 
-    // The bot stand-in (stubs/BotServer) on free loopback ports: its console is typed to and its log read.
+    // The bot stand-in (stubs/BotServer) on free loopback ports (HTTP on the given one, 8080 for -local):
+    // its console is typed to and its log read.
     public sealed class Bot : IDisposable
     {
         public readonly int TcpPort = FreePort();
         private readonly Process _p;
         private readonly StringBuilder _log = new StringBuilder();
 
-        public Bot()
+        public Bot(int http = 0)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
             string dll = Directory.GetFiles(Path.Combine(PatchedGame.Repo, "stubs", "BotServer", "bin"), "BotServer.dll", SearchOption.AllDirectories)
                 .OrderByDescending(File.GetLastWriteTimeUtc).First();
-            foreach (string a in new[] { dll, "--tcp", TcpPort.ToString(), "--http", FreePort().ToString(), "--files", Temp.NewDir() })
+            foreach (string a in new[] { dll, "--tcp", TcpPort.ToString(), "--http", (http == 0 ? FreePort() : http).ToString(), "--files", Temp.NewDir() })
                 psi.ArgumentList.Add(a);
             _p = Process.Start(psi);
             _p.OutputDataReceived += (s, e) => { lock (_log) _log.AppendLine(e.Data); };

@@ -248,71 +248,12 @@ namespace Runtime.Tests
         }
 
         [Fact]
-        public void The_ladder_and_the_profile_show_the_linked_player()
-        {
-            DartNet net = Linked("Ladder Runner", out _);
-            DartLeaderboard.Instance.Refresh();
-            DartProfile.Instance.ForceRefresh();
-            SkinTestEnv.RunUntil(() => DartLeaderboard.Instance.Entries.Count > 0 && DartProfile.Instance.Loaded);
-
-            Assert.Single(DartLeaderboard.Instance.Entries, e => e.name == "Ladder Runner");
-            var p = DartProfile.Instance.Current;
-            Assert.Equal(("Ladder Runner", net.ProfileRank, 0, 0), (p.name, p.rank, p.losses, p.recent.Length));
-        }
-
-        [Fact]
-        public void An_event_and_its_result_show_in_the_events_the_event_ladder_and_the_profile()
-        {
-            Linked("Cup Winner", out string steam);
-            string name = "Cup " + Guid.NewGuid().ToString("N").Substring(0, 6);
-            string added = _bot.Command("event ttt|" + name + "|now|+2h|Main stage|https://cup.example/e|Finals night");
-            string id = Regex.Match(added, @"^event (\d+) added").Groups[1].Value;
-            _bot.Command("result " + id + " " + steam + " 1 40");
-
-            DartEvents.Instance.ForceRefresh();
-            DartEventLeaderboard.Instance.Refresh();
-            DartProfile.Instance.ForceRefresh();
-            SkinTestEnv.RunUntil(() => DartEvents.Instance.Loaded && DartEventLeaderboard.Instance.Loaded && DartProfile.Instance.Loaded);
-
-            var e = Assert.Single(DartEvents.Instance.Current, x => x.name == name);
-            Assert.Equal((id, 2, "Main stage", "https://cup.example/e", "Finals night", 7200L),
-                         (e.id, e.status, e.location, e.url, e.description, e.endTime - e.startTime));
-            Assert.Single(DartEventLeaderboard.Instance.Entries, x => x.name == "Cup Winner");
-            var pe = Assert.Single(DartProfile.Instance.Current.events);
-            Assert.Equal(("ttt", name, 1), (pe.type, pe.name, pe.place));
-        }
-
-        [Fact]
         public void A_line_sent_from_the_bot_console_reaches_the_game_and_opens_the_steam_profile()
         {
             DartNet net = Linked("Profile Opener", out string steam);
             Assert.Equal("sent to Profile Opener", _bot.Command("send " + steam + " OPEN_STEAM_PROFILE id=76561190000000999"));
             SkinTestEnv.RunUntil(() => net.LastOpenedSteamProfile.Length > 0);
             Assert.Equal("https://steamcommunity.com/profiles/76561190000000999", net.LastOpenedSteamProfile);
-        }
-
-        [Fact]
-        public void A_badge_granted_on_the_bot_console_shows_on_the_profile_and_the_players_selection_is_kept()
-        {
-            Linked("Badge Holder", out string steam);
-            _bot.Command("badge " + steam + " gold Gold_Cup");
-            _bot.Command("badge " + steam + " cup Spring_Cup /badges/cup.bin");
-            var profile = DartProfile.Instance;
-            profile.ForceRefresh();
-            SkinTestEnv.RunUntil(() => profile.Loaded);
-            Assert.Equal(new[] { ("gold", "Gold Cup", true, false), ("cup", "Spring Cup", true, false) },
-                         profile.Current.badges.Select(b => (b.key, b.name, b.owned, b.selected)));
-            Assert.Equal(DartNet.Instance.BotHttpBase + "/badges/cup.bin", profile.Current.badges[1].url);
-
-            DartBadges.Select("cup", profile.Current.badges[1].url);
-            SkinTestEnv.RunUntil(() =>
-            {
-                if (profile.Current.badges[1].selected) return true;
-                profile.ForceRefresh();
-                return false;
-            });
-            Assert.False(profile.Current.badges[0].selected);
-            DartBadges.Select("", "");
         }
 
         [Fact]
