@@ -95,6 +95,14 @@ namespace Game.Tests
             Assert.Contains("[DART] R -> savestate restored", log.Text);
         }
 
+        // F2 → Challenges: Restart Run on T, Create Challenge; then the editor with the panel closed:
+        // spawn here, the finish box at (30, 10), a kill zone at (15, 0), a name, save. Saved → the
+        // challenge: its map loads and waits for T; the run leaves the spawn and ends in the box.
+        internal static readonly string[] ChallengeToAFinish = { "scene Metro", "frames 30", "press F2", "click 600 372", "click 1141 142", "press T",
+            "click 1095 181", "frames 10", "press F2", "click 724 121", "frames 10", "move 30 10", "click 959 121", "move 15 0", "click 1195 121",
+            "click 892 86", "type Roof", "click 959 193", "click 1056 229", "click 829 385", "frames 60", "press F2", "press T", "frames 30",
+            "move 5 5", "frames 30", "move 30 10", "frames 200" };
+
         [Fact]
         public void AChallengeMadeInTheEditorIsPlayedToAFinishWithAPbARunForTheBotAndAGhost()
         {
@@ -106,12 +114,7 @@ namespace Game.Tests
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", "9");
             for (int i = 0; i < 1000 && !log.Text.Contains("<< LINK_ACK"); i++) { player.Frames(1); Thread.Sleep(10); }
 
-            // F2 → Challenges: Restart Run on T, Create Challenge; then the editor with the panel closed:
-            // spawn here, the finish box at (30, 10), a kill zone at (15, 0), a name, save.
-            Commands(player, "scene Metro", "frames 30", "press F2", "click 600 372", "click 1141 142", "press T", "click 1095 181", "frames 10", "press F2",
-                "click 724 121", "frames 10", "move 30 10", "click 959 121", "move 15 0", "click 1195 121", "click 892 86", "type Roof", "click 959 193");
-            // Saved → the challenge: its map loads and waits for T; the run leaves the spawn and ends in the box.
-            Commands(player, "click 1056 229", "click 829 385", "frames 60", "press F2", "press T", "frames 30", "move 5 5", "frames 30", "move 30 10", "frames 200");
+            Commands(player, ChallengeToAFinish);
 
             string screen = string.Join("\n", player.Screen());
             Assert.Contains("Label PB!", screen);

@@ -303,5 +303,24 @@ namespace Game.Tests
             game.FramesUntil(() => bot.Log.Contains(">> BADGE_SELECT key=cup"));
             Assert.Contains("Label SELECTED", Screen(game));
         }
+
+        [Fact]
+        public void A_finished_challenge_is_published_once_and_listed_in_user_created()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Local(bot);
+            game.Run(GameTests.ChallengeToAFinish.Prepend("press F2").Append("press F2").ToArray());
+            Click(game, "Button ★");
+            Click(game, "Button Publish to User Created");
+            game.FramesUntil(() => Screen(game).Contains("Label by Alice"));
+            string screen = Screen(game);
+            Assert.Contains("Button UntitledRoof", screen);
+            Assert.Contains("Label Public: 1 / 30", screen);
+            Assert.Contains("Label Not completed yet", screen);
+
+            Click(game, "Button Saved");
+            Click(game, "Button ★");
+            Assert.Contains("Button Already uploaded", Screen(game));
+        }
     }
 }

@@ -257,24 +257,6 @@ namespace Runtime.Tests
         }
 
         [Fact]
-        public void A_saved_challenge_is_published_once_and_listed_in_user_created_with_its_payload()
-        {
-            DartNet net = Linked("Chal Author", out string steam);
-            var c = Saved("Roof dash", 9);
-            Assert.True(Publish(c));
-            Assert.False(Publish(c));
-
-            var users = DartUserChallenges.Instance;
-            SkinTestEnv.RunUntil(() => By(steam).Count > 0 && users.QuotaKnown);
-            var e = Assert.Single(By(steam));
-            Assert.NotEqual(c.Id, e.Id);
-            Assert.Equal(("MetroStageData/A", "Roof dash", "Chal Author", 0), (e.MapKey, e.Name, e.AuthorName, e.Attempts));
-            Assert.Equal(c.Savestate, e.Decoded.Savestate);
-            Assert.Equal(2, e.Decoded.KillZones.Count);
-            Assert.Equal((1, 30, "Published to community."), (users.QuotaUsed, users.QuotaMax, net.LastStatusMessage));
-        }
-
-        [Fact]
         public void A_valid_run_is_acked_onto_the_challenge_leaderboard_and_an_admin_removes_it()
         {
             Linked("Speedy", out string steam);
