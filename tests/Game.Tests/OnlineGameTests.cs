@@ -249,13 +249,13 @@ namespace Game.Tests
 
         // Alice linked on the bot stand-in (after the console lines given), her game started with -local,
         // which reads the bot's HTTP at 127.0.0.1:8080, and the panel open on the Dart Circuit page.
-        private GameProcess Local(Bot bot, params string[] console)
+        private GameProcess Local(Bot bot, string steam = "76561198000000001", params string[] console)
         {
-            foreach (string c in console.Prepend("link 76561198000000001 Alice")) bot.Command(c);
-            var game = new GameProcess(_game.Copy(), bot.TcpPort, name: "Alice", local: true);
+            foreach (string c in console.Prepend("link " + steam + " Alice")) bot.Command(c);
+            var game = new GameProcess(_game.Copy(), bot.TcpPort, steam, "Alice", true);
             game.FramesUntil(() => bot.Log.Contains("<< LINK_ACK Alice"));
             game.Run("frames 60", "press F2");
-            game.FramesUntil(() => bot.Log.Contains("GET /profile?steam=76561198000000001 -> 200"));
+            game.FramesUntil(() => bot.Log.Contains("GET /profile?steam=" + steam + " -> 200"));
             game.Run("frames 30");
             return game;
         }
@@ -275,7 +275,7 @@ namespace Game.Tests
         public void An_event_and_its_result_show_in_the_events_the_event_ladder_and_the_profile()
         {
             using var bot = new Bot(8080);
-            using GameProcess game = Local(bot, "event ttt|Cup X|now|+2h|Main stage|https://cup.example/e|Finals night", "result 1 Alice 1 40");
+            using GameProcess game = Local(bot, "76561198000000001", "event ttt|Cup X|now|+2h|Main stage|https://cup.example/e|Finals night", "result 1 Alice 1 40");
             Assert.Contains(game.Screen(), l => Text(l) == "Label Cup X");
             Assert.Contains("Label 1st", Screen(game));
 
@@ -294,7 +294,7 @@ namespace Game.Tests
         public void A_badge_granted_on_the_bot_console_shows_on_the_profile_and_a_click_selects_it_for_the_bot()
         {
             using var bot = new Bot(8080);
-            using GameProcess game = Local(bot, "badge Alice gold Gold_Cup", "badge Alice cup Spring_Cup /badges/cup.bin");
+            using GameProcess game = Local(bot, "76561198000000001", "badge Alice gold Gold_Cup", "badge Alice cup Spring_Cup /badges/cup.bin");
             Assert.DoesNotContain("None granted", Screen(game));
             Assert.Contains("HTTP GET /badges/cup.bin", bot.Log);
 
@@ -304,15 +304,22 @@ namespace Game.Tests
             Assert.Contains("Label SELECTED", Screen(game));
         }
 
-        [Fact]
-        public void A_finished_challenge_is_published_once_and_listed_in_user_created()
+        // Alice's challenge, made in the editor, played to a finish and published from Saved.
+        private GameProcess Published(Bot bot, string steam = "76561198000000001")
         {
-            using var bot = new Bot(8080);
-            using GameProcess game = Local(bot);
+            var game = Local(bot, steam);
             game.Run(GameTests.ChallengeToAFinish.Prepend("press F2").Append("press F2").ToArray());
             Click(game, "Button ★");
             Click(game, "Button Publish to User Created");
             game.FramesUntil(() => Screen(game).Contains("Label by Alice"));
+            return game;
+        }
+
+        [Fact]
+        public void A_finished_challenge_is_published_once_and_listed_in_user_created()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot);
             string screen = Screen(game);
             Assert.Contains("Button UntitledRoof", screen);
             Assert.Contains("Label Public: 1 / 30", screen);
@@ -321,6 +328,34 @@ namespace Game.Tests
             Click(game, "Button Saved");
             Click(game, "Button ★");
             Assert.Contains("Button Already uploaded", Screen(game));
+        }
+
+        [Fact]
+        public void A_run_of_a_user_challenge_goes_onto_its_leaderboard()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot);
+            Click(game, "Button ★");
+            Click(game, "Button Play");
+            game.Run("frames 60", "press F2", "press T", "frames 30", "move 5 5", "frames 30", "move 30 10", "frames 200", "press F2", "frames 10");
+            Click(game, "Button ★");
+            game.FramesUntil(() => !Screen(game).Contains("Fetching leaderboard"));
+            string screen = Screen(game);
+            Assert.Contains("Label 1ST", screen);
+            Assert.Contains("Label Alice", screen);
+        }
+
+        [Fact]
+        public void The_owner_promotes_a_user_challenge_to_curated()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot, "76561190000000000");
+            bot.Command("admin 76561190000000000");
+            Click(game, "Button ★");
+            Click(game, "Button Promote to Curated");
+            game.FramesUntil(() => Screen(game).Contains("Promoted to Curated."));
+            Click(game, "Button Curated");
+            game.FramesUntil(() => Screen(game).Contains("Button UntitledRoof"));
         }
     }
 }

@@ -198,13 +198,6 @@ namespace Runtime.Tests
             return (bool)typeof(KeybindPanel).GetMethod("TryPublishLocalChallenge", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { c });
         }
 
-        /// <summary>What a finished attempt sends: the run, then the attempt with its validity.</summary>
-        static void Finish(string id, long ms, bool valid)
-        {
-            typeof(DartChallengeRun).GetMethod("SubmitRunToBot", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { id, ms });
-            typeof(DartChallengeRun).GetMethod("SubmitAttemptToBot", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { id, valid });
-        }
-
         static List<DartUserChallenges.Entry> By(string steam)
         {
             return DartUserChallenges.Instance.Entries.Where(e => e.AuthorUserId == steam).ToList();
@@ -254,26 +247,6 @@ namespace Runtime.Tests
             Assert.Equal("sent to Profile Opener", _bot.Command("send " + steam + " OPEN_STEAM_PROFILE id=76561190000000999"));
             SkinTestEnv.RunUntil(() => net.LastOpenedSteamProfile.Length > 0);
             Assert.Equal("https://steamcommunity.com/profiles/76561190000000999", net.LastOpenedSteamProfile);
-        }
-
-        [Fact]
-        public void A_valid_run_is_acked_onto_the_challenge_leaderboard_and_an_admin_removes_it()
-        {
-            Linked("Speedy", out string steam);
-            Publish(Saved("Speed lane", 4));
-            SkinTestEnv.RunUntil(() => By(steam).Count > 0);
-            string id = By(steam)[0].Id;
-            var lb = DartChallengeLeaderboard.Instance;
-
-            Finish(id, 1000, valid: false);
-            Finish(id, 23456, valid: true);
-            SkinTestEnv.RunUntil(() => lb.GetEntries(id)?.Count == 1 && By(steam)[0].Completions == 1);
-            var r = lb.GetEntries(id)[0];
-            Assert.Equal((1, "Speedy", steam, 23456L, true, false), (r.Rank, r.Name, r.UserId, r.Ms, r.IsYou, r.HasGhost));
-
-            _bot.Command("admin " + steam);
-            DartNet.Notify("CHAL_RUN_REMOVE id=" + id + " userId=" + steam);
-            SkinTestEnv.RunUntil(() => lb.GetEntries(id).Count == 0);
         }
 
         [Fact]
