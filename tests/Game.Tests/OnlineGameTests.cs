@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -324,10 +325,50 @@ namespace Game.Tests
             Assert.Contains("Button UntitledRoof", screen);
             Assert.Contains("Label Public: 1 / 30", screen);
             Assert.Contains("Label Not completed yet", screen);
+            // Another player's damaged upload is left out of the list.
+            Other(bot, game, "USER_CHAL_PUBLISH id=b1 map=MetroStageData/A name=Broken createdAtMs=1 b64=RENIAAAA", "USER_CHAL_PUBLISH_ACK id=b1 status=ok");
+            Click(game, "Button User Created");
+            game.Run("frames 60");
+            Assert.Contains("Label 1 challenge  |  0 completed", Screen(game));
+            Assert.DoesNotContain("Broken", Screen(game));
 
             Click(game, "Button Saved");
             Click(game, "Button ★");
             Assert.Contains("Button Already uploaded", Screen(game));
+        }
+
+        // Another player's client on the bot (Carl, linked): its hello, then a line, until the bot answers it.
+        private static void Other(Bot bot, GameProcess game, string line, string answer)
+        {
+            bot.Command("link 76561198000000009 Carl");
+            using var other = new TcpClient("127.0.0.1", bot.TcpPort);
+            var w = new StreamWriter(other.GetStream()) { AutoFlush = true, NewLine = "\n" };
+            w.WriteLine("HELLO 1 - steam=76561198000000009 mod=other");
+            w.WriteLine(line);
+            game.FramesUntil(() => bot.Log.Contains("76561198000000009 << " + answer));
+        }
+
+        // The published challenge from its User Created popup, played to a finish.
+        private static void PlayedToAFinish(GameProcess game)
+        {
+            Click(game, "Button ★");
+            Click(game, "Button Play");
+            game.Run("frames 60", "press F2", "press T", "frames 30", "move 5 5", "frames 30", "move 30 10", "frames 200");
+        }
+
+        [Fact]
+        public void A_like_at_the_finish_goes_to_the_bot_and_the_counts_add_the_others_votes()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot);
+            string id = Regex.Match(bot.Log, @">> USER_CHAL_PUBLISH id=(\w+)").Groups[1].Value;
+            Other(bot, game, "CHALLENGE_VOTE id=" + id + " vote=-1", "CHALLENGE_VOTE_ACK id=" + id);
+            PlayedToAFinish(game);
+            game.Run("press Return");
+            game.FramesUntil(() => bot.Log.Contains(">> CHALLENGE_VOTE id=" + id + " vote=1"));
+            game.Run("press F2", "frames 10");
+            Click(game, "Button ★");
+            game.FramesUntil(() => Screen(game).Contains("+1 liked / -1 disliked"));
         }
 
         [Fact]
@@ -335,9 +376,8 @@ namespace Game.Tests
         {
             using var bot = new Bot(8080);
             using GameProcess game = Published(bot);
-            Click(game, "Button ★");
-            Click(game, "Button Play");
-            game.Run("frames 60", "press F2", "press T", "frames 30", "move 5 5", "frames 30", "move 30 10", "frames 200", "press F2", "frames 10");
+            PlayedToAFinish(game);
+            game.Run("press F2", "frames 10");
             Click(game, "Button ★");
             game.FramesUntil(() => !Screen(game).Contains("Fetching leaderboard"));
             string screen = Screen(game);

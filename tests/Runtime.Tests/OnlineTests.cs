@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using Dart.Runtime;
@@ -15,15 +13,14 @@ using Xunit;
 
 namespace Runtime.Tests
 {
-    // DartNet is a singleton on process-wide statics and environment variables, and a -local
-    // runtime reads HTTP from the fixed port 8080, so these classes run alone in one collection
-    // that holds the bot stand-in.
+    // DartNet is a singleton on process-wide statics and environment variables, so these classes
+    // run alone in one collection that holds the bot stand-in.
     [CollectionDefinition("online", DisableParallelization = true)]
     public sealed class OnlineCollection : ICollectionFixture<BotStandIn> { }
 
     /// <summary>The bot stand-in (stubs/BotServer) run from its build output: TCP on a free loopback
-    /// port (given to DartNet as DART_BRIDGE_PORT), HTTP on 8080, the address a -local runtime
-    /// uses. The runtime is switched to -local for the collection, as the game's flag does.</summary>
+    /// port (given to DartNet with DART_BRIDGE_HOST and DART_BRIDGE_PORT); the jobs that read its
+    /// HTTP, which only a -local game reaches, are tested in Game.Tests.</summary>
     public sealed class BotStandIn : IDisposable
     {
         public readonly int TcpPort;
@@ -31,8 +28,6 @@ namespace Runtime.Tests
         readonly BlockingCollection<string> _replies = new BlockingCollection<string>();
         readonly StringBuilder _out = new StringBuilder();
         readonly string _files = Path.Combine(Path.GetTempPath(), "dart-bot-" + Guid.NewGuid().ToString("N"));
-        static readonly FieldInfo s_isLocal = typeof(DartBuildInfo).GetField("_isLocal", BindingFlags.NonPublic | BindingFlags.Static);
-        readonly bool _wasLocal;
 
         public BotStandIn()
         {
@@ -43,7 +38,7 @@ namespace Runtime.Tests
             {
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
             };
-            foreach (string a in new[] { dll, "--tcp", TcpPort.ToString(), "--http", "8080", "--files", _files }) psi.ArgumentList.Add(a);
+            foreach (string a in new[] { dll, "--tcp", TcpPort.ToString(), "--http", SettingsEnv.FreePort().ToString(), "--files", _files }) psi.ArgumentList.Add(a);
             var ready = new System.Threading.ManualResetEventSlim();
             _p = new Process { StartInfo = psi };
             // Console answers have no time stamp; log lines do.
@@ -61,11 +56,8 @@ namespace Runtime.Tests
             if (!ready.Wait(TimeSpan.FromSeconds(30)))
             {
                 try { _p.Kill(); } catch { }
-                throw new InvalidOperationException("the bot stand-in did not start (is port 8080 taken?)\n" + Output);
+                throw new InvalidOperationException("the bot stand-in did not start\n" + Output);
             }
-            _ = DartBuildInfo.Version;
-            _wasLocal = (bool)s_isLocal.GetValue(null);
-            s_isLocal.SetValue(null, true);
         }
 
         public string Output { get { lock (_out) return _out.ToString(); } }
@@ -80,7 +72,6 @@ namespace Runtime.Tests
 
         public void Dispose()
         {
-            s_isLocal.SetValue(null, _wasLocal);
             try
             {
                 _p.StandardInput.WriteLine("quit");
@@ -133,6 +124,7 @@ namespace Runtime.Tests
         public static DartNet Connect(int port, string steam)
         {
             Environment.SetEnvironmentVariable("SR2_STEAM_ID", steam);
+            Environment.SetEnvironmentVariable("DART_BRIDGE_HOST", "127.0.0.1");
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", port.ToString());
             RuntimeBootstrap.Initialize();
             return DartNet.Instance;
@@ -161,6 +153,7 @@ namespace Runtime.Tests
         public static void Clear(string dir)
         {
             Environment.SetEnvironmentVariable("SR2_STEAM_ID", null);
+            Environment.SetEnvironmentVariable("DART_BRIDGE_HOST", null);
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", null);
             ChallengeEnv.DropDataDir(dir);
         }
@@ -185,22 +178,6 @@ namespace Runtime.Tests
             _bot.Command("link " + net.LinkCode + " " + name);
             SkinTestEnv.RunUntil(() => net.IsLinked && net.HasProfile);
             return net;
-        }
-
-        static DartChallenges.Challenge Saved(string name, byte seed)
-        {
-            return DartChallenges.Create("MetroStageData/A", name, new Vector2(1, 2), new Vector2(3, 5), ChallengeEnv.Spawn(seed), true, ChallengeEnv.Zones());
-        }
-
-        /// <summary>The Saved tab's "Publish to User Created".</summary>
-        static bool Publish(DartChallenges.Challenge c)
-        {
-            return (bool)typeof(KeybindPanel).GetMethod("TryPublishLocalChallenge", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { c });
-        }
-
-        static List<DartUserChallenges.Entry> By(string steam)
-        {
-            return DartUserChallenges.Instance.Entries.Where(e => e.AuthorUserId == steam).ToList();
         }
 
         [Fact]
@@ -250,31 +227,6 @@ namespace Runtime.Tests
         }
 
         [Fact]
-        public void The_lists_drop_a_damaged_payload_and_a_promotion_moves_to_curated()
-        {
-            DartNet net = Linked("Curator", out string steam);
-            _bot.Command("admin " + steam);
-            var users = DartUserChallenges.Instance;
-            var curated = DartCuratedChallenges.Instance;
-            Publish(Saved("A", 1));
-            string broken = Guid.NewGuid().ToString("N");
-            string b64 = DartChallenges.EncodeToBase64(Saved("Broken", 2));
-            DartNet.Notify("USER_CHAL_PUBLISH id=" + broken + " map=MetroStageData/A name=Broken createdAtMs=1 b64=" + b64.Substring(0, b64.Length - 8));
-            Publish(Saved("C", 3));
-            SkinTestEnv.RunUntil(() => users.QuotaUsed == 3 && !users.Loading);
-            users.Refresh();
-            SkinTestEnv.RunUntil(() => !users.Loading);
-            Assert.Equal(new[] { "A", "C" }, By(steam).Select(e => e.Name).OrderBy(n => n));
-
-            string a = By(steam).Single(e => e.Name == "A").Id;
-            DartNet.Notify("CHAL_PROMOTE id=" + a);
-            DartNet.Notify("CHAL_PROMOTE id=" + broken);
-            SkinTestEnv.RunUntil(() => curated.FindById(a) != null && users.FindById(a) == null);
-            Assert.Equal(new[] { "A" }, curated.Entries.Where(e => e.AuthorUserId == steam).Select(e => e.Name));
-            Assert.Equal("Promoted to Curated.", net.LastStatusMessage);
-        }
-
-        [Fact]
         public void The_settings_page_backs_the_settings_up_to_the_bot_and_fetches_them_back_for_paste()
         {
             DartNet net = OnlineEnv.Connect(_bot.TcpPort, OnlineEnv.NewSteam());
@@ -289,28 +241,6 @@ namespace Runtime.Tests
             OnlineEnv.ClickOn("Button Paste from clipboard");
 
             Assert.True(DartSettings.GetBool("vis_sd_solid", false));
-        }
-
-        [Fact]
-        public void A_vote_ack_overwrites_the_counts_and_the_stats_read_the_others_votes()
-        {
-            string id = Guid.NewGuid().ToString("N");
-            using (var other = new LineClient(new TcpClient("127.0.0.1", _bot.TcpPort)))
-            {
-                other.Send("HELLO 1 - steam=" + OnlineEnv.NewSteam() + " mod=other", "CHALLENGE_VOTE id=" + id + " vote=1");
-                other.WaitFor("CHALLENGE_VOTE_ACK");
-                Linked("Voter", out _);
-                DartChallengeVotes.EnsureFetched(id);
-                SkinTestEnv.RunUntil(() => DartChallengeVotes.GetCounts(id) == (1, 0));
-                Assert.Null(DartChallengeVotes.GetYourVote(id));
-
-                other.Send("CHALLENGE_VOTE id=" + id + " vote=-1");
-                other.WaitFor("CHALLENGE_VOTE_ACK");
-                DartChallengeVotes.SubmitVote(id, 1);
-                Assert.Equal((2, 0), DartChallengeVotes.GetCounts(id));
-                SkinTestEnv.RunUntil(() => DartChallengeVotes.GetCounts(id) == (1, 1));
-                Assert.Equal(1, DartChallengeVotes.GetYourVote(id));
-            }
         }
     }
 
