@@ -327,8 +327,10 @@ namespace Game.Tests
             Assert.Contains("Label Not completed yet", screen);
             // Another player's damaged upload is left out of the list.
             Other(bot, game, "USER_CHAL_PUBLISH id=b1 map=MetroStageData/A name=Broken createdAtMs=1 b64=RENIAAAA", "USER_CHAL_PUBLISH_ACK id=b1 status=ok");
+            int lists = Regex.Matches(bot.Log, "GET /user-challenges").Count;
             Click(game, "Button User Created");
-            game.Run("frames 60");
+            game.FramesUntil(() => Regex.Matches(bot.Log, "GET /user-challenges").Count > lists);
+            game.Run("frames 30");
             Assert.Contains("Label 1 challenge  |  0 completed", Screen(game));
             Assert.DoesNotContain("Broken", Screen(game));
 
