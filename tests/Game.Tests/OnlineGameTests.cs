@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -13,7 +14,7 @@ namespace Game.Tests
 {
     /// <summary>The stand-in game as a user starts it, in its own process (the runtime finds the game's
     /// types among the process's assemblies, so one game a process): a patched copy, commands on stdin,
-    /// the log and the screen on stdout.</summary>
+    /// the log and the screen on stdout; -local if asked.</summary>
     public sealed class GameProcess : IDisposable
     {
         private readonly Process _p;
@@ -21,11 +22,12 @@ namespace Game.Tests
         private readonly StringBuilder _log = new StringBuilder();
         private int _marks;
 
-        public GameProcess(string install, int botPort = 9, string steam = "76561198000000001", string name = "Tester")
+        public GameProcess(string install, int botPort = 9, string steam = "76561198000000001", string name = "Tester", bool local = false)
         {
             var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true };
             psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "SpeedRunners 2.dll"));
             psi.ArgumentList.Add(install);
+            if (local) psi.ArgumentList.Add("-local");
             psi.Environment["XDG_DATA_HOME"] = Path.Combine(Path.GetDirectoryName(install), "data");
             psi.Environment["SR2_STEAM_ID"] = steam;
             psi.Environment["SR2_STEAM_NAME"] = name;
@@ -92,14 +94,14 @@ namespace Game.Tests
         private static string Text(string screenLine) { return screenLine.Substring(screenLine.IndexOf(' ') + 1); }
 
         // Clicks the middle of the last control drawn as "<kind> <text>" (on the row of the control
-        // drawn as rowOf, if given), or dx to the right of its middle.
-        private static void Click(GameProcess game, string control, float dx = 0, string rowOf = null)
+        // drawn as rowOf, if given), or dx to the right of and dy below its middle.
+        private static void Click(GameProcess game, string control, float dx = 0, string rowOf = null, float dy = 0)
         {
             List<string> screen = game.Screen();
             string y = rowOf == null ? null : screen.Last(l => Text(l) == rowOf).Split(',')[1];
             string line = screen.Last(l => Text(l) == control && (y == null || l.Split(',')[1] == y));
             float[] r = line.Substring(0, line.IndexOf(' ')).Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            game.Run(FormattableString.Invariant($"click {r[0] + r[2] / 2 + dx} {r[1] + r[3] / 2}"));
+            game.Run(FormattableString.Invariant($"click {r[0] + r[2] / 2 + dx} {r[1] + r[3] / 2 + dy}"));
         }
 
         private static string Screen(GameProcess game) { return string.Join("\n", game.Screen()); }
@@ -244,6 +246,158 @@ namespace Game.Tests
                 bob.FramesUntil(() => bob.Screen().Any(l => l.Contains("gl hf")));
                 Assert.Contains(">> SET_CHAT_SEND msg=gl_hf", bot.Log);
             }
+        }
+
+        // Alice linked on the bot stand-in (after the console lines given), her game started with -local,
+        // which reads the bot's HTTP at 127.0.0.1:8080, and the panel open on the Dart Circuit page.
+        private GameProcess Local(Bot bot, string steam = "76561198000000001", params string[] console)
+        {
+            foreach (string c in console.Prepend("link " + steam + " Alice")) bot.Command(c);
+            var game = new GameProcess(_game.Copy(), bot.TcpPort, steam, "Alice", true);
+            game.FramesUntil(() => bot.Log.Contains("<< LINK_ACK Alice"));
+            game.Run("frames 60", "press F2");
+            game.FramesUntil(() => bot.Log.Contains("GET /profile?steam=" + steam + " -> 200"));
+            game.Run("frames 30");
+            return game;
+        }
+
+        [Fact]
+        public void The_dart_circuit_page_shows_the_linked_players_profile_and_the_ladder_refresh_lists_them()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Local(bot);
+            Assert.Contains("Label <b>Unranked — #1</b>", Screen(game));
+            Assert.Contains("Label Record 0W/0L  0.0% (0)", Screen(game));
+            Click(game, "Button Refresh");
+            game.FramesUntil(() => game.Screen().Any(l => Text(l) == "Label Alice"));
+        }
+
+        [Fact]
+        public void An_event_and_its_result_show_in_the_events_the_event_ladder_and_the_profile()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Local(bot, "76561198000000001", "event ttt|Cup X|now|+2h|Main stage|https://cup.example/e|Finals night", "result 1 Alice 1 40");
+            Assert.Contains(game.Screen(), l => Text(l) == "Label Cup X");
+            Assert.Contains("Label 1st", Screen(game));
+
+            Click(game, "Label <color=#FFFFFFA8>Events</color>");
+            game.Run("frames 30");
+            string screen = Screen(game);
+            Assert.Contains("Label <b>Cup X</b>", screen);
+            Assert.Contains("  ·  Main stage", screen);
+            Assert.Contains("Label Finals night", screen);
+            Assert.Contains("Label 40 EP", screen);
+            Click(game, "Button Open in Discord");
+            Assert.Contains("OpenURL https://cup.example/e", game.Log);
+        }
+
+        [Fact]
+        public void A_badge_granted_on_the_bot_console_shows_on_the_profile_and_a_click_selects_it_for_the_bot()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Local(bot, "76561198000000001", "badge Alice gold Gold_Cup", "badge Alice cup Spring_Cup /badges/cup.bin");
+            Assert.DoesNotContain("None granted", Screen(game));
+            Assert.Contains("HTTP GET /badges/cup.bin", bot.Log);
+
+            // The second of the five cells in the row under the heading.
+            Click(game, "Label <b>Badge Collection</b>", 147 + 137 / 2f - 725 / 2f, dy: 60);
+            game.FramesUntil(() => bot.Log.Contains(">> BADGE_SELECT key=cup"));
+            Assert.Contains("Label SELECTED", Screen(game));
+        }
+
+        // Alice's challenge, made in the editor, played to a finish and published from Saved.
+        private GameProcess Published(Bot bot, string steam = "76561198000000001")
+        {
+            var game = Local(bot, steam);
+            game.Run(GameTests.ChallengeToAFinish.Prepend("press F2").Append("press F2").ToArray());
+            Click(game, "Button ★");
+            Click(game, "Button Publish to User Created");
+            game.FramesUntil(() => Screen(game).Contains("Label by Alice"));
+            return game;
+        }
+
+        [Fact]
+        public void A_finished_challenge_is_published_once_and_listed_in_user_created()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot);
+            string screen = Screen(game);
+            Assert.Contains("Button UntitledRoof", screen);
+            Assert.Contains("Label Public: 1 / 30", screen);
+            Assert.Contains("Label Not completed yet", screen);
+            // Another player's damaged upload is left out of the list.
+            Other(bot, game, "USER_CHAL_PUBLISH id=b1 map=MetroStageData/A name=Broken createdAtMs=1 b64=RENIAAAA", "USER_CHAL_PUBLISH_ACK id=b1 status=ok");
+            int lists = Regex.Matches(bot.Log, "GET /user-challenges").Count;
+            Click(game, "Button User Created");
+            game.FramesUntil(() => Regex.Matches(bot.Log, "GET /user-challenges").Count > lists);
+            game.Run("frames 30");
+            Assert.Contains("Label 1 challenge  |  0 completed", Screen(game));
+            Assert.DoesNotContain("Broken", Screen(game));
+
+            Click(game, "Button Saved");
+            Click(game, "Button ★");
+            Assert.Contains("Button Already uploaded", Screen(game));
+        }
+
+        // Another player's client on the bot (Carl, linked): its hello, then a line, until the bot answers it.
+        private static void Other(Bot bot, GameProcess game, string line, string answer)
+        {
+            bot.Command("link 76561198000000009 Carl");
+            using var other = new TcpClient("127.0.0.1", bot.TcpPort);
+            var w = new StreamWriter(other.GetStream()) { AutoFlush = true, NewLine = "\n" };
+            w.WriteLine("HELLO 1 - steam=76561198000000009 mod=other");
+            w.WriteLine(line);
+            game.FramesUntil(() => bot.Log.Contains("76561198000000009 << " + answer));
+        }
+
+        // The published challenge from its User Created popup, played to a finish.
+        private static void PlayedToAFinish(GameProcess game)
+        {
+            Click(game, "Button ★");
+            Click(game, "Button Play");
+            game.Run("frames 60", "press F2", "press T", "frames 30", "move 5 5", "frames 30", "move 30 10", "frames 200");
+        }
+
+        [Fact]
+        public void A_like_at_the_finish_goes_to_the_bot_and_the_counts_add_the_others_votes()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot);
+            string id = Regex.Match(bot.Log, @">> USER_CHAL_PUBLISH id=(\w+)").Groups[1].Value;
+            Other(bot, game, "CHALLENGE_VOTE id=" + id + " vote=-1", "CHALLENGE_VOTE_ACK id=" + id);
+            PlayedToAFinish(game);
+            game.Run("press Return");
+            game.FramesUntil(() => bot.Log.Contains(">> CHALLENGE_VOTE id=" + id + " vote=1"));
+            game.Run("press F2", "frames 10");
+            Click(game, "Button ★");
+            game.FramesUntil(() => Screen(game).Contains("+1 liked / -1 disliked"));
+        }
+
+        [Fact]
+        public void A_run_of_a_user_challenge_goes_onto_its_leaderboard()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot);
+            PlayedToAFinish(game);
+            game.Run("press F2", "frames 10");
+            Click(game, "Button ★");
+            game.FramesUntil(() => !Screen(game).Contains("Fetching leaderboard"));
+            string screen = Screen(game);
+            Assert.Contains("Label 1ST", screen);
+            Assert.Contains("Label Alice", screen);
+        }
+
+        [Fact]
+        public void The_owner_promotes_a_user_challenge_to_curated()
+        {
+            using var bot = new Bot(8080);
+            using GameProcess game = Published(bot, "76561190000000000");
+            bot.Command("admin 76561190000000000");
+            Click(game, "Button ★");
+            Click(game, "Button Promote to Curated");
+            game.FramesUntil(() => Screen(game).Contains("Promoted to Curated."));
+            Click(game, "Button Curated");
+            game.FramesUntil(() => Screen(game).Contains("Button UntitledRoof"));
         }
     }
 }
