@@ -19,6 +19,8 @@ namespace UnityEngine
         internal static bool s_QuitRequested, s_QuitPending;
         internal static string s_ProductName = "";
         internal static TextWriter s_Log;
+        // Worker threads log too: writing and reopening take turns.
+        internal static readonly object s_LogLock = new object();
 
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
@@ -51,10 +53,13 @@ namespace UnityEngine
         // The player's log, Player.log in the persistent data folder; the one before it is kept as Player-prev.log.
         internal static void OpenLog()
         {
-            s_Log?.Dispose();
-            string log = Path.Combine(persistentDataPath, "Player.log");
-            if (File.Exists(log)) File.Copy(log, Path.Combine(persistentDataPath, "Player-prev.log"), true);
-            s_Log = TextWriter.Synchronized(new StreamWriter(new FileStream(log, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true });
+            lock (s_LogLock)
+            {
+                s_Log?.Dispose();
+                string log = Path.Combine(persistentDataPath, "Player.log");
+                if (File.Exists(log)) File.Copy(log, Path.Combine(persistentDataPath, "Player-prev.log"), true);
+                s_Log = new StreamWriter(new FileStream(log, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete)) { AutoFlush = true };
+            }
         }
 
         internal static void Log(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
@@ -67,7 +72,7 @@ namespace UnityEngine
         {
             string text = message?.ToString() ?? "Null";
             Console.WriteLine(prefix + text);
-            Application.s_Log?.WriteLine(prefix + text);
+            lock (Application.s_LogLock) Application.s_Log?.WriteLine(prefix + text);
             Application.Log(text, "", type);
         }
         public static void Log(object message) => Write(LogType.Log, "", message);
