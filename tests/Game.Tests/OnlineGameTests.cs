@@ -277,11 +277,11 @@ namespace Game.Tests
         {
             using var bot = new Bot(8080);
             using GameProcess game = Local(bot, "76561198000000001", "event ttt|Cup X|now|+2h|Main stage|https://cup.example/e|Finals night", "result 1 Alice 1 40");
-            Assert.Contains(game.Screen(), l => Text(l) == "Label Cup X");
+            game.FramesUntil(() => game.Screen().Any(l => Text(l) == "Label Cup X"));
             Assert.Contains("Label 1st", Screen(game));
 
             Click(game, "Label <color=#FFFFFFA8>Events</color>");
-            game.Run("frames 30");
+            game.FramesUntil(() => Screen(game).Contains("Label 40 EP"));
             string screen = Screen(game);
             Assert.Contains("Label <b>Cup X</b>", screen);
             Assert.Contains("  ·  Main stage", screen);
@@ -296,8 +296,8 @@ namespace Game.Tests
         {
             using var bot = new Bot(8080);
             using GameProcess game = Local(bot, "76561198000000001", "badge Alice gold Gold_Cup", "badge Alice cup Spring_Cup /badges/cup.bin");
+            game.FramesUntil(() => bot.Log.Contains("HTTP GET /badges/cup.bin"));
             Assert.DoesNotContain("None granted", Screen(game));
-            Assert.Contains("HTTP GET /badges/cup.bin", bot.Log);
 
             // The second of the five cells in the row under the heading.
             Click(game, "Label <b>Badge Collection</b>", 147 + 137 / 2f - 725 / 2f, dy: 60);
@@ -321,17 +321,16 @@ namespace Game.Tests
         {
             using var bot = new Bot(8080);
             using GameProcess game = Published(bot);
+            game.FramesUntil(() => Screen(game).Contains("Label Public: 1 / 30"));
             string screen = Screen(game);
             Assert.Contains("Button UntitledRoof", screen);
-            Assert.Contains("Label Public: 1 / 30", screen);
             Assert.Contains("Label Not completed yet", screen);
             // Another player's damaged upload is left out of the list.
             Other(bot, game, "USER_CHAL_PUBLISH id=b1 map=MetroStageData/A name=Broken createdAtMs=1 b64=RENIAAAA", "USER_CHAL_PUBLISH_ACK id=b1 status=ok");
             int lists = Regex.Matches(bot.Log, "GET /user-challenges").Count;
             Click(game, "Button User Created");
             game.FramesUntil(() => Regex.Matches(bot.Log, "GET /user-challenges").Count > lists);
-            game.Run("frames 30");
-            Assert.Contains("Label 1 challenge  |  0 completed", Screen(game));
+            game.FramesUntil(() => Screen(game).Contains("Label 1 challenge  |  0 completed"));
             Assert.DoesNotContain("Broken", Screen(game));
 
             Click(game, "Button Saved");
