@@ -139,7 +139,8 @@ namespace Game.Tests
             done.Join();
             Assert.True(player.QuitRequested);
             string line = log.Text.Split('\n').Single(l => l.Contains("[DartSaveGuard] wantsToQuit: save written after "));
-            Assert.True(int.Parse(line.Split(" after ")[1].Split(' ')[0]) >= 400, line);
+            // The flag clears 400 ms after the thread starts; the guard's clock starts a little later, at quit.
+            Assert.True(int.Parse(line.Split(" after ")[1].Split(' ')[0]) >= 300, line);
             Assert.Equal("last save", File.ReadAllText(file));
         }
 
