@@ -119,11 +119,18 @@ public class SaveManager
         Save();
     }
 
-    /// <summary>Hands <see cref="Data"/> to the platform's save system for the SaveData file in the persistent data folder.</summary>
+    static string FilePath => Path.Combine(Application.persistentDataPath.Replace("_", ""), "SaveData");
+
+    /// <summary>Reads the SaveData file in the persistent data folder into <see cref="Data"/>, as the game does at start.</summary>
+    public void Load()
+    {
+        if (File.Exists(FilePath)) JsonUtility.FromJsonOverwrite(File.ReadAllText(FilePath), Data);
+    }
+
+    /// <summary>Hands <see cref="Data"/> to the platform's save system for the SaveData file.</summary>
     public void Save()
     {
-        string dir = Application.persistentDataPath.Replace("_", "");
-        StellarManager.Instance.PlatformSystem.SaveSystem.Write(Path.Combine(dir, "SaveData"), JsonUtility.ToJson(Data));
+        StellarManager.Instance.PlatformSystem.SaveSystem.Write(FilePath, JsonUtility.ToJson(Data));
     }
 }
 

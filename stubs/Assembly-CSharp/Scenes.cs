@@ -5,7 +5,7 @@
 // holds (its layout loader, camera, training HUD, the local runner's view, and the session's frame
 // with the runner and the training game mode). The scenes are filled as they load. Data only:
 // nothing simulates; the host moves the runner and ends a lap (MoveRunner, FinishLap) where the
-// simulation would.
+// simulation would. At start the save manager reads the SaveData file, as the game does.
 using Photon.Deterministic;
 using Quantum;
 using TMPro;
@@ -29,6 +29,7 @@ public static class GameScenes
         gm.SimulationManager.StellarSystem = stellar.SimulationSystem;
         stellar.OnlineSystem = gm.OnlineManager.StellarSystem;
         stellar.DataSystem = gm.DataManager.StellarSystem;
+        gm.SaveManager.Load();
         gm.UIManager = gm.gameObject.AddComponent<UIManager>();
         gm.gameObject.AddComponent<UnityEngine.EventSystems.EventSystem>();
         // The input system with the keyboard and its default mapping; player 0 plays on it.
@@ -105,6 +106,8 @@ public static class GameScenes
         stellar.GameModeSystem.CurrentGameMode = GameModeID.Training;
 
         Camera camera = MainCamera(true);
+        // The stage camera stands back from the stage plane (z 0), looking along +z.
+        camera.transform.position = new Vector3(0f, 0f, -10f);
         stellar.CameraSystem.Camera = stellar.CameraSystem.StageCamera = camera;
         stellar.CameraSystem.CinemachineBrain = camera.gameObject.AddComponent<Cinemachine.CinemachineBrain>();
         new GameObject("Virtual Camera").AddComponent<Cinemachine.CinemachineVirtualCamera>();

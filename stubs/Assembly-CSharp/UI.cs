@@ -20,10 +20,11 @@ public class UIManager : MonoBehaviour
         ChatBoxManager.transform.SetParent(transform);
     }
 
-    /// <summary>Goes back to the main menu's first screen.</summary>
+    /// <summary>Goes back to the main menu's first screen; from a stage it loads the main menu, which drops the stage.</summary>
     public void GoToMainMenu(bool withTransition)
     {
         if (MainMenu != null) MainMenu.CurrentScreenID = MainMenu.FirstScreenID;
+        else UnityEngine.SceneManagement.SceneManager.LoadScene(GameScenes.MainMenuScene);
     }
 }
 
@@ -37,11 +38,22 @@ public class MainMenu : MonoBehaviour
     MonoBehaviour currentScreen;
 }
 
-/// <summary>The menu's header: its tabs sit under the navigator; selecting one raises OnHeaderOptionSelected.</summary>
+/// <summary>The menu's header: its tabs sit under the navigator; a click on one selects it, which raises
+/// OnHeaderOptionSelected, and Left/Right move the navigator's current tab.</summary>
 public class MainMenuHeader : MonoBehaviour
 {
     public UINavigator TabsUINavigator;
     public event Action<int> OnHeaderOptionSelected;
+
+    void Update()
+    {
+        Transform tabs = TabsUINavigator.transform;
+        int step = Input.GetKeyDown(KeyCode.RightArrow) ? 1 : Input.GetKeyDown(KeyCode.LeftArrow) ? -1 : 0;
+        TabsUINavigator.CurrentIndex = Mathf.Clamp(TabsUINavigator.CurrentIndex + step, 0, tabs.childCount - 1);
+        if (!Input.GetMouseButtonDown(0)) return;
+        for (int i = 0; i < tabs.childCount; i++)
+            if (RectTransformUtility.RectangleContainsScreenPoint((RectTransform)tabs.GetChild(i), Input.mousePosition, null)) OnTabOptionSelected(i);
+    }
 
     public void OnTabOptionSelected(int index)
     {

@@ -180,6 +180,71 @@ namespace UnityEngine
             sb.Append('}');
         }
 
+        /// <summary>Sets the object's fields from JSON as ToJson writes it; fields the JSON lacks keep their values.</summary>
+        public static void FromJsonOverwrite(string json, object objectToOverwrite)
+        {
+            int i = 0;
+            Read(Parse(json, ref i), objectToOverwrite.GetType(), objectToOverwrite);
+        }
+
+        // A JSON value: a dictionary, a list, a string, a double, a bool or null.
+        static object Parse(string s, ref int i)
+        {
+            while (char.IsWhiteSpace(s[i])) i++;
+            char c = s[i];
+            if (c == '{' || c == '[')
+            {
+                var dict = new Dictionary<string, object>();
+                var list = new List<object>();
+                for (i++; ; )
+                {
+                    while (char.IsWhiteSpace(s[i]) || s[i] == ',') i++;
+                    if (s[i] == '}' || s[i] == ']') { i++; return c == '{' ? (object)dict : list; }
+                    if (c == '[') { list.Add(Parse(s, ref i)); continue; }
+                    string key = (string)Parse(s, ref i);
+                    i = s.IndexOf(':', i) + 1;
+                    dict[key] = Parse(s, ref i);
+                }
+            }
+            if (c == '"')
+            {
+                var sb = new StringBuilder();
+                for (i++; s[i] != '"'; i++)
+                {
+                    if (s[i] != '\\') { sb.Append(s[i]); continue; }
+                    char e = s[++i];
+                    if (e == 'u') { sb.Append((char)Convert.ToInt32(s.Substring(i + 1, 4), 16)); i += 4; }
+                    else sb.Append(e == 'n' ? '\n' : e == 'r' ? '\r' : e == 't' ? '\t' : e);
+                }
+                i++;
+                return sb.ToString();
+            }
+            int start = i;
+            while (i < s.Length && ",}] \t\r\n".IndexOf(s[i]) < 0) i++;
+            string word = s.Substring(start, i - start);
+            return word == "true" ? true : word == "false" ? false : word == "null" ? null : (object)double.Parse(word, CultureInfo.InvariantCulture);
+        }
+
+        // The JSON value as a t; an object's fields are set on into, else on a new t.
+        static object Read(object v, Type t, object into = null)
+        {
+            if (v is List<object> items)
+            {
+                var list = (IList)Activator.CreateInstance(t);
+                foreach (object item in items) list.Add(Read(item, t.GetGenericArguments()[0]));
+                return list;
+            }
+            if (v is Dictionary<string, object> fields)
+            {
+                into = into ?? Activator.CreateInstance(t);
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && fields.TryGetValue(f.Name, out object fv)) f.SetValue(into, Read(fv, f.FieldType));
+                return into;
+            }
+            if (t.IsEnum) return Enum.ToObject(t, Convert.ToInt64(v, CultureInfo.InvariantCulture));
+            return v == null ? null : Convert.ChangeType(v, t, CultureInfo.InvariantCulture);
+        }
+
         static bool Serializable(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(IList).IsAssignableFrom(t)
             || t.IsDefined(typeof(SerializableAttribute), false) || t.Namespace == "UnityEngine";
     }

@@ -6,6 +6,7 @@ using Quantum.Collections;
 
 namespace Quantum
 {
+    [System.Serializable]
     public struct HashString
     {
         public int Hash;

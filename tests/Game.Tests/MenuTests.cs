@@ -1,0 +1,118 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Xunit;
+
+namespace Game.Tests
+{
+    // The save data across starts, the way back to the main menu, its header tabs, and a ghost in a challenge run.
+    [Collection("game")]
+    public sealed class MenuTests
+    {
+        private readonly PatchedGame _game;
+
+        public MenuTests(PatchedGame game) { _game = game; }
+
+        private static void Commands(Player player, params string[] lines)
+        {
+            foreach (string line in lines) player.Command(line, TextWriter.Null);
+        }
+
+        [Fact]
+        public void ABestLapIsKeptAcrossARestart()
+        {
+            string install = _game.Copy();
+            using (new ConsoleLog())
+            {
+                Player first = GameTests.Start(install);
+                Commands(first, "scene Metro", "frames 40", "lap 41", "quit");
+                Assert.True(first.QuitRequested);
+            }
+
+            // Started again on the same data: Clear PB (bind 4) finds the lap in the save data it read.
+            using var log = new ConsoleLog();
+            Player player = GameTests.Start(install);
+            Commands(player, "scene Metro", "frames 40");
+            player.Load("Dart.Runtime").GetType("Dart.Runtime.DartKeyBinds", true)
+                .GetMethod("RequestForceFire", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 4 });
+            player.Frames(3);
+            Assert.Contains("[DART] ResetPB: cleared PB for current stage/layout and saved", log.Text);
+        }
+
+        // The menu tests run the game in its own process: the runtime looks the menu's types up by name
+        // in every loaded assembly, and in this process each test's game has loaded its own.
+        private static string Screen(GameProcess game, params string[] commands)
+        {
+            game.Run(commands);
+            return string.Join("\n", game.Screen());
+        }
+
+        [Fact]
+        public void ReturnToMenuBindDropsTheStageForTheMainMenu()
+        {
+            string install = _game.Copy();
+            string binds = Path.Combine(Path.GetDirectoryName(install), "data", Player.ProductName, "DART", "DART.binds.txt");
+            Directory.CreateDirectory(Path.GetDirectoryName(binds));
+            File.WriteAllText(binds, "version=7\n188=0|109|0|0\n");   // Return to main menu on M
+            using var game = new GameProcess(install);
+            Assert.Contains("·  practice", Screen(game, "scene Metro", "frames 40", "press F2", "frames 2"));
+            string screen = Screen(game, "press F2", "press M", "frames 40", "press F2", "frames 2");
+            Assert.Contains("·  offline", screen);
+            Assert.Contains("UI DART", screen);
+        }
+
+        [Fact]
+        public void AnotherHeaderTabClosesThePanelAndArrowingOntoTheDartTabOpensIt()
+        {
+            const string panel = "Quality of Life";
+            using var game = new GameProcess(_game.Copy());
+            Assert.Contains(panel, Screen(game, "frames 40", "press F2", "frames 2"));
+            Assert.DoesNotContain(panel, Screen(game, "click 840 40", "frames 2"));       // Options
+            Assert.Contains(panel, Screen(game, "press RightArrow", "frames 10"));         // Options -> DART
+        }
+
+        [Fact]
+        public void ThePbGhostIsDrawnDuringARunOfItsChallenge()
+        {
+            using var bot = new Bot();
+            bot.Command("link 76561198000000001 Tester");
+            using var log = new ConsoleLog();
+            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", bot.TcpPort.ToString());
+            Player player = GameTests.Start(_game.Copy());
+            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", "9");
+            for (int i = 0; i < 1000 && !log.Text.Contains("<< LINK_ACK"); i++) { player.Frames(1); Thread.Sleep(10); }
+            Commands(player, GameTests.ChallengeToAFinish);
+
+            // The result's "My PB ghost" selects it; Restart Run (T) runs the challenge again beside it.
+            Commands(player, "click 1600 782", "press T", "frames 40");
+            Assert.Contains(player.Screen(), l => l.EndsWith(" Label My PB"));
+        }
+
+        [Fact]
+        public void BootBacksUpTheSaveDataUnlessItIsUnder1KB()
+        {
+            string install = _game.Copy();
+            string persistent = Path.Combine(Path.GetDirectoryName(install), "persistent");
+            string file = Path.Combine(persistent, "SaveData");
+            string backups = Path.Combine(persistent, "DART", "savebackups");
+            // A player's save with a best lap on sixteen stage layouts: over 1 KB.
+            string laps = string.Join(",", Enumerable.Range(0, 16).Select(i => "{\"StageID\":{\"Hash\":" + i + ",\"Value\":\"S" + i + "\"},\"LayoutID\":\"A\",\"BestTime\":4" + i + "}"));
+            string save = "{\"BestStageLapTimes\":[" + laps + "],\"ClosedCorrectly\":true,\"IsDetailedRopeEffectEnabled\":true,\"OnlineRegion\":\"eu\"}";
+            Directory.CreateDirectory(persistent);
+            File.WriteAllText(file, save);
+            using var log = new ConsoleLog();
+            Player player = GameTests.Start(install);
+            player.Frames(3);
+            Assert.Equal(save, File.ReadAllText(Directory.GetFiles(backups).Single()));
+            player.Command("quit", TextWriter.Null);
+
+            // A reset save is not backed up over it.
+            File.WriteAllText(file, "{}");
+            GameTests.Start(install).Frames(3);
+            Assert.Equal(save, File.ReadAllText(Directory.GetFiles(backups).Single()));
+            Assert.Contains("[DartSaveGuard] SaveData is only 2 bytes at boot - NOT backing it up", log.Text);
+        }
+    }
+}
