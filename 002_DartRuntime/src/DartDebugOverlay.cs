@@ -260,7 +260,7 @@ namespace Dart.Runtime {
 
     /// <summary>
     /// The pause indicator is drawn only on Repaint events. After it, the panel returns early
-    /// unless it is shown or layout edit mode is on.
+    /// unless it is shown.
     /// </summary>
     private void OnGUI() {
       // Edit-mode banner: drawn independently of the overlay's own visibility.
@@ -279,7 +279,7 @@ namespace Dart.Runtime {
           GUI.Label(pr, "DART PAUSED (perf A/B)  -  Ctrl+Shift+F9 to resume", s_pauseStyle);
         } catch {}
       }
-      if (!s_visible && !DartOverlayLayout.EditMode) return;
+      if (!s_visible) return;
       try {
         EnsureBg();
         MaybeRefreshCaches();

@@ -152,6 +152,8 @@ namespace Dart.Runtime
                 // Only the first accepted race end after a stage load counts, since IsRunning
                 // stays false until the stage name changes again.
                 if (!IsRunning || string.IsNullOrEmpty(CurrentStage)) return;
+                // A run the patched game invalidated (slow-mo, a savestate restore) ends with nothing recorded.
+                if (typeof(CheatsManager).GetField("SR2_RunInvalidated")?.GetValue(null) is true) { IsRunning = false; return; }
                 float elapsed = Mathf.Max(0f, Time.unscaledTime - _runStartedAt);
                 LastRunSec = elapsed;
                 IsRunning = false;
