@@ -20,7 +20,7 @@ namespace Game.Tests
         }
 
         // Types the lines on the game's stdin and returns what they printed.
-        private static string Commands(Player player, params string[] lines)
+        internal static string Commands(Player player, params string[] lines)
         {
             var output = new StringWriter();
             foreach (string line in lines) player.Command(line, output);

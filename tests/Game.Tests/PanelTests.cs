@@ -25,7 +25,7 @@ namespace Game.Tests
         }
 
         // The rect of the first thing drawn last pass whose line ends with the text.
-        private static float[] Rect(Player player, string text)
+        internal static float[] Rect(Player player, string text)
         {
             return Parse(player.Screen().First(l => l.EndsWith(text)));
         }
