@@ -437,7 +437,7 @@ namespace Dart.Runtime
             {
                 return DartPendingLobbyPopup.IsOpen || DartConfirmPrompt.IsOpen
                     || DartScorePrompt.IsOpen || DartSaveNamePopup.IsOpen
-                    || DartRegionSwitchPopup.IsOpen || DartDiscordLinkPopup.IsOpen;
+                    || DartRegionSwitchPopup.IsOpen || DartDiscordLinkPopup.IsOpen || DartUninstallPopup.IsOpen;
             }
             catch { return false; }
         }
