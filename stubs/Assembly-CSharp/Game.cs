@@ -430,9 +430,9 @@ public class OnlineProperties : StellarOnlineProperties
 
     public OnlineProperties(OnlineManager online) { _online = online; }
 
-    public OnlineLobbyType LobbyType;
-
-    public OnlineLobbyType GetLobbyType() => LobbyType;
+    /// <summary>The room's lobby type, from its listed `lt` property: 5 is a rated (ranked) lobby.</summary>
+    public OnlineLobbyType GetLobbyType()
+        => _online.StellarSystem.Client.CurrentRoom?.CustomProperties["lt"] is int lt && lt == 5 ? OnlineLobbyType.Rated : OnlineLobbyType.Default;
     public int GetPlayerRating(Player player) => player?.CustomProperties[Rating] is int r ? r : 0;
     public void SetPlayerRating(int rating) { Local(Rating, rating); }
     public void SetPlayerIsSpectator(bool spectator) { Local(Spectator, spectator); }

@@ -1,7 +1,10 @@
 // Stands in for the game's matchmaking (Assembly-CSharp.dll, global namespace): it creates, joins and
 // leaves the game's online lobbies (Photon rooms) and reports each result through StellarEvents as
 // the game's flow does, JoinedPhotonRoom and then LobbyCreationResult or LobbyJoinResult. While in a
-// lobby the room's Quantum session runs and the online character select shows its READY button.
+// lobby the room's Quantum session runs, the online character select shows its READY button, the
+// local player is the one local player, the game context is online, and the main menu (if loaded)
+// is on the map pick (the online level select) with the chat box hidden; leaving goes back to the
+// menu's first screen.
 using ExitGames.Client.Photon;
 using Photon.Realtime;
 using UnityEngine;
@@ -10,7 +13,7 @@ public class MatchmakingSystem : IMatchmakingCallbacks
 {
     readonly StellarOnlineSystem _online;
     bool _creating;
-    GameObject _session, _characterSelect;
+    GameObject _session, _characterSelect, _levelSelect;
 
     public MatchmakingSystem(StellarOnlineSystem online)
     {
@@ -66,6 +69,17 @@ public class MatchmakingSystem : IMatchmakingCallbacks
         var menu = _characterSelect.AddComponent<CharacterSelectReadyMenu>();
         menu.ReadySelection = new GameObject("ReadySelection");
         menu.ReadySelection.transform.SetParent(_characterSelect.transform);
+        var gm = GameManager.Instance;
+        gm.SetDefaultLocalPlayer(true);
+        gm.DataManager.GameContext = GameContext.Online;
+        if (gm.UIManager.MainMenu != null)
+        {
+            var levelSelect = (_levelSelect = new GameObject("LevelSelectOnline")).AddComponent<LevelSelectOnline>();
+            levelSelect.ScreenActive = true;
+            gm.UIManager.MainMenu.CurrentScreenID = "LevelSelectOnline";
+            gm.UIManager.MainMenu.currentScreen = levelSelect;
+            gm.UIManager.ChatBoxManager.gameObject.SetActive(false);
+        }
         StellarEvents.JoinedPhotonRoom?.Invoke(true, "");
         if (_creating) StellarEvents.LobbyCreationResult?.Invoke(true);
         else StellarEvents.LobbyJoinResult?.Invoke(true, "");
@@ -75,5 +89,7 @@ public class MatchmakingSystem : IMatchmakingCallbacks
     {
         Object.Destroy(_session);
         Object.Destroy(_characterSelect);
+        Object.Destroy(_levelSelect);
+        if (GameManager.Instance.UIManager.MainMenu != null) GameManager.Instance.UIManager.MainMenu.CurrentScreenID = MainMenu.FirstScreenID;
     }
 }

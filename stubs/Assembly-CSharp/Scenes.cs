@@ -142,7 +142,16 @@ public static class GameScenes
             LocalPlayer = true,
             Characters = { new StellarCharacterData { EntityView = view, StellarCharacterManager = character } },
         });
+        s_results = new GameObject("ResultScreen").AddComponent<ResultScreen>();
+        s_results.WinnerScreen = UI("WinnerScreen", s_results.transform).AddComponent<WinnerScreen>();
+        s_results.LevelUpScreen = UI("LevelUpScreen", s_results.transform).AddComponent<LevelUpScreen>();
+        s_results.WinnerScreen.gameObject.SetActive(false);
+        s_results.LevelUpScreen.gameObject.SetActive(false);
+        s_results.gameObject.SetActive(false);
     }
+
+    // The stage's result screen, hidden until the match ends.
+    static ResultScreen s_results;
 
     // The runner's costume: a skinned body on an eight-bone chain, in the costume's material.
     static void Costume(Transform runner)
@@ -183,6 +192,27 @@ public static class GameScenes
         TrainingGameMode.TryFindTrainingModeManager(StageFrame(), out TrainingGameModeManager* mode);
         mode->LapTime = Fp(seconds);
         QuantumUnityStaticDispatcherAdapter<QuantumUnityEventDispatcher, EventBase>.Publish(new EventNotifyRaceEnd());
+    }
+
+    /// <summary>Ends the match on the loaded stage, won by the local runner (<paramref name="winner"/> "me")
+    /// or by a rival runner: the runners' ranks are set, the match-finished event is raised and the
+    /// result screen shown.</summary>
+    public static void EndMatch(string winner)
+    {
+        var sim = StellarManager.Instance.SimulationSystem;
+        EntityRef runner = sim.CurrentPlayers[0].Characters[0].EntityView.EntityRef, rival = new EntityRef { Index = 3, Version = 1 };
+        if (winner != "me" && !StageFrame().Exists(rival))
+        {
+            var view = new GameObject("Rival").AddComponent<EntityView>();
+            view.EntityRef = rival;
+            sim.CurrentPlayers.Add(new PlayerSimulationData { Characters = { new StellarCharacterData { PlayerRef = new PlayerRef { Index = 1 }, EntityView = view } } });
+        }
+        StageFrame().TryGet(runner, out SpeedRunnersCharacter character);
+        character.Rank = winner == "me" ? 1 : 2;
+        StageFrame().Set(runner, character);
+        if (winner != "me") StageFrame().Set(rival, new SpeedRunnersCharacter { Rank = 1 });
+        QuantumUnityStaticDispatcherAdapter<QuantumUnityEventDispatcher, EventBase>.Publish(new EventNotifyMatchFinished());
+        s_results.Show();
     }
 
     static Frame StageFrame()

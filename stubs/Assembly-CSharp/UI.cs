@@ -34,7 +34,7 @@ public class MainMenu : MonoBehaviour
     public MainMenuHeader Header;
     public string CurrentScreenID { get; set; } = FirstScreenID;
     // The screen object shown; the main menu's first screen has none here.
-    MonoBehaviour currentScreen;
+    internal MonoBehaviour currentScreen;
 }
 
 /// <summary>The menu's header: its tabs sit under the navigator; selecting one raises OnHeaderOptionSelected.</summary>
@@ -70,7 +70,8 @@ public class UINavigator : MonoBehaviour
 
 public class ChatBoxDisplayConfig { }
 
-/// <summary>The game's chat box: shows the room's chat (OnlineManager.MessageSent) in its chat box.</summary>
+/// <summary>The game's chat box: shows the room's chat (OnlineManager.MessageSent) in its chat box; in a
+/// room, the chat key (Return) opens the chat box's input, and again closes it.</summary>
 public class ChatBoxManager : MonoBehaviour
 {
     public UltimateChatBox ChatBox;
@@ -89,6 +90,11 @@ public class ChatBoxManager : MonoBehaviour
     void OnEnable() { OnlineManager.MessageSent += Show; }
     void OnDisable() { OnlineManager.MessageSent -= Show; }
     void Show(PlayerChatMessage m) { ChatBox.RegisterChat(m.PlayerNickname, m.Message, ReceivedMessageStyle); }
+
+    void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Return) && GameManager.Instance.OnlineManager.StellarSystem.IsInPhotonRoom) ChatBox.InputFieldEnabled = !ChatBox.InputFieldEnabled;
+    }
 
     public void EnableChatBox() { if (ChatBox != null) ChatBox.gameObject.SetActive(true); }
     public void UpdateDisplayConfig(ChatBoxDisplayConfig config) { CurrentConfig = config; }
@@ -162,23 +168,47 @@ public class TrainingMatchHUDChronometer : MonoBehaviour
 }
 
 // ── screens ──
+/// <summary>The match's winner: once shown it counts down TimerDuration seconds, then hides and the
+/// level-up screen shows.</summary>
 public class WinnerScreen : MonoBehaviour
 {
     public bool Enabled;
     public float TimerDuration = 10f;
+    bool startTimer;
+    float timer;
+
+    internal void Show() { gameObject.SetActive(true); Enabled = startTimer = true; timer = 0f; Debug.Log("[ResultScreen] winner screen"); }
+
+    void Update()
+    {
+        if (!Enabled || !startTimer || (timer += Time.deltaTime) < TimerDuration) return;
+        Enabled = startTimer = false;
+        gameObject.SetActive(false);
+        transform.parent.GetComponent<ResultScreen>().LevelUpScreen.Show();
+    }
 }
 
+/// <summary>The experience gained: once shown it counts down TimerDuration seconds, then Next hides it.</summary>
 public class LevelUpScreen : MonoBehaviour
 {
     public float TimerDuration = 10f;
+    bool startTimer, screenActive, goingToMainMenu;
+    float timer;
 
-    public void Next() { gameObject.SetActive(false); }
+    internal void Show() { gameObject.SetActive(true); screenActive = startTimer = true; timer = 0f; Debug.Log("[ResultScreen] level-up screen"); }
+
+    void Update() { if (screenActive && startTimer && (timer += Time.deltaTime) >= TimerDuration) Next(); }
+
+    public void Next() { screenActive = startTimer = false; gameObject.SetActive(false); Debug.Log("[ResultScreen] done"); }
 }
 
+/// <summary>The stage's result screen, hidden until the match ends: the winner screen, then the level-up screen.</summary>
 public class ResultScreen : MonoBehaviour
 {
     public WinnerScreen WinnerScreen;
     public LevelUpScreen LevelUpScreen;
+
+    public void Show() { gameObject.SetActive(true); WinnerScreen.Show(); }
 }
 
 public class CharacterSelectReadyMenu : MonoBehaviour

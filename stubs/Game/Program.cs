@@ -11,7 +11,8 @@
 //           drag <x1> <y1> <x2> <y2> (the mouse) | wheel <delta> (at the pointer)
 // Online (the Photon servers' side, typed): online [region] | room <name> <region> <players>/<max> [key=value ...] |
 //           player join <nick> [key=value ...] | player leave <nick> | player chat <nick> <text> |
-//           net <round-trip ms> <variance ms> <resent commands> | stall on|off
+//           net <round-trip ms> <variance ms> <resent commands> | stall on|off |
+//           rating <rating> <league> <peak> (the signed-in player's) | end <me|rival> (the match on the stage)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -128,6 +129,7 @@ namespace Game
                     break;
                 }
                 case "lap": _scenes.GetMethod("FinishLap").Invoke(null, new object[] { Number(arg) }); Frames(1); break;
+                case "end": _scenes.GetMethod("EndMatch").Invoke(null, new object[] { arg }); Frames(1); break;
                 case "drag":
                 {
                     string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -173,13 +175,25 @@ namespace Game
                 {
                     int[] n = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
                     Cloud("Peer", n[0], n[1], n[2]);
+                    // The room's Quantum session measures the same round trip.
+                    object session = Session();
+                    session?.GetType().GetMethod("Measure").Invoke(session, new object[] { n[0] });
+                    break;
+                }
+                case "rating":
+                {
+                    // The signed-in player's ranked rating, league and peak, as the rating manager holds them.
+                    int[] n = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+                    object ratings = Managers("GameManager", "OnlineManager");
+                    ratings = ratings.GetType().GetField("OnlineRatingManager").GetValue(ratings);
+                    foreach (var (field, value) in new[] { ("RankedRating", n[0]), ("RankedLeagueIndex", n[1]), ("HighestRankedRating", n[2]) })
+                        ratings.GetType().GetField(field).SetValue(ratings, value);
                     break;
                 }
                 case "stall":
                 {
                     // The room's session stalls (on) or runs on (off).
-                    object runner = Load("Assembly-CSharp").GetType("QuantumRunner", true).GetProperty("Default").GetValue(null);
-                    object session = runner.GetType().GetField("Session").GetValue(runner);
+                    object session = Session() ?? throw new InvalidOperationException("no session runs");
                     session.GetType().GetField("IsStalling").SetValue(session, arg == "on");
                     break;
                 }
@@ -199,6 +213,13 @@ namespace Game
         private void Cloud(string method, params object[] args)
         {
             Load("PhotonRealtime").GetType("Photon.Realtime.Cloud", true).GetMethod(method).Invoke(null, args);
+        }
+
+        // The running Quantum session (the room's), or null.
+        private object Session()
+        {
+            object runner = Load("Assembly-CSharp").GetType("QuantumRunner", true).GetProperty("Default").GetValue(null);
+            return runner?.GetType().GetField("Session").GetValue(runner);
         }
 
         // A field of one of the game's manager singletons, e.g. StellarManager.Instance.OnlineSystem.

@@ -1,6 +1,6 @@
 // Stands in for Photon Quantum's deterministic core (PhotonDeterministic.dll): fixed-point numbers,
 // the command and frame base classes, and the session, its config and stats. A session holds its
-// values (stalling, input offset, stats); no simulation runs in it.
+// values (stalling, input offset, stats), which a measured round trip sets; no simulation runs in it.
 namespace Photon.Deterministic
 {
     /// <summary>Q48.16 fixed-point number.</summary>
@@ -55,5 +55,18 @@ namespace Photon.Deterministic
         public DeterministicStats Stats = new DeterministicStats();
         public bool IsStalling;
         public int PredictedFrames;
+
+        /// <summary>Takes the connection's round trip: the ping; from the ping start on, the input offset
+        /// covers half the round trip's frames within the config's delays (below it, the least delay);
+        /// the frames of the round trip the offset leaves are predicted, and resimulated once their input arrives.</summary>
+        public void Measure(int roundTripMs)
+        {
+            int frames = (roundTripMs * SessionConfig.UpdateFPS + 999) / 1000;
+            _simulatorInputOffset = roundTripMs < SessionConfig.InputDelayPingStart ? SessionConfig.InputDelayMin
+                : System.Math.Clamp((frames + 1) / 2, SessionConfig.InputDelayMin, SessionConfig.InputDelayMax);
+            Stats.Ping = roundTripMs;
+            Stats.Offset = _simulatorInputOffset;
+            PredictedFrames = Stats.ResimulatedFrames = System.Math.Max(0, frames - _simulatorInputOffset);
+        }
     }
 }
