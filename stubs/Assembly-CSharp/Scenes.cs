@@ -2,10 +2,10 @@
 // scene brings up and keeps across loads (the managers, the stage list, the rating data, the UI
 // manager, the event system and the input system with the keyboard and its default mapping), what
 // the main menu scene holds (its camera and the menu with its header tabs) and what a stage scene
-// holds (its layout loader, camera, training HUD, the local runner's view, and the session's frame
-// with the runner and the training game mode). The scenes are filled as they load. Data only:
-// nothing simulates; the host moves the runner and ends a lap (MoveRunner, FinishLap) where the
-// simulation would.
+// holds (its layout loader, camera, light, foreground mesh, training HUD, the local runner's view,
+// and the session's frame with the runner, a superboost volume and the training game mode). The
+// scenes are filled as they load. Data only: nothing simulates; the host moves the runner and ends
+// a lap (MoveRunner, FinishLap) where the simulation would.
 using Photon.Deterministic;
 using Quantum;
 using TMPro;
@@ -108,6 +108,8 @@ public static class GameScenes
         stellar.CameraSystem.Camera = stellar.CameraSystem.StageCamera = camera;
         stellar.CameraSystem.CinemachineBrain = camera.gameObject.AddComponent<Cinemachine.CinemachineBrain>();
         new GameObject("Virtual Camera").AddComponent<Cinemachine.CinemachineVirtualCamera>();
+        new GameObject("Directional Light").AddComponent<Light>().shadows = LightShadows.Soft;
+        new GameObject("SR_ENV_" + stage.StageID.Value + "_Foreground_B_01").AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
 
         var hud = new GameObject("TrainingMatchHUD").AddComponent<TrainingMatchHUD>();
         hud.gameObject.AddComponent<Canvas>();
@@ -129,6 +131,10 @@ public static class GameScenes
         frame.Set(runner, new GameEntity { FacingDirection = 1, GameEntityData = entityData });
         frame.Set(runner, new StellarCharacter());
         frame.Set(new EntityRef { Index = 2, Version = 1 }, new TrainingGameModeManager());
+        var boost = new EntityRef { Index = 3, Version = 1 };
+        frame.Set(boost, new Transform2D { Position = new FPVector2 { X = Fp(20), Y = Fp(4) } });
+        frame.Set(boost, new SuperBoostVolume());
+        frame.Set(boost, new TriggerSphereShape { Radius = Fp(2) });
         var sim = stellar.SimulationSystem;
         sim.PredictedFrame = sim.VerifiedFrame = frame;
         sim.EntityViewUpdater = new GameObject("EntityViewUpdater").AddComponent<EntityViewUpdater>();
