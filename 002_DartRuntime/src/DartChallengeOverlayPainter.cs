@@ -62,6 +62,8 @@ namespace Dart.Runtime
             var run = DartChallengeRun.Instance;
             if (run == null)                                          return;
             if (run.Mode != DartChallengeRun.ModeKind.Attempting)      return;
+            // Keys typed into an open keybind panel are not votes, as in OnGUI.
+            try { if (KeybindPanel.IsOpen) return; } catch { }
 
             // Reset all trackers until the result panel is up. The taunt exit
             // arms 100 ms after the first frame the button is seen released.

@@ -185,7 +185,7 @@ namespace Dart.Runtime
                         {
                             Debug.LogWarning("[DartCuratedChallenges] decode id=" + e.Id + ": " + ex.Message);
                         }
-                        if (e.Decoded != null) parsed.Add(e);
+                        if (e.Decoded != null) { e.Decoded.Name = e.Name; parsed.Add(e); }
                     }
                     Entries = parsed;
                     // Loaded stays true after later failures, so old entries remain usable

@@ -1016,8 +1016,8 @@ namespace Dart.Runtime
             // Post-move watch: re-assert the spectator state once we've actually landed.
             float deadline = Time.unscaledTime + 10f; int asserts = 0;
             // Re-asserts the spectator state every 0.6 s while in a Photon room, stopping after 12
-            // successful calls or 10 s, whichever comes first; at most about 17 passes run.
-            while (Time.unscaledTime < deadline && asserts < 12)
+            // successful calls, 10 s or the end of spectating; at most about 17 passes run.
+            while (DartSpectatorReturnFix.Spectating && Time.unscaledTime < deadline && asserts < 12)
             {
                 bool atms = false; try { atms = DartBridge.IsInPhotonRoom(); } catch { }
                 if (atms) { try { if (DartBridge.SetLocalSpectator(true)) asserts++; } catch { } }

@@ -19,6 +19,7 @@ namespace Dart.Runtime
         {
             Spectating = false;
             _wasEverInRoom = false;
+            if (!DartSpectatorMode.Enabled) try { DartBridge.SetLocalSpectator(false); } catch { }
         }
 
         internal static void NotifyMatchFinished()

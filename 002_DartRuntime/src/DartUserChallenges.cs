@@ -238,7 +238,8 @@ namespace Dart.Runtime
                         {
                             Debug.LogWarning("[DartUserChallenges] decode id=" + e.Id + ": " + ex.Message);
                         }
-                        if (e.Decoded != null) list.Add(e);
+                        // The server's name is the one shown: a rename changes it, not the payload's.
+                        if (e.Decoded != null) { e.Decoded.Name = e.Name; list.Add(e); }
                     }
                     // Replaces the list reference instead of mutating it, so a list a caller read
                     // earlier is not changed under them.

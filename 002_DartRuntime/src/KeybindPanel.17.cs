@@ -273,14 +273,15 @@ internal sealed partial class KeybindPanel : MonoBehaviour
 
     /// <summary>
     /// Reads arrows, Tab, the stick and pad buttons once per frame and moves focus. It returns
-    /// early when there are no items and the sidebar zone is not active, or while chat input has
-    /// focus, so text typed into chat does not move focus.
+    /// early when there are no items and the sidebar zone is not active, while chat input has
+    /// focus, so text typed into chat does not move focus, or while a modal popup is open, whose
+    /// own controls take the keys.
     /// </summary>
     private void TickNavigation()
     {
         if (_focusCount <= 0 && _focusZone != 1)
             return;
-        if (ChatInputFocused)
+        if (ChatInputFocused || AnyModalPopupOpen())
             return;
 
         bool down  = Input.GetKeyDown(KeyCode.DownArrow) || Input.GetKeyDown(KeyCode.Tab);
@@ -377,14 +378,14 @@ internal sealed partial class KeybindPanel : MonoBehaviour
 
         // Confirm selects the focused group in the sidebar zone. In the item zone it only sets
         // _activatePending for the focused item and starts the capture grace period; not while
-        // a modal popup is open, whose own controls take the key.
+        // the challenge popup is open, whose own controls take the key.
         if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.JoystickButton0))
         {
             if (_focusZone == 1)
             {
                 SetActiveNav(_sidebarFocus);
             }
-            else if (_focusIndex >= 0 && !AnyModalPopupOpen())
+            else if (_focusIndex >= 0 && string.IsNullOrEmpty(s_chalPopupId))
             {
                 _activatePending = true;
                 _captureGraceUntilFrame = Time.frameCount + 1;

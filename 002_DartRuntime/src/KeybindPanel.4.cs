@@ -55,6 +55,9 @@ namespace Dart.Runtime
                 return y + GetSubCardHeight(220f) + 8f;
             }
             EnsureChalTabLoaded();
+            // Under the trophy popup nothing beneath it takes clicks; the popup gets the caller's.
+            bool callerEnabled = prevEnabled;
+            if (!string.IsNullOrEmpty(s_chalPopupId)) GUI.enabled = prevEnabled = false;
             float chBindRowH = 90f;
             Rect r2 = DrawSubCard(x, y, w, chBindRowH, "CHALLENGES");
             float gap2 = 8f;
@@ -251,8 +254,6 @@ namespace Dart.Runtime
             s_chalMapsScrollY = Mathf.Clamp(s_chalMapsScrollY, 0f, mapsMaxScroll);
 
             float innerW = mapsMaxScroll > 0.5f ? w - 6f - 4f : w;
-            // Under the trophy popup the list takes no clicks.
-            if (!string.IsNullOrEmpty(s_chalPopupId)) GUI.enabled = false;
             GUI.BeginGroup(listRect, GUIContent.none, GUIStyle.none);
             float mapY = -s_chalMapsScrollY;
             for (int mi = 0; mi < s_chalMaps.Length; mi++)
@@ -285,6 +286,7 @@ namespace Dart.Runtime
                 DrawSimpleScrollbar(listRect, 6f, virtualContentH, s_chalMapsScrollY, mapsMaxScroll);
 
             // ── Popup (drawn last so it overlays the virtualized list) ────────────── ──
+            GUI.enabled = callerEnabled;
             if (!string.IsNullOrEmpty(s_chalPopupId)) DrawChallengeTrophyPopup();
 
             return mapsTop + visibleContainerH + 4f;

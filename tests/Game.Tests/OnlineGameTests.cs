@@ -95,7 +95,7 @@ namespace Game.Tests
 
         // Clicks the middle of the last control drawn as "<kind> <text>" (on the row of the control
         // drawn as rowOf, if given), or dx to the right of and dy below its middle.
-        private static void Click(GameProcess game, string control, float dx = 0, string rowOf = null, float dy = 0)
+        internal static void Click(GameProcess game, string control, float dx = 0, string rowOf = null, float dy = 0)
         {
             List<string> screen = game.Screen();
             string y = rowOf == null ? null : screen.Last(l => Text(l) == rowOf).Split(',')[1];
@@ -104,7 +104,7 @@ namespace Game.Tests
             game.Run(FormattableString.Invariant($"click {r[0] + r[2] / 2 + dx} {r[1] + r[3] / 2 + dy}"));
         }
 
-        private static string Screen(GameProcess game) { return string.Join("\n", game.Screen()); }
+        internal static string Screen(GameProcess game) { return string.Join("\n", game.Screen()); }
 
         // Online in Europe and host of a rollback lobby made with the Lobby Browser's Create Lobby.
         private GameProcess Host()
@@ -306,7 +306,7 @@ namespace Game.Tests
         }
 
         // Alice's challenge, made in the editor, played to a finish and published from Saved.
-        private GameProcess Published(Bot bot, string steam = "76561198000000001")
+        internal GameProcess Published(Bot bot, string steam = "76561198000000001")
         {
             var game = Local(bot, steam);
             game.Run(GameTests.ChallengeToAFinish.Prepend("press F2").Append("press F2").ToArray());
@@ -350,7 +350,7 @@ namespace Game.Tests
         }
 
         // The published challenge from its User Created popup, played to a finish.
-        private static void PlayedToAFinish(GameProcess game)
+        internal static void PlayedToAFinish(GameProcess game)
         {
             Click(game, "Button ★");
             Click(game, "Button Play");

@@ -35,21 +35,21 @@ namespace Game.Tests
             player.Command(FormattableString.Invariant($"click {x} {y}"), TextWriter.Null);
         }
 
-        private static void ClickOn(Player player, string text)
+        internal static void ClickOn(Player player, string text)
         {
             float[] r = Rect(player, text);
             Click(player, r[0] + r[2] / 2, r[1] + r[3] / 2);
         }
 
         // Clicks the button drawn right of a row's label on the same row.
-        private static void ClickInRow(Player player, string label, string button)
+        internal static void ClickInRow(Player player, string label, string button)
         {
             float[] l = Rect(player, "Label " + label);
             float[] r = player.Screen().Where(s => s.EndsWith(" Button " + button)).Select(Parse).First(b => b[1] == l[1] && b[0] > l[0]);
             Click(player, r[0] + r[2] / 2, r[1] + r[3] / 2);
         }
 
-        private static void Do(Player player, params string[] commands)
+        internal static void Do(Player player, params string[] commands)
         {
             foreach (string c in commands) player.Command(c, TextWriter.Null);
         }
@@ -97,7 +97,7 @@ namespace Game.Tests
             Do(player, "press Escape", "frames 30", "press H", "frames 5");
 
             Assert.Contains("[DartPresets] applied custom 'two'", log.Text);
-            Assert.DoesNotContain("[DartMapLoader] GameManager/SceneLoader not ready", log.Text);
+            Assert.DoesNotContain("[DartMapLoader] LoadLevel", log.Text);
         }
 
         [Fact]
@@ -201,7 +201,7 @@ namespace Game.Tests
                 Click(player, rename[0] + rename[2] / 2, rename[1] + rename[3] - 2);
 
                 Assert.Contains(player.Screen(), l => l.EndsWith("TextField Roof run"));
-                Assert.DoesNotContain("[DartMapLoader] GameManager/SceneLoader not ready", log.Text);
+                Assert.DoesNotContain("[DartMapLoader] LoadLevel", log.Text);
             }
             finally
             {
