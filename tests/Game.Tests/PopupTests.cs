@@ -1,7 +1,5 @@
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -97,15 +95,13 @@ namespace Game.Tests
         [Fact]
         public void A_spectated_set_lists_the_player_as_spectator_and_after_Disconnect_a_created_lobby_as_its_host()
         {
-            // The bot end of the bridge lists a set's room to spectate.
-            var bot = new TcpListener(IPAddress.Loopback, 0);
-            bot.Start();
-            using var game = new GameProcess(_game.Copy(), ((IPEndPoint)bot.LocalEndpoint).Port);
-            using TcpClient conn = bot.AcceptTcpClient();
-            var w = new StreamWriter(conn.GetStream()) { AutoFlush = true };
-            w.WriteLine("LINK_ACK Tester uid=1");
+            using var bot = new Bot();
+            bot.Command("link 76561198000000001 Tester");
+            using var game = new GameProcess(_game.Copy(), bot.TcpPort);
+            game.FramesUntil(() => bot.Log.Contains("<< LINK_ACK Tester"));
             game.Run("frames 200", "press F2", "online eu", "frames 60", "room sr1 eu Carl,Dana/8 lt=1 on=Carl");
-            w.WriteLine("SET_ROOMS sr1|eu|Carl|Dana|1|0|3|ranked");
+            // The bot lists the set's room to spectate.
+            bot.Command("send Tester SET_ROOMS sr1|eu|Carl|Dana|1|0|3|ranked");
             game.FramesUntil(() => OnlineGameTests.Screen(game).Contains("Button Spectate"));
             OnlineGameTests.Click(game, "Button Spectate");
             game.Run("frames 90");
@@ -116,11 +112,10 @@ namespace Game.Tests
             OnlineGameTests.Click(game, "Button Disconnect");
             game.Run("frames 30");
             OnlineGameTests.Click(game, "Button Create Lobby");
-            game.Run("frames 90", "player join Bob", "frames 30");
+            game.Run("frames 90", "player join Bob");
+            game.FramesUntil(() => OnlineGameTests.Screen(game).Contains("Label Your lobby  (2)"));
             string hosting = OnlineGameTests.Screen(game);
-            Assert.Contains("Label Your lobby  (2)", hosting);
             Assert.Contains("Label • Tester (you) (host)", hosting);
-            bot.Stop();
         }
     }
 }
