@@ -210,7 +210,7 @@ public static class GameScenes
     public static void EndMatch(string winner)
     {
         var sim = StellarManager.Instance.SimulationSystem;
-        EntityRef runner = sim.CurrentPlayers[0].Characters[0].EntityView.EntityRef, rival = new EntityRef { Index = 3, Version = 1 };
+        EntityRef runner = sim.CurrentPlayers[0].Characters[0].EntityView.EntityRef, rival = new EntityRef { Index = 4, Version = 1 };
         if (winner != "me" && !StageFrame().Exists(rival))
         {
             var view = new GameObject("Rival").AddComponent<EntityView>();

@@ -83,7 +83,7 @@ namespace Game.Tests
             Do(player, "press F2", "frames 10");
             Do(player, ClickOn(player.Screen(), "Label <color=#FFFFFFA8>Visuals</color>"));
             Do(player, ClickOn(player.Screen(), "TextField #2E91BF"), "press Backspace", "press Backspace", "press Backspace", "press Backspace",
-                "press Backspace", "press Backspace", "type FF0000", "press Escape", "frames 30");
+                "press Backspace", "press Backspace", "type FF0000", "press F2", "frames 30");
             Assert.Equal("RGBA(1.000, 0.000, 0.000, 0.627)", colour(Component(player, "DART_SuperBoostHitbox", "MeshRenderer"), "_Color"));
 
             Do(player, "press J", "press K", "press U", "frames 120");
