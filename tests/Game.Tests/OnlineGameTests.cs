@@ -281,9 +281,9 @@ namespace Game.Tests
             Assert.Contains("Label 1st", Screen(game));
 
             Click(game, "Label <color=#FFFFFFA8>Events</color>");
-            game.FramesUntil(() => Screen(game).Contains("Label 40 EP"));
+            // The events and the event ladder come in two fetches.
+            game.FramesUntil(() => Screen(game).Contains("Label 40 EP") && Screen(game).Contains("Label <b>Cup X</b>"));
             string screen = Screen(game);
-            Assert.Contains("Label <b>Cup X</b>", screen);
             Assert.Contains("  ·  Main stage", screen);
             Assert.Contains("Label Finals night", screen);
             Assert.Contains("Label 40 EP", screen);
