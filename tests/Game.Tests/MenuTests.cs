@@ -4,6 +4,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Xunit;
+using static Game.Tests.GameTests;
 
 namespace Game.Tests
 {
@@ -14,11 +15,6 @@ namespace Game.Tests
         private readonly PatchedGame _game;
 
         public MenuTests(PatchedGame game) { _game = game; }
-
-        private static void Commands(Player player, params string[] lines)
-        {
-            foreach (string line in lines) player.Command(line, TextWriter.Null);
-        }
 
         [Fact]
         public void ABestLapIsKeptAcrossARestart()

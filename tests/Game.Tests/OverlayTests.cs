@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using Xunit;
+using static Game.Tests.PanelTests;
 
 namespace Game.Tests
 {
@@ -15,11 +16,6 @@ namespace Game.Tests
         private readonly PatchedGame _game;
 
         public OverlayTests(PatchedGame game) { _game = game; }
-
-        private static void Do(Player player, params string[] commands)
-        {
-            foreach (string c in commands) player.Command(c, TextWriter.Null);
-        }
 
         // The rect "x,y,w,h" of the first line drawn last pass that ends with the text.
         private static float[] Rect(IEnumerable<string> screen, string text)
