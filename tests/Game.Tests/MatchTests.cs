@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using Xunit;
+using static Game.Tests.OnlineGameTests;
 
 namespace Game.Tests
 {
@@ -24,20 +25,6 @@ namespace Game.Tests
             game.FramesUntil(() => bot.Log.Contains("<< LINK_ACK Alice"));
             game.Run("frames 60", "press F2");
             return game;
-        }
-
-        private static string Text(string screenLine) { return screenLine.Substring(screenLine.IndexOf(' ') + 1); }
-
-        private static string Screen(GameProcess game) { return string.Join("\n", game.Screen()); }
-
-        // Clicks the middle of the last control drawn as "<kind> <text>", on the row of the control drawn as rowOf if given.
-        private static void Click(GameProcess game, string control, string rowOf = null)
-        {
-            List<string> screen = game.Screen();
-            string y = rowOf == null ? null : screen.Last(l => Text(l) == rowOf).Split(',')[1];
-            string line = screen.Last(l => Text(l) == control && (y == null || l.Split(',')[1] == y));
-            float[] r = line.Substring(0, line.IndexOf(' ')).Split(',').Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
-            game.Run(FormattableString.Invariant($"click {r[0] + r[2] / 2} {r[1] + r[3] / 2}"));
         }
 
         private static void Page(GameProcess game, string page) { Click(game, "Label <color=#FFFFFFA8>" + page + "</color>"); }
@@ -68,7 +55,7 @@ namespace Game.Tests
             bot.Command("send Alice SET_INFO self=Alice opp=Bob target=3");
             game.FramesUntil(() => game.Log.Contains("[DartNet] SET_INFO"));
             Page(game, "Overlays");
-            Click(game, "Button OFF", "Label Set score mirror");
+            Click(game, "Button OFF", rowOf: "Label Set score mirror");
             game.Run("press F2", "scene Metro", "frames 150");
 
             int from = game.Log.Length;
@@ -81,7 +68,7 @@ namespace Game.Tests
 
             game.Run("press F2");
             Page(game, "Quality of Life");
-            Click(game, "Button OFF", "Label Auto Skip XP");
+            Click(game, "Button OFF", rowOf: "Label Auto Skip XP");
             game.Run("press F2");
             from = game.Log.Length;
             game.Run("end rival", "frames 60");
@@ -129,8 +116,8 @@ namespace Game.Tests
             using var bot = new Bot(8080);
             using GameProcess game = Start(bot, local: true);
             Page(game, "Overlays");
-            Click(game, "Button OFF", "Label In-queue timer");
-            Click(game, "Button OFF", "Label Lobby roster");
+            Click(game, "Button OFF", rowOf: "Label In-queue timer");
+            Click(game, "Button OFF", rowOf: "Label Lobby roster");
             Page(game, "Dart Circuit");
             Click(game, "Button Join queue");
             game.FramesUntil(() => bot.Log.Contains("<< QSTATUS queue 1 1"));
@@ -162,8 +149,8 @@ namespace Game.Tests
             Click(game, "Button Create Lobby");
             game.Run("frames 90");
             Page(game, "Rollback");
-            Click(game, "Button OFF", "Label Rollback overlay");
-            Click(game, "Button None", "Label Rollback");
+            Click(game, "Button OFF", rowOf: "Label Rollback overlay");
+            Click(game, "Button None", rowOf: "Label Rollback");
             game.Run("press J", "press F2", "net 200 0 0", "frames 30");
             Assert.Contains("net 200ms · off 0f · pred 12 · resim 12", Screen(game));
             game.Run("press J", "net 200 0 0", "frames 30");
