@@ -113,6 +113,10 @@ namespace Game.Tests
             Assert.Contains("My PB ghost", screen);
             for (int i = 0; i < 100 && !bot.Log.Contains(">> CHALLENGE_RUN id="); i++) Thread.Sleep(100);
             Assert.Contains(">> CHALLENGE_RUN id=", bot.Log);
+
+            // The result's "My PB ghost" selects it; Restart Run (T) runs the challenge again beside it.
+            Commands(player, "click 1600 782", "press T", "frames 40");
+            Assert.Contains(player.Screen(), l => l.EndsWith(" Label My PB"));
         }
 
         [Fact]

@@ -8,7 +8,7 @@ using static Game.Tests.GameTests;
 
 namespace Game.Tests
 {
-    // The save data across starts, the way back to the main menu, its header tabs, and a ghost in a challenge run.
+    // The save data across starts, the way back to the main menu, its header tabs and the boot backup.
     [Collection("game")]
     public sealed class MenuTests
     {
@@ -67,23 +67,6 @@ namespace Game.Tests
             Assert.Contains(panel, Screen(game, "frames 40", "press F2", "frames 2"));
             Assert.DoesNotContain(panel, Screen(game, "click 840 40", "frames 2"));       // Options
             Assert.Contains(panel, Screen(game, "press RightArrow", "frames 10"));         // Options -> DART
-        }
-
-        [Fact]
-        public void ThePbGhostIsDrawnDuringARunOfItsChallenge()
-        {
-            using var bot = new Bot();
-            bot.Command("link 76561198000000001 Tester");
-            using var log = new ConsoleLog();
-            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", bot.TcpPort.ToString());
-            Player player = GameTests.Start(_game.Copy());
-            Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", "9");
-            for (int i = 0; i < 1000 && !log.Text.Contains("<< LINK_ACK"); i++) { player.Frames(1); Thread.Sleep(10); }
-            Commands(player, GameTests.ChallengeToAFinish);
-
-            // The result's "My PB ghost" selects it; Restart Run (T) runs the challenge again beside it.
-            Commands(player, "click 1600 782", "press T", "frames 40");
-            Assert.Contains(player.Screen(), l => l.EndsWith(" Label My PB"));
         }
 
         [Fact]
