@@ -379,13 +379,13 @@ internal sealed partial class KeybindPanel : MonoBehaviour
         // Confirm selects the focused group in the sidebar zone. In the item zone it only sets
         // _activatePending for the focused item and starts the capture grace period; not while
         // the challenge popup is open, whose own controls take the key.
-        if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.JoystickButton0))
+        if (string.IsNullOrEmpty(s_chalPopupId) && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.Space) || Input.GetKeyDown(KeyCode.JoystickButton0)))
         {
             if (_focusZone == 1)
             {
                 SetActiveNav(_sidebarFocus);
             }
-            else if (_focusIndex >= 0 && string.IsNullOrEmpty(s_chalPopupId))
+            else if (_focusIndex >= 0)
             {
                 _activatePending = true;
                 _captureGraceUntilFrame = Time.frameCount + 1;
