@@ -212,7 +212,7 @@ namespace Dart.Runtime
                 List<StellarPlayer> players = gm.DataManager.StellarSystem.LocalPlayers;
                 List<CharacterSpawnData> spawnData = new List<CharacterSpawnData>();
                 // As the restart bind does, the invalidation flags are cleared so they do not carry into the new run.
-                foreach (string f in new[] { "SR2_RunInvalidated", "SR2_RunInvalidatedBySlowMo" }) typeof(CheatsManager).GetField(f)?.SetValue(null, false);
+                DartChallengeRun.ClearInvalidated();
                 gm.SceneLoader.LoadLevel(players, spawnData, stageID, layoutKey, GameModeID.Training);
                 Debug.Log("[DartMapLoader] LoadLevel " + stageID.Value + "/" + layoutKey + " (Training)");
             }

@@ -153,7 +153,7 @@ namespace Dart.Runtime
                 // stays false until the stage name changes again.
                 if (!IsRunning || string.IsNullOrEmpty(CurrentStage)) return;
                 // A run the patched game invalidated (slow-mo, a savestate restore) ends with nothing recorded.
-                if (typeof(CheatsManager).GetField("SR2_RunInvalidated")?.GetValue(null) is true) { IsRunning = false; return; }
+                if (DartChallengeRun.ReadInvalidated()) { IsRunning = false; return; }
                 float elapsed = Mathf.Max(0f, Time.unscaledTime - _runStartedAt);
                 LastRunSec = elapsed;
                 IsRunning = false;
