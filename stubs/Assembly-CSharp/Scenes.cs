@@ -210,17 +210,18 @@ public static class GameScenes
     public static void EndMatch(string winner)
     {
         var sim = StellarManager.Instance.SimulationSystem;
+        Frame frame = StageFrame();
         EntityRef runner = sim.CurrentPlayers[0].Characters[0].EntityView.EntityRef, rival = new EntityRef { Index = 4, Version = 1 };
-        if (winner != "me" && !StageFrame().Exists(rival))
+        if (winner != "me" && !frame.Exists(rival))
         {
             var view = new GameObject("Rival").AddComponent<EntityView>();
             view.EntityRef = rival;
             sim.CurrentPlayers.Add(new PlayerSimulationData { Characters = { new StellarCharacterData { PlayerRef = new PlayerRef { Index = 1 }, EntityView = view } } });
         }
-        StageFrame().TryGet(runner, out SpeedRunnersCharacter character);
+        frame.TryGet(runner, out SpeedRunnersCharacter character);
         character.Rank = winner == "me" ? 1 : 2;
-        StageFrame().Set(runner, character);
-        if (winner != "me") StageFrame().Set(rival, new SpeedRunnersCharacter { Rank = 1 });
+        frame.Set(runner, character);
+        if (winner != "me") frame.Set(rival, new SpeedRunnersCharacter { Rank = 1 });
         QuantumUnityStaticDispatcherAdapter<QuantumUnityEventDispatcher, EventBase>.Publish(new EventNotifyMatchFinished());
         s_results.Show();
     }
