@@ -17,17 +17,19 @@ namespace Game.Tests
         public MenuTests(PatchedGame game) { _game = game; }
 
         [Fact]
-        public void ABestLapIsKeptAcrossARestart()
+        public void ABestLapIsKeptAcrossARestartAndClearPbDropsOnlyTheStagesLap()
         {
             string install = _game.Copy();
+            string file = Path.Combine(Path.GetDirectoryName(install), "persistent", "SaveData");
             using (new ConsoleLog())
             {
                 Player first = GameTests.Start(install);
-                Commands(first, "scene Metro", "frames 40", "lap 41", "quit");
+                Commands(first, "scene Metro", "frames 40", "lap 41", "scene Genetics", "frames 40", "lap 42", "quit");
                 Assert.True(first.QuitRequested);
             }
 
-            // Started again on the same data: Clear PB (bind 4) finds the lap in the save data it read.
+            // Started again on the same data: Clear PB (bind 4) finds Metro's lap in the save data it
+            // read, and the save it kicks writes the file without it; Genetics' lap stays.
             using var log = new ConsoleLog();
             Player player = GameTests.Start(install);
             Commands(player, "scene Metro", "frames 40");
@@ -35,6 +37,21 @@ namespace Game.Tests
                 .GetMethod("RequestForceFire", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 4 });
             player.Frames(3);
             Assert.Contains("[DART] ResetPB: cleared PB for current stage/layout and saved", log.Text);
+            for (int i = 0; i < 100 && Best(file, "Metro") != 0f; i++) Thread.Sleep(20);
+            Assert.Equal(0f, Best(file, "Metro"));
+            Assert.Equal(42f, Best(file, "Genetics"));
+        }
+
+        // A stage's best lap in the game's SaveData file; NaN while the file is being written.
+        private static float Best(string file, string stage)
+        {
+            try
+            {
+                using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(file));
+                return doc.RootElement.GetProperty("BestStageLapTimes").EnumerateArray()
+                    .Single(b => b.GetProperty("StageID").GetProperty("Value").GetString() == stage).GetProperty("BestTime").GetSingle();
+            }
+            catch (Exception e) when (e is IOException || e is System.Text.Json.JsonException) { return float.NaN; }
         }
 
         // The menu tests run the game in its own process: the runtime looks the menu's types up by name

@@ -342,6 +342,7 @@ namespace Game.Tests
         private static void Other(Bot bot, GameProcess game, string line, string answer)
         {
             bot.Command("link 76561198000000009 Carl");
+            game.FramesUntil(() => bot.Log.Contains("(uid 76561198000000009)"));
             using var other = new TcpClient("127.0.0.1", bot.TcpPort);
             var w = new StreamWriter(other.GetStream()) { AutoFlush = true, NewLine = "\n" };
             w.WriteLine("HELLO 1 - steam=76561198000000009 mod=other");
@@ -384,19 +385,6 @@ namespace Game.Tests
             string screen = Screen(game);
             Assert.Contains("Label 1ST", screen);
             Assert.Contains("Label Alice", screen);
-        }
-
-        [Fact]
-        public void The_owner_promotes_a_user_challenge_to_curated()
-        {
-            using var bot = new Bot(8080);
-            using GameProcess game = Published(bot, "76561190000000000");
-            bot.Command("admin 76561190000000000");
-            Click(game, "Button ★");
-            Click(game, "Button Promote to Curated");
-            game.FramesUntil(() => Screen(game).Contains("Promoted to Curated."));
-            Click(game, "Button Curated");
-            game.FramesUntil(() => Screen(game).Contains("Button UntitledRoof"));
         }
     }
 }

@@ -64,25 +64,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void A_click_and_Enter_in_the_preset_name_popup_reach_the_popup_and_not_the_panel_beneath()
-        {
-            using var log = new ConsoleLog();
-            Player player = OpenPage("Optimizations");
-            // Keyboard focus goes to the page's first button, the DART preset.
-            Do(player, "press RightArrow");
-            ClickOn(player, "Button + Save as own preset");
-
-            // The popup's Name field lies over the "Disable shadows" bind button of the page.
-            ClickInRow(player, "Disable shadows", "None");
-            Do(player, "type abc", "press Return");
-
-            Assert.Contains("[DartPresets] saved custom 'abc'", log.Text);
-            Assert.DoesNotContain(player.Screen(), l => l.EndsWith("Button Return"));
-            // Only the start-up preset: Enter did not also press the focused DART button.
-            Assert.Single(log.Text.Split('\n'), l => l.Contains("[DartPresets] applied 'DART'"));
-        }
-
-        [Fact]
         public void A_key_bound_to_the_second_custom_preset_applies_it_and_loads_no_map()
         {
             using var log = new ConsoleLog();

@@ -29,6 +29,7 @@ namespace Game.Tests
             PanelTests.Do(player, "type abc", "press DownArrow", "press LeftArrow", "press Return");
 
             Assert.Contains("[DartPresets] saved custom 'abc'", log.Text);
+            Assert.DoesNotContain(player.Screen(), l => l.EndsWith("Button Return"));
             // Left then Enter picked no sidebar page.
             PanelTests.ClickOn(player, "Button + Save as own preset");
             PanelTests.Do(player, "press Escape");
@@ -71,6 +72,7 @@ namespace Game.Tests
             Assert.Contains("Label UntitledRoof2", OnlineGameTests.Screen(game));
 
             OnlineGameTests.Click(game, "Button Promote to Curated");
+            game.FramesUntil(() => OnlineGameTests.Screen(game).Contains("Promoted to Curated."));
             OnlineGameTests.Click(game, "Button Curated");
             game.FramesUntil(() => OnlineGameTests.Screen(game).Contains("Button UntitledRoof2"));
             OnlineGameTests.Click(game, "Button ★");

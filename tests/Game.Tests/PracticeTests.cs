@@ -51,7 +51,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void A_map_bind_loads_its_stage_and_layout_and_after_a_restore_its_first_lap_counts()
+        public void A_restore_drops_one_lap_and_a_map_bind_after_a_restore_loads_its_stage_and_layout_where_the_first_lap_counts()
         {
             // Save and load state Q and R; Genetics B on G, Casino A on C, Moon B on M.
             Player player = Start(out _, (2, 'Q'), (3, 'R'), (179, 'G'), (180, 'C'), (171, 'M'));
@@ -66,8 +66,13 @@ namespace Game.Tests
 
             GameTests.Commands(player, "scene Metro", "frames 30", "press Q", "move 5 5", "press R", "frames 5");
             Assert.Contains("UI SAVESTATE", Screen(player));
+            // The first lap after the restore is dropped, the second counts.
+            GameTests.Commands(player, "lap 30", "frames 5");
+            Assert.DoesNotContain("UI 0:30.00", Screen(player));
+            GameTests.Commands(player, "lap 31", "frames 5");
+            Assert.Contains("UI 0:31.00", Screen(player));
 
-            GameTests.Commands(player, "press G", "frames 10");
+            GameTests.Commands(player, "press R", "frames 5", "press G", "frames 10");
             Assert.Equal("Genetics/B", Loaded());
             Assert.DoesNotContain("UI SAVESTATE", Screen(player));
             GameTests.Commands(player, "lap 41", "frames 5");
