@@ -27,7 +27,7 @@ namespace Game.Tests
             return output.ToString();
         }
 
-        private static object Call(Assembly asm, string type, string method, params object[] args)
+        internal static object Call(Assembly asm, string type, string method, params object[] args)
         {
             return asm.GetType(type, true).GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, args);
         }

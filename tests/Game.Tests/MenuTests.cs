@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using Xunit;
 using static Game.Tests.GameTests;
@@ -33,8 +32,7 @@ namespace Game.Tests
             using var log = new ConsoleLog();
             Player player = GameTests.Start(install);
             Commands(player, "scene Metro", "frames 40");
-            player.Load("Dart.Runtime").GetType("Dart.Runtime.DartKeyBinds", true)
-                .GetMethod("RequestForceFire", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { 4 });
+            Call(player.Load("Dart.Runtime"), "Dart.Runtime.DartKeyBinds", "RequestForceFire", 4);
             player.Frames(3);
             Assert.Contains("[DART] ResetPB: cleared PB for current stage/layout and saved", log.Text);
             for (int i = 0; i < 100 && Best(file, "Metro") != 0f; i++) Thread.Sleep(20);
