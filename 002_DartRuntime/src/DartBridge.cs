@@ -2475,6 +2475,9 @@ namespace Dart.Runtime
                 // Re-establish the pending so FireRoomResult reports this join.
                 s_pendingRoomName = roomName;
                 s_pendingIsCreate = false;
+                s_joinRetryRoomName = null;
+                s_joinRetryCount = 0;
+                s_joinRetryRegion = null;
                 FireRoomResult(false, "client_not_ready_for_retry");
                 yield break;
             }
@@ -3018,7 +3021,7 @@ namespace Dart.Runtime
                             + " from=" + current + " to=" + desiredRegion + " wrote=" + wrote
                             + " — Step 1b will drive reconnect");
 
-                        s_pendingLobby = default(PendingLobbyAction);
+                        s_pendingLobby = null;
                     }
                     else
                     {
