@@ -59,8 +59,23 @@ namespace Dart.Runtime
         /// </summary>
         readonly Dictionary<string, Cache> _byId = new Dictionary<string, Cache>(StringComparer.Ordinal);
 
+        readonly List<UnityEngine.Networking.UnityWebRequest> _pending = new List<UnityEngine.Networking.UnityWebRequest>();
+
         void Awake() { Instance = this; }
         void OnDestroy() { if (Instance == this) Instance = null; }
+
+        void OnDisable()
+        {
+            StopAllCoroutines();
+            foreach (var r in _pending) r.Dispose();
+            _pending.Clear();
+            foreach (var c in _byId.Values)
+            {
+                if (!c.InFlight) continue;
+                c.InFlight = false;
+                c.LastFetchAt = -1000f;
+            }
+        }
 
         /// <summary>
         /// Return cached entries for this challengeId, or null if we have nothing
@@ -129,6 +144,7 @@ namespace Dart.Runtime
                 url += "&steam=" + steamId;
 
             var req = UnityEngine.Networking.UnityWebRequest.Get(url);
+            _pending.Add(req);
             req.timeout = 8;
             yield return req.SendWebRequest();
             // The finally block disposes the request and clears InFlight on every path through
@@ -187,6 +203,7 @@ namespace Dart.Runtime
             }
             finally
             {
+                _pending.Remove(req);
                 req.Dispose();
                 c.InFlight = false;
             }
