@@ -94,10 +94,29 @@ namespace Dart.Runtime
         private void Awake() { Instance = this; }
         private void OnDestroy() { if (Instance == this) Instance = null; }
 
+        private UnityWebRequest _req;
+        private bool _resumeFetch;
+
+        private void OnEnable()
+        {
+            if (!_resumeFetch) return;
+            _resumeFetch = false;
+            Refresh();
+        }
+
+        private void OnDisable()
+        {
+            if (!Loading) return;
+            StopAllCoroutines();
+            if (_req != null) { _req.Dispose(); _req = null; }
+            Loading = false;
+            _resumeFetch = true;
+        }
+
         public void Refresh()
         {
-            // Guards against parallel fetches; a call made while loading does nothing and starts
-            // no follow-up fetch.
+            // Guards against parallel fetches; a call made while loading does nothing, and a sort
+            // changed meanwhile is fetched when the running fetch ends.
             if (Loading) return;
             StartCoroutine(FetchCoroutine());
         }
@@ -137,8 +156,10 @@ namespace Dart.Runtime
             // Falls back to a fixed base when DartNet is absent or has no base configured.
             string baseUrl = DartNet.Instance != null && !string.IsNullOrEmpty(DartNet.Instance.BotHttpBase)
                 ? DartNet.Instance.BotHttpBase : "https://challenge-bot.example";
-            string url = baseUrl + "/curated-challenges?sort=" + SortToWire(CurrentSort);
+            SortKey sort = CurrentSort;
+            string url = baseUrl + "/curated-challenges?sort=" + SortToWire(sort);
             var req = UnityWebRequest.Get(url);
+            _req = req;
             req.timeout = 10;
             yield return req.SendWebRequest();
             bool ok = req.result == UnityWebRequest.Result.Success;
@@ -202,7 +223,9 @@ namespace Dart.Runtime
             // Runs on both the success and failure paths, because parse errors are caught above;
             // this releases the request and clears Loading so Refresh can run again.
             req.Dispose();
+            _req = null;
             Loading = false;
+            if (sort != CurrentSort) Refresh();
         }
     }
 }
