@@ -176,6 +176,7 @@ namespace Dart.Runtime
             // Restores on destruction so the materials do not keep the override binding once this
             // component is gone.
             try { RestoreAll(); } catch (Exception e) { Debug.LogWarning("[DART.CustomCharacter] RestoreAll on destroy: " + e); }
+            if (_overrideTex != null) { Destroy(_overrideTex); _overrideTex = null; }
             if (Instance == this) Instance = null;
         }
 
