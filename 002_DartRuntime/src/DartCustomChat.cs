@@ -377,6 +377,7 @@ namespace Dart.Runtime
                 // the same LateUpdate.
                 _captured = false;
                 CaptureOriginals();
+                _lastNameOn = _lastMsgOn = false; _lastName = _lastMsg = Color.clear;
 
                 if (!_loggedOnce)
                 {
