@@ -332,10 +332,12 @@ namespace Dart.Runtime {
         var bodyRect = new Rect(rect.x + Pad, topRow, rect.width - ScrollBarW, bodyH);
         float lineH = 20f;
         int nLines = 1;
-        // Content height is counted from newlines at a fixed 20 px per line, plus 4, so 60 log
-        // lines give 1204 px.
+        // Content height is the larger of the newline count at a fixed 20 px per line, plus 4 (so 60
+        // log lines give 1204 px), and the wrapped height the label style measures at the viewport width.
         for (int i = 0; i < s_cachedBody.Length; i++) if (s_cachedBody[i] == '\n') nLines++;
         float contentH = nLines * lineH + 4f;
+        if (GUI.skin != null && GUI.skin.label != null)
+          contentH = Mathf.Max(contentH, GUI.skin.label.CalcHeight(new GUIContent(s_cachedBody), bodyRect.width - ScrollBarW - 2f) + 4f);
         var ev = Event.current;
         // Wheel scrolling over the body moves 30 px per wheel unit and clamps to the scrollable
         // range. It re-pins auto-follow only within 2 px of the bottom, and it consumes the event
