@@ -204,6 +204,7 @@ namespace Dart.Runtime
             // stay hidden, because the apply methods skip anything already recorded.
             try { RestoreCosmetics(); } catch {}
             try { RestoreCosmeticsFade(); } catch {}
+            s_userMatchedNames.Clear();
             // Reclassifies every active renderer against the current patterns and keep names.
             try { RebuildCosmeticCache(); } catch {}
             try
@@ -216,7 +217,6 @@ namespace Dart.Runtime
                 else if (fade) ApplyCosmeticFade();
             }
             catch {}
-            s_userMatchedNames.Clear();
         }
         private static bool IsExplicitUserKill(string name)
         {
@@ -1682,7 +1682,8 @@ namespace Dart.Runtime
             bool anyTouched = s_skinTouched.Count + s_uifxTouched.Count + s_partTouched.Count + s_vfxTouched.Count
                               + s_hdrTouched.Count + s_depthTouched.Count + s_bgRendTouched.Count + s_bgCamTouched.Count
                               + s_hookVfxTouched.Count + s_cosmeticFadeOrig.Count + s_hookHitTouched.Count
-                              + s_hookLaunchTouched.Count + s_goldenHookTouched.Count + s_hookMissTouched.Count > 0;
+                              + s_hookLaunchTouched.Count + s_goldenHookTouched.Count + s_hookMissTouched.Count
+                              + s_cosmeticTouched.Count > 0;
             if (!anyOn && !anyTouched) return;
 
             try
