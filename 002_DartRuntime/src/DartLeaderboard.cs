@@ -42,7 +42,13 @@ namespace Dart.Runtime
         private float _lastFetchTime = -1000f;
 
         void Awake() { Instance = this; }
-        void OnDestroy() { if (Instance == this) Instance = null; }
+        void OnDestroy()
+        {
+            if (Instance == this) Instance = null;
+            if (_texBg != null) Destroy(_texBg);
+            if (_texDiv != null) Destroy(_texDiv);
+            if (_texSelf != null) Destroy(_texSelf);
+        }
 
         /// <summary>
         /// Hiding leaves any running fetch alone; showing goes through Open so the cooldown
@@ -243,6 +249,7 @@ namespace Dart.Runtime
             float rowH = 22f;
             float contentH = Entries.Count * rowH;
             float maxScroll = Mathf.Max(0f, contentH - listH);
+            _scrollY = Mathf.Clamp(_scrollY, 0f, maxScroll);
             if (Event.current != null && Event.current.type == EventType.ScrollWheel && viewport.Contains(Event.current.mousePosition)) {
                 // Each wheel unit moves 14 px, and the clamp stops at the first and last rows.
                 // Use() marks the event consumed so it isn't handled again this frame.
