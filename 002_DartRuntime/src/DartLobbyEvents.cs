@@ -171,6 +171,7 @@ namespace Dart.Runtime
         /// an empty string means nothing is pending.
         /// </summary>
         private static string _pendingLeaveNick = "";
+        private static int _pendingLeaveActor = -1;
         private const float PendingLeaveDebounceSec = 2f;
 
         /// <summary>
@@ -378,6 +379,7 @@ namespace Dart.Runtime
                         // pending leave waits while the client is out of one.
                         bool _ingameNowForConfirm = DartBridge.IsStageLoaded();
                         DartNet.Notify("LOBBY_LEFT nick=" + Encode(_pendingLeaveNick) + " ingame=" + (_ingameNowForConfirm ? "1" : "0"));
+                        _knownActors.Remove(_pendingLeaveActor);
                         Debug.Log("[DartLobbyEvents] confirmed leave (after debounce): " + _pendingLeaveNick);
                         _pendingLeaveNick = "";
                         _pendingLeaveAt = 0f;
@@ -677,6 +679,7 @@ namespace Dart.Runtime
                 // The actor stays in _knownActors here; the queued nick fires from Update only
                 // while the client is in a room and at least 2 seconds have passed.
                 _pendingLeaveNick = nick;
+                _pendingLeaveActor = actor;
                 _pendingLeaveAt = Time.unscaledTime;
                 Debug.Log("[DartLobbyEvents] pending-leave (debouncing " + PendingLeaveDebounceSec + "s): " + nick);
                 DartDebugOverlay.Log("OnPlayerLeft (lobby, debouncing): " + nick);
@@ -940,16 +943,16 @@ namespace Dart.Runtime
         }
 
         /// <summary>
-        /// Makes a value safe for the space-separated key=value events: spaces and pipes become
-        /// underscores, and line breaks become spaces. Example: "my room|2" gives "my_room_2", and
-        /// "a b\nc" gives "a_b c", because newlines are replaced after spaces. Null or empty input
+        /// Makes a value safe for the space-separated key=value events: spaces, pipes and line
+        /// breaks become underscores. Example: "my room|2" gives "my_room_2", and
+        /// "a b\nc" gives "a_b_c". Null or empty input
         /// gives "".
         /// </summary>
         private static string Encode(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
             return s.Replace(' ', '_').Replace('|', '_')
-                    .Replace('\n', ' ').Replace('\r', ' ');
+                    .Replace('\n', '_').Replace('\r', '_');
         }
 
         /// <summary>
