@@ -41,6 +41,10 @@ namespace Dart.Runtime
         /// </summary>
         private volatile bool _shutdown;
 
+        // Raised by a worker when its port drops; Update applies the shared-state reset on the
+        // main thread if no connection is up by then.
+        private volatile bool _resetPending;
+
         // Bumped once per successful TCP connect, so other components can
         // detect bridge reconnections and re-emit their state.
         private static int s_connectGeneration;
@@ -452,6 +456,27 @@ namespace Dart.Runtime
                 try { HandleIncoming(line); }
                 catch (Exception e) { Debug.LogWarning($"[DartNet] handle: {e.Message}"); }
             }
+            if (_resetPending)
+            {
+                _resetPending = false;
+                if (!Connected) ResetSharedState();
+            }
+        }
+
+        // Wipes link, queue, region, lobby, profile and auto-link state after the last port
+        // drops. Roles, linked user tag, host role, scores, cooldown and the opponent Steam id
+        // are left as they were.
+        private void ResetSharedState()
+        {
+            IsLinked = false;
+            OnlineCount = 0;
+            QState = "idle"; QPos = 0; QTotal = 0; OpponentName = ""; OpponentLinked = false;
+            RegionState = "none"; SharedRegions = new string[0]; LockedRegion = ""; LockedRegionMethod = "";
+            LastLobbyCode = ""; LastLobbyHost = "";
+            HasProfile = false;
+            AutoLinkAnswered = false;
+            AutoLinkConfigured = false;
+            LastStatusMessage = "Bridge offline (waiting for bot)";
         }
 
         // Public commands.
@@ -674,18 +699,8 @@ namespace Dart.Runtime
                     // Reset shared state only when ALL connections are down.
                     if (!Connected)
                     {
-                        // Wipes link, queue, region, lobby, profile and auto-link state only after
-                        // the last port drops. Roles, linked user tag, host role, scores, cooldown
-                        // and the opponent Steam id are left as they were.
-                        IsLinked = false;
-                        OnlineCount = 0;
-                        QState = "idle"; QPos = 0; QTotal = 0; OpponentName = ""; OpponentLinked = false;
-                        RegionState = "none"; SharedRegions = new string[0]; LockedRegion = ""; LockedRegionMethod = "";
-                        LastLobbyCode = ""; LastLobbyHost = "";
-                        HasProfile = false;
-                        AutoLinkAnswered = false;
-                        AutoLinkConfigured = false;
-                        LastStatusMessage = "Bridge offline (waiting for bot)";
+                        // The wipe itself runs on the main thread in Update.
+                        _resetPending = true;
                     }
                 }
 
@@ -705,7 +720,7 @@ namespace Dart.Runtime
             // A new reader thread starts per connection attempt. It ends when ReadLine returns
             // null because the peer closed, or throws because the socket was closed, and its
             // exceptions are swallowed. Lines from every port go into the shared incoming queue.
-            new Thread(() =>
+            var readerThread = new Thread(() =>
             {
                 try
                 {
@@ -716,12 +731,13 @@ namespace Dart.Runtime
                     }
                 }
                 catch { }
-            }) { IsBackground = true, Name = "DartNet.Reader:" + conn.Port }.Start();
+            }) { IsBackground = true, Name = "DartNet.Reader:" + conn.Port };
+            readerThread.Start();
 
             // Loops while this client exists and reports itself connected. When the loop ends
             // without an exception, WorkerLoop's finally block still runs and the reconnect
             // follows.
-            while (!_shutdown && conn.Client != null && conn.Client.Connected)
+            while (!_shutdown && conn.Client != null && conn.Client.Connected && readerThread.IsAlive)
             {
                 bool wrote = false;
                 while (conn.Outgoing.TryDequeue(out var line))
