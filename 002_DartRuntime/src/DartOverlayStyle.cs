@@ -129,11 +129,10 @@ namespace Dart.Runtime
             // 14.
             _outlineStyle.alignment=src!=null?src.alignment:TextAnchor.UpperLeft;
             _outlineStyle.fontSize=src!=null?src.fontSize:14;
-            // Font style and rich text are written through the private fields.
+            // Font style is copied from the caller's style; rich text is written through the private field.
             try
             {
-                var fs=typeof(GUIStyle).GetField("m_FontStyle",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic);
-                if(fs!=null)fs.SetValue(_outlineStyle,src!=null?(int)src.fontStyle:0);
+                _outlineStyle.fontStyle=src!=null?src.fontStyle:FontStyle.Normal;
                 var rt=typeof(GUIStyle).GetField("m_RichText",System.Reflection.BindingFlags.Instance|System.Reflection.BindingFlags.NonPublic);
                 // Rich text is turned off because the text is already stripped of tags.
                 if(rt!=null)rt.SetValue(_outlineStyle,0); // RichText.Off
