@@ -131,14 +131,14 @@ namespace Dart.Runtime
             int foldersMoved = 0;
             string legacySkins = Path.Combine(LegacyDir, SkinsFolderName),
                    newSkins    = Path.Combine(root, SkinsFolderName);
-            // The skins folder moves only when nothing exists at the new location; otherwise the
-            // old folder is left untouched.
+            // The skins folder is merged into the new location; files that already exist there
+            // are kept and their legacy copies are left untouched.
             if (Directory.Exists(legacySkins))
             {
                 if (Directory.Exists(newSkins))
-                    Debug.Log("[DartPaths] migrate: skins kept legacy copy (new path already exists)");
-                else { try { MoveDirectorySafe(legacySkins, newSkins); Debug.Log("[DartPaths] migrate: moved DART.skins/ → DART/DART.skins/"); foldersMoved++; }
-                       catch (Exception e) { Debug.LogWarning("[DartPaths] migrate: DART.skins move failed: " + e.Message); return; } }
+                    Debug.Log("[DartPaths] migrate: skins merging into existing folder (existing files kept)");
+                try { MoveDirectorySafe(legacySkins, newSkins); Debug.Log("[DartPaths] migrate: moved DART.skins/ → DART/DART.skins/"); foldersMoved++; }
+                catch (Exception e) { Debug.LogWarning("[DartPaths] migrate: DART.skins move failed: " + e.Message); return; }
             }
             // Sentinel LAST — a failure above leaves it absent so the next boot retries.
             try { File.WriteAllBytes(sentinel, new UTF8Encoding(false).GetBytes("v1\n")); } catch { /* sentinel optional, not critical */ }
@@ -164,7 +164,7 @@ namespace Dart.Runtime
             // Files move first, then subfolders recurse. The final non-recursive delete succeeds
             // only when everything under src has been moved.
             Directory.CreateDirectory(dst);
-            foreach (string f in Directory.GetFiles(src)) MoveFileSafe(f, Path.Combine(dst, Path.GetFileName(f)));
+            foreach (string f in Directory.GetFiles(src)) { string t = Path.Combine(dst, Path.GetFileName(f)); if (!File.Exists(t)) MoveFileSafe(f, t); }
             foreach (string d in Directory.GetDirectories(src)) MoveDirectorySafe(d, Path.Combine(dst, Path.GetFileName(d)));
             try { Directory.Delete(src, false); } catch { /* src might still be non-empty — ignore */ }
         }
