@@ -197,8 +197,9 @@ namespace Dart.Runtime
             if (sec < 0f) return "—";
             // Whole minutes first, then the remaining seconds to one decimal: 75.3 gives m = 1 and
             // s = 15.3, shown as "1:15.3".
-            int m = (int)(sec / 60f);
-            float s = sec - m * 60f;
+            int t = Mathf.RoundToInt(sec * 10f);
+            int m = t / 600;
+            float s = (t - m * 600) / 10f;
             return $"{m}:{s.ToString("00.0", System.Globalization.CultureInfo.InvariantCulture)}";
         }
     }
