@@ -69,6 +69,8 @@ namespace Dart.Runtime
                 string roomId, region;
                 if (TryGetCustomMatch(out roomId, out region))
                 {
+                    if (!string.IsNullOrEmpty(_lastReportedRoom) && _lastReportedRoom != roomId)
+                        yield return Post(_lastReportedRoom, "", false);
                     _lastReportedRoom = roomId;
                     yield return Post(roomId, region, true);
                 }
