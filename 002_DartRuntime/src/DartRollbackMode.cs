@@ -46,6 +46,7 @@ namespace Dart.Runtime
         /// first Apply even after a Restore.
         /// </summary>
         private bool _captured;
+        private bool _capturedCfg, _capturedData;
         private int _origMin, _origMax, _origPingStart, _origDefaultDelay;
         /// <summary>
         /// Unscaled time of the next Apply. It starts at 0, so the first enabled Update applies at
@@ -227,18 +228,18 @@ namespace Dart.Runtime
                     _assetCached = DeterministicSessionConfigAsset.Instance;
                 var cfg = _assetCached != null ? _assetCached.Config : null;
                 var data = StellarManager.Instance != null ? StellarManager.Instance.Data : null;
-                // The capture happens once even if cfg or data is null at that moment; those
-                // originals then keep their default 0.
-                if (!_captured)
+                // cfg and data are each captured once, the first time they are available.
+                if (!_capturedCfg || !_capturedData)
                 {
-                    if (cfg != null)
+                    if (cfg != null && !_capturedCfg)
                     {
                         _origMin = cfg.InputDelayMin;
                         _origMax = cfg.InputDelayMax;
                         _origPingStart = cfg.InputDelayPingStart;
+                        _capturedCfg = true;
+                        _captured = true;
                     }
-                    if (data != null) _origDefaultDelay = data.DefaultInputDelay;
-                    _captured = true;
+                    if (data != null && !_capturedData) { _origDefaultDelay = data.DefaultInputDelay; _capturedData = true; _captured = true; }
                 }
                 // Equal delay: no adaptive drift; PingStart unreachable so the
                 // fixed window always applies.
@@ -365,16 +366,16 @@ namespace Dart.Runtime
                     _assetCached != null ? _assetCached : DeterministicSessionConfigAsset.Instance;
                 var cfg = assetForRestore != null ? assetForRestore.Config : null;
                 var data = StellarManager.Instance != null ? StellarManager.Instance.Data : null;
-                if (cfg != null)
+                if (cfg != null && _capturedCfg)
                 {
                     cfg.InputDelayMin = _origMin;
                     cfg.InputDelayMax = _origMax;
                     cfg.InputDelayPingStart = _origPingStart;
                 }
-                if (data != null) data.DefaultInputDelay = _origDefaultDelay;
+                if (data != null && _capturedData) data.DefaultInputDelay = _origDefaultDelay;
                 // Revert the sessions of all active runners too.
                 IEnumerable<QuantumRunner> runners = QuantumRunner.ActiveRunners;
-                if (runners != null)
+                if (runners != null && _capturedCfg)
                 {
                     EnsureRefl();
                     foreach (var qr in runners)
