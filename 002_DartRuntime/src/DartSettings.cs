@@ -106,7 +106,7 @@ namespace Dart.Runtime
                 {
                     // The header starts with '#', so EnsureLoaded skips it on the next load.
                     sw.WriteLine("# DART settings — auto-saved.");
-                    foreach (var kv in s_data) sw.WriteLine(kv.Key + "=" + kv.Value);
+                    foreach (var kv in s_data) sw.WriteLine(kv.Key + "=" + kv.Value.Replace('\r', ' ').Replace('\n', ' '));
                 }
             }
             catch (Exception ex)
