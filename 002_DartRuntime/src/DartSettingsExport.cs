@@ -106,7 +106,7 @@ namespace Dart.Runtime
             if (root == null) return null;
             // Shape: { "settings": { ... } }
             if (!root.TryGetValue("settings", out string inner))
-                return new Dictionary<string, string>(); // valid JSON, nothing to import
+                return null; // not a {settings:...} shape
             int j = 0;
             SkipWs(inner, ref j);
             if (j >= inner.Length || inner[j] != '{') return null;
