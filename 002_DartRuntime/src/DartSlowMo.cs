@@ -136,7 +136,7 @@ namespace Dart.Runtime
                 }
                 if (canRun) _forcedReset = false;
 
-                if (PresetIndex != DefaultIdx)
+                if (!Mathf.Approximately(CurrentScale, 1f))
                     InvalidateCurrentRun();
             }
             catch (Exception ex) { Debug.LogWarning("[DartSlowMo] Update: " + ex.Message); }
