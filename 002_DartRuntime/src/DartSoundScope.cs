@@ -332,7 +332,8 @@ namespace Dart.Runtime
                     string p = Path.Combine(dir, baseName + _sndExt[e]);
                     // The .wav target itself is skipped here, because File.Copy below overwrites
                     // it.
-                    if (!string.Equals(p, destPath, StringComparison.OrdinalIgnoreCase) && File.Exists(p))
+                    if (!string.Equals(p, destPath, StringComparison.OrdinalIgnoreCase) && File.Exists(p) &&
+                        !string.Equals(Path.GetFullPath(p), Path.GetFullPath(src), StringComparison.OrdinalIgnoreCase))
                     {
                         try { File.Delete(p); } catch { }
                     }
