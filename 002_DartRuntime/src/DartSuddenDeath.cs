@@ -119,6 +119,7 @@ namespace Dart.Runtime
             if (hud == _hud && _mat != null && _img != null) return;
             Material mat = hud.BlastzoneFireMaterial;
             if (mat == null) return;
+            bool newMat = mat != _mat;
             _hud = hud;
             _mat = mat;
             _img = hud.BlastzoneImage;
@@ -129,7 +130,7 @@ namespace Dart.Runtime
             _origImgColor = _img != null ? _img.color : Color.white;
             // Clearing the mask tracking makes the trim re-base on the new material's current
             // size.
-            _lastMaskRaw = float.NaN; _lastMaskApplied = float.NaN;
+            if (newMat) { _lastMaskRaw = float.NaN; _lastMaskApplied = float.NaN; }
             // capture the stock material state once
             if (!_stockCaptured)
             {
