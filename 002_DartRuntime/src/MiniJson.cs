@@ -56,6 +56,14 @@ namespace Dart.Runtime {
         /// dflt. "3.5" stops at the dot and returns 3.
         /// </summary>
         public static int GetInt(string json, string key, int dflt = 0) {
+            long v = GetLong(json, key, dflt);
+            return v >= int.MinValue && v <= int.MaxValue ? (int)v : dflt;
+        }
+
+        /// <summary>
+        /// GetInt for 64-bit values such as epoch milliseconds.
+        /// </summary>
+        public static long GetLong(string json, string key, long dflt = 0) {
             var i = FindKey(json, key);
             if (i < 0) return dflt;
             while (i < json.Length && (json[i] == ' ' || json[i] == '\t')) i++;
@@ -63,8 +71,8 @@ namespace Dart.Runtime {
             if (i < json.Length && (json[i] == '-' || json[i] == '+')) i++;
             while (i < json.Length && json[i] >= '0' && json[i] <= '9') i++;
             if (i == start) return dflt;
-            int v;
-            return int.TryParse(json.Substring(start, i - start), out v) ? v : dflt;
+            long v;
+            return long.TryParse(json.Substring(start, i - start), out v) ? v : dflt;
         }
 
         /// <summary>
