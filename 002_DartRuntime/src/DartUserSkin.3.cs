@@ -204,7 +204,7 @@ namespace Dart.Runtime
                 if (!string.IsNullOrEmpty(url)) a += " -Url " + QuoteArg(url);
                 p = Process.Start(new ProcessStartInfo { FileName = "powershell.exe", Arguments = a, UseShellExecute = false, CreateNoWindow = true });
                 if (p == null) { err = "Process.Start null"; return false; }
-                if (!p.WaitForExit(120000)) { err = "timeout"; return false; }
+                if (!p.WaitForExit(120000)) { try { var k = p.GetType().GetMethod("Kill", Type.EmptyTypes); if (k != null) k.Invoke(p, null); p.WaitForExit(5000); } catch { } err = "timeout"; return false; }
                 return File.Exists(outZip);
             }
             catch (Exception ex) { err = ex.Message; return false; }
@@ -741,7 +741,7 @@ namespace Dart.Runtime
                     CreateNoWindow = true
                 });
                 if (p == null) { err = "Process.Start null"; return false; }
-                if (!p.WaitForExit(180000)) { err = "timeout"; return false; }
+                if (!p.WaitForExit(180000)) { try { var k = p.GetType().GetMethod("Kill", Type.EmptyTypes); if (k != null) k.Invoke(p, null); } catch { } err = "timeout"; return false; }
                 return System.IO.File.Exists(outZip);
             }
             catch (Exception ex) { err = ex.Message; return false; }
