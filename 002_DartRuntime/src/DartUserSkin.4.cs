@@ -270,9 +270,8 @@ namespace Dart.Runtime
                                        : string.Equals(v, "others", StringComparison.OrdinalIgnoreCase) ? 2 : 0;
                                 break;
                             case "raw11":
-                                // The flag is set by the key's presence alone; its value is not
-                                // read.
-                                s.Raw11 = true;
+                                // Read like outline_enabled, so raw11=0 turns the flag off.
+                                s.Raw11 = (v == "1" || string.Equals(v, "true", StringComparison.OrdinalIgnoreCase));
                                 break;
                             case "tex":
                                 texFile = v;
@@ -505,7 +504,19 @@ namespace Dart.Runtime
                 // unrecognised text.
                 sb.Append("scope=").Append(s.Scope == 1 ? "self" : s.Scope == 2 ? "others" : "all").Append('\n');
                 sb.Append("raw11=").Append(s.Raw11 ? "1" : "0").Append('\n');
-                WriteAllTextSafe(Path.Combine(s.Folder, "meta.txt"), sb.ToString());
+                // The body file name lives only in meta.txt, so any tex key already there is kept.
+                string metaPath = Path.Combine(s.Folder, "meta.txt");
+                if (File.Exists(metaPath))
+                {
+                    string[] old = File.ReadAllLines(metaPath);
+                    for (int li = 0; li < old.Length; li++)
+                    {
+                        string line = old[li].Trim();
+                        int i = line.IndexOf('=');
+                        if (i > 0 && line.Substring(0, i).Trim().ToLowerInvariant() == "tex") sb.Append("tex=").Append(line.Substring(i + 1).Trim()).Append('\n');
+                    }
+                }
+                WriteAllTextSafe(metaPath, sb.ToString());
             }
             catch (Exception ex) { UnityEngine.Debug.LogWarning("[DART.UserSkin] save meta: " + ex.Message); }
         }
