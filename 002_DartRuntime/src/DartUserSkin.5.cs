@@ -281,9 +281,11 @@ namespace Dart.Runtime
                     catch { }
                     try
                     {
-                        // Writes an empty renderer-level block with no material index.
+                        // Writes an empty renderer-level block with no material index, then an
+                        // empty block on each outline slot.
                         _mpb.Clear();
                         R.SetPropertyBlock(_mpb);
+                        ClearRendererOutline(R);
                     }
                     catch { }
                     Debug.Log("[DART.UserSkin][diag] ds='" + R.name + "' mat='" + ds.name + "' sharedDefault=" + matDef + " sharedMult=" + matMult + " mpbDefaultBefore=" + mpbDefBefore);
