@@ -314,9 +314,15 @@ namespace Dart.Runtime
                 if (s.Tex != null) UnityEngine.Object.Destroy(s.Tex);
                 if (s.HeadTex != null) UnityEngine.Object.Destroy(s.HeadTex);
                 if (s.HairTex != null) UnityEngine.Object.Destroy(s.HairTex);
+                if (s.BrightTex != null) UnityEngine.Object.Destroy(s.BrightTex);
+                if (s.HeadBrightTex != null) UnityEngine.Object.Destroy(s.HeadBrightTex);
+                if (s.HairBrightTex != null) UnityEngine.Object.Destroy(s.HairBrightTex);
                 for (int p0 = 0; p0 < s.Props.Length; p0++)
                     if (s.Props[p0] != null && s.Props[p0].Tex != null)
                         UnityEngine.Object.Destroy(s.Props[p0].Tex);
+                for (int p1 = 0; p1 < s.Props.Length; p1++)
+                    if (s.Props[p1] != null && s.Props[p1].Bright != null)
+                        UnityEngine.Object.Destroy(s.Props[p1].Bright);
             }
             _skins.Clear();
 
