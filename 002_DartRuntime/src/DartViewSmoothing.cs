@@ -63,13 +63,14 @@ namespace Dart.Runtime {
     private void OnDisable() {
       if (_sub) { try { SceneManager.sceneLoaded -= OnScene; } catch {} _sub = false; }
       RestoreAll();
+      _nextRescan = 0f;
     }
     /// <summary>
-    /// Drops tracking without writing values back; the next rescan captures the views of the new
-    /// scene.
+    /// Writes native values back to surviving views and drops tracking; the next rescan captures
+    /// the views of the new scene.
     /// </summary>
     private void OnScene(Scene s, LoadSceneMode m) {
-      _managed.Clear();
+      RestoreAll();
       _nextRescan = 0f;
     }
 
