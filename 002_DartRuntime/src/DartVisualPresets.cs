@@ -186,8 +186,9 @@ namespace Dart.Runtime
             // then "a  b", then "a b".
             s = s.Replace(';', ' ').Replace(':', ' ').Replace('\r', ' ').Replace('\n', ' ').Trim();
             while (s.Contains("  ")) s = s.Replace("  ", " ");
-            // Cut after trimming, so a 40-character name keeps its first 32 characters.
-            if (s.Length > MaxNameLen) s = s.Substring(0, MaxNameLen);
+            // Cut after trimming, so a 40-character name keeps its first 32 characters, less any
+            // space left at the end of the cut.
+            if (s.Length > MaxNameLen) s = s.Substring(0, MaxNameLen).TrimEnd();
             return s;
         }
 
