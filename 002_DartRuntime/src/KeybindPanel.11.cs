@@ -410,9 +410,9 @@ namespace Dart.Runtime
             // The strip is split into two equal columns with an 8-unit gap.
             float halfW = (w - 8f) / 2f;
             bool outlineMode = DartOverlayStyle.OutlineMode;
-            // Outline mode counts 17 row slots, background mode 15, each BtnH plus 6 with the
+            // Outline mode counts 16 row slots, background mode 15, each BtnH plus 6 with the
             // trailing gap dropped below.
-            int rowsInner = 14 + (outlineMode ? 2 : 0) + 1; // toggles + style picker + (2 or 1) slider rows
+            int rowsInner = 13 + 1 + (outlineMode ? 2 : 1); // toggles + style picker + (2 or 1) slider rows
             float subH0 = (BtnH + 6f) * rowsInner - 6f;
             // Tall enough to fit the OVERLAYS rows AND never clip the CUSTOMIZE card that shares this strip.
             float colorExtraH = ColExtraH(s_ivColorTarget == 0 ? "iv_idle" : "iv_prs", BtnH, 6f);
