@@ -81,10 +81,10 @@ namespace Dart.Runtime
 
                 float dumpSectionH = 22f;
                 float dumpBtnH     = ChalItemH;
-                // The dump block is one header plus six button rows: the first row and then five
+                // The dump block is one header plus nine button rows: the first row and then eight
                 // more at (dumpBtnH + 6) each.
                 float dumpH        = dumpSectionH + 2f + dumpBtnH + 6f
-                                   + (dumpBtnH + 6f) * 5f;
+                                   + (dumpBtnH + 6f) * 8f;
 
                 float maintSectionH = 22f;
                 float maintBtnH     = 30f;
