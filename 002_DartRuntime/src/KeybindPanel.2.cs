@@ -359,7 +359,7 @@ namespace Dart.Runtime
                 // Runs after the body, so any control that used the MouseDown has already changed
                 // its type to Used. A drag therefore only arms on panel areas that no control
                 // claimed.
-                if (!_menuInputBlocked)
+                if (!_menuInputBlocked || ((object)Event.current != null && Event.current.type == EventType.MouseUp))
                     HandlePanelDrag(s_rect);
 
                 HandleRebindCapture();
