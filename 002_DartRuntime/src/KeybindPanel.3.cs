@@ -304,7 +304,7 @@ namespace Dart.Runtime {
                 _dragging = false;
                 // The position is saved only on release, as "x,y" with one decimal such as
                 // "120.0,64.5". Save errors are ignored.
-                try { DartSettings.SetString("panel_pos", s_rect.x.ToString("F1") + "," + s_rect.y.ToString("F1")); } catch {}
+                try { DartSettings.SetString("panel_pos", s_rect.x.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + "," + s_rect.y.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)); } catch {}
                 e.Use();
             }
         }
