@@ -51,10 +51,10 @@ namespace Dart.Runtime
             var imgR = new Rect(blockR.x, blockR.y, ChalImgW, ChalImgH);
             if (DrawClickableMapThumbnail(imgR, def))
             {
-                // Any exception thrown while loading is swallowed, so the rest of this GUI pass
-                // still draws.
+                // Any exception thrown while loading is logged rather than rethrown, so the rest of
+                // this GUI pass still draws.
                 try { DartMapLoader.LoadByMapKey(def.MapKey); }
-                catch { }
+                catch (Exception e) { Debug.LogException(e); }
             }
 
             // ── Map name next to the image ──
