@@ -22,6 +22,7 @@ namespace Dart.Runtime
 {
     internal sealed partial class KeybindPanel : MonoBehaviour
     {
+        private static string s_chalRenamePubId;
         /// <summary>
         /// Draws the popup for s_chalPopupId; all layout is recomputed from the screen size on
         /// every call, and any action that closes the popup clears that id and returns early.
@@ -33,6 +34,7 @@ namespace Dart.Runtime
             // A stale id, for example a challenge deleted since the popup opened, closes the popup
             // instead of drawing an empty box.
             if (ch == null) { s_chalPopupId = null; return; }
+            if (s_chalRenamePubActive && s_chalRenamePubId != ch.Id) { s_chalRenamePubActive = false; s_chalRenamePubBuf = ""; }
 
             // Only Saved is local; Curated and UserCreated count as browsing and get the author
             // line, the server leaderboard and the ghost controls.
@@ -206,8 +208,7 @@ namespace Dart.Runtime
             float actX = box.x + 14f;
 
             // The inline rename editor replaces every tab's buttons, either when a local rename
-            // targets this challenge or when a published rename is active, which is a flag not
-            // tied to any id.
+            // targets this challenge or when a published rename is active for this challenge.
             if (s_chalRenameId == ch.Id || s_chalRenamePubActive)
             {
                 var tr = new Rect(actX, actY, 220f, SkinExtraRowH);
@@ -323,6 +324,7 @@ namespace Dart.Runtime
                     if (TintedButton(new Rect(actX, actY, 100f, SkinExtraRowH), "Rename", false, "chal_rename_pub"))
                     {
                         s_chalRenamePubActive = true;
+                        s_chalRenamePubId = ch.Id;
                         s_chalRenamePubBuf = ch.Name;
                     }
                     actX += 106f;
