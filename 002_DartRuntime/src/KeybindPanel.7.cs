@@ -538,12 +538,10 @@ namespace Dart.Runtime
                     string try0 = line.Length == 0 ? wtok : line + " " + wtok;
                     float w0;
                     try { w0 = style.CalcSize(new GUIContent(try0)).x; } catch { w0 = 0f; }
-                    // A word that starts an empty line is always accepted whole, even if it is
-                    // wider than the column; only an overlong word that follows other text reaches
-                    // the character loop below.
-                    if (w0 <= width || line.Length == 0) { line = try0; continue; }
-                    outSb.Append(line);
-                    outSb.Append('\n');
+                    // A word that does not fit moves to a new line; a word wider than the column,
+                    // including one that starts an empty line, reaches the character loop below.
+                    if (w0 <= width) { line = try0; continue; }
+                    if (line.Length > 0) { outSb.Append(line); outSb.Append('\n'); }
                     float w1;
                     try { w1 = style.CalcSize(new GUIContent(wtok)).x; } catch { w1 = 0f; }
                     // After the break, a word that fits alone starts the next line.
