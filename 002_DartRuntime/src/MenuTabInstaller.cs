@@ -172,6 +172,7 @@ namespace Dart.Runtime {
 
             // The chain is cached only after every link has resolved.
             _menu = menu;
+            if (_header != hdr) _hookedEvent = false;
             _header = hdr;
             _tabContainer = nav.transform;
 
