@@ -190,7 +190,7 @@ namespace Dart.Runtime
                         Name        = MiniJson.GetString(obj, "name"),
                         UserId      = MiniJson.GetString(obj, "userId"),
                         Ms          = MiniJson.GetInt   (obj, "ms", 0),
-                        SubmittedAt = MiniJson.GetInt   (obj, "submittedAt", 0),
+                        SubmittedAt = MiniJson.GetLong  (obj, "submittedAt", 0),
                         IsYou       = isYou,
                         HasGhost    = MiniJson.GetInt   (obj, "hasGhost", 0) == 1,
                     });

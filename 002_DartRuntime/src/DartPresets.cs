@@ -239,8 +239,8 @@ namespace Dart.Runtime
             s = s.Replace(';', ' ').Replace(':', ' ').Replace('\r', ' ').Replace('\n', ' ').Trim();
             while (s.Contains("  ")) s = s.Replace("  ", " ");
             // The cut counts UTF-16 characters and happens after collapsing, so a 33-character
-            // name keeps its first 32.
-            if (s.Length > MaxNameLen) s = s.Substring(0, MaxNameLen);
+            // name keeps its first 32, less any space left at the end of the cut.
+            if (s.Length > MaxNameLen) s = s.Substring(0, MaxNameLen).TrimEnd();
             return s;
         }
 

@@ -474,7 +474,7 @@ namespace Dart.Runtime
             {
                 if (_dragging)
                 {
-                    try { DartSettings.SetString("panel_pos", s_rect.x.ToString("F1") + "," + s_rect.y.ToString("F1")); } catch { }
+                    try { DartSettings.SetString("panel_pos", s_rect.x.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + "," + s_rect.y.ToString("F1", System.Globalization.CultureInfo.InvariantCulture)); } catch { }
                 }
                 _dragArmed = false;
                 _dragging = false;
