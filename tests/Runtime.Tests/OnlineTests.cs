@@ -365,5 +365,17 @@ namespace Runtime.Tests
             Assert.Equal(("idle", "", "none", ""), (_net.QState, _net.LastLobbyCode, _net.RegionState, _net.LockedRegion));
             Assert.Equal(("Kept Name", "eu"), (_net.LinkedUserTag, Assert.Single(_net.Roles)));
         }
+
+        [Fact]
+        public void A_bot_that_closes_the_connection_while_nothing_is_sent_is_connected_to_again()
+        {
+            Feed("LINK_ACK");
+            _bot.Dispose();
+            var again = _listener.AcceptTcpClientAsync();
+            SkinTestEnv.RunUntil(() => again.IsCompleted);
+            using var bot = new LineClient(again.Result);
+            Assert.StartsWith("HELLO 1 - steam=" + _steam, bot.ReadLine());
+            Assert.False(_net.IsLinked);
+        }
     }
 }
