@@ -11,7 +11,7 @@ function Find-Repo([string]$from) {
 
 # Copies the patcher's build output and the newest Dart.Runtime.dll into $dest.
 function Copy-Build([string]$repo, [string]$dest) {
-    $patcher = Get-ChildItem -Path (Join-Path $repo '001_part/src/bin') -Recurse -Filter 'DART.dll' -ErrorAction SilentlyContinue |
+    $patcher = Get-ChildItem -Path (Join-Path $repo 'DART/bin') -Recurse -Filter 'DART.dll' -ErrorAction SilentlyContinue |
         Sort-Object LastWriteTimeUtc -Descending | Select-Object -First 1
     $runtime = Get-ChildItem -Path (Join-Path $repo 'Dart.Runtime/bin') -Recurse -Filter 'Dart.Runtime.dll' -ErrorAction SilentlyContinue |
         Sort-Object LastWriteTimeUtc -Descending | Select-Object -First 1
