@@ -2,7 +2,7 @@ using Mono.Cecil;
 using Mono.Cecil.Cil;
 
 /// <summary>
-/// The game-side references the Program.2.cs lookup and emit helpers read, filled in Main from the
+/// The game-side references the Program.Helpers.cs lookup and emit helpers read, filled in Main from the
 /// values it has already resolved.
 /// </summary>
 internal struct GameContext
