@@ -255,10 +255,10 @@ namespace Dart.Runtime
                 }
             } catch { }
 
-            bool selfOn = SelfOn, oothersOn = OthersOn;
+            bool selfOn = SelfOn, othersOn = OthersOn;
             // With nothing to apply, no scan runs; cached renderers are restored once, and the
             // emptied cap table makes later ticks return here at once.
-            if (!ColorOn || (!selfOn && !oothersOn)) {
+            if (!ColorOn || (!selfOn && !othersOn)) {
                 if (s_caps.Count > 0) RestoreAll();
                 return;
             }
@@ -323,7 +323,7 @@ namespace Dart.Runtime
                 // Entities without a character are skipped here; a cached one is restored by the
                 // cleanup loop because it is not in s_touched.
                 if (grappling) {
-                    bool enabledCat = localPlayer ? selfOn : oothersOn;
+                    bool enabledCat = localPlayer ? selfOn : othersOn;
                     if (enabledCat) {
                         ApplyOne(lr, localPlayer ? selfCol : otherCol,
                                  localPlayer ? selfW : otherW,

@@ -377,8 +377,8 @@ namespace Dart.Runtime
                         // Reports the stage state at the moment of confirmation, not when
                         // OnPlayerLeft queued the leave; it is only checked while in a room, so a
                         // pending leave waits while the client is out of one.
-                        bool _ingameNowForConfirm = DartBridge.IsStageLoaded();
-                        DartNet.Notify("LOBBY_LEFT nick=" + Encode(_pendingLeaveNick) + " ingame=" + (_ingameNowForConfirm ? "1" : "0"));
+                        bool ingameAtConfirm = DartBridge.IsStageLoaded();
+                        DartNet.Notify("LOBBY_LEFT nick=" + Encode(_pendingLeaveNick) + " ingame=" + (ingameAtConfirm ? "1" : "0"));
                         _knownActors.Remove(_pendingLeaveActor);
                         Debug.Log("[DartLobbyEvents] confirmed leave (after debounce): " + _pendingLeaveNick);
                         _pendingLeaveNick = "";

@@ -907,7 +907,7 @@ namespace Dart.Runtime
         /// </summary>
         private static Transform FindSelfRootUncached()
         {
-            long _t0 = DartPerfProbe.Begin();
+            long t0 = DartPerfProbe.Begin();
             try
             {
                 bool simLive;
@@ -937,7 +937,7 @@ namespace Dart.Runtime
                 catch { }
                 return legacyScan ? FindSelfRootUncachedCore() : null;
             }
-            finally { DartPerfProbe.End(_t0, "SelfRoot"); }
+            finally { DartPerfProbe.End(t0, "SelfRoot"); }
         }
 
         /// <summary>

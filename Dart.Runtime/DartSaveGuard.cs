@@ -217,12 +217,12 @@ namespace Dart.Runtime
             // beyond the cap, 7 is kept as the largest, 6 is deleted, and 7 files remain.
             if (existing.Count > BackupKeep)
             {
-                FileInfo foundest = null;
+                FileInfo largest = null;
                 // On a tie the newer file stays, since only a strictly larger length replaces it.
-                foreach (var f in existing) { if (foundest == null || f.Length > foundest.Length) foundest = f; }
+                foreach (var f in existing) { if (largest == null || f.Length > largest.Length) largest = f; }
                 for (int i = BackupKeep; i < existing.Count; i++)
                 {
-                    if (existing[i].FullName == (foundest != null ? foundest.FullName : null)) continue;
+                    if (existing[i].FullName == (largest != null ? largest.FullName : null)) continue;
                     try { File.Delete(existing[i].FullName); } catch { }
                 }
             }

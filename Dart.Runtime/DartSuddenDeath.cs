@@ -111,9 +111,9 @@ namespace Dart.Runtime
 
         private void RefreshHud()
         {
-            long __wt = DartPerfProbe.Begin();
+            long t0 = DartPerfProbe.Begin();
             BlastzoneHUD hud = ResolveBlastzoneHud();
-            DartPerfProbe.End(__wt, "SuddenDeath");
+            DartPerfProbe.End(t0, "SuddenDeath");
             if (hud == null) return;
             // Already wired to this exact HUD: nothing to do.
             if (hud == _hud && _mat != null && _img != null) return;
@@ -183,10 +183,10 @@ namespace Dart.Runtime
             {
                 _origColor = _mat.color;
                 // The boost is the stock colour's brightest channel, at least 1.
-                float dromax = Mathf.Max(_origColor.r, Mathf.Max(_origColor.g, _origColor.b));
+                float brightest = Mathf.Max(_origColor.r, Mathf.Max(_origColor.g, _origColor.b));
                 // Worked example: a stock colour of (1.8, 0.9, 0.4) gives a boost of 1.8. A colour
                 // of (0.6, 0.5, 0.2) gives 1, because of the floor.
-                _opacityBoost = Mathf.Max(1f, dromax);
+                _opacityBoost = Mathf.Max(1f, brightest);
             }
             else _opacityBoost = BoostFallback;
         }

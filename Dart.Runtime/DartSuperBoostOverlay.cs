@@ -294,14 +294,14 @@ namespace Dart.Runtime
                     float lcx = ts.Center.X.AsFloat, lcy = ts.Center.Y.AsFloat, r = ts.Radius.AsFloat;
                     // Only the centre offset is rotated; the radius is applied after rotation,
                     // since a circle looks the same at any rotation.
-                    float wxx = lcx * cs - lcy * sn, wyy = lcx * sn + lcy * cs;
-                    float cwx = px + wxx + dx, cwy = py + wyy + dy;
+                    float rotX = lcx * cs - lcy * sn, rotY = lcx * sn + lcy * cs;
+                    float centerX = px + rotX + dx, centerY = py + rotY + dy;
                     poly = new List<Vector3>(32);
                     // Approximates the circle with 32 points spaced 2π/32 radians apart.
                     for (int i = 0; i < 32; i++)
                     {
                         float a = i / 32f * Mathf.PI * 2f;
-                        poly.Add(new Vector3(cwx + Mathf.Cos(a) * r, cwy + Mathf.Sin(a) * r, zPlane));
+                        poly.Add(new Vector3(centerX + Mathf.Cos(a) * r, centerY + Mathf.Sin(a) * r, zPlane));
                     }
                 }
                 if (poly != null && poly.Count >= 3)

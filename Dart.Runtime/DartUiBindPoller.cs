@@ -78,18 +78,18 @@ namespace Dart.Runtime
                 // Binds 209 to 216 select custom preset slots 0 to 7 in the order GetCustomNames
                 // returns them, so bind 211 applies the third name; a slot past the end of the
                 // list, or one with an empty name, does nothing.
-                for (int _ci = 0; _ci < 8; _ci++)
+                for (int slot = 0; slot < 8; slot++)
                 {
-                    if (B(209 + _ci))
+                    if (B(209 + slot))
                     {
                         try
                         {
                             // The name list is fetched only when a slot's bind is pressed.
-                            var _names = DartPresets.GetCustomNames();
-                            if (_ci < _names.Count)
+                            var names = DartPresets.GetCustomNames();
+                            if (slot < names.Count)
                             {
-                                string _n = _names[_ci];
-                                if (!string.IsNullOrEmpty(_n)) { DartPresets.Apply(_n); try { DartDebugOverlay.Log("Preset -> " + _n); } catch { } }
+                                string name = names[slot];
+                                if (!string.IsNullOrEmpty(name)) { DartPresets.Apply(name); try { DartDebugOverlay.Log("Preset -> " + name); } catch { } }
                             }
                         }
                         catch { }
@@ -97,11 +97,11 @@ namespace Dart.Runtime
                 }
                 // Savestate slots: 10 cycles, 18-27 switch to, 28-37 save to, 38-47 load slot 1-10.
                 if (B(DartKeyBinds.Bind_SwitchSlot)) DartSavestateSlots.CycleSlot();
-                for (int _si = 0; _si < DartKeyBinds.MaxSlotCount; _si++)
+                for (int slot = 0; slot < DartKeyBinds.MaxSlotCount; slot++)
                 {
-                    if (B(DartKeyBinds.Bind_SlotSwitchBase + _si)) DartSavestateSlots.SwitchTo(_si);
-                    if (B(DartKeyBinds.Bind_SlotSaveBase + _si)) DartSavestateSlots.SaveTo(_si);
-                    if (B(DartKeyBinds.Bind_SlotLoadBase + _si)) DartSavestateSlots.LoadFrom(_si);
+                    if (B(DartKeyBinds.Bind_SlotSwitchBase + slot)) DartSavestateSlots.SwitchTo(slot);
+                    if (B(DartKeyBinds.Bind_SlotSaveBase + slot)) DartSavestateSlots.SaveTo(slot);
+                    if (B(DartKeyBinds.Bind_SlotLoadBase + slot)) DartSavestateSlots.LoadFrom(slot);
                 }
                 // These overlay calls have no guard of their own, so an exception from one ends
                 // the frame at the outer catch and skips every check after it.

@@ -654,10 +654,10 @@ namespace Dart.Runtime
                         bool charDone = false;                                  // char.txt written?
                         if (!string.IsNullOrEmpty(instDir))
                         {
-                            string m2c = Path.Combine(instDir, "model2char.ps1");
-                            if (File.Exists(m2c))
+                            string model2CharScript = Path.Combine(instDir, "model2char.ps1");
+                            if (File.Exists(model2CharScript))
                             {
-                                try { string o2; RunModel2Char(m2c, modelPath, folder, out o2); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model2char: " + e2.Message); }
+                                try { string o2; RunModel2Char(model2CharScript, modelPath, folder, out o2); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model2char: " + e2.Message); }
                             }
                         }
                         // char.txt counts whichever script produced it.
@@ -670,28 +670,28 @@ namespace Dart.Runtime
                         // the installer dir; each failure is only logged and never sets err.
                         if (!string.IsNullOrEmpty(headPng))
                         {
-                            string p2b = string.IsNullOrEmpty(instDir) ? null : Path.Combine(instDir, "png2bin.ps1");
-                            if (!string.IsNullOrEmpty(p2b) && File.Exists(p2b))
+                            string png2BinScript = string.IsNullOrEmpty(instDir) ? null : Path.Combine(instDir, "png2bin.ps1");
+                            if (!string.IsNullOrEmpty(png2BinScript) && File.Exists(png2BinScript))
                             {
-                                try { string ho; if (!RunPng2Bin(p2b, headPng, outHead, out ho)) UnityEngine.Debug.LogWarning("[DART.UserSkin] model head PNG failed: " + ho); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model head PNG: " + e2.Message); }
+                                try { string ho; if (!RunPng2Bin(png2BinScript, headPng, outHead, out ho)) UnityEngine.Debug.LogWarning("[DART.UserSkin] model head PNG failed: " + ho); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model head PNG: " + e2.Message); }
                             }
                             else UnityEngine.Debug.LogWarning("[DART.UserSkin] model head PNG: png2bin.ps1 not found in " + (instDir ?? "<null>"));
                         }
                         if (!string.IsNullOrEmpty(hairPng))
                         {
-                            string p2b = string.IsNullOrEmpty(instDir) ? null : Path.Combine(instDir, "png2bin.ps1");
-                            if (!string.IsNullOrEmpty(p2b) && File.Exists(p2b))
+                            string png2BinScript = string.IsNullOrEmpty(instDir) ? null : Path.Combine(instDir, "png2bin.ps1");
+                            if (!string.IsNullOrEmpty(png2BinScript) && File.Exists(png2BinScript))
                             {
-                                try { string ho; if (!RunPng2Bin(p2b, hairPng, outHair, out ho)) UnityEngine.Debug.LogWarning("[DART.UserSkin] model hair PNG failed: " + ho); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model hair PNG: " + e2.Message); }
+                                try { string ho; if (!RunPng2Bin(png2BinScript, hairPng, outHair, out ho)) UnityEngine.Debug.LogWarning("[DART.UserSkin] model hair PNG failed: " + ho); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model hair PNG: " + e2.Message); }
                             }
                         }
                         for (int i = 0; i < propPngs.Length; i++)
                         {
                             if (string.IsNullOrEmpty(propPngs[i])) continue;
-                            string p2b = string.IsNullOrEmpty(instDir) ? null : Path.Combine(instDir, "png2bin.ps1");
-                            if (!string.IsNullOrEmpty(p2b) && File.Exists(p2b))
+                            string png2BinScript = string.IsNullOrEmpty(instDir) ? null : Path.Combine(instDir, "png2bin.ps1");
+                            if (!string.IsNullOrEmpty(png2BinScript) && File.Exists(png2BinScript))
                             {
-                                try { string ho; if (!RunPng2Bin(p2b, propPngs[i], outProps[i], out ho)) UnityEngine.Debug.LogWarning("[DART.UserSkin] model prop" + i + " PNG failed: " + ho); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model prop" + i + " PNG: " + e2.Message); }
+                                try { string ho; if (!RunPng2Bin(png2BinScript, propPngs[i], outProps[i], out ho)) UnityEngine.Debug.LogWarning("[DART.UserSkin] model prop" + i + " PNG failed: " + ho); } catch (Exception e2) { UnityEngine.Debug.LogWarning("[DART.UserSkin] model prop" + i + " PNG: " + e2.Message); }
                             }
                         }
                         // Model mode fails only when neither tex.bin nor char.txt exists; the
@@ -714,17 +714,17 @@ namespace Dart.Runtime
                                 err = "Base ok, but head PNG failed: " + o2;
                             else
                             {
-                                string o3;
-                                if (!string.IsNullOrEmpty(hairPng) && !RunPng2Bin(scriptPath, hairPng, outHair, out o3))
-                                    err = "Base ok, but hair PNG failed: " + o3;
+                                string hairErr;
+                                if (!string.IsNullOrEmpty(hairPng) && !RunPng2Bin(scriptPath, hairPng, outHair, out hairErr))
+                                    err = "Base ok, but hair PNG failed: " + hairErr;
                                 else
                                 {
                                     for (int i = 0; i < propPngs.Length; i++)
                                     {
                                         if (string.IsNullOrEmpty(propPngs[i])) continue;
-                                        string o4;
-                                        if (!RunPng2Bin(scriptPath, propPngs[i], outProps[i], out o4))
-                                        { err = "Base ok, but prop PNG failed: " + o4; break; }
+                                        string propErr;
+                                        if (!RunPng2Bin(scriptPath, propPngs[i], outProps[i], out propErr))
+                                        { err = "Base ok, but prop PNG failed: " + propErr; break; }
                                     }
                                 }
                             }

@@ -91,9 +91,9 @@ namespace Dart.Runtime
                         // Scope 0 is always in scope; otherwise a self root is needed, and
                         // ScopeSelf keeps renderers under it while the other setting keeps those
                         // outside it.
-                        bool out2 = cand.Scope == 0 || (cself != null && (cand.ScopeSelf
+                        bool inScope = cand.Scope == 0 || (cself != null && (cand.ScopeSelf
                             ? IsUnder(R.transform, cself) : !IsUnder(R.transform, cself)));
-                        if (!out2) continue;
+                        if (!inScope) continue;
                         // The first in-scope candidate is kept unless a later scoped one replaces
                         // an unscoped pick, so with [A unscoped, B scoped] B wins, and with two
                         // scoped skins the first stays.

@@ -783,34 +783,34 @@ namespace Dart.Runtime
                     // MESH MISSING, while a 2,000,000-byte file is reported as a full 3D rig. The
                     // flag changes only the status line, not what is bundled.
                     bool shellOnly = rigOk && rigGlbBytes > 0 && rigGlbBytes < 200000; // <200KB = no body verts
-                    // The README text is built in rbieuro and written beside the rig as
+                    // The README text is built in readme and written beside the rig as
                     // README_rig.txt, so the bundle helper packs it from the same folder.
-                    System.Text.StringBuilder rbieuro = new System.Text.StringBuilder();
-                    rbieuro.Append(charToken).Append(" — DART skin template\n");
-                    rbieuro.Append("==============================\n\n");
-                    rbieuro.Append("This ONE zip has both:\n");
-                    rbieuro.Append("  • the texture/model painting template (Skin_NN/, Model/, README)\n");
-                    rbieuro.Append("  • ").Append(charToken).Append("_Rig.glb — the character mesh + the REAL SR2 armature\n");
-                    rbieuro.Append("    (bones: Root_Skl, Spine_Chest_Skl, L_Elbow_1_Skl, Head_Skl, ...)\n\n");
-                    rbieuro.Append("MAKE A 1:1 CUSTOM MODEL:\n");
-                    rbieuro.Append("  1. Blender > File > Import > glTF 2.0 > ").Append(charToken).Append("_Rig.glb (ready ARMATURE + mesh).\n");
-                    rbieuro.Append("  2. Sculpt / model your character; keep it weighted to the SAME armature\n");
-                    rbieuro.Append("     bones (same NAMES). Fatter, extra geometry — all fine.\n");
-                    rbieuro.Append("  3. Export glTF 2.0 (.glb) with 'Skinning' + 'Materials' ON.\n");
-                    rbieuro.Append("  4. In-game: DART > Skins > ").Append(charToken).Append(" > Create new skin > Browse model.\n");
-                    rbieuro.Append("     DART maps your bone weights onto the live rig by name (true 1:1).\n\n");
+                    System.Text.StringBuilder readme = new System.Text.StringBuilder();
+                    readme.Append(charToken).Append(" — DART skin template\n");
+                    readme.Append("==============================\n\n");
+                    readme.Append("This ONE zip has both:\n");
+                    readme.Append("  • the texture/model painting template (Skin_NN/, Model/, README)\n");
+                    readme.Append("  • ").Append(charToken).Append("_Rig.glb — the character mesh + the REAL SR2 armature\n");
+                    readme.Append("    (bones: Root_Skl, Spine_Chest_Skl, L_Elbow_1_Skl, Head_Skl, ...)\n\n");
+                    readme.Append("MAKE A 1:1 CUSTOM MODEL:\n");
+                    readme.Append("  1. Blender > File > Import > glTF 2.0 > ").Append(charToken).Append("_Rig.glb (ready ARMATURE + mesh).\n");
+                    readme.Append("  2. Sculpt / model your character; keep it weighted to the SAME armature\n");
+                    readme.Append("     bones (same NAMES). Fatter, extra geometry — all fine.\n");
+                    readme.Append("  3. Export glTF 2.0 (.glb) with 'Skinning' + 'Materials' ON.\n");
+                    readme.Append("  4. In-game: DART > Skins > ").Append(charToken).Append(" > Create new skin > Browse model.\n");
+                    readme.Append("     DART maps your bone weights onto the live rig by name (true 1:1).\n\n");
                     // The retry note, including the builder's message, is added only when the rig
                     // failed.
                     if (!rigOk)
                     {
-                        rbieuro.Append("NOTE: the 3D rig couldn't be built this time (").Append(rigRes).Append(").\n      Open the character screen so the model is on-screen, then retry.\n");
+                        readme.Append("NOTE: the 3D rig couldn't be built this time (").Append(rigRes).Append(").\n      Open the character screen so the model is on-screen, then retry.\n");
                     }
-                    rbieuro.Append("No rig? DART still auto-weights any plain model (good, not perfect).\n");
-                    try { WriteAllTextSafe(System.IO.Path.Combine(tmp, "README_rig.txt"), rbieuro.ToString()); } catch { }
+                    readme.Append("No rig? DART still auto-weights any plain model (good, not perfect).\n");
+                    try { WriteAllTextSafe(System.IO.Path.Combine(tmp, "README_rig.txt"), readme.ToString()); } catch { }
                     // An explicit outZipPath is used as given; the default file name is
                     // charToken.zip.
-                    string bieuroZipFinal = outZipPath;
-                    if (string.IsNullOrEmpty(bieuroZipFinal))
+                    string outZip = outZipPath;
+                    if (string.IsNullOrEmpty(outZip))
                     {
                         // No output path given: default to the player's Downloads folder,
                         // with %TEMP% as a last-resort fallback.
@@ -818,14 +818,14 @@ namespace Dart.Runtime
                         try { string up = System.Environment.GetEnvironmentVariable("USERPROFILE"); if (!string.IsNullOrEmpty(up)) home = System.IO.Path.Combine(up, "Downloads"); } catch { }
                         if (string.IsNullOrEmpty(home) || !System.IO.Directory.Exists(home))
                             home = System.IO.Path.GetTempPath();
-                        bieuroZipFinal = System.IO.Path.Combine(home, charToken + ".zip");
+                        outZip = System.IO.Path.Combine(home, charToken + ".zip");
                     }
                     // If the helper cannot be staged, the temp folder stays in place and the
                     // caller gets a plain error line without the template error prefix.
-                    string bieuroSc = EnsureScript("dart_bundle_template.ps1", BundleScriptText);
-                    if (string.IsNullOrEmpty(bieuroSc))
+                    string bundleScript = EnsureScript("dart_bundle_template.ps1", BundleScriptText);
+                    if (string.IsNullOrEmpty(bundleScript))
                         return "could not stage the bundle helper";
-                    string bsc = bieuroSc, bex = tmp, boz = bieuroZipFinal;
+                    string bsc = bundleScript, bex = tmp, boz = outZip;
                     string burl = botZipUrl;
                     // The worker bundles and then deletes the staging folder in finally, so the
                     // folder is removed whether bundling succeeded, failed or threw. The outcome
@@ -845,7 +845,7 @@ namespace Dart.Runtime
                         ? "textures only — rig build FAILED (is the character on screen?)"
                         : (shellOnly ? "textures + rig armature only — BODY MESH MISSING"
                                       : "textures + 3D rig");
-                    return "Bundling " + charToken + ".zip (" + kindLine + ") → " + bieuroZipFinal;
+                    return "Bundling " + charToken + ".zip (" + kindLine + ") → " + outZip;
                 }
                 catch (Exception ex) { return "template error: " + ex.Message; }
             }
@@ -889,9 +889,9 @@ namespace Dart.Runtime
                 if (System.IO.File.Exists(bout) && !IsDmsh(bout)) { try { System.IO.File.Delete(bout); } catch { } }
                 // The result rests on the DMSH header alone, so after a failed download an already
                 // staged file that starts with DMSH still counts as ready.
-                bool okk = IsDmsh(bout);
-                UnityEngine.Debug.Log("[DART.UserSkin] EnsureCharBodyMeshbin " + fname + " -> " + (okk ? "ready" : "unavailable") + " (" + burl + ")");
-                return okk;
+                bool ready = IsDmsh(bout);
+                UnityEngine.Debug.Log("[DART.UserSkin] EnsureCharBodyMeshbin " + fname + " -> " + (ready ? "ready" : "unavailable") + " (" + burl + ")");
+                return ready;
             }
             catch (System.Exception ex) { UnityEngine.Debug.LogWarning("[DART.UserSkin] EnsureCharBodyMeshbin: " + ex.Message); return false; }
         }

@@ -317,12 +317,12 @@ namespace Dart.Runtime
                 if (s.BrightTex != null) UnityEngine.Object.Destroy(s.BrightTex);
                 if (s.HeadBrightTex != null) UnityEngine.Object.Destroy(s.HeadBrightTex);
                 if (s.HairBrightTex != null) UnityEngine.Object.Destroy(s.HairBrightTex);
-                for (int p0 = 0; p0 < s.Props.Length; p0++)
-                    if (s.Props[p0] != null && s.Props[p0].Tex != null)
-                        UnityEngine.Object.Destroy(s.Props[p0].Tex);
-                for (int p1 = 0; p1 < s.Props.Length; p1++)
-                    if (s.Props[p1] != null && s.Props[p1].Bright != null)
-                        UnityEngine.Object.Destroy(s.Props[p1].Bright);
+                for (int i = 0; i < s.Props.Length; i++)
+                    if (s.Props[i] != null && s.Props[i].Tex != null)
+                        UnityEngine.Object.Destroy(s.Props[i].Tex);
+                for (int i = 0; i < s.Props.Length; i++)
+                    if (s.Props[i] != null && s.Props[i].Bright != null)
+                        UnityEngine.Object.Destroy(s.Props[i].Bright);
             }
             _skins.Clear();
 

@@ -123,8 +123,8 @@ namespace Dart.Runtime
 
             // The region list is joined in filtered order; with no usable roles the line tells the
             // player where to pick them.
-            string rstr = rolesList.Count == 0 ? "Regions: (none — pick in Discord)" : "Regions: " + string.Join(", ", rolesList.ToArray());
-            GUI.Label(new Rect(ax, ayy, aw, RowH), rstr, _styBody); ayy += RowH;
+            string regionsLine = rolesList.Count == 0 ? "Regions: (none — pick in Discord)" : "Regions: " + string.Join(", ", rolesList.ToArray());
+            GUI.Label(new Rect(ax, ayy, aw, RowH), regionsLine, _styBody); ayy += RowH;
             if (showSteamProfile)
             {
                 if (TintedButton(new Rect(ax, ayy, aw, BtnH), "Open Steam Profile", false, "btn_account_steam"))
@@ -535,12 +535,12 @@ namespace Dart.Runtime
                     // measured width fits. With a column that fits "hello world" but not "hello
                     // world again", the output is "hello world\nagain". A measurement failure
                     // counts as width 0, which always fits.
-                    string try0 = line.Length == 0 ? wtok : line + " " + wtok;
+                    string candidate = line.Length == 0 ? wtok : line + " " + wtok;
                     float w0;
-                    try { w0 = style.CalcSize(new GUIContent(try0)).x; } catch { w0 = 0f; }
+                    try { w0 = style.CalcSize(new GUIContent(candidate)).x; } catch { w0 = 0f; }
                     // A word that does not fit moves to a new line; a word wider than the column,
                     // including one that starts an empty line, reaches the character loop below.
-                    if (w0 <= width) { line = try0; continue; }
+                    if (w0 <= width) { line = candidate; continue; }
                     if (line.Length > 0) { outSb.Append(line); outSb.Append('\n'); }
                     float w1;
                     try { w1 = style.CalcSize(new GUIContent(wtok)).x; } catch { w1 = 0f; }

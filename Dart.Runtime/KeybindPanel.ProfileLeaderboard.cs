@@ -552,7 +552,7 @@ internal sealed partial class KeybindPanel : MonoBehaviour {
         // Scroll indicator — vertical bar at right of viewport when content overflows.
         if (maxScroll > 0f && s_divider != null) {
             Rect indRect = new Rect(viewport.xMax - 3f, viewport.y, 3f, viewport.height);
-            Color pb2 = GUI.color;
+            Color prevColor = GUI.color;
             GUI.color = new Color(1f, 1f, 1f, 0.08f);
             GUI.DrawTexture(indRect, Texture2D.whiteTexture);
             float thumbH = Mathf.Max(24f, viewport.height * (viewport.height / contentH));
@@ -560,7 +560,7 @@ internal sealed partial class KeybindPanel : MonoBehaviour {
             Color ac = AccentColor(); ac.a = MinUiScale;
             GUI.color = ac;
             GUI.DrawTexture(new Rect(indRect.x, thumbY, 3f, thumbH), Texture2D.whiteTexture);
-            GUI.color = pb2;
+            GUI.color = prevColor;
         }
 
         return y + GetSubCardHeight(subH);

@@ -413,16 +413,16 @@ namespace Dart.Runtime
             // Outline mode counts 16 row slots, background mode 15, each BtnH plus 6 with the
             // trailing gap dropped below.
             int rowsInner = 13 + 1 + (outlineMode ? 2 : 1); // toggles + style picker + (2 or 1) slider rows
-            float subH0 = (BtnH + 6f) * rowsInner - 6f;
+            float overlayRowsH = (BtnH + 6f) * rowsInner - 6f;
             // Tall enough to fit the OVERLAYS rows AND never clip the CUSTOMIZE card that shares this strip.
             float colorExtraH = ColExtraH(s_ivColorTarget == 0 ? "iv_idle" : "iv_prs", BtnH, 6f);
             float customExtraH = 40f + colorExtraH;
             // The CUSTOMIZE card's height is eight rows plus 40 units plus the picker's extra
             // height.
-            float CUST_CUSTOMIZE_H_LIVE = (BtnH + 6f) * 8f - 6f + customExtraH;
+            float customizeH = (BtnH + 6f) * 8f - 6f + customExtraH;
             // Taking the larger height for the OVERLAYS card puts the LAYOUT card below whichever
             // column is taller.
-            float overlayH = Mathf.Max(subH0, CUST_CUSTOMIZE_H_LIVE);
+            float overlayH = Mathf.Max(overlayRowsH, customizeH);
 
             Rect c = DrawSubCard(x, y, halfW, overlayH, "OVERLAYS", CardId.Overlays);
             float cx = c.x, ccy = c.y, cw = c.width;
@@ -481,9 +481,9 @@ namespace Dart.Runtime
             }
 
             // The second column starts one column width plus the 8-unit gap to the right of x.
-            float cus_x = x + 8f + halfW + 0f;
+            float customizeX = x + 8f + halfW + 0f;
             // CUSTOMIZE card — dedicated settings card for the input viewer.
-            Rect cr = DrawSubCard(cus_x, y, halfW, CUST_CUSTOMIZE_H_LIVE, "CUSTOMIZE", CardId.Overlays);
+            Rect cr = DrawSubCard(customizeX, y, halfW, customizeH, "CUSTOMIZE", CardId.Overlays);
             float cx2 = cr.x, ccy2 = cr.y, cw2 = cr.width;
             // INPUT VIEWER header in row 0.
             Rect ivHdr = SettingRow(cx2, ref ccy2, cw2, "", BtnH, 6f);

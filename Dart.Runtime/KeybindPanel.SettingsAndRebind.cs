@@ -245,11 +245,11 @@ namespace Dart.Runtime {
                 // transitions become instant or stay animated.
                 DartSettings.SetBool(K_LegacyAnimations, !rlegOn);
             }
-            Rect croR4 = SettingRow(rx, ref ry, rw, "Cinematic menu cam", BtnH, gap);
-            bool croOn4 = DartSettings.GetBool("vis_cine_menucam", false);
+            Rect cineR = SettingRow(rx, ref ry, rw, "Cinematic menu cam", BtnH, gap);
+            bool cineOn = DartSettings.GetBool("vis_cine_menucam", false);
 
-            if (TintedButton(croR4, croOn4 ? "ON" : "OFF", croOn4, "btn_cine_menu")) {
-                DartSettings.SetBool("vis_cine_menucam", !croOn4);
+            if (TintedButton(cineR, cineOn ? "ON" : "OFF", cineOn, "btn_cine_menu")) {
+                DartSettings.SetBool("vis_cine_menucam", !cineOn);
             }
 
             return y + GetSubCardHeight(contentH) + 0f;

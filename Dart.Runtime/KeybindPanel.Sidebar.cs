@@ -147,10 +147,10 @@ namespace Dart.Runtime {
                 } else {
                     // Without an icon texture, the tab's s_groupIcons text is drawn as a centered
                     // 24pt glyph, tinted through a color tag.
-                    int ji = _stySection.fontSize; TextAnchor jia = _stySection.alignment;
+                    int prevIconFs = _stySection.fontSize; TextAnchor prevIconAlign = _stySection.alignment;
                     _stySection.fontSize = 24; _stySection.alignment = TextAnchor.MiddleCenter;
                     GUI.Label(icW, $"<color=#{iconStr}>{s_groupIcons[i]}</color>", _stySection);
-                    _stySection.fontSize = ji; _stySection.alignment = jia;
+                    _stySection.fontSize = prevIconFs; _stySection.alignment = prevIconAlign;
                 }
 
                 // The label starts NavRowH/6 after the icon cell and is given the row width minus

@@ -307,7 +307,7 @@ namespace Dart.Runtime
                 float leftPad = thumbRect.xMax + 12f;
                 GUI.Label(new Rect(leftPad, rowY1, rowH, 22f),
                     "<color=#FFFFFFAA>RGB:</color>", _stySmall);
-                float r0 = 1f, g0 = 1f, b0v = 1f;
+                float seedR = 1f, seedG = 1f, seedB = 1f;
                 // The sliders start from the draft colour, or white if it doesn't parse. A '#' is
                 // added because TryParseHtmlString reads text without it as a colour name.
                 string seedHex = string.IsNullOrEmpty(skHexDraft) ? null
@@ -315,27 +315,27 @@ namespace Dart.Runtime
                 if (!string.IsNullOrEmpty(seedHex) &&
                     ColorUtility.TryParseHtmlString(seedHex, out Color seedCol))
                 {
-                    r0 = seedCol.r; g0 = seedCol.g; b0v = seedCol.b;
+                    seedR = seedCol.r; seedG = seedCol.g; seedB = seedCol.b;
                 }
                 float labW = 12f, slideW = 48f, gap = 5f;
 
                 float baseX = rowX;
                 GUI.Label(new Rect(baseX, rowY1 + 4f, labW, 22f), "<color=#FF8080>R</color>", _stySmall);
-                float newR = GUI.HorizontalSlider(new Rect(baseX + labW, rowY1 + 8f, slideW, SidebarContentGap), r0, 0f, 1f);
+                float newR = GUI.HorizontalSlider(new Rect(baseX + labW, rowY1 + 8f, slideW, SidebarContentGap), seedR, 0f, 1f);
 
                 float gX = baseX + labW + slideW + gap;
                 GUI.Label(new Rect(gX, rowY1 + 4f, labW, 22f), "<color=#80FF80>G</color>", _stySmall);
-                float newG = GUI.HorizontalSlider(new Rect(gX + labW, rowY1 + 8f, slideW, SidebarContentGap), g0, 0f, 1f);
+                float newG = GUI.HorizontalSlider(new Rect(gX + labW, rowY1 + 8f, slideW, SidebarContentGap), seedG, 0f, 1f);
 
                 float bX = gX + labW + slideW + gap;
                 GUI.Label(new Rect(bX, rowY1 + 4f, labW, 22f), "<color=#8080FF>B</color>", _stySmall);
-                float newBlue = GUI.HorizontalSlider(new Rect(bX + labW, rowY1 + 8f, slideW, SidebarContentGap), b0v, 0f, 1f);
+                float newBlue = GUI.HorizontalSlider(new Rect(bX + labW, rowY1 + 8f, slideW, SidebarContentGap), seedB, 0f, 1f);
 
                 float swatchX  = bX + labW + slideW + gap + 2f;
                 Color prevCol  = GUI.color;
                 // The swatch uses the colour parsed at the start of the frame, so slider moves
                 // show in it one frame later.
-                GUI.color = new Color(r0, g0, b0v, 1f);
+                GUI.color = new Color(seedR, seedG, seedB, 1f);
                 GUI.DrawTexture(new Rect(swatchX, rowY1 + 1f, 20f, 20f), Texture2D.whiteTexture);
                 GUI.color = prevCol;
 
@@ -358,9 +358,9 @@ namespace Dart.Runtime
                 // sliders were seeded from the old draft.
                 if (!hexUserChanged)
                 {
-                    if (newR != r0 ||
-                        newG != g0 ||
-                        newBlue != b0v)
+                    if (newR != seedR ||
+                        newG != seedG ||
+                        newBlue != seedB)
                     {
                         // Builds uppercase hex from the sliders, e.g. R 1, G 0.5, B 0 gives 255,
                         // 128, 0, which gives "#FF8000". Alpha is always dropped here.

@@ -253,15 +253,15 @@ namespace Dart.Runtime {
             }
             GUI.enabled = prevEnabled;
             y0b += 40f;
-            const float EWP  = 46f;
-            const float EPEW = 80f;
-            const float EPPW = 100f;
-            const float EEPW = 90f;
-            const float EREST = EWP + EPEW + EPPW + EEPW;
+            const float rankColW  = 46f;
+            const float winsColW = 80f;
+            const float podiumsColW = 100f;
+            const float epColW = 90f;
+            const float fixedColsW = rankColW + winsColW + podiumsColW + epColW;
             // The name column takes the smaller of half the card minus the rank column and
             // whatever the fixed columns leave (46+80+100+90=316). For cw 600 that is min(254,
             // 284) = 254.
-            float elastNameW = Mathf.Min(cw * 0.5f - EWP, cw - EREST);
+            float nameColW = Mathf.Min(cw * 0.5f - rankColW, cw - fixedColsW);
             float evlbRowH = RowH;
             if (evlbCount == 0) {
                 string msg;
@@ -306,12 +306,12 @@ namespace Dart.Runtime {
                     var prevCol = GUI.color;
                     GUI.color = rowCol;
                     float rx = vp.x;
-                    GUI.Label(new Rect(rx, ry, EWP, evlbRowH), "#" + row.rank, _styBody);
-                    string nameTrunc = TruncateToFitPx(row.name ?? "", elastNameW - 4f, _styBody);
-                    GUI.Label(new Rect(rx + EWP, ry, elastNameW, evlbRowH), nameTrunc, _styBody);
-                    GUI.Label(new Rect(rx + EWP + elastNameW, ry, EPEW, evlbRowH), row.event_wins + " Wins", _styBody);
-                    GUI.Label(new Rect(rx + EWP + elastNameW + EPEW, ry, EPPW, evlbRowH), row.podiums + " Podiums", _styBody);
-                    GUI.Label(new Rect(rx + EWP + elastNameW + EPEW + EPPW, ry, EEPW, evlbRowH), row.ep + " EP", _styBody);
+                    GUI.Label(new Rect(rx, ry, rankColW, evlbRowH), "#" + row.rank, _styBody);
+                    string nameTrunc = TruncateToFitPx(row.name ?? "", nameColW - 4f, _styBody);
+                    GUI.Label(new Rect(rx + rankColW, ry, nameColW, evlbRowH), nameTrunc, _styBody);
+                    GUI.Label(new Rect(rx + rankColW + nameColW, ry, winsColW, evlbRowH), row.event_wins + " Wins", _styBody);
+                    GUI.Label(new Rect(rx + rankColW + nameColW + winsColW, ry, podiumsColW, evlbRowH), row.podiums + " Podiums", _styBody);
+                    GUI.Label(new Rect(rx + rankColW + nameColW + winsColW + podiumsColW, ry, epColW, evlbRowH), row.ep + " EP", _styBody);
                     GUI.color = prevCol;
                 }
                 if (maxScroll > 0f && s_divider != null) {
