@@ -157,7 +157,7 @@ namespace Dart.Runtime
         /// yellow for Gates.
         /// </summary>
         public static readonly string[] ColDefaults = { "#FFFFFF", "#FFFFFF", "#FFFFFF", "#000000", "#FFD800", "#00E5FF", "#00E5FF", "#FF6A00" };
-        // v2.2: per-group see-through opacity (0..255 stored, 0 = invisible, 255 = fully solid). Empty OpacityKeys entries = solid-only group.
+        // per-group see-through opacity (0..255 stored, 0 = invisible, 255 = fully solid). Empty OpacityKeys entries = solid-only group.
         public static readonly bool[] GroupTransparent = { false, false, false, false, false, false, true, false };
         /// <summary>
         /// ReadOpacity reads only entries that have a key; an empty string makes the group report
@@ -804,7 +804,7 @@ namespace Dart.Runtime
             SyncColors();
         }
 
-        // v2.2: putting a material into URP transparent mode (surface=Transparent, alpha blend, no depth-write, double-sided, queue 3000)
+        // putting a material into URP transparent mode (surface=Transparent, alpha blend, no depth-write, double-sided, queue 3000)
         static void MakeTransparent(Material m)
         {
             // Each blend property is set only if the shader has it, so the same call works on URP
@@ -844,7 +844,7 @@ namespace Dart.Runtime
                 if (i == G_Tiles) c = Color.black;              // solid black
                 else if (i == G_Gates) c = new Color(1f, 216f / 255f, 0f, 1f); // solid yellow (#FFD800)
                 Color parsed = ParseHexColor(SafeGet(ColKeys[i], ColDefaults[i]), c);
-                // v2.2: alpha channel — solid-only groups stay 1.0; transparent groups use the group's opacity key (0..255 -> 0..1)
+                // alpha channel — solid-only groups stay 1.0; transparent groups use the group's opacity key (0..255 -> 0..1)
                 if (GroupTransparent[i]) parsed.a = Mathf.Clamp01(ReadOpacity(i) / 255f);
                 else parsed.a = 1f;
                 // Cached for tint targets, which take the colour from here rather than from the
@@ -856,7 +856,7 @@ namespace Dart.Runtime
             }
         }
 
-        // v2.2: opacity 0..255 from the matching key — 160 default for SprintRefill, 255 for solid-only groups.
+        // opacity 0..255 from the matching key — 160 default for SprintRefill, 255 for solid-only groups.
         static int ReadOpacity(int g)
         {
             // Groups without an opacity key report fully opaque. A stored 300 clamps to 255, and a

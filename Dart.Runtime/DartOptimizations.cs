@@ -11,7 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using SceneManagerX = UnityEngine.SceneManagement.SceneManager;
+using SceneManager = UnityEngine.SceneManagement.SceneManager;
 using LoadSceneMode = UnityEngine.SceneManagement.LoadSceneMode;
 
 namespace Dart.Runtime
@@ -120,7 +120,7 @@ namespace Dart.Runtime
             s_initialized = true;
             // If subscribing fails, the exception is swallowed and settings are applied only when
             // Apply is called directly.
-            try { SceneManagerX.sceneLoaded += OnSceneLoaded; } catch { }
+            try { SceneManager.sceneLoaded += OnSceneLoaded; } catch { }
             // DartExtremeOpt is initialised before the first Apply because Apply ends by calling
             // DartExtremeOpt.Apply.
             try { DartExtremeOpt.Init(); } catch { }

@@ -12,7 +12,7 @@ using Quantum;
 
 namespace Dart.Runtime
 {
-    /// <summary>Phase 13M — stage NEW PB tracker. Run-time starts when the player enters a stage
+    /// <summary>Stage NEW PB tracker. Run-time starts when the player enters a stage
     /// (StageData gets set) and is sampled on each <see cref="EventNotifyRaceEnd"/>. Per-stage PBs
     /// persist via <see cref="DartSettings"/>; the HUD tag renders the live timer.</summary>
     internal sealed class DartPbTracker : MonoBehaviour

@@ -12,8 +12,8 @@ using UnityEngine;
 
 namespace Dart.Runtime
 {
-    /// <summary>Phase 13F — centered "Skip / Create now" prompt rendered each frame by
-    /// <see cref="DartMenu.OnGUI"/> while a deferred lobby action is pending. Skip clears it; the CTA
+    /// <summary>Centered "Skip / Create now" prompt rendered each frame by
+    /// <see cref="KeybindPanel"/>'s OnGUI while a deferred lobby action is pending. Skip clears it; the CTA
     /// fires it.</summary>
     [DefaultExecutionOrder(-29900)]
     internal sealed class DartPendingLobbyPopup : MonoBehaviour
@@ -36,7 +36,7 @@ namespace Dart.Runtime
             DrawFromMenu();
         }
 
-        /// <summary>Called each frame from <see cref="DartMenu.OnGUI"/> to re-render topmost.</summary>
+        /// <summary>Called each frame from <see cref="KeybindPanel"/>'s OnGUI to re-render topmost.</summary>
         internal static void RenderOverlay()
         {
             try { s_instance?.DrawFromMenu(); } catch { }
