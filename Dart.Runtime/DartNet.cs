@@ -655,10 +655,9 @@ namespace Dart.Runtime
                     conn.Writer.WriteLine(hello);
                     // Stamp bridge-connect time so JoinRoom can defer until the
                     // bot has had a chance to push fresh QSTATUS state.
-                    long _nowSeed = DateTime.UtcNow.Ticks;
                     // Interlocked.Exchange makes the 64-bit store atomic, since the main thread
                     // reads this value in JOIN_ROOM.
-                    System.Threading.Interlocked.Exchange(ref s_lastBridgeConnectUtcTicks, _nowSeed);
+                    System.Threading.Interlocked.Exchange(ref s_lastBridgeConnectUtcTicks, DateTime.UtcNow.Ticks);
 
                     // Push the local region preference settings to the bot.
                     // A blank preferred region is sent as "__none__".

@@ -497,7 +497,7 @@ namespace Dart.Runtime {
 
                 // Starts equal to the local value, so a room without dart_rb, or without a frames
                 // field, reports symmetric.
-                int confirmedFrames = (int)frames;
+                int confirmedFrames = frames;
                 object rbRaw;
                 if (room.CustomProperties.TryGetValue(RbProp, out rbRaw)) {
                     string rbVal = rbRaw as string;
@@ -509,10 +509,10 @@ namespace Dart.Runtime {
                     }
                 }
                 // A local 7 against a host 8 gives "⚠ you 7f / host 8f".
-                string match = ((int)frames == confirmedFrames) ? "✓ symmetric" : "⚠ you " + (int)frames + "f / host " + confirmedFrames + "f";
+                string match = (frames == confirmedFrames) ? "✓ symmetric" : "⚠ you " + frames + "f / host " + confirmedFrames + "f";
 
                 DartLobbyEvents.BroadcastIngameChat(
-                    "Rollback " + (int)frames + "f · " + rtt + "ms · " + region + " · " + match);
+                    "Rollback " + frames + "f · " + rtt + "ms · " + region + " · " + match);
             } catch (System.Exception e) {
                 Debug.LogWarning("[DartRollbackLobby] announce: " + e.Message);
             }
@@ -532,9 +532,9 @@ namespace Dart.Runtime {
                 bool isHost = om?.IsMasterClient ?? false;
 
                 if (room == null || !DartRollbackMode.Enabled)
-                    return "Rollback " + (int)frames + "f";
+                    return "Rollback " + frames + "f";
 
-                int confirmedFrames = (int)frames;
+                int confirmedFrames = frames;
                 object rbRaw;
                 if (room.CustomProperties.TryGetValue(RbProp, out rbRaw)) {
                     string rbVal = rbRaw as string;
@@ -548,12 +548,12 @@ namespace Dart.Runtime {
 
                 // The host gets no mark. A guest gets ✓ when its frames match the property and ⚠
                 // otherwise; a guest in a room without the property shows ✓.
-                string match = ((int)frames == confirmedFrames && !isHost) ? "✓"
+                string match = (frames == confirmedFrames && !isHost) ? "✓"
                     : (isHost ? "" : "⚠");
                 int liveOff = DartRollbackMode.GetLiveOffset();
                 // A negative live offset is treated as unavailable and left out.
                 string liveStr = liveOff >= 0 ? " · live=" + liveOff + "f" : "";
-                return "Rollback " + (int)frames + "f · " + rtt +
+                return "Rollback " + frames + "f · " + rtt +
                     "ms · " + region + liveStr + (match.Length > 0 ? " · " + match : "");
             } catch {
                 return "Rollback ?f";

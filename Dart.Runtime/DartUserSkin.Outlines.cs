@@ -111,7 +111,7 @@ namespace Dart.Runtime
                     {
                         // The outline width acts as a plain multiplier: a width of 2 doubles each
                         // thickness read from the material.
-                        float mult = s.OutlineWidth / 1.0f;
+                        float mult = s.OutlineWidth;
                         for (int mi = 0; mi < mats.Length; mi++)
                         {
                             Material m = mats[mi];

@@ -231,7 +231,7 @@ namespace Dart.Runtime
             // LOCAL coordinates. BeginGroup both moves the coordinate origin AND clips to the group rect, so rows
             // scroll together as one block and never extend past card borders.
             float mapsTop  = y;
-            float viewportY = s_rect.height > 0f ? s_rect.yMax : (float)Screen.height;
+            float viewportY = s_rect.height > 0f ? s_rect.yMax : Screen.height;
             float stickyBarH = CardTitleH;
             float maxH     = (viewportY - stickyBarH) - mapsTop;
             float visibleContainerH = Mathf.Max(160f, maxH);

@@ -481,7 +481,7 @@ namespace Dart.Runtime
             }
 
             // The second column starts one column width plus the 8-unit gap to the right of x.
-            float customizeX = x + 8f + halfW + 0f;
+            float customizeX = x + 8f + halfW;
             // CUSTOMIZE card — dedicated settings card for the input viewer.
             Rect cr = DrawSubCard(customizeX, y, halfW, customizeH, "CUSTOMIZE", CardId.Overlays);
             float cx2 = cr.x, ccy2 = cr.y, cw2 = cr.width;

@@ -85,7 +85,7 @@ namespace Dart.Runtime {
                 DartUninstallPopup.Show();
             }
 
-            return y + GetSubCardHeight(maintContentH) + 0f;
+            return y + GetSubCardHeight(maintContentH);
         }
 
         // SETTINGS card: export / import settings as base64 blob via clipboard.
@@ -171,7 +171,7 @@ namespace Dart.Runtime {
                 ry += RowH;
             }
 
-            return y + GetSubCardHeight(contentH) + 0f;
+            return y + GetSubCardHeight(contentH);
         }
 
         // APPEARANCE card: toggles + accent color picker.
@@ -252,7 +252,7 @@ namespace Dart.Runtime {
                 DartSettings.SetBool("vis_cine_menucam", !cineOn);
             }
 
-            return y + GetSubCardHeight(contentH) + 0f;
+            return y + GetSubCardHeight(contentH);
         }
         /// <summary>
         /// Draws the label column and returns the rect for the value control on the right, while
@@ -295,7 +295,7 @@ namespace Dart.Runtime {
             // The slider covers the whole row except a value column PageHeaderH wide and a 6-pixel
             // gap; its float value is rounded and held to 0..255, so 127.6 becomes 128.
             int next = Mathf.Clamp(Mathf.RoundToInt(GUI.HorizontalSlider(
-                new Rect(r.x, sliderY, r.width - PageHeaderH - 6f, 14f), (float)value, 0f, 255f)), 0, 255);
+                new Rect(r.x, sliderY, r.width - PageHeaderH - 6f, 14f), value, 0f, 255f)), 0, 255);
             // The small style is shared, so its alignment is changed only to right-align this
             // number and is then restored.
             int _savedFs = _stySmall.fontSize;
@@ -314,7 +314,7 @@ namespace Dart.Runtime {
             GUI.Label(new Rect(r.x, r.y, labelW, r.height), "<b>" + label + "</b>", _stySection);
             // Slider occupies the middle column; value label sits to the right.
             float sliderY = r.y + (r.height - 14f) * 0.5f;
-            int next = Mathf.Clamp(Mathf.RoundToInt(GUI.HorizontalSlider(new Rect(r.x + labelW, sliderY, sliderW, 14f), (float)value, 0f, 255f)), 0, 255);
+            int next = Mathf.Clamp(Mathf.RoundToInt(GUI.HorizontalSlider(new Rect(r.x + labelW, sliderY, sliderW, 14f), value, 0f, 255f)), 0, 255);
             GUI.Label(new Rect(r.x + labelW + sliderW + 6f, r.y, valueW, r.height), next.ToString(), _stySmall);
             return next;
         }

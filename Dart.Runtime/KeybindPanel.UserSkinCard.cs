@@ -364,11 +364,10 @@ namespace Dart.Runtime
                     {
                         // Builds uppercase hex from the sliders, e.g. R 1, G 0.5, B 0 gives 255,
                         // 128, 0, which gives "#FF8000". Alpha is always dropped here.
-                        string hh = "#";
                         int rr = Mathf.Clamp(Mathf.RoundToInt(newR * 255f), 0, 255);
                         int gg = Mathf.Clamp(Mathf.RoundToInt(newG * 255f), 0, 255);
                         int bb2 = Mathf.Clamp(Mathf.RoundToInt(newBlue * 255f), 0, 255);
-                        string newFull = hh + rr.ToString("X2") + gg.ToString("X2") + bb2.ToString("X2");
+                        string newFull = "#" + rr.ToString("X2") + gg.ToString("X2") + bb2.ToString("X2");
                         s_skinOutlineDraft[skHexKey] = newFull;
                         usk.RecolorOutlineLive(s.Id, newFull);
                         LiveRecolorOutline(s, newFull);

@@ -315,7 +315,7 @@ namespace Dart.Runtime
 			float content_used = cy - section_start_y;
 			// GetSubCardHeight turns the height the rows used into the card height, which is added
 			// to the card's starting y.
-			return y + GetSubCardHeight(content_used) + 0f;
+			return y + GetSubCardHeight(content_used);
 		}
 
 		/// <summary>
@@ -522,7 +522,7 @@ namespace Dart.Runtime
 			}
 			// The card height comes from the `sub_h` computed before drawing, not from how far
 			// `cy` moved.
-			return y + GetSubCardHeight(sub_h) + 0f;
+			return y + GetSubCardHeight(sub_h);
 		}
 
 		// Helper for Optimizations toggles: keyed by `settingKey` (e.g. "opt_x_lite") - mirrors the
