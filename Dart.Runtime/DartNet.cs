@@ -647,7 +647,7 @@ namespace Dart.Runtime
                     // HELLO must be the first line — bot parses verb-then-args.
                     // The steam id is included when known; the mod build
                     // identifier is always appended.
-                    string hello = $"HELLO 1 -";
+                    string hello = $"HELLO {ProtocolVersion} -";
                     // When SteamId64 is empty the line is "HELLO 1 -" followed only by the mod
                     // field.
                     if (!string.IsNullOrEmpty(SteamId64)) hello += $" steam={SteamId64}";

@@ -85,7 +85,7 @@ namespace Dart.Runtime
             // Unlink confirmation stays armed for 4 seconds of unscaled time. Armed at 10.0, a
             // click at 13.5 confirms; by 14.5 the label has reverted and a click only re-arms. A
             // value of -1 means disarmed.
-            bool unlinkArmed = s_unlinkArmedAt > 0f && (Time.unscaledTime - s_unlinkArmedAt) <= 4f;
+            bool unlinkArmed = s_unlinkArmedAt > 0f && (Time.unscaledTime - s_unlinkArmedAt) <= UnlinkConfirmWindow;
             // Roles shown as regions; Admin is left out
             string[] roleArr = DartNet.Instance != null ? DartNet.Instance.Roles : Array.Empty<string>();
             // Empty role names and "Admin" in any letter case are skipped. The rest keep their

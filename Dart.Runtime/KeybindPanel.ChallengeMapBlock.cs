@@ -100,12 +100,12 @@ namespace Dart.Runtime
             int page = 0;
             if (s_chalMapPage.TryGetValue(def.MapKey, out int storedPage))
                 page = Mathf.Clamp(storedPage, 0, pageCount - 1);
-            int start = page * 6;
-            int end = Mathf.Min(n, start + 6);
+            int start = page * ChalCardsPerPage;
+            int end = Mathf.Min(n, start + ChalCardsPerPage);
 
             var ev = Event.current;
             var listRect = new Rect(contentX, contentY, blockR.width,
-                visibleRows * (ChalCardH + 8f));
+                visibleRows * (ChalCardH + ChalGridGap));
             // Wheel paging only reacts when the pointer is over the card grid and there is more
             // than one page. Scrolling down (positive delta.y) moves forward and scrolling up
             // moves back, stopping at either end.
@@ -119,8 +119,8 @@ namespace Dart.Runtime
                 ev.Use();
                 // start and end are recomputed so this same frame already draws the new page
                 // rather than waiting for the next event.
-                start = page * 6;
-                end = Mathf.Min(n, start + 6);
+                start = page * ChalCardsPerPage;
+                end = Mathf.Min(n, start + ChalCardsPerPage);
             }
 
             // Three columns of cards: cards widen to fill the row, and each
@@ -131,15 +131,15 @@ namespace Dart.Runtime
                 int localIdx = r - start;
                 // Cells fill left to right, then top to bottom: local index 4 lands in column 1 of
                 // grid row 1.
-                int col = localIdx % 3;
-                int gridRow = localIdx / 3;
-                float rowY = contentY + gridRow * (ChalCardH + 8f);
-                DrawChallengeCard(new Rect(contentX + col * (cardW + 8f), rowY, cardW, ChalCardH), rows[r]);
+                int col = localIdx % ChalMaxCols;
+                int gridRow = localIdx / ChalMaxCols;
+                float rowY = contentY + gridRow * (ChalCardH + ChalGridGap);
+                DrawChallengeCard(new Rect(contentX + col * (cardW + ChalGridGap), rowY, cardW, ChalCardH), rows[r]);
             }
 
             // The pager sits below visibleRows, which comes from the total count rather than the
             // current page. Its position therefore stays put when the last page holds fewer cards.
-            float bottomContentH = visibleRows * (ChalCardH + 8f);
+            float bottomContentH = visibleRows * (ChalCardH + ChalGridGap);
             float pagerY = contentY + bottomContentH;
             var pageSty = new GUIStyle(_stySmall) { fontSize = 12, alignment = TextAnchor.MiddleCenter };
             pageSty.normal.textColor = new Color(1f, 1f, 1f, 0.55f);

@@ -486,7 +486,7 @@ namespace Dart.Runtime
         /// <summary>Number of visible item rows (3 per row, at most 2) for a map block.</summary>
         int VisibleChalRows(int count)
         {
-            if (count > 0) return Mathf.Clamp(Mathf.CeilToInt(count / 3f), 1, 2);
+            if (count > 0) return Mathf.Clamp(Mathf.CeilToInt(count / 3f), 1, ChalMaxRows);
             return 0;
         }
 
@@ -498,7 +498,7 @@ namespace Dart.Runtime
             int rows = VisibleChalRows(count);
             int pages = (int)Math.Ceiling(count / 6f);
             float h = 82f + rows * itemRowH;
-            if (pages > 1) h += 22f; // page navigation strip
+            if (pages > 1) h += ChalPagerH; // page navigation strip
             return h + 4f;
         }
     }

@@ -360,7 +360,7 @@ namespace Dart.Runtime
 		{
 			float h = 0f;
 			// An 8 px gap is added after every card, the last one included. An empty list gives 0.
-			for (int i = 0; i < list.Count; i++) h += GetUserSkinCardHeight(list[i]) + 8f;
+			for (int i = 0; i < list.Count; i++) h += GetUserSkinCardHeight(list[i]) + SkinCardRowGap;
 			return h;
 		}
 

@@ -405,7 +405,7 @@ internal sealed partial class KeybindPanel : MonoBehaviour {
             // below the top.
             float thumbH = Mathf.Max(14f, area.height * (area.height / contentH));
             float thumbY = area.y + (scroll / maxScroll) * (area.height - thumbH);
-            Color ac = AccentColor(); ac.a = MinUiScale;
+            Color ac = AccentColor(); ac.a = 0.55f;
             GUI.color = ac;
             GUI.DrawTexture(new Rect(track.x, thumbY, 3f, thumbH), Texture2D.whiteTexture);
             GUI.color = pb;
@@ -557,7 +557,7 @@ internal sealed partial class KeybindPanel : MonoBehaviour {
             GUI.DrawTexture(indRect, Texture2D.whiteTexture);
             float thumbH = Mathf.Max(24f, viewport.height * (viewport.height / contentH));
             float thumbY = viewport.y + (s_lbInlineScroll / maxScroll) * (viewport.height - thumbH);
-            Color ac = AccentColor(); ac.a = MinUiScale;
+            Color ac = AccentColor(); ac.a = 0.55f;
             GUI.color = ac;
             GUI.DrawTexture(new Rect(indRect.x, thumbY, 3f, thumbH), Texture2D.whiteTexture);
             GUI.color = prevColor;

@@ -269,11 +269,11 @@ namespace Dart.Runtime {
                 string info = $"queued for {mm}:{ss:D2}";
                 int prevF = _stySmall.fontSize; TextAnchor prevA = _stySmall.alignment;
                 _stySmall.fontSize = 10; _stySmall.alignment = TextAnchor.UpperCenter;
-                GUI.Label(new Rect(r.x, r.y + QueueBtnH + 2f, r.width, 14f), $"<color=#AAAAAAFF>{info}</color>", _stySmall);
+                GUI.Label(new Rect(r.x, r.y + QueueBtnH + 2f, r.width, QueueElapsedH), $"<color=#AAAAAAFF>{info}</color>", _stySmall);
                 _stySmall.fontSize = prevF; _stySmall.alignment = prevA;
                 // The returned height includes the 2px gap and the 14px timer line, so the
                 // caller's divider and nav rows move down.
-                return QueueBtnH + 14f + 2f;
+                return QueueBtnH + QueueElapsedH + 2f;
             }
             // While the bot's requeue offer is live, an accept button sits under the queue button.
             if (DartNet.Instance != null && !string.IsNullOrEmpty(DartNet.Instance.RequeueOfferId)
@@ -349,7 +349,7 @@ namespace Dart.Runtime {
                 float age = Time.unscaledTime - s_uiStatusAt;
                 // A transient status stays fully opaque for its first 6.5s, then fades linearly to
                 // 0 by 8s; at 7.25s alpha is 0.5. Any other status uses 0.55.
-                float alpha = isTransient && age < 8f ? Mathf.Clamp01(1f - ((age - 6.5f) / 1.5f)) : 0.55f;
+                float alpha = isTransient && age < UiStatusHoldSec ? Mathf.Clamp01(1f - ((age - 6.5f) / 1.5f)) : 0.55f;
                 string label = $"<color={dotHex}>●</color>  {statusText}";
                 float sx = hr.xMax + 14f;
                 // The status label always gets at least 40px, even when the heading fills the row.
@@ -373,7 +373,7 @@ namespace Dart.Runtime {
             float since = Time.unscaledTime - s_uiStatusAt;
             // A UI message wins for 8 seconds after s_uiStatusAt. Its kind picks the dot color,
             // and unknown kinds use the accent.
-            if (!string.IsNullOrEmpty(s_uiStatusText) && since <= 8f) {
+            if (!string.IsNullOrEmpty(s_uiStatusText) && since <= UiStatusHoldSec) {
                 msg = s_uiStatusText;
                 isUi = true;
                 switch (s_uiStatusKind) {

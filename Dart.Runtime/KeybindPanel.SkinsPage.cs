@@ -87,7 +87,7 @@ namespace Dart.Runtime
             var skLast = Mathf.Min(charNums, s_skinScrollIdx + 2);
             // Skins-page 2-at-a-time window — sum of the visible skins' (dynamic-height) cards,
             // so we know the Skins card's total height BEFORE drawing it.
-            var skCardsH = 0f; for (var sv = s_skinScrollIdx; sv < skLast; sv++) skCardsH += GetUserSkinCardHeight(charSkins[sv]) + 8f;
+            var skCardsH = 0f; for (var sv = s_skinScrollIdx; sv < skLast; sv++) skCardsH += GetUserSkinCardHeight(charSkins[sv]) + SkinCardRowGap;
 
             // Scroll/arrows only when THIS character has more than 2 skins.
             var skUseScroll = charNums > 2;
@@ -332,7 +332,7 @@ namespace Dart.Runtime
                     // cards fill exactly the space reserved for them.
                     var sh = GetUserSkinCardHeight(sk);
                     DrawUserSkinCard(sx, sy, sw, sh, 64f, sk, mgr, tgtCh);
-                    sy += sh + 8f;
+                    sy += sh + SkinCardRowGap;
                 }
             }
 

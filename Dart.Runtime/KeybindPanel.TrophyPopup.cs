@@ -450,7 +450,7 @@ namespace Dart.Runtime
             var e = Event.current;
             if (e != null && e.type == EventType.Repaint)
             {
-                GUI.color = new Color(0, 0, 0, JoyComboWindow);
+                GUI.color = new Color(0, 0, 0, 0.35f);
                 GUI.DrawTexture(listRect, Texture2D.whiteTexture);
                 GUI.color = Color.white;
             }

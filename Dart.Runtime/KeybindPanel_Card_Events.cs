@@ -113,7 +113,7 @@ namespace Dart.Runtime {
             } else {
                 // Viewport: 3 rows × (eventRowH + 8 inter-row gap). Anything
                 // beyond that scrolls.
-                int evsMaxIdx = Mathf.Max(0, evsList.Length - 3);
+                int evsMaxIdx = Mathf.Max(0, evsList.Length - EventsVisibleRows);
                 s_eventsScroll = Mathf.Clamp(s_eventsScroll, 0f, evsMaxIdx);
                 var vp = new Rect(x0, y0b, cw, eventRowH * 3f + 16f);
                 if (Event.current != null && Event.current.type == EventType.ScrollWheel && vp.Contains(Event.current.mousePosition)) {
@@ -123,7 +123,7 @@ namespace Dart.Runtime {
                     Event.current.Use();
                 }
                 int evsStart = Mathf.Clamp(Mathf.RoundToInt(s_eventsScroll), 0, evsMaxIdx);
-                for (int rowSlot = 0; rowSlot < 3; rowSlot++) {
+                for (int rowSlot = 0; rowSlot < EventsVisibleRows; rowSlot++) {
                     int srcIdx = evsStart + rowSlot;
                     if (srcIdx >= evsList.Length) break;
                     var ev = evsList[srcIdx];
@@ -228,11 +228,11 @@ namespace Dart.Runtime {
                 // "Scroll for more." nudge whenever the list is paginated.
                 string scrollHint;
                 // For example, 7 events with evsStart 4 give "Showing 5–7 of 7. Scroll for more.".
-                if (evsList.Length <= 3) {
+                if (evsList.Length <= EventsVisibleRows) {
                     scrollHint = "Showing all " + evsList.Length + " event" + (evsList.Length == 1 ? "" : "s") + ".";
                 } else {
                     int winStart = evsStart + 1;
-                    int winEnd   = Mathf.Min(evsStart + 3, evsList.Length);
+                    int winEnd   = Mathf.Min(evsStart + EventsVisibleRows, evsList.Length);
                     scrollHint = "Showing " + winStart + "–" + winEnd + " of " + evsList.Length + ". Scroll for more.";
                 }
                 GUI.Label(new Rect(x0, y0b, cw, RowH), "<color=#FFFFFF88>" + scrollHint + "</color>", _stySmall);

@@ -37,10 +37,10 @@ namespace Dart.Runtime {
                 if (!string.IsNullOrEmpty(v) && v != "?")
                     versionBadgeChat = "  <color=#FFFFFF66><size=10>v" + v + "</size></color>";
             } catch { }
-            GUI.Label(new Rect(x0, y0, cw, 22f),
+            GUI.Label(new Rect(x0, y0, cw, ChatHeaderH),
                       "<b><color=#" + accent + ">SET</color> <color=#FFFFFFEE>CHAT</color></b>" + versionBadgeChat, _stySection);
             if (s_cardEdge != null)
-                GUI.DrawTexture(new Rect(x0, y0 + 22f - 1f, cw, 1f), s_cardEdge);
+                GUI.DrawTexture(new Rect(x0, y0 + ChatHeaderH - 1f, cw, 1f), s_cardEdge);
             y0 += SkinExtraRowH;
 
             var snap = DartSetChat.Snapshot();
@@ -54,7 +54,7 @@ namespace Dart.Runtime {
                 GUI.DrawTexture(new Rect(feedR.xMax - 1f, feedR.y,  1f, feedR.height), s_cardEdge);
             }
 
-            float innerX = feedR.x + 10f;
+            float innerX = feedR.x + ChatInnerPad;
             float innerW = feedR.width - 20f;
             // An empty snapshot shows a centred placeholder. The alignment is put back afterwards
             // because _stySmall is shared with other labels.
@@ -67,8 +67,8 @@ namespace Dart.Runtime {
             } else {
                 EnsureChatStyle();
                 var chatSty = _styChat != null ? _styChat : _stySmall;
-                float bottomY = feedR.yMax - 10f;
-                float topY    = feedR.y    + 10f;
+                float bottomY = feedR.yMax - ChatInnerPad;
+                float topY    = feedR.y    + ChatInnerPad;
                 // Walks from the end of the snapshot and stacks rows upward from the bottom edge,
                 // so the last entry sits lowest. It stops at the first row that would cross topY,
                 // which drops older lines. With 20px rows and 2px gaps, usable space runs from 10
@@ -97,8 +97,8 @@ namespace Dart.Runtime {
                     // A failing height measurement falls back to 20px, the same as the minimum row
                     // height enforced below.
                     try { rh = chatSty.CalcHeight(new GUIContent(row2), innerW); }
-                    catch { rh = 20f; }
-                    if (rh < 20f) rh = 20f;
+                    catch { rh = ChatLineH; }
+                    if (rh < ChatLineH) rh = ChatLineH;
                     if (bottomY - rh < topY) break;
                     bottomY -= rh;
                     GUI.Label(new Rect(innerX, bottomY, innerW, rh), row2, chatSty);
