@@ -101,13 +101,14 @@ namespace Dart.Runtime
             return c;
         }
 
-        public static void Update(string id, string name, Vector2 endMin, Vector2 endMax, List<KillZone> killZones, bool allowItems)
+        public static void Update(string id, string name, Vector2 endMin, Vector2 endMax, byte[] savestate, List<KillZone> killZones, bool allowItems)
         {
             Challenge c = FindSaved(id);
             if (c == null) return;
             c.Name = string.IsNullOrEmpty(name) ? "Untitled" : name;
             c.EndMin = endMin;
             c.EndMax = endMax;
+            c.Savestate = savestate;
             c.KillZones = killZones != null ? new List<KillZone>(killZones) : new List<KillZone>();
             c.AllowItems = allowItems;
             Save();

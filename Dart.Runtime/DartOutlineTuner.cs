@@ -153,14 +153,14 @@ namespace Dart.Runtime
 
         /// <summary>
         /// Reads an integer percentage, clamps it to 0..300 and returns it as a factor, so "150"
-        /// gives 1.5 and "500" gives 3.0.
+        /// gives 1.5, "500" gives 3.0 and text that is no integer gives 1.0.
         /// </summary>
         private static float ReadWidthFactor(string key)
         {
             try
             {
-                int v = 100;
-                int.TryParse(DartSettings.GetString(key, "100"), out v);
+                int v;
+                if (!int.TryParse(DartSettings.GetString(key, "100"), out v)) v = 100;
                 return Mathf.Clamp(v, 0, 300) / 100f;
             }
             catch { return 1f; }
@@ -484,10 +484,10 @@ namespace Dart.Runtime
                 if (customOnTop && !forceOpaque)
                 {
                     ApplyOutlineWidths();
-                    // Depth flags are written after a rescan or when on-top mode turns on, and
-                    // only for _ZWrite, _ZTest and _Cull; recorded _Surface entries are left as
-                    // they are.
-                    if (refoundThisFrame || _lastAppliedOnTop != 1)
+                    // Depth flags are written after a rescan, when on-top mode turns on or when
+                    // opaque mode's restore has just undone them, and only for _ZWrite, _ZTest and
+                    // _Cull; recorded _Surface entries are left as they are.
+                    if (refoundThisFrame || _lastAppliedOnTop != 1 || _lastAppliedForceOpaque == 1)
                     {
                         for (int i = 0; i < _flags.Count; i++)
                         {
@@ -1531,8 +1531,8 @@ namespace Dart.Runtime
         }
 
         /// <summary>
-        /// Writes back colors, flags and occluder queues. Entries stay in the lists, so the mode
-        /// can be reapplied without a rescan.
+        /// Writes back colors, flags and occluder queues. Entries stay in the lists and the queue
+        /// cache is cleared, so the mode can be reapplied without a rescan.
         /// </summary>
         private void RestoreColorsAndFlags()
         {
@@ -1556,11 +1556,13 @@ namespace Dart.Runtime
                 catch { }
             }
             _onTopDbgLogged = false;
+            _lastOccQ = int.MinValue;
+            _lastOccCount = -1;
         }
 
         /// <summary>
         /// Restores global widths to their originals, then colors, flags, queues and slot widths.
-        /// It resets the multiplier and opaque trackers but leaves the on-top and scope trackers
+        /// It resets the multiplier, opaque and on-top trackers but leaves the scope trackers
         /// unchanged.
         /// </summary>
         private void RestoreAll()
@@ -1575,6 +1577,7 @@ namespace Dart.Runtime
             RestoreOutlineWidths();
             _lastAppliedMul = 1f;
             _lastAppliedForceOpaque = 0;
+            _lastAppliedOnTop = 0;
         }
     }
 }

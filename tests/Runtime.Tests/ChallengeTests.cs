@@ -105,11 +105,11 @@ namespace Runtime.Tests
         }
 
         [Fact]
-        public void Update_keeps_the_spawn_and_a_transient_is_found_but_not_saved()
+        public void Update_stores_the_new_spawn_and_a_transient_is_found_but_not_saved()
         {
             var c = DartChallenges.Create("Metro/A", "", Vector2.zero, Vector2.one, ChallengeEnv.Spawn(0), false, null);
             Assert.Equal("Untitled", c.Name);
-            DartChallenges.Update(c.Id, "Moved", new Vector2(7, 7), new Vector2(8, 9), ChallengeEnv.Zones(), true);
+            DartChallenges.Update(c.Id, "Moved", new Vector2(7, 7), new Vector2(8, 9), ChallengeEnv.Spawn(1), ChallengeEnv.Zones(), true);
             var t = new DartChallenges.Challenge { Id = "curated-1", MapKey = "Metro/A", Name = "Curated" };
             DartChallenges.RegisterTransient(t);
 
@@ -117,7 +117,7 @@ namespace Runtime.Tests
             ReloadFromFile();
             var u = Assert.Single(DartChallenges.All);
             Assert.Equal(("Moved", new Vector2(8, 9), 2, true), (u.Name, u.EndMax, u.KillZones.Count, u.AllowItems));
-            Assert.Equal(ChallengeEnv.Spawn(0), u.Savestate);
+            Assert.Equal(ChallengeEnv.Spawn(1), u.Savestate);
         }
 
         [Fact]
