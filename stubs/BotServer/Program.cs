@@ -658,7 +658,7 @@ namespace BotServer
             s.Send("USER_CHAL_PUBLISH_ACK id=" + id + " status=" + st + " quota=" + Used(a) + "/" + QuotaMax);
         }
 
-        // A run counts once its CHALLENGE_ATTEMPT says completed=1 (invalid finishes also send CHALLENGE_RUN).
+        // A run counts once its CHALLENGE_ATTEMPT says completed=1.
         static void Attempt(Session s, Account a, string id, bool completed)
         {
             Challenges.TryGetValue(id, out var c);
