@@ -95,16 +95,23 @@ namespace Game.Tests
             "click 892 86", "type Roof", "click 959 193", "click 1056 229", "click 829 385", "frames 60", "press F2", "press T", "frames 30",
             "move 5 5", "frames 30", "move 30 10", "frames 200" };
 
-        [Fact]
-        public void AChallengeMadeInTheEditorIsPlayedToAFinishWithAPbARunForTheBotAndAGhost()
+        // A game on the bot, once the bot has acknowledged Tester's link (the Challenges page needs it).
+        private Player Linked(Bot bot, ConsoleLog log)
         {
-            using var bot = new Bot();
             bot.Command("link 76561198000000001 Tester");
-            using var log = new ConsoleLog();
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", bot.TcpPort.ToString());
             Player player = Start(_game.Copy());
             Environment.SetEnvironmentVariable("DART_BRIDGE_PORT", "9");
             for (int i = 0; i < 1000 && !log.Text.Contains("<< LINK_ACK"); i++) { player.Frames(1); Thread.Sleep(10); }
+            return player;
+        }
+
+        [Fact]
+        public void AChallengeMadeInTheEditorIsPlayedToAFinishWithAPbARunForTheBotAndAGhost()
+        {
+            using var bot = new Bot();
+            using var log = new ConsoleLog();
+            Player player = Linked(bot, log);
 
             Commands(player, ChallengeToAFinish);
 
@@ -117,6 +124,32 @@ namespace Game.Tests
             // The result's "My PB ghost" selects it; Restart Run (T) runs the challenge again beside it.
             Commands(player, "click 1600 782", "press T", "frames 40");
             Assert.Contains(player.Screen(), l => l.EndsWith(" Label My PB"));
+        }
+
+        // From the Saved list: the challenge's ★, then Edit; the editor opens at its spawn with the panel closed.
+        private static readonly string[] EditSaved = { "frames 2", "click 943 385", "frames 2", "click 709 615", "frames 30", "press F2", "frames 10" };
+
+        [Fact]
+        public void EditingASavedChallengeCancelsAZoneDragDeletesOneZoneAPressAndSavesTheNewSpawn()
+        {
+            using var bot = new Bot();
+            using var log = new ConsoleLog();
+            Player player = Linked(bot, log);
+            // The challenge made and saved (its kill zone at 15,0), then edited.
+            Commands(player, ChallengeToAFinish.Take(19).Concat(EditSaved).ToArray());
+            float[] zone = PanelTests.Rect(player, "Label KILL 1");
+
+            // The zone dragged away, then Cancel: Edit again shows it where it was. Delete KZ on D.
+            Commands(player, new[] { "drag 1770 540 1470 540", "click 1195 193", "press F2", "click 1297 142", "press D" }.Concat(EditSaved).ToArray());
+            Assert.Equal(zone, PanelTests.Rect(player, "Label KILL 1"));
+
+            // Re-Set Spawn at 5,5; a second zone on the first, and one press of D with the mouse over both deletes one.
+            Commands(player, "move 5 5", "click 724 121", "frames 10", "move 15 0", "click 1195 121", "click 1770 540", "press D");
+            Assert.Contains(player.Screen(), l => l.EndsWith(" Button + Kill Zone (1)"));
+
+            // Saved, then started from Saved with T: the runner is at the new spawn.
+            Commands(player, ChallengeToAFinish.Skip(17).Take(7).ToArray());
+            Assert.Contains("runner (5.00, 5.00) -> (9, 9)", Commands(player, "move 9 9"));
         }
 
         [Fact]
