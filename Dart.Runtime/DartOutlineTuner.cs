@@ -432,8 +432,6 @@ namespace Dart.Runtime
                     RestoreColorsAndFlags();
                     RestoreOutlineWidths();
                     _onTopDbgLogged = false;
-                    _lastOccQ = int.MinValue;
-                    _lastOccCount = -1;
                 }
 
                 // Opaque values are written on every frame while the mode is on, not only when
